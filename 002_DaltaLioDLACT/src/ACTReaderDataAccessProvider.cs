@@ -1,0 +1,30 @@
+using DaltaLio.DL.DataAccessProvider;
+using DaltaLio.Support;
+
+using EVRIVIK.Common;
+
+
+namespace DaltaLio.DL.ACT
+{
+  public class ACTReaderDataAccessProvider : ACTDataAccessProvider
+  {
+    protected override Capabilities _InitCapabilities()
+    {
+      LicenseInfo license = License.Current;
+
+      // Demo and evaluation licenses can always read, whatever product they are for.
+      bool isReader = license.Mode.In(LicenseMode.DEMO, LicenseMode.EVAL);
+      if (!isReader)
+      {
+        // Other licenses read only from a tier that depends on the product: CorporateID for "ACT",
+        // MinorityCorporation otherwise.
+        if (license.LicenseProductID == "ACT")
+          isReader = (License.Current.Mode >= LicenseMode.CorporateID);
+        else
+          isReader = (License.Current.Mode >= LicenseMode.MinorityCorporation);
+      }
+      // Writing and multi-table access are never granted, whatever the license.
+      return new Capabilities() { IsReader = isReader, IsWriter = false, IsMultiTable = false };
+    }
+  }
+}

@@ -1,0 +1,35 @@
+using System;
+using EVRIVIK.Common;
+using DaltaLio.Support;
+using DaltaLio.DL.DataAccessProvider;
+
+namespace DaltaLio.DL.ACT
+{
+	public class ACTWriterDataAccessProvider : ACTDataAccessProvider
+	{
+		protected override Capabilities _InitCapabilities()
+		{
+			LicenseInfo license = Support.License.Current;
+
+			// Warning and Unlicensed modes always allow writing, whatever the tier.
+			bool isWriter = license.Mode.In(LicenseMode.Warning, LicenseMode.Unlicensed);
+
+			if(!isWriter)
+			{
+				// Tier check relies on LicenseMode's numeric order; the product edition "ACT"
+				// needs only Single or higher, others need Pro3 or higher.
+				if(license.LicenseProductID == "ACT")
+					isWriter = ((int) license.Mode >= (int) LicenseMode.Single);
+				else
+					isWriter = ((int) license.Mode >= (int) LicenseMode.Pro3);
+			}
+
+			return new Capabilities
+			{
+				IsReader = false,
+				IsWriter = isWriter,
+				IsMultiTable = false
+			};
+		}
+	}
+}

@@ -1,0 +1,14 @@
+using System.IO;
+
+namespace EVRIVIK.Common
+{
+    public static class StreamExtender
+    {
+        public static bool IsNullOrEmpty(this Stream stream)
+        {
+            // Null, unreadable and zero-length streams all count as empty; Length can throw on
+            // streams that cannot seek.
+            return stream == null || !stream.CanRead || stream.Length <= 0;
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace EVRIVIK.IO.TemplateParser {
+
+    //Defines an interface that a template must support.
+    interface ITemplateInvoke {
+        /// <summary>
+        /// Renders the template text against the given object and returns the result as a string.
+        /// </summary>
+        string Generate(string template, object objToRender);
+    }
+}

@@ -1,0 +1,47 @@
+using EVRIVIK.Logging;
+using EVRIVIK.Logging.Output;
+
+using System.Text;
+using EVRIVIK.Common;
+
+namespace EVRIVIK.Instrumentation
+{
+	[ExceptionInstrumentation.ExceptionOwner]
+	public static class SystemExceptionLoggingExtenders
+	{
+		#region .NET Base Exceptions
+		/// <summary>
+		/// Types and LoaderExceptions are paired by index. Null types print as empty quotes, and
+		/// loader messages are added only when that index exists.
+		/// </summary>
+		[ExceptionInstrumentation.AdditionalDetailsHandler(typeof(System.Reflection.ReflectionTypeLoadException))]
+		internal static string ReflectionTypeLoadExceptionAdditionalDetails(System.Exception ex)
+		{
+			System.Reflection.ReflectionTypeLoadException rt = (System.Reflection.ReflectionTypeLoadException)ex;
+			// An empty or missing Types array gives no details.
+			if(rt.Types.IsNullOrEmpty(false)) return "";
+
+			StringBuilder sb = new StringBuilder();
+			for(int i = 0; i<rt.Types.Length; i++)
+			{
+				sb.Append("Type:'").Append(rt.Types[i] != null ? rt.Types[i].FullName : "").Append("'");
+				if(rt.LoaderExceptions != null && rt.LoaderExceptions.Length > i)
+				{
+					sb.Append("\n\tMessage:'").Append(rt.LoaderExceptions[i].Message).Append("'");
+				}
+				sb.AppendLine();
+			}
+			return "Additional Details: \n" + sb.ToString();
+		}
+		/// <summary>
+		/// Adds the name of the type that failed to load.
+		/// </summary>
+		[ExceptionInstrumentation.AdditionalDetailsHandler(typeof(System.TypeLoadException))]
+		internal static string TypeLoadExceptionAdditionalDetails(System.Exception ex)
+		{
+			System.TypeLoadException tl = (System.TypeLoadException)ex;
+			return "Additional Details: Type '" + tl.TypeName + "'";
+		}
+		#endregion .NET Base Exceptions
+	}
+}

@@ -1,0 +1,6 @@
+namespace EVRIVIK.Instrumentation {
+    using System;
+
+    //"public" delegate for checking types
+    public delegate bool TypeConditionChecker(Type t);
+}

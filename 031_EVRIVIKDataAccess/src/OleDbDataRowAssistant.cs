@@ -1,0 +1,9 @@
+namespace EVRIVIK.DataAccess
+{
+    /// <summary>
+    /// Assisted work with data rows retrieved through OleDb
+    /// </summary>
+    public class OleDbDataRowAssistant
+    {
+    }
+}
