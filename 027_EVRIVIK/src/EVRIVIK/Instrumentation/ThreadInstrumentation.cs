@@ -286,11 +286,6 @@ namespace EVRIVIK.Instrumentation
 			}
 		}
 
-		public void WaitLinkedThreads(int parentThread)
-		{
-			WaitLinkedThreads(parentThread, true);
-		}
-
 		public void WaitLinkedThreads(int parentThread, bool recursiveChildren)
 		{
 			// -1 makes Join wait indefinitely.

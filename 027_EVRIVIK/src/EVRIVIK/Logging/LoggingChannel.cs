@@ -19,6 +19,7 @@ using EVRIVIK.Reflection;
 using EVRIVIK.Security.Crypt;
 
 using LogType = EVRIVIK.Logging.Output.LogType;
+using XmlWriter = System.Xml.XmlWriter;
 
 namespace EVRIVIK.Logging
 {
@@ -502,13 +503,13 @@ namespace EVRIVIK.Logging
             switch (fileType)
             {
                 case LogFileType.Html:
-                    type = m_bMultiThreaded ? (bMultiFile ? LogType.ThreadSafeMultiFileHTMLLog : LogType.ThreadSafeHTMLLog) : LogType.SingleThreadedHTMLLog;
+                    type = m_bMultiThreaded ? (bMultiFile ? LogType.ThreadSafeMultiHtmlFileLog : LogType.ThreadSafeHtmlFileLog) : LogType.SingleThreadedHtmlFileLog;
                     break;
                 case LogFileType.Text:
-                    type = m_bMultiThreaded ? (bMultiFile ? LogType.ThreadSafeMultiFileTextLog : LogType.ThreadSafeTextLog) : LogType.SingleThreadedTextLog;
+                    type = m_bMultiThreaded ? (bMultiFile ? LogType.ThreadSafeMultiTextFileLog : LogType.ThreadSafeTextFileLog) : LogType.SingleThreadedTextFileLog;
                     break;
                 case LogFileType.Xml:
-                    type = m_bMultiThreaded ? (bMultiFile ? LogType.ThreadSafeMultiFileXMLLog : LogType.ThreadSafeXMLLog) : LogType.SingleThreadedXMLLog;
+                    type = m_bMultiThreaded ? (bMultiFile ? LogType.ThreadSafeMultiXmlFileLog : LogType.ThreadSafeXmlFileLog) : LogType.SingleThreadedXmlFileLog;
                     break;
             }
             InitPrimaryTarget(type, mapConstructor, null, null);
@@ -521,7 +522,7 @@ namespace EVRIVIK.Logging
             mapConstructor["SourceName"] = strSourceName;
             mapConstructor["MachineName"] = strMachineName;
 
-            InitPrimaryTarget(m_bMultiThreaded ? LogType.ThreadSafeSystemDiagnosticsLog : LogType.SingleThreadedSystemDiagnosticsLog, mapConstructor, null, null);
+            InitPrimaryTarget(m_bMultiThreaded ? LogType.ThreadSafeEventLog : LogType.SingleThreadedEventLog, mapConstructor, null, null);
         }
 
         public void InitPrimaryTarget(string strSmtpServer, int nSmtpPort, string strSmtpUser, string strSmtpPassword, string strFrom, string strTo, string strSubjectPrefix, string strBodyPrefix, string strBodySuffix, bool bHTMLMail,

@@ -1,7 +1,7 @@
 namespace EVRIVIK.Logging {
     using System;
     using System.Diagnostics;
-    using EVRIVIK.Reflection.EnumElement;
+    using static EVRIVIK.Reflection.EnumElement;
 
 
     //Controls the maximum logging level.

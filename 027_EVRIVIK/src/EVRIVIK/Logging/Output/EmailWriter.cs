@@ -156,7 +156,7 @@ namespace EVRIVIK.Logging.Output
 
 
             // A failed send never reaches the caller. Only requests whose level compares <=
-            // LoggingLevels.Error are copied into the internal channel; any other level is
+            // LoggingLevel.Error are copied into the internal channel; any other level is
             // dropped.
             try
             {
@@ -165,7 +165,7 @@ namespace EVRIVIK.Logging.Output
             catch
             {
                 // the e-mail could not be sent - keep error messages in the internal channel
-                if (req.Level <= LoggingLevels.Error)
+                if (req.Level <= LoggingLevel.Error)
                 {
                     // AddSubsystemUsage and RemoveSubsystemUsage must stay paired around the
                     // internal channel access.

@@ -116,7 +116,7 @@ namespace EVRIVIK.Logging.Output
 			m_OutputWriter = writer; 
 			// The type records ownership, so callers can tell from Type whether disposing the log
 			// will also dispose the writer.
-			m_Type = bTakeOwnership ? LogType.SingleThreadedWriterTookOwnership : LogType.SingleThreadedWriterLeftOwnership;
+			m_Type = bTakeOwnership ? LogType.SingleThreadedCustomLogWithOwnership : LogType.SingleThreadedCustomLog;
 			InitOwnership(bTakeOwnership);
 		}
 

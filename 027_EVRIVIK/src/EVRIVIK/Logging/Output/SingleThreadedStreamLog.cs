@@ -16,7 +16,7 @@ namespace EVRIVIK.Logging.Output
         public SingleThreadedStreamLog(Stream stream, bool bTakeOwnership)
             : base(new StreamWriter(stream), bTakeOwnership)
         {
-            m_Type = bTakeOwnership ? LogType.SingleThreadedStreamWithOwnershipLog : LogType.SingleThreadedStreamLog;
+            m_Type = bTakeOwnership ? LogType.SingleThreadedStreamLogWithOwnership : LogType.SingleThreadedStreamLog;
         }
     }
 }

@@ -11,7 +11,7 @@ namespace EVRIVIK.Logging.Output
 
 		public StringLog(): base(new StringBufferWriter(), true)
 		{
-			m_sw = (StringBufferWriter)(m_writer);
+			m_sw = (StringBufferWriter)(m_OutputWriter);
 
 			m_Type = LogType.SingleThreadedStringLog;
 		}

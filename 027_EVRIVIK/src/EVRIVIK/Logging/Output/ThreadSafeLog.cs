@@ -124,7 +124,7 @@ namespace EVRIVIK.Logging.Output
 		{
 			InitOutputThread();
 			// Overwrites the single-threaded type set by the base constructor.
-			m_Type = bTakeOwnership ? LogType.ThreadSafeWriterTookOwnership : LogType.ThreadSafeWriterLeftOwnership;
+			m_Type = bTakeOwnership ? LogType.ThreadSafeCustomLogWithOwnership : LogType.ThreadSafeCustomLog;
 		}
 
 		/// <summary>

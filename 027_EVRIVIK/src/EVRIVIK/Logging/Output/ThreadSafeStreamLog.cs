@@ -16,7 +16,7 @@ namespace EVRIVIK.Logging.Output
             : base(new StreamWriter(stream), bTakeOwnership)
         {
             // With ownership, the reported type is the single-threaded one.
-            m_Type = bTakeOwnership ? LogType.SingleThreadedStreamWithOwnershipLog : LogType.ThreadSafeStreamLog;
+            m_Type = bTakeOwnership ? LogType.SingleThreadedStreamLogWithOwnership : LogType.ThreadSafeStreamLog;
         }
     }
 }
