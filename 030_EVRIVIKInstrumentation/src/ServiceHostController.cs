@@ -82,7 +82,7 @@ namespace EVRIVIK.Instrumentation
             try
             {
                 LoggingChannel diag = Diagnostics;
-                if (diag != null) diag.Write(LoggingLevel.Trivial, LoggingCategory, "Starting WCF Services", "");
+                if (diag != null) diag.Write(LoggingLevel.InformationLevel3, LoggingCategory, "Starting WCF Services", "");
 
                 //Polymorphically add to list of services
                 _AddServices(m_Services);
@@ -102,7 +102,7 @@ namespace EVRIVIK.Instrumentation
             }
             catch (Exception ex)
             {
-                ExceptionInstrumentation.Trace(ex, ExceptionInstrumentation.TraceDetails.Monitoring);
+                ExceptionInstrumentation.Trace(ex, ExceptionInstrumentation.TraceDetails.Full);
 
                 // Rethrow is static on the base class, so one setting applies to every controller.
                 // When it is false, the failure is only traced and Start reports it by returning
@@ -144,7 +144,7 @@ namespace EVRIVIK.Instrumentation
             try
             {
                 LoggingChannel diag = Diagnostics;
-                if (diag != null) diag.Write(LoggingLevel.Trivial, LoggingCategory, "Stopping WCF Services", "");
+                if (diag != null) diag.Write(LoggingLevel.InformationLevel3, LoggingCategory, "Stopping WCF Services", "");
 
                 foreach (ServiceHost svc in m_Services)
                 {
@@ -156,7 +156,7 @@ namespace EVRIVIK.Instrumentation
                     {
                         // Each Close has its own catch, so one failing host does not keep the
                         // others from closing.
-                        ExceptionInstrumentation.Trace(ex, svc.Description.Name, ExceptionInstrumentation.TraceDetails.Monitoring);
+                        ExceptionInstrumentation.Trace(ex, svc.Description.Name, ExceptionInstrumentation.TraceDetails.Full);
                     }
 
                 }
@@ -167,7 +167,7 @@ namespace EVRIVIK.Instrumentation
             }
             catch (Exception ex)
             {
-                ExceptionInstrumentation.Trace(ex, ExceptionInstrumentation.TraceDetails.Monitoring);
+                ExceptionInstrumentation.Trace(ex, ExceptionInstrumentation.TraceDetails.Full);
             }
 
         }

@@ -499,7 +499,7 @@ namespace EVRIVIK.Progress
             // even if logging throws.
             task.SetError(err);
             if (channel != null)
-                ExceptionInstrumentation.Trace(channel, ex, ExceptionInstrumentation.TraceDetails.All);
+                ExceptionInstrumentation.Trace(channel, ex, ExceptionInstrumentation.TraceDetails.Full);
             RunResult res = new RunResult();
             res.Type = RunResultType.Error;
             res.FailedTask = task;

@@ -1,5 +1,5 @@
 using System;
-using EVRIVIK.Reflection.EnumElement;
+using static EVRIVIK.Reflection.EnumElement;
 
 namespace EVRIVIK.Progress
 {

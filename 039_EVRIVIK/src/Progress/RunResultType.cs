@@ -10,6 +10,7 @@ namespace EVRIVIK.Progress
         Undefined,
         Success,
         Error,
-        Canceled
+        Canceled,
+        PartialSuccessful
     }
 }

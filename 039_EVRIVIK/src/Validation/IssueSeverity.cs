@@ -7,7 +7,8 @@ namespace EVRIVIK.Validation
     {
         Error,
         Warning,
-        Issue
+        Issue,
+        Information
     }
 
 }

@@ -11,7 +11,7 @@ using System.Runtime.InteropServices;
 using EVRIVIK.Reflection;
 using EVRIVIK.Configuration;
 using EVRIVIK.Common;
-using EVRIVIK.Security.Crypt.ReOrder;
+using static EVRIVIK.Security.Crypt.ReOrder;
 
 namespace EVRIVIK.Security.Windows
 {
