@@ -1,6 +1,7 @@
 using System;
 using System.Configuration;
 using System.Reflection;
+using EVRIVIK.Reflection;
 
 namespace EVRIVIK.Common
 {
@@ -75,7 +76,7 @@ namespace EVRIVIK.Common
             if (path.EndsWith(".config", StringComparison.InvariantCultureIgnoreCase))
                 path = path.Remove(path.Length - 7);
             System.Configuration.Configuration cfg = ConfigurationManager.OpenExeConfiguration(path);
-            ((T)cfg.Sections[elementName]).ApplyObject(this);
+            Serialize.StructToStruct((T)cfg.Sections[elementName], this);
             cfg.Save(ConfigurationSaveMode.Full);
         }
     }

@@ -212,9 +212,9 @@ namespace EVRIVIK.Common
         /// shortened name. Entries for which IsNullOrEmpty holds are skipped, so every match
         /// removes at least one character and the loop ends.
         /// </summary>
-        public static string ClearSuffix(this string elementName, IList<string> clarr)
+        public static string ClearSuffix(this string elementName, params string[] clarr)
         {
-            if (elementName != null && clarr != null && clarr.Count != 0)
+            if (elementName != null && clarr != null && clarr.Length != 0)
             {
                 bool cleared = true;
                 while (cleared)

@@ -12,7 +12,7 @@ namespace EVRIVIK.Common
 {
 	internal class TZDB : IDisposable 
 	{
-		private const string TZDB_RESOURCE = "EVRIVIK.Common.tzdb.nzd";
+		private const string TZDB_RESOURCE = "NodaTime.TimeZones.Tzdb.nzd";
 
 		private Stream m_Resource;
 		internal TzdbDateTimeZoneSource m_Source;
@@ -22,9 +22,9 @@ namespace EVRIVIK.Common
 			return new TZDB(ResourceStream.ReadResourceStream(asm, resource));
 		}
 
-		// Currently no way around this.
+		// The time-zone database that the NodaTime package embeds.
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static TZDB FromResource() { return FromResource(Assembly.GetExecutingAssembly(), TZDB_RESOURCE); }
+		internal static TZDB FromResource() { return FromResource(typeof(TzdbDateTimeZoneSource).Assembly, TZDB_RESOURCE); }
 
 		internal static TZDB FromFile(string fileName)
 		{

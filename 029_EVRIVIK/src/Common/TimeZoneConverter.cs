@@ -148,7 +148,7 @@ namespace EVRIVIK.Common
             var src = this.m_TZDB.m_Source;
             var tzi = TimeZoneInfo.FindSystemTimeZoneById(id: windowsZoneId);
             if (tzi == null) return null;
-            var zoneId = src.MapTimeZoneId(tzi);
+            var zoneId = src.WindowsMapping.PrimaryMapping.TryGetValue(tzi.Id, out var mapped) ? mapped : null;
             if (zoneId == null) return null;
             // Normalises the mapped id to its canonical form, so aliases are never returned.
             var ret = src.CanonicalIdMap[zoneId];

@@ -10,17 +10,17 @@ namespace EVRIVIK.Containers
 		public static string ToJSON(this Tree tree)
 		{
 			// The root's node graph is wrapped under a "Tree" property.
-			return JSON.Serialize(new { Tree = tree.Root._ToJSON() }, null);
+			return JSON.Serialize(new { Tree = tree.Root._ToJSON() }, (JSON.SerializeOptions)null);
 		}
 
 		public static string ToJSON(this IEnumerable<Tree.Node> nodes)
 		{
-			return JSON.Serialize(nodes.Select(n => ((Tree.Node)n)._ToJSON()), null);
+			return JSON.Serialize(nodes.Select(n => ((Tree.Node)n)._ToJSON()), (JSON.SerializeOptions)null);
 		}
 
 		public static string ToJSON(this Tree.Node node)
 		{
-			return JSON.Serialize(node._ToJSON(), null);
+			return JSON.Serialize(node._ToJSON(), (JSON.SerializeOptions)null);
 		}
 
 		/// <summary>

@@ -250,7 +250,7 @@ namespace EVRIVIK.Instrumentation
         }
 
         /// <summary>
-        /// Calls whose status is None never started, so there is nothing to cancel or wait for.
+        /// Calls whose status is New never started, so there is nothing to cancel or wait for.
         /// </summary>
         public void RemoveCall(Guid callId, bool waitUntilFinish = false, bool cancelIfRunning = true)
         {
@@ -259,7 +259,7 @@ namespace EVRIVIK.Instrumentation
                 AsyncCall managedCall = null;
                 if (m_ManagedCalls.TryGetValue(callId, out managedCall))
                 {
-                    if (managedCall.Status != AsyncCallStatus.None)
+                    if (managedCall.Status != AsyncCallStatus.New)
                     {
                         if (managedCall.IsRunning)
                         {

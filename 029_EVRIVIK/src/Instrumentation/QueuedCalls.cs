@@ -777,7 +777,7 @@ namespace EVRIVIK.Instrumentation
 
             public string JSON()
             {
-                return EVRIVIK.IO.JSON.Serialize(Lots, null);
+                return EVRIVIK.IO.JSON.Serialize(Lots, (EVRIVIK.IO.JSON.SerializeOptions)null);
             }
 
             public string Dump()
