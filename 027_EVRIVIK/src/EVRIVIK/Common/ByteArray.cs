@@ -1,4 +1,6 @@
 using System;
+using System.Linq;
+using System.Runtime.InteropServices;
 using System.Text;
 
 namespace EVRIVIK.Common
@@ -35,6 +37,85 @@ namespace EVRIVIK.Common
                 dst[i] = Convert.ToByte(input.Substring(i * 2, 2), 16);
 
             return dst;
+        }
+
+        /// <summary>
+        /// "0x" in front with with0x, lower-case digits with toLower.
+        /// </summary>
+        public static string ToHex(byte[] input, bool with0x, bool toLower)
+        {
+            string hex = input.ToHex();
+            return (with0x ? "0x" : "") + (toLower ? hex.ToLower() : hex);
+        }
+
+        /// <summary>
+        /// FromHex that takes an optional "0x" prefix and gives null for text that is not hex.
+        /// </summary>
+        public static byte[] FromHexSafe(string input)
+        {
+            if (input != null && input.StartsWith("0x")) input = input.Substring(2);
+            try { return input.FromHex(); }
+            catch { return null; }
+        }
+
+        /// <summary>
+        /// Each byte in the numeric format given: "X2" gives "0AFF".
+        /// </summary>
+        public static string DisplayByteArray(byte[] input, string format)
+        {
+            return string.Concat(input.Select(b => b.ToString(format)));
+        }
+
+        public static byte[] Combine(params byte[][] arrays) { return arrays.SelectMany(a => a).ToArray(); }
+
+        public static byte[] Subarray(byte[] input, int start) { return input.ToSegment(start).FromSegment(true); }
+
+        public static byte[] ToBytes(this short value) { return BitConverter.GetBytes(value); }
+
+        public static byte[] ToBytes(this long value) { return BitConverter.GetBytes(value); }
+
+        /// <summary>
+        /// The marshalled memory of a value type.
+        /// </summary>
+        public static byte[] ToBytesUnsafe(object value)
+        {
+            var ret = new byte[Marshal.SizeOf(value)];
+            var handle = GCHandle.Alloc(ret, GCHandleType.Pinned);
+            try { Marshal.StructureToPtr(value, handle.AddrOfPinnedObject(), false); }
+            finally { handle.Free(); }
+            return ret;
+        }
+
+        public static object FromBytesUnsafe(byte[] input, Type type)
+        {
+            var handle = GCHandle.Alloc(input, GCHandleType.Pinned);
+            try { return Marshal.PtrToStructure(handle.AddrOfPinnedObject(), type); }
+            finally { handle.Free(); }
+        }
+
+        public static T ToStruct<T>(byte[] input) where T : struct { return (T)FromBytesUnsafe(input, typeof(T)); }
+
+        /// <summary>
+        /// Compares length bytes from each offset; false when either array is too short.
+        /// </summary>
+        public static bool Equal(byte[] left, int leftOffset, byte[] right, int rightOffset, int length)
+        {
+            if (left.Length < leftOffset + length || right.Length < rightOffset + length)
+                return false;
+            for (var i = 0; i < length; i++)
+            {
+                if (left[leftOffset + i] != right[rightOffset + i])
+                    return false;
+            }
+            return true;
+        }
+
+        /// <summary>
+        /// Compares the first count bytes; count -1 compares the whole arrays.
+        /// </summary>
+        public static bool EqualSimple(byte[] left, byte[] right, int count)
+        {
+            return count < 0 ? EqualSimple(left, right) : Equal(left, 0, right, 0, count);
         }
 
         public static bool EqualSimple(byte[] left, byte[] right)

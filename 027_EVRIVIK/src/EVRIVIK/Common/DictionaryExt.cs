@@ -92,5 +92,41 @@ namespace EVRIVIK.Common
             }
             return false;
         }
+
+        /// <summary>
+        /// Copies the source entries into the target. A key the target holds takes the source
+        /// value only with bOverwriteExisting, or throws with bThrowOnExisting; a key it lacks is
+        /// added only with bAddMissing. Null source values are skipped unless bIncludeNullValues.
+        /// </summary>
+        public static void Merge<Tk, Tv>(this Dictionary<Tk, Tv> dictTarget,
+                                         IEnumerable<KeyValuePair<Tk, Tv>> source,
+                                         bool bOverwriteExisting, bool bAddMissing, bool bThrowOnExisting,
+                                         bool bIncludeNullValues = true) {
+            if (source == null)
+                return;
+            foreach (var kv in source) {
+                if (!bIncludeNullValues && kv.Value == null)
+                    continue;
+                if (dictTarget.ContainsKey(kv.Key)) {
+                    if (bThrowOnExisting)
+                        throw new System.ArgumentException("Key already exists: " + kv.Key);
+                    if (bOverwriteExisting)
+                        dictTarget[kv.Key] = kv.Value;
+                }
+                else if (bAddMissing)
+                    dictTarget.Add(kv.Key, kv.Value);
+            }
+        }
+
+        /// <summary>
+        /// A key with several values gets them joined by commas, as the collection's indexer gives
+        /// them.
+        /// </summary>
+        public static Dictionary<string, string> ToDictionary(this System.Collections.Specialized.NameValueCollection collection) {
+            var ret = new Dictionary<string, string>();
+            foreach (string key in collection.AllKeys)
+                ret[key] = collection[key];
+            return ret;
+        }
     }
 }

@@ -198,7 +198,7 @@ namespace EVRIVIK.Common
 
                         // Reaching the CreateInstance frame of the generic base proves
                         // construction started from the Instance property.
-                        if (method.DeclaringType == typeof(Singleton<>) && method.Name == "CreateInstance")
+                        if (method.DeclaringType.IsGenericType && method.DeclaringType.GetGenericTypeDefinition() == typeof(Singleton<>) && method.Name == "CreateInstance")
                         {
                             return true;
                         }

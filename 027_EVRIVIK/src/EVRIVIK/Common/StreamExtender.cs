@@ -10,5 +10,10 @@ namespace EVRIVIK.Common
             // streams that cannot seek.
             return stream == null || !stream.CanRead || stream.Length <= 0;
         }
+
+        public static byte[] ReadStream(this Stream stream)
+        {
+            return EVRIVIK.IO.BinaryIO.ReadStream(stream);
+        }
     }
 }

@@ -7,7 +7,7 @@ using System.Security.Cryptography;
 using System.Runtime.Serialization;
 
 using EVRIVIK.IO;
-using EVRIVIK.Data;
+using Evrivik.Data;
 using EVRIVIK.Reflection;
 using EVRIVIK.Security.Crypt;
 using EVRIVIK.Statistics;

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Text.RegularExpressions;
 
-using EVRIVIK.Reflection.EnumElement;
+using static EVRIVIK.Reflection.EnumElement;
 
 namespace EVRIVIK.Common
 {

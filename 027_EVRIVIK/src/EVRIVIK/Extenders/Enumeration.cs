@@ -1,6 +1,6 @@
 using System;
 
-namespace EVRIVIK.Extenders
+namespace EVRIVIK.Common
 {
 	#region EVRIVIK.Enumeration
 
@@ -11,6 +11,16 @@ namespace EVRIVIK.Extenders
 			// Gives every enum value an extension call that forwards to EnumElement.ToEnumElement.
 			return EVRIVIK.Reflection.EnumElement.ToEnumElement(e);
 		}
+
+		public static string[] GetNames(Type typeEnum) { return Enum.GetNames(typeEnum); }
+
+		public static Array GetValues(Type typeEnum) { return Enum.GetValues(typeEnum); }
+
+		/// <summary>
+		/// Matches a name, display name, char or number as EnumElement.ToEnum does; no match gives
+		/// the enum's default value.
+		/// </summary>
+		public static T ToEnum<T>(this object value) { return EVRIVIK.Reflection.EnumElement.ToEnum<T>(value); }
 	}
 
 	#endregion EVRIVIK.Enumeration

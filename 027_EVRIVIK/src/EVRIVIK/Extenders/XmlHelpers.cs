@@ -5,7 +5,7 @@ using System.Text;
 
 #endregion
 
-namespace EVRIVIK.Extenders
+namespace EVRIVIK.Common
 {
 	public static class XmlHelpers
 	{

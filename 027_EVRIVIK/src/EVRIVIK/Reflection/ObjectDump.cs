@@ -489,7 +489,7 @@ namespace EVRIVIK.Reflection
                 if (tp.Equals(typeof(byte[])))
                 {
                     byte[] aryBytes = (byte[])val;
-                    string strHex = EVRIVIK.IO.ByteArray.ToHex(aryBytes, false, false);
+                    string strHex = EVRIVIK.Common.ByteArray.ToHex(aryBytes, false, false);
                     // Long hex is cut to 198 characters plus "...", so the printed value is at
                     // most 201 characters. A 100-byte array already gives 200 hex characters and
                     // is kept whole.
