@@ -11,9 +11,9 @@ namespace EVRIVIK.Common
             return stream == null || !stream.CanRead || stream.Length <= 0;
         }
 
-        public static byte[] ReadStream(this Stream stream)
+        public static byte[] ReadStream(this Stream stream, bool readAll = true, bool fromCurrentPosition = false)
         {
-            return EVRIVIK.IO.BinaryIO.ReadStream(stream);
+            return EVRIVIK.IO.BinaryIO.ReadStream(stream, readAll, fromCurrentPosition);
         }
     }
 }

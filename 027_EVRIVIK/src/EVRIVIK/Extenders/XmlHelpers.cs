@@ -35,6 +35,14 @@ namespace EVRIVIK.Common
 			return sb.ToString();
 		}
 
+		/// <summary>
+		/// Writes the node's indented markup, without an XML declaration, over the named file.
+		/// </summary>
+		public static void IndentedOuterXml(this XmlNode node, string fileName)
+		{
+			File.WriteAllText(fileName, IndentedOuterXml(node, true));
+		}
+
 		public static string XmlTextEncode(string srcText)
 		{
 			using (System.IO.StringWriter sw = new System.IO.StringWriter())
