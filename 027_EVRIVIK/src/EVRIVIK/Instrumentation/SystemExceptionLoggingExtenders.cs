@@ -9,6 +9,14 @@ namespace EVRIVIK.Instrumentation
 	[ExceptionInstrumentation.ExceptionOwner]
 	public static class SystemExceptionLoggingExtenders
 	{
+		/// <summary>
+		/// Traces the exception to the channel registered for its type.
+		/// </summary>
+		public static void Trace(this System.Exception ex, ExceptionInstrumentation.TraceDetails scope = ExceptionInstrumentation.TraceDetails.Full)
+		{
+			ExceptionInstrumentation.Trace(ex, scope);
+		}
+
 		#region .NET Base Exceptions
 		/// <summary>
 		/// Types and LoaderExceptions are paired by index. Null types print as empty quotes, and
