@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using EVRIVIK.DataAccess;
-using EVRIVIK.Reflection.EnumElement;
+using static EVRIVIK.Reflection.EnumElement;
 
 namespace EVRIVIK.Business
 {

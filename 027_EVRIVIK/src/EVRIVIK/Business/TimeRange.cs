@@ -115,6 +115,20 @@ public class TimeRange
     }
 }
 
+/// <summary>
+/// A time span from a start: its TimeRange runs from Start to Start + Length.
+/// </summary>
+public class TimeInterval
+{
+    public DateTime Start { get; set; }
+    public TimeSpan Length { get; set; }
+
+    public TimeRange TimeRange
+    {
+        get { return new TimeRange { DateFrom = Start, DateTo = Start + Length }; }
+    }
+}
+
 public class DateRange : TimeRange
 {
     /// <summary>

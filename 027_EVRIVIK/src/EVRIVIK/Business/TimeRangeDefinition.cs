@@ -1,6 +1,6 @@
 using System;
 using EVRIVIK.DataAccess;
-using EVRIVIK.Reflection.EnumElement;
+using static EVRIVIK.Reflection.EnumElement;
 
 namespace EVRIVIK.Business
 {

@@ -374,7 +374,7 @@ namespace EVRIVIK.DataAccess
       if (oCurrent is byte[])
       {
         // Byte arrays are compared by content, since Equals on arrays compares references.
-        return EVRIVIK.IO.ByteArray.EqualSimple((byte[])oCurrent, (byte[])oOriginal, -1);
+        return ByteArray.EqualSimple((byte[])oCurrent, (byte[])oOriginal, -1);
       }
 
       // Differing hash codes settle inequality early; equal hashes still fall through to Equals.
