@@ -422,7 +422,7 @@ namespace EVRIVIK.DataAccess
         #region Clone Rows
         public static void CopyRow(DataRow drTgt, DataRow drSrc, bool skipNullValues = true, bool useSrcSchema = true, bool skipAutoIncrement = true)
         {
-            CopyRow(drTgt, drSrc, null, null, skipNullValues, useSrcSchema, true);
+            CopyRow(drTgt, drSrc, null, null, skipNullValues, useSrcSchema, skipAutoIncrement);
         }
         
         /// <summary>
