@@ -12,6 +12,11 @@ namespace EVRIVIK.Common
 			return EVRIVIK.Reflection.EnumElement.ToEnumElement(e);
 		}
 
+		/// <summary>
+		/// The char of an enum value (or EnumElement), as EnumElement.ToChar gives it.
+		/// </summary>
+		public static char ToChar(this object enumValue) { return EVRIVIK.Reflection.EnumElement.ToChar(enumValue); }
+
 		public static string[] GetNames(Type typeEnum) { return Enum.GetNames(typeEnum); }
 
 		public static Array GetValues(Type typeEnum) { return Enum.GetValues(typeEnum); }

@@ -57,9 +57,14 @@ namespace EVRIVIK.Reflection
         public string Full { get { return m_Version.ToString(); } }
 
         /// <summary>
-        /// Orders versions by major and minor only: 10.2 gives 100002.
+        /// Orders versions by major and minor only: 10.2 gives 10002.
         /// </summary>
-        public int MajorMinorIndex { get { return m_Version.Major * 10000 + m_Version.Minor; } }
+        public int MajorMinorIndex { get { return m_Version.Major * 1000 + m_Version.Minor; } }
+
+        /// <summary>
+        /// Orders versions by major, minor and build: 4.5.2 gives 4005002, 4.5 gives 4005000.
+        /// </summary>
+        public int BuildIndex { get { return MajorMinorIndex * 1000 + Math.Max(m_Version.Build, 0); } }
 
         /// <summary>
         /// Major.Minor.Build with two-digit minor and build: 4.7.2 gives "4.07.02".
