@@ -1,0 +1,113 @@
+using System;
+using EVRIVIK.Common;
+using EVRIVIK.Reflection;
+using Xunit;
+using static EVRIVIK.Reflection.EnumElement;
+
+namespace DaltaLio.Tests.EVRIVIK
+{
+    [UseDisplayName, DefaultValue(Shade.Blue)]
+    public enum Shade
+    {
+        [DisplayName("Bright red")] Red = 1,
+        Green = 2,
+        Blue = 3,
+        [ExcludeField] Hidden = 4,
+        DarkGrey = 5,
+    }
+
+    public class CommonTests
+    {
+        // Loose value conversion: the engine and the providers read cells, attributes and
+        // settings through these wrappers.
+        [Fact]
+        public void Null_text_is_null_and_empty_text_is_only_blank()
+        {
+            StringValue none = ((string)null).AssistedStringValue();
+            StringValue empty = "".AssistedStringValue();
+
+            Assert.True(none.IsNull);
+            Assert.False(empty.IsNull);
+            Assert.True(empty.IsBlank);
+        }
+
+        [Fact]
+        public void Blank_and_unreadable_text_give_the_defaults()
+        {
+            Assert.Equal(0, "".AssistedStringValue().IntValue);
+            Assert.Equal(0, "abc".AssistedStringValue().IntValue);
+            Assert.False("abc".AssistedStringValue().IsInt);
+        }
+
+        [Fact]
+        public void Int_text_takes_parentheses_as_negative_and_falls_back_to_hex()
+        {
+            Assert.Equal(-1000, "(1000)".AssistedStringValue().IntValue);
+            Assert.Equal(255, "FF".AssistedStringValue().IntValue);
+        }
+
+        [Fact]
+        public void Bool_text_is_read_from_keywords_and_other_text_is_not_bool()
+        {
+            Assert.True(" yes ".AssistedStringValue().BoolValue);
+            Assert.False("off".AssistedStringValue().BoolValue);
+            Assert.False("2".AssistedStringValue().IsBool);
+        }
+
+        [Fact]
+        public void Database_nulls_and_empty_markers_are_null_objects()
+        {
+            Assert.True(DBNull.Value.AssistedObjectValue().IsNull);
+            Assert.True(Guid.Empty.AssistedObjectValue().IsNull);
+            Assert.True(DateTime.MinValue.AssistedObjectValue().IsNull);
+            Assert.True(new byte[0].AssistedObjectValue().IsNull);
+            Assert.False(0.AssistedObjectValue().IsNull);
+        }
+
+        [Fact]
+        public void Coalesce_skips_null_and_empty_values()
+        {
+            Assert.Equal("x", ValueAssistant.Coalesce<string>(null, "", "x", "y"));
+            Assert.True(ValueAssistant.Coalesce(new ValueAssistant[] { "".AssistedStringValue() }).IsNull);
+        }
+
+        [Fact]
+        public void Text_converts_to_enum_through_its_name()
+        {
+            Assert.Equal(Shade.Green, "Green".AssistedStringValue().ToEnum<Shade>());
+            Assert.Equal(Shade.Blue, "".AssistedStringValue().ToEnum<Shade>());
+        }
+
+        // Enum metadata: the wizard lists enum members by display name and reads them back.
+        [Fact]
+        public void Display_name_comes_from_the_attribute_or_the_split_member_name()
+        {
+            Assert.Equal("Bright red", ToEnumElement(Shade.Red).DisplayName);
+            Assert.Equal("Dark Grey", ToEnumElement(Shade.DarkGrey).DisplayName);
+            Assert.Equal("Bright red", ToEnumElement(Shade.Red).ToString());
+        }
+
+        [Fact]
+        public void Parsing_accepts_name_display_name_and_number()
+        {
+            Assert.Equal(Shade.Green, ToEnum<Shade>("Green"));
+            Assert.Equal(Shade.Red, ToEnum<Shade>("Bright red"));
+            Assert.Equal(Shade.DarkGrey, ToEnum<Shade>("Dark Grey"));
+            Assert.Equal(Shade.Green, ToEnum<Shade>(2));
+        }
+
+        [Fact]
+        public void Unknown_text_parses_to_the_declared_default()
+        {
+            Assert.Equal(Shade.Blue, ToEnum<Shade>("Purple"));
+        }
+
+        [Fact]
+        public void Excluded_members_are_left_out_of_the_list()
+        {
+            var names = ConstructList(typeof(Shade)).ConvertAll(e => e.Name);
+
+            Assert.Equal(new[] { "Red", "Green", "Blue", "DarkGrey" }, names);
+        }
+    }
+}
