@@ -6,7 +6,7 @@ using System.ComponentModel;
 using System.Diagnostics;
 
 using EVRIVIK.IO;
-using EVRIVIK.Security.Crypt.Asymmetric;
+using static EVRIVIK.Security.Crypt.Asymmetric;
 using EVRIVIK.Instrumentation;
 
 namespace EVRIVIK.Security.Crypt

@@ -12,7 +12,7 @@ using EVRIVIK.Instrumentation;
 using EVRIVIK.Common;
 using EVRIVIK.Internal;
 using EVRIVIK.IO;
-using EVRIVIK.Security.Crypt.Asymmetric;
+using static EVRIVIK.Security.Crypt.Asymmetric;
 
 namespace EVRIVIK.Security.Crypt
 {

@@ -1,5 +1,5 @@
 namespace EVRIVIK.Security.Crypt {
-    using EVRIVIK.Reflection.EnumElement;
+    using static EVRIVIK.Reflection.EnumElement;
 
 
     //MD5 and SHA1 are considered obsolete for cryptographic use;

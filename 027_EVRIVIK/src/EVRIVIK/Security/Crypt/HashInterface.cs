@@ -1,4 +1,5 @@
 using System;
+using EVRIVIK.Common;
 using EVRIVIK.IO;
 using System.IO;
 using System.Text;

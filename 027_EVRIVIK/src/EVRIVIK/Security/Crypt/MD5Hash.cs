@@ -1,6 +1,7 @@
 using System.IO;
 using System.Text;
 using System.Security.Cryptography;
+using EVRIVIK.Common;
 using EVRIVIK.IO;
 
 namespace EVRIVIK.Security.Crypt

@@ -1162,6 +1162,9 @@ namespace EVRIVIK.Security.Crypt
                 for (int czE = 0; czE < s_PassThru.Length; czE++) s_PassThru[czE] = (byte)~s_PassThru[czE];
             }
 
+            protected override byte[] ExecuteEncrypt(ArraySegment<byte> data) { return _Encrypt(data); }
+            protected override byte[] ExecuteDecrypt(ArraySegment<byte> data) { return _Decrypt(data); }
+
             protected override byte[] _Decrypt(ArraySegment<byte> dataInput)
             {
                 if (dataInput.StartsWith(s_Indicator))

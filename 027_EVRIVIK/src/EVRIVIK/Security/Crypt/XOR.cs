@@ -136,7 +136,7 @@ namespace EVRIVIK.Security.Crypt
             /// <returns></returns>
             protected override byte[] ExecuteEncrypt(ArraySegment<byte> data)
             {
-                return Encrypt(m_keyXOR, data);
+                return XOR.Encrypt(m_keyXOR, data);
             }
 
             /// <summary>
@@ -147,7 +147,7 @@ namespace EVRIVIK.Security.Crypt
             /// <returns></returns>
             protected override byte[] ExecuteDecrypt(ArraySegment<byte> data)
             {
-                return Decrypt(m_keyXOR, data);
+                return XOR.Decrypt(m_keyXOR, data);
             }
 
 
