@@ -102,6 +102,29 @@ namespace EVRIVIK.log4netEx
             log.LogEx(level, subject, body); // applies the current log level to type
         }
 
+        public void Write(string type, string subject, string body, string tag)
+        {
+            Write(LoggingLevel.Undefined, type, subject, body, tag);
+        }
+        public void Write(string type, string subject, string body, DetailsFlags flags)
+        {
+            Write(LoggingLevel.Undefined, type, subject, body);
+        }
+        public void Write(LoggingLevel level, string type, string subject, string body, DetailsFlags flags)
+        {
+            Write(level, type, subject, body);
+        }
+        public void Write(string type, string subject, string body, string tag, DetailsFlags flags)
+        {
+            Write(LoggingLevel.Undefined, type, subject, body, tag);
+        }
+        public void Write(LoggingLevel level, string type, string subject, string body, string tag, DetailsFlags flags)
+        {
+            Write(level, type, subject, body, tag);
+        }
+
+        public LoggingChannel Channel { get; set; }
+
         /// <summary>
         /// Nothing to flush here; log4net appenders manage their own output.
         /// </summary>
