@@ -5,7 +5,7 @@ using System.Text;
 
 #endregion
 
-namespace EVRIVIK.Extenders
+namespace EVRIVIK.Common
 {
 	public static class XmlHelpers
 	{
@@ -33,6 +33,14 @@ namespace EVRIVIK.Extenders
 			// Close flushes buffered output into sb; reading sb before this can miss the tail.
 			xmlwriter.Close();
 			return sb.ToString();
+		}
+
+		/// <summary>
+		/// Writes the node's indented markup, without an XML declaration, over the named file.
+		/// </summary>
+		public static void IndentedOuterXml(this XmlNode node, string fileName)
+		{
+			File.WriteAllText(fileName, IndentedOuterXml(node, true));
 		}
 
 		public static string XmlTextEncode(string srcText)
