@@ -353,7 +353,7 @@ namespace EVRIVIK.IO {
                 public static void HandleSkipNullDate(CascadeContractResolver resolver) {
                     resolver?.AddShouldSerializePredicate(
                         "SerializeDateTime", p => p.PropertyType.Equals(typeof(DateTime)), (prop, instance) => {
-                            var value = Serialize.GetObjectValue(instance, prop.PropertyName);
+                            var value = EVRIVIK.Reflection.Serialize.GetObjectValue(instance, prop.PropertyName);
 
                             return value != null && (DateTime)value != DateTime.MinValue;
                         });

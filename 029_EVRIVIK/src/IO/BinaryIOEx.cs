@@ -25,7 +25,7 @@ namespace EVRIVIK.IO
                 msInFile.TryGetBuffer(out ret);
                 // Skips to the current position so offset counts from there; TryGetBuffer yields
                 // an empty segment for a stream without an exposed buffer.
-                ret = ret.Extract(fromCurrentPosition ? (int)msInFile.Position : 0);
+                ret = ret.Mid(fromCurrentPosition ? (int)msInFile.Position : 0);
                 ret = ret.Mid(offset, count);
             }
             else if (inStream is ArraySegmentStream segFile)
