@@ -119,12 +119,12 @@ namespace Evrivik.IO
 		/// <summary>
 		/// Obey CTS line for hardware flow control
 		/// </summary>
-		public bool CtsFlow { get => (State.Flags & SerialFlags.OutxCtsFlow) != 0; set { if (value) State.Flags |= SerialFlags.OutxCtsFlow; else State.Flags &= ~SerialFlags.OutxCtsFlow; if (Handle != IntPtr.Zero) Win32.SetCommState(Handle, ref State); } }
+		public bool CtsFlow { get => (State.Flags & SerialFlags.CtsFlowControl) != 0; set { if (value) State.Flags |= SerialFlags.CtsFlowControl; else State.Flags &= ~SerialFlags.CtsFlowControl; if (Handle != IntPtr.Zero) Win32.SetCommState(Handle, ref State); } }
 
 		/// <summary>
 		/// Obey DSR line for hardware flow control
 		/// </summary>
-		public bool DsrFlow { get => (State.Flags & SerialFlags.OutxDsrFlow) != 0; set { if (value) State.Flags |= SerialFlags.OutxDsrFlow; else State.Flags &= ~SerialFlags.OutxDsrFlow; if (Handle != IntPtr.Zero) Win32.SetCommState(Handle, ref State); } }
+		public bool DsrFlow { get => (State.Flags & SerialFlags.DsrFlowControl) != 0; set { if (value) State.Flags |= SerialFlags.DsrFlowControl; else State.Flags &= ~SerialFlags.DsrFlowControl; if (Handle != IntPtr.Zero) Win32.SetCommState(Handle, ref State); } }
 
 		/// <summary>
 		/// Required for DTR control/hardware
@@ -134,7 +134,7 @@ namespace Evrivik.IO
 		/// <summary>
 		/// Check for parity errors
 		/// </summary>
-		public bool CheckParity { get => (State.Flags & SerialFlags.Parity) != 0; set { if (value) State.Flags |= SerialFlags.Parity; else State.Flags &= ~SerialFlags.Parity; if (Handle != IntPtr.Zero) Win32.SetCommState(Handle, ref State); } }
+		public bool CheckParity { get => (State.Flags & SerialFlags.RequireParityCheck) != 0; set { if (value) State.Flags |= SerialFlags.RequireParityCheck; else State.Flags &= ~SerialFlags.RequireParityCheck; if (Handle != IntPtr.Zero) Win32.SetCommState(Handle, ref State); } }
 
 		/// <summary>
 		/// Transmit XOn regardless of whether or not recieving end has XOff state
@@ -144,12 +144,12 @@ namespace Evrivik.IO
 		/// <summary>
 		/// OnOff flow control for transmittion
 		/// </summary>
-		public bool TransmitXOnXOff { get => (State.Flags & SerialFlags.OutX) != 0; set { if (value) State.Flags |= SerialFlags.OutX; else State.Flags &= ~SerialFlags.OutX; if (Handle != IntPtr.Zero) Win32.SetCommState(Handle, ref State); } }
+		public bool TransmitXOnXOff { get => (State.Flags & SerialFlags.OutxXOnXoffControl) != 0; set { if (value) State.Flags |= SerialFlags.OutxXOnXoffControl; else State.Flags &= ~SerialFlags.OutxXOnXoffControl; if (Handle != IntPtr.Zero) Win32.SetCommState(Handle, ref State); } }
 
 		/// <summary>
 		/// OnOff flow control for recieving
 		/// </summary>
-		public bool ReceiveXOnXOff { get => (State.Flags & SerialFlags.InX) != 0; set { if (value) State.Flags |= SerialFlags.InX; else State.Flags &= ~SerialFlags.InX; if (Handle != IntPtr.Zero) Win32.SetCommState(Handle, ref State); } }
+		public bool ReceiveXOnXOff { get => (State.Flags & SerialFlags.InXXOnXoffControl) != 0; set { if (value) State.Flags |= SerialFlags.InXXOnXoffControl; else State.Flags &= ~SerialFlags.InXXOnXoffControl; if (Handle != IntPtr.Zero) Win32.SetCommState(Handle, ref State); } }
 
 		/// <summary>
 		/// Replace corrupt bytes with 'ErrorChar'
@@ -159,7 +159,7 @@ namespace Evrivik.IO
 		/// <summary>
 		/// Toss NULLs
 		/// </summary>
-		public bool DiscardNull { get => (State.Flags & SerialFlags.Null) != 0; set { if (value) State.Flags |= SerialFlags.Null; else State.Flags &= ~SerialFlags.Null; if (Handle != IntPtr.Zero) Win32.SetCommState(Handle, ref State); } }
+		public bool DiscardNull { get => (State.Flags & SerialFlags.NullStrip) != 0; set { if (value) State.Flags |= SerialFlags.NullStrip; else State.Flags &= ~SerialFlags.NullStrip; if (Handle != IntPtr.Zero) Win32.SetCommState(Handle, ref State); } }
 
 		/// <summary>
 		/// Abort all i/o operation when a comm error occurs

@@ -5,9 +5,9 @@ using System.Windows.Forms;
 using System.Drawing;
 using System.ComponentModel;
 using System.Drawing.Drawing2D;
-using Data = System.Windows.Forms.DataFormats;
 namespace Evrivik.Windows.Forms
 {
+	using Data = System.Windows.Forms.DataFormats;
 	/// <summary>
 	/// Owner-drawn grid of rows and columns. Cell coordinates are (X = column, Y = row). In
 	/// PointToCell results, -1 means the header strip on that axis (column header row or row-name
