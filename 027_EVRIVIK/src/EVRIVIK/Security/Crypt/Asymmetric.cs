@@ -394,7 +394,7 @@ namespace EVRIVIK.Security.Crypt {
 				if( !(m_RSA is RSACryptoServiceProvider) )
 					throw new EncryptionImplementation.ImplementationException( "Only RSA algorithm could be used for data encryption", m_RSA.GetType().FullName );
 
-				return Encrypt( ((RSACryptoServiceProvider)m_RSA), data.FromSegment( true ) );
+				return Asymmetric.Encrypt( ((RSACryptoServiceProvider)m_RSA), data.FromSegment( true ) );
 			}
 			protected override byte[] ExecuteDecrypt( ArraySegment<byte> data ) {
 				if ( m_RSA == null )
@@ -403,7 +403,7 @@ namespace EVRIVIK.Security.Crypt {
 				if( ! (m_RSA is RSACryptoServiceProvider) )
 					throw new EncryptionImplementation.ImplementationException( "Only RSA algorithm could be used for data decryption", m_RSA.GetType().FullName );
 
-				return Decrypt( ((RSACryptoServiceProvider)m_RSA), data.FromSegment( true ) );
+				return Asymmetric.Decrypt( ((RSACryptoServiceProvider)m_RSA), data.FromSegment( true ) );
 			}
 
 		}
