@@ -21,7 +21,7 @@ namespace CrmServer
         static void Main(string[] args)
         {
             int port = args.Length > 0 ? int.Parse(args[0]) : 8765;
-            var life = TimeSpan.FromSeconds(args.Length > 1 ? double.Parse(args[1]) : 3600);
+            var life = TimeSpan.FromSeconds(args.Length > 1 ? double.Parse(args[1], System.Globalization.CultureInfo.InvariantCulture) : 3600);
             var zoho = new Zoho(life);
             var act = new Act(life);
             var listener = new HttpListener();
