@@ -12,16 +12,16 @@ namespace DaltaLio.DL.ACT
     {
       LicenseInfo license = License.Current;
 
-      // Demo and evaluation licenses can always read, whatever product they are for.
-      bool isReader = license.Mode.In(LicenseMode.DEMO, LicenseMode.EVAL);
+      // Trial and evaluation licenses can always read, whatever product they are for.
+      bool isReader = license.Mode.In(LicenseMode.Trial, LicenseMode.Evaluation);
       if (!isReader)
       {
-        // Other licenses read only from a tier that depends on the product: CorporateID for "ACT",
-        // MinorityCorporation otherwise.
+        // Other licenses read only from a tier that depends on the product: Basic for "ACT",
+        // Pro otherwise.
         if (license.LicenseProductID == "ACT")
-          isReader = (License.Current.Mode >= LicenseMode.CorporateID);
+          isReader = (License.Current.Mode >= LicenseMode.Basic);
         else
-          isReader = (License.Current.Mode >= LicenseMode.MinorityCorporation);
+          isReader = (License.Current.Mode >= LicenseMode.Pro);
       }
       // Writing and multi-table access are never granted, whatever the license.
       return new Capabilities() { IsReader = isReader, IsWriter = false, IsMultiTable = false };

@@ -16,7 +16,7 @@ namespace DaltaLio.DL.Zoho
 		protected override DataAccessProvider.Capabilities _InitCapabilities()
 		{
 			// The license is read each time capabilities are built.
-			License license = License.Instance;
+			LicenseInfo license = License.Current;
 
 			// Writing is allowed only when the licensed product ID is exactly "ZOHO"
 			// (case-sensitive); reading and multiple tables are never reported.

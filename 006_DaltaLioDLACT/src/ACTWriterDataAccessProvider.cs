@@ -11,17 +11,17 @@ namespace DaltaLio.DL.ACT
 		{
 			LicenseInfo license = Support.License.Current;
 
-			// Warning and Unlicensed modes always allow writing, whatever the tier.
-			bool isWriter = license.Mode.In(LicenseMode.Warning, LicenseMode.Unlicensed);
+			// Trial and Unlicensed modes always allow writing, whatever the tier.
+			bool isWriter = license.Mode.In(LicenseMode.Trial, LicenseMode.Unlicensed);
 
 			if(!isWriter)
 			{
 				// Tier check relies on LicenseMode's numeric order; the product edition "ACT"
-				// needs only Single or higher, others need Pro3 or higher.
+				// needs only Basic or higher, others need Pro or higher.
 				if(license.LicenseProductID == "ACT")
-					isWriter = ((int) license.Mode >= (int) LicenseMode.Single);
+					isWriter = ((int) license.Mode >= (int) LicenseMode.Basic);
 				else
-					isWriter = ((int) license.Mode >= (int) LicenseMode.Pro3);
+					isWriter = ((int) license.Mode >= (int) LicenseMode.Pro);
 			}
 
 			return new Capabilities

@@ -7,7 +7,7 @@ namespace DaltaLio.DL.Zoho
 	{
 		protected override DataAccessProvider.Capabilities _InitCapabilities()
 		{
-			var l = License.Instance;
+			var l = License.Current;
 			return new DataAccessProvider.Capabilities()
 			{
 				IsReader = l.LicenseProductID == "ZOHO",

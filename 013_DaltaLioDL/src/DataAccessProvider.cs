@@ -1,6 +1,6 @@
 using DaltaLio.DL.DataAccess;
 using DaltaLio.DL.DataConnectUI;
-using DaltaLio.Support.Instrumentation;
+using static DaltaLio.Support.Instrumentation;
 
 namespace DaltaLio.DL
 {

@@ -1,5 +1,5 @@
 using DaltaLio.DL.DataAccess;
-using DaltaLio.Support.Instrumentation;
+using static DaltaLio.Support.Instrumentation;
 using EVRIVIK.Logging;
 using System;
 using System.Collections.Generic;
@@ -104,7 +104,7 @@ namespace DaltaLio.DL
 			}
 			catch (Exception ex)
 			{
-				Trace.Exception(ex, "");
+				Support.Instrumentation.Exception(ex, "");
 			}
 		}
 

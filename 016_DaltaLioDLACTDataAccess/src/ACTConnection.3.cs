@@ -149,9 +149,9 @@ namespace DaltaLio.DL.ACT.DataAccess
 		protected override List<DataTable> _OrderOfTables(DataSet dsSchema)
 		{
 			LicenseMode licenseMode = License.Current.Mode;
-			// Internal licences and mode 999 unlock everything; other modes unlock features by
+			// Enterprise licences and mode 999 unlock everything; other modes unlock features by
 			// numeric tier, with 200, 300 and 400 as the thresholds used here.
-			bool blnAllFeatures = (licenseMode == LicenseMode.Internal) || 
+			bool blnAllFeatures = (licenseMode == LicenseMode.Enterprise) || 
 				((int)licenseMode == 999);
 			bool blnFeatureGroups = blnAllFeatures || ((int)licenseMode >= 200);
 			bool blnFeatureCompanies = true;

@@ -44,17 +44,17 @@ namespace DaltaLio.DL.ActWebAPI
     {
         protected override Capabilities _InitCapabilities()
         {
-            var license = License.Instance;
+            var license = License.Current;
 
-            // Individual and Undefined licence modes always allow reading; other modes depend on
+            // Trial and Unlicensed licence modes always allow reading; other modes depend on
             // the product and tier checks below.
-            var canRead = license.Mode.In(License.LicenseMode.Individual, License.LicenseMode.Undefined);
+            var canRead = license.Mode.In(LicenseMode.Trial, LicenseMode.Unlicensed);
             if (!canRead)
             {
                 if (license.LicenseProductID == "ACT")
-                    canRead = license.Mode >= License.LicenseMode.Small;
+                    canRead = license.Mode >= LicenseMode.Standard;
                 else
-                    canRead = license.Mode >= License.LicenseMode.Enterprise;
+                    canRead = license.Mode >= LicenseMode.Enterprise;
             }
             // A non-subscription licence turns reading off whatever the mode allowed above.
             if (!license.SubscriptionMode) //only subscription based right now
@@ -67,17 +67,17 @@ namespace DaltaLio.DL.ActWebAPI
     {
         protected override Capabilities _InitCapabilities()
         {
-            var license = License.Instance;
+            var license = License.Current;
 
-            // Same rule as the reader, except that for the "ACT" product the Starter tier is
-            // enough to write, where reading needs Small.
-            var canWrite = license.Mode.In(License.LicenseMode.Individual, License.LicenseMode.Undefined);
+            // Same rule as the reader, except that for the "ACT" product the Basic tier is
+            // enough to write, where reading needs Standard.
+            var canWrite = license.Mode.In(LicenseMode.Trial, LicenseMode.Unlicensed);
             if (!canWrite)
             {
                 if (license.LicenseProductID == "ACT")
-                    canWrite = license.Mode >= License.LicenseMode.Starter;
+                    canWrite = license.Mode >= LicenseMode.Basic;
                 else
-                    canWrite = license.Mode >= License.LicenseMode.Enterprise;
+                    canWrite = license.Mode >= LicenseMode.Enterprise;
             }
             // A non-subscription licence turns writing off whatever the mode allowed above.
             if (!license.SubscriptionMode) //only subscription based right now

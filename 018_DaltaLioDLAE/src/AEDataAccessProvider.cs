@@ -73,15 +73,15 @@ namespace DaltaLio.DL.AE
     public class AEDataReader : AEDataAccessProvider
 	{
         /// <summary>
-        /// Reading is offered only under the unlimited license mode or one at or above
-        /// ReadingAndWriting; this provider never writes and handles one table at a time.
+        /// Reading is offered only under the Enterprise mode or one at or above
+        /// Standard; this provider never writes and handles one table at a time.
         /// </summary>
         protected override Capabilities _InitCapabilities()
         {
             return new Capabilities
             {
 				// AE will be the one reader when licensed for reading or up.
-				IsReader = (License.Instance.Mode == License.LicenseMode.NoLimit) || (License.Instance.Mode >= License.LicenseMode.ReadingAndWriting),
+				IsReader = (License.Current.Mode == LicenseMode.Enterprise) || (License.Current.Mode >= LicenseMode.Standard),
                 IsWriter = false,
                 IsMultiTable = false
             };

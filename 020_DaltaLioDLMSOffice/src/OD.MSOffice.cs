@@ -38,7 +38,7 @@ namespace DaltaLio.DL.MSOffice
 			var cap = new DaltaLio.DL.DataAccessProvider.Capabilities();
             // Reading is allowed in trial mode or at Professional level and above. The ">=" relies
             // on LicenseMode values being ordered by level.
-            cap.IsReader = License.Current.Mode == LicenseMode.Trial || License.Current.Mode >= LicenseMode.Professional;
+            cap.IsReader = License.Current.Mode == LicenseMode.Trial || License.Current.Mode >= LicenseMode.Pro;
 			cap.IsWriter = false;
 			cap.IsMultiTable = false;
 			return cap;
@@ -102,7 +102,7 @@ namespace DaltaLio.DL.MSOffice
 		protected override DaltaLio.DL.DataAccessProvider.Capabilities _InitCapabilities()
 		{
 			var cap = new DaltaLio.DL.DataAccessProvider.Capabilities();
-            cap.IsReader = License.Current.Mode == LicenseMode.Trial || License.Current.Mode >= LicenseMode.Professional;
+            cap.IsReader = License.Current.Mode == LicenseMode.Trial || License.Current.Mode >= LicenseMode.Pro;
 			cap.IsWriter = false;
 			cap.IsMultiTable = false;
 			return cap;
@@ -156,7 +156,7 @@ namespace DaltaLio.DL.MSOffice
 		protected override DaltaLio.DL.DataAccessProvider.Capabilities _InitCapabilities()
 		{
 			var cap = new DaltaLio.DL.DataAccessProvider.Capabilities();
-            cap.IsReader = License.Current.Mode == LicenseMode.Trial || License.Current.Mode >= LicenseMode.Professional;
+            cap.IsReader = License.Current.Mode == LicenseMode.Trial || License.Current.Mode >= LicenseMode.Pro;
 			cap.IsWriter = false;
 			cap.IsMultiTable = false;
 			// Set on the Excel connectors but not on the Access ones.
@@ -209,7 +209,7 @@ namespace DaltaLio.DL.MSOffice
 		protected override DaltaLio.DL.DataAccessProvider.Capabilities _InitCapabilities()
 		{
 			var cap = new DaltaLio.DL.DataAccessProvider.Capabilities();
-            cap.IsReader = License.Current.Mode == LicenseMode.Trial || License.Current.Mode >= LicenseMode.Professional;
+            cap.IsReader = License.Current.Mode == LicenseMode.Trial || License.Current.Mode >= LicenseMode.Pro;
 			cap.IsWriter = false;
 			cap.IsMultiTable = false;
 			cap.IsSchemaLess = true;
@@ -264,7 +264,7 @@ namespace DaltaLio.DL.MSOffice
         protected override DaltaLio.DL.DataAccessProvider.Capabilities _InitCapabilities()
         {
             var cap = new DaltaLio.DL.DataAccessProvider.Capabilities();
-            cap.IsReader = License.Current.Mode == LicenseMode.Trial || License.Current.Mode >= LicenseMode.Professional;
+            cap.IsReader = License.Current.Mode == LicenseMode.Trial || License.Current.Mode >= LicenseMode.Pro;
             cap.IsWriter = false;
             cap.IsMultiTable = false;
             cap.IsSchemaLess = true;

@@ -25,7 +25,7 @@ namespace DaltaLio.DL.XML
 		{
 			return new Capabilities
 			{
-				IsReader = License.Current.Mode == LicenseMode.Full || License.Current.Mode >= LicenseMode.Trial,
+				IsReader = License.Current.Mode == LicenseMode.Pro || License.Current.Mode >= LicenseMode.Trial,
 				IsWriter = false,
 				IsMultiTable = false,
 				IsSchemaLess = true

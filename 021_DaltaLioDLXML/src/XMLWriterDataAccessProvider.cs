@@ -12,7 +12,7 @@ namespace DaltaLio.DL.XML
 			// for writer.
 			Capabilities res = base._InitCapabilities();
 			res.IsReader	= false;
-			res.IsWriter	= License.Current.Mode == LicenseMode.Full || License.Current.Mode >= LicenseMode.Trial;
+			res.IsWriter	= License.Current.Mode == LicenseMode.Pro || License.Current.Mode >= LicenseMode.Trial;
 			// The writer accepts several tables, unlike the reader.
 			res.IsMultiTable=true;
 			return res;

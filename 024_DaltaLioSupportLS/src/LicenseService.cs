@@ -10,67 +10,6 @@ using ConSoft.SOLOServer.Components.ClientServices;
 
 namespace DaltaLio.Support.LS
 {
-    [ServiceContract]
-    public interface IContext
-    {
-        //The following method is used for connection inside client. 
-        [OperationContract]
-        ConnectReturn Connect(LicenseInfo currentLI, String location);
-        [OperationContract]
-        LicenseInfo GetLicenseInfo();
-    }
-
-    [ServiceContract]
-    public interface IActivation
-    {
-        [OperationContract]
-        OpenReturn Open();
-        [OperationContract]
-        PrepareActivationReturn PrepareActivation(int nLicenseID, string strLicensePassword);
-        [OperationContract]
-        ManualActivationReturn ManualActivation(int nReg1, int nReg2);
-        [OperationContract]
-        OnlineActivationReturn OnlineActivation(int nLicenseID, string strLicensePassword);
-    }
-
-    [DataContract]
-    public class Return
-    {
-        [DataMember]
-        public bool Success { get; set; }
-        [DataMember]
-        public string ErrorMessage { get; set; } = "";
-    }
-
-    [DataContract]
-    public class ConnectReturn : Return
-    {
-    }
-
-    [DataContract]
-    public class OpenReturn : Return
-    {
-    }
-
-    [DataContract]
-    public class PrepareActivationReturn : Return
-    {
-        [DataMember]
-        public int Session { get; set; }
-        [DataMember]
-        public int CompID { get; set; }
-    }
-
-    [DataContract]
-    public class ManualActivationReturn : Return
-    {
-    }
-
-    [DataContract]
-    public class OnlineActivationReturn : Return
-    {
-    }
-
     /// <summary>
     /// One instance serves all calls, so m_LF and m_LicenseInfo are shared between clients. Connect
     /// must succeed before any other operation.
@@ -200,7 +139,7 @@ namespace DaltaLio.Support.LS
                 {
                     if (!m_LF.IsExpired)
                     {
-                        m_LicenseInfo.Mode = LicenseMode.TRIAL_TEXT;
+                        m_LicenseInfo.Mode = LicenseMode.Trial;
                         try
                         {
                             // The text is parsed with the file's own date format and en-US
@@ -210,7 +149,7 @@ namespace DaltaLio.Support.LS
                             if (m_LF.GetUserNumber(LIC_NUM_VERSION) == 999)
                             {
                                 //evaluation
-                                m_LicenseInfo.Mode = LicenseMode.EVAL_TEXT;
+                                m_LicenseInfo.Mode = LicenseMode.Evaluation;
                             }
                         }
                         catch (Exception ex)
@@ -368,7 +307,7 @@ namespace DaltaLio.Support.LS
 
         private void BeginTrial()
         {
-            m_LicenseInfo.Mode = LicenseMode.TRIAL_TEXT;
+            m_LicenseInfo.Mode = LicenseMode.Trial;
             m_LicenseInfo.Expiration = DateTime.Today;
             BeginTrial(LIC_TRIAL);
         }
@@ -396,7 +335,7 @@ namespace DaltaLio.Support.LS
             if (nDays <= 0)
                 throw new ApplicationException("Invalid evaluation period");
 
-            m_LicenseInfo.Mode = LicenseMode.EVAL_TEXT;
+            m_LicenseInfo.Mode = LicenseMode.Evaluation;
             if (m_LicenseInfo.Expiration < DateTime.Today)
                 m_LicenseInfo.Expiration = DateTime.Today; // for robustness, preserve any possible expiration date longer than that.
             BeginTrial(nDays);
@@ -408,7 +347,7 @@ namespace DaltaLio.Support.LS
         {
             // Read before the mode is overwritten below, so it reflects the mode the license had
             // before this activation.
-            bool bTrial = (m_LicenseInfo.Mode == LicenseMode.TRIAL_TEXT) || (m_LicenseInfo.Mode == LicenseMode.EVAL_TEXT);
+            bool bTrial = (m_LicenseInfo.Mode == LicenseMode.Trial) || (m_LicenseInfo.Mode == LicenseMode.Evaluation);
 
             if (mode == MODE_KEEPCURRENT)
                 mode = (int)m_LicenseInfo.Mode;
@@ -608,13 +547,13 @@ namespace DaltaLio.Support.LS
                     Activate(event_data);
                     break;
                 case (int)SKTRIGGEREVENTS.SKL_ET_UPGRADE_PROFESSIONAL:
-                    _bInvalidUgradeOption = !Upgrade((int)LicenseMode.STUDENT, event_data);
+                    _bInvalidUgradeOption = !Upgrade((int)LicenseMode.Basic, event_data);
                     break;
                 case (int)SKTRIGGEREVENTS.SKL_ET_UPGRADE_SERVICE:
-                    _bInvalidUgradeOption = !Upgrade((int)LicenseMode.TEST_ADMINISTRATOR, event_data);
+                    _bInvalidUgradeOption = !Upgrade((int)LicenseMode.Standard, event_data);
                     break;
                 case ((int)SKTRIGGEREVENTS.SKL_ET_UPGRADE_CLIENT):
-                    _bInvalidUgradeOption = !Upgrade((int)LicenseMode.TEST_ADMINISTRATION_PLUS, event_data);
+                    _bInvalidUgradeOption = !Upgrade((int)LicenseMode.Advanced, event_data);
                     break;
                 case (int)SKTRIGGEREVENTS.SKL_ET_BEGIN_EVALUATION: //Evaluation Mode
                     BeginEvaluation(event_data);
@@ -642,7 +581,7 @@ namespace DaltaLio.Support.LS
                 case (int)SKTRIGGEREVENTS.SKL_ET_EXTEND_SUBSCRIPTION:
                     // Keeps the current mode and adds event_data days to the later of today and
                     // the current expiry.
-                    if ((m_LicenseInfo.Mode == LicenseMode.NO_LICENSE || m_LicenseInfo.Mode == LicenseMode.EVAL_TEXT || m_LicenseInfo.Mode == LicenseMode.TRIAL_TEXT)) //only activated subscription license can be extended
+                    if ((m_LicenseInfo.Mode == LicenseMode.Unlicensed || m_LicenseInfo.Mode == LicenseMode.Evaluation || m_LicenseInfo.Mode == LicenseMode.Trial)) //only activated subscription license can be extended
                     {
                         _bInvalidRenewOption = true;
                         break;
@@ -664,7 +603,7 @@ namespace DaltaLio.Support.LS
                     // Keeping the current mode is refused for unlicensed, trial and evaluation
                     // licenses. A zero-day counter is refused unless the license is a subscription
                     // or in evaluation mode.
-                    if ((nMode == MODE_KEEPCURRENT) && ((m_LicenseInfo.Mode == LicenseMode.NO_LICENSE || m_LicenseInfo.Mode == LicenseMode.EVAL_TEXT || m_LicenseInfo.Mode == LicenseMode.TRIAL_TEXT)))
+                    if ((nMode == MODE_KEEPCURRENT) && ((m_LicenseInfo.Mode == LicenseMode.Unlicensed || m_LicenseInfo.Mode == LicenseMode.Evaluation || m_LicenseInfo.Mode == LicenseMode.Trial)))
                     {
                         _bInvalidRenewOption = true;
                     }

@@ -25,10 +25,8 @@ namespace DaltaLio.Support
 
         public static void Exception(Exception ex, string header = "")
         {
-            ExceptionInstrumentation.Trace(ex, header, ExceptionInstrumentation.TraceDetails.RecordOrder |
-                ExceptionInstrumentation.TraceDetails.RecordTime |
-                ExceptionInstrumentation.TraceDetails.RecordHeader |
-                ExceptionInstrumentation.TraceDetails.ExceptionDetails);
+            ExceptionInstrumentation.Trace(ex, header, ExceptionInstrumentation.TraceDetails.Messages |
+                ExceptionInstrumentation.TraceDetails.Raw);
         }
 
         public static LoggingChannel Trace { get { return LoggingChannel.Globals.Trace; } }

@@ -59,8 +59,8 @@ namespace DaltaLio.UI
             if ( arguments.IsNotEmpty() )
             {
                Support.Instrumentation.Trace.Write( "Lifetime", "????", "" );
-               // Relies on enum ordering: PartnerFull and every higher mode allow unattended runs.
-               if ( Support.License.Current.Mode >= Support.Licensing.LicenseMode.PartnerFull )
+               // Relies on enum ordering: Pro and every higher mode allow unattended runs.
+               if ( Support.License.Current.Mode >= Support.LicenseMode.Pro )
                {
                   Support.Instrumentation.Trace.Write( "Lifetime", "Unattended run", "" );
                   // Second argument is optional and passed as an empty string when absent.

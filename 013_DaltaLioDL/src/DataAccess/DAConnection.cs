@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 
-using DaltaLio.Support.Instrumentation;
+using static DaltaLio.Support.Instrumentation;
 
 using EVRIVIK.Common;
 using EVRIVIK.DataAccess;

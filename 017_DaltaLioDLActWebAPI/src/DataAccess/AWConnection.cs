@@ -82,15 +82,15 @@ namespace DaltaLio.DL.ActWebAPI.DataAccess
 
         protected override List<DataTable> _OrderOfTables(DataSet dsSchema)
         {
-            var license = License.Instance;
+            var license = License.Current;
             var licMode = license.Mode;
-            // Individual and Undefined licence modes unlock every table no matter what tier they
+            // Trial and Unlicensed licence modes unlock every table no matter what tier they
             // report.
-            var unlocked = (licMode == License.LicenseMode.Individual || licMode == License.LicenseMode.Undefined);
-            var allowMode = unlocked || licMode >= License.LicenseMode.Starter;
-            var allowGroups = unlocked || licMode >= License.LicenseMode.Small;
-            var allowHistory = unlocked || licMode >= License.LicenseMode.Small;
-            var allowNotes = unlocked || licMode >= License.LicenseMode.Small;
+            var unlocked = (licMode == LicenseMode.Trial || licMode == LicenseMode.Unlicensed);
+            var allowMode = unlocked || licMode >= LicenseMode.Basic;
+            var allowGroups = unlocked || licMode >= LicenseMode.Standard;
+            var allowHistory = unlocked || licMode >= LicenseMode.Standard;
+            var allowNotes = unlocked || licMode >= LicenseMode.Standard;
 
             // Contacts come first, so groups, history and notes that point at contacts are written
             // after them.

@@ -92,14 +92,14 @@ namespace DaltaLio.DL.AE.DataAccess
 		protected override List<DataTable> _OrderOfTables(DataSet dsSchema)
 		{
 			// Contacts are always listed first; activities and groups follow only under the
-			// unlimited or debug modes or a mode at or above ReadingAndWriting.
-			License.LicenseMode af = License.Instance.Mode;
+			// Enterprise or Evaluation modes or a mode at or above Standard.
+			LicenseMode af = License.Current.Mode;
 
-			bool bNoLimit = (af == License.LicenseMode.NoLimit) || (af == License.LicenseMode.Debug);
+			bool bNoLimit = (af == LicenseMode.Enterprise) || (af == LicenseMode.Evaluation);
 
 			bool bRead = true;
-			bool bWriteActivity = bNoLimit || (af >= License.LicenseMode.ReadingAndWriting);
-			bool bWriteGroup = bNoLimit || (af >= License.LicenseMode.ReadingAndWriting);
+			bool bWriteActivity = bNoLimit || (af >= LicenseMode.Standard);
+			bool bWriteGroup = bNoLimit || (af >= LicenseMode.Standard);
 
 			List<DataTable> lst = new List<DataTable>();
 

@@ -53,8 +53,8 @@ namespace DaltaLio.UI.Wizard {
 
       LicenseMode licenseMode = License.Current.Mode;
 
-      // In Demo and Core modes the saved profiles are hidden, so only a new merge can be started.
-      if(licenseMode == LicenseMode.Demo || licenseMode == LicenseMode.Core) {
+      // In Trial and Basic modes the saved profiles are hidden, so only a new merge can be started.
+      if(licenseMode == LicenseMode.Trial || licenseMode == LicenseMode.Basic) {
         grpProfiles.Visible = false;
         lblStartProfile.Visible = false;
       }
