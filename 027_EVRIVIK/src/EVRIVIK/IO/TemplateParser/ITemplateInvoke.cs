@@ -1,7 +1,7 @@
 namespace EVRIVIK.IO.TemplateParser {
 
     //Defines an interface that a template must support.
-    interface ITemplateInvoke {
+    public interface ITemplateInvoke {
         /// <summary>
         /// Renders the template text against the given object and returns the result as a string.
         /// </summary>
