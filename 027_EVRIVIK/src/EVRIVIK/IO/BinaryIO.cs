@@ -23,13 +23,13 @@ namespace EVRIVIK.IO
     }
 
     /// <summary>
-    /// Writes length bytes of data from start (length -1: to the end of the array), replacing the file
+    /// Writes length bytes of data from start (length -1: to the end of the array), replacing the file; null data leaves it empty
     /// </summary>
     static public void WriteFile(string strFileName, byte[] data, int start = 0, int length = -1)
     {
       using (FileStream fs = new FileStream(strFileName, FileMode.Create, FileAccess.Write))
       {
-        fs.Write(data, start, length == -1 ? data.Length - start : length);
+        if (data != null) WriteStream(fs, data, start, length);
       }
     }
 

@@ -1,0 +1,28 @@
+using EVRIVIK.Security.Crypt;
+using Xunit;
+
+namespace DaltaLio.Tests.EVRIVIK
+{
+    public class SecurityTests
+    {
+        // Connection infos (013) and profile documents (023) keep secrets through the embedded key.
+        [Fact]
+        public void Symmetric_round_trip_gives_the_text_back()
+        {
+            const string secret = "Password=s3cr\u00eat;User=\u00e5sa";
+
+            string encrypted = Symmetric.Encrypt(secret);
+
+            Assert.False(string.IsNullOrEmpty(encrypted));
+            Assert.NotEqual(secret, encrypted);
+            Assert.Equal(secret, Symmetric.Decrypt(encrypted));
+        }
+
+        // A value saved before it was encrypted is read back as it stands.
+        [Fact]
+        public void Decrypting_text_that_is_not_ciphertext_returns_it_unchanged()
+        {
+            Assert.Equal("plain value", Symmetric.Decrypt("plain value"));
+        }
+    }
+}
