@@ -93,6 +93,11 @@ namespace EVRIVIK.DataAccess
             return null;
         }
 
+        public static DataRow LookupByColumn(this DataTable dt, string strColumn, string strLookupValue)
+        {
+            return DataSetAssistant.LookupByColumn(dt, strColumn, strLookupValue);
+        }
+
         public static DataTable ToDataTable(this DataView vw, DataRowState newRowState = DataRowState.Unchanged)
         {
             return DataSetAssistant.TransferRows(vw, null, newRowState);
