@@ -83,6 +83,10 @@ namespace EVRIVIK.Logging.Output
         {
             req.NormalizeContent();
 
+            // The entry is added under the lock Flush holds while it saves and resets the document,
+            // since OutputThread.Stop flushes from another thread than the one writing.
+            lock (m_Lock)
+            {
             int nThreadIndex;
 
             // Thread indexes are 0, 1, 2 in the order threads first appear. They restart per
@@ -207,6 +211,7 @@ namespace EVRIVIK.Logging.Output
                     context.AppendChild(element);
                 }
             }
+            }
 
             m_Flush.CountWrite();
         }
@@ -271,11 +276,12 @@ namespace EVRIVIK.Logging.Output
                     {
                         m_Log.Save(m_FileName);
                     }
+
+                    // The buffer is cleared only after a successful write; if it fails, the entries
+                    // stay for the next flush.
+                    Reset();
                 }
 
-                // The buffer is cleared only after a successful write; if it fails, the entries
-                // stay for the next flush.
-                Reset();
                 GC.Collect();
             }
             catch (Exception ex)
