@@ -35,8 +35,8 @@ namespace DaltaLio.Tests.EVRIVIK
         public void Blank_and_unreadable_text_give_the_defaults()
         {
             Assert.Equal(0, "".AssistedStringValue().IntValue);
-            Assert.Equal(0, "abc".AssistedStringValue().IntValue);
-            Assert.False("abc".AssistedStringValue().IsInt);
+            Assert.Equal(0, "xyz".AssistedStringValue().IntValue);
+            Assert.False("xyz".AssistedStringValue().IsInt);
         }
 
         [Fact]
