@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using EVRIVIK.Common;
-using EVRIVIK.Net.Internet.HttpPost;
+using static EVRIVIK.Net.Internet.HttpPost;
 using EVRIVIK.Net.Internet;
 using EVRIVIK.IO;
 using EVRIVIK.Logging;

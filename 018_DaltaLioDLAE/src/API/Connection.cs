@@ -5,7 +5,7 @@ using EVRIVIK.Common;
 using EVRIVIK.IO;
 using EVRIVIK.Net;
 using EVRIVIK.Net.Internet;
-using EVRIVIK.Net.Internet.HttpPost;
+using static EVRIVIK.Net.Internet.HttpPost;
 
 using DaltaLio.Support;
 using DaltaLio.DL;

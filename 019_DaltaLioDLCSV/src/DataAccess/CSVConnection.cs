@@ -29,8 +29,8 @@ namespace DaltaLio.DL.CSV.DataAccess
                 return Provider.ProviderCapabilities.IsReader;
             }
 
-            // Paths that might be UNC or that cannot be classified are refused outright.
-            if (csvFile.Protocol == NetFile.AccessProtocol.PossibleUNC || csvFile.Protocol == NetFile.AccessProtocol.Unknown)
+            // Paths that cannot be classified are refused outright.
+            if (csvFile.Protocol == NetFile.AccessProtocol.Undefined)
             {
                 return false;
             }

@@ -193,7 +193,7 @@ namespace DaltaLio.DL.CSV.DataConnectUI
             
             EVRIVIK.Net.Internet.NetFile netFile = new EVRIVIK.Net.Internet.NetFile(FilePath);
 
-            if (netFile.Protocol == EVRIVIK.Net.Internet.NetFile.AccessProtocol.Unknown)
+            if (netFile.Protocol == EVRIVIK.Net.Internet.NetFile.AccessProtocol.Undefined)
             {
                 strError = "Unknown or unsupported protocol.";
                 return false;
@@ -208,7 +208,7 @@ namespace DaltaLio.DL.CSV.DataConnectUI
             {
                 // Only local paths are checked for existence. A web address is accepted for
                 // reading as given.
-                if (netFile.Protocol != EVRIVIK.Net.Internet.NetFile.AccessProtocol.HTTP) 
+                if (netFile.Protocol != EVRIVIK.Net.Internet.NetFile.AccessProtocol.Web) 
                 {
                     System.IO.FileInfo fileInfo = new System.IO.FileInfo (this.FilePath);
 
@@ -222,7 +222,7 @@ namespace DaltaLio.DL.CSV.DataConnectUI
             else if (this.Provider.ProviderCapabilities.IsWriter)
             {
                 // A web address can be read from but not written to.
-                if (netFile.Protocol == EVRIVIK.Net.Internet.NetFile.AccessProtocol.HTTP)
+                if (netFile.Protocol == EVRIVIK.Net.Internet.NetFile.AccessProtocol.Web)
                 {
                     strError = "Web URL is not allowed as a target path.";
                     return false;

@@ -91,11 +91,11 @@ namespace DaltaLio.DL.MSOffice.DataAccess
             ci.ConnectionString = this.ConnectionInfo.ConnectionString;
 
             NetFile netFile = new NetFile(ci.FileName);
-            if (netFile.Protocol == NetFile.AccessProtocol.Http)
+            if (netFile.Protocol == NetFile.AccessProtocol.Web)
             {
                 return this.Provider.ProviderCapabilities.IsReader;
             }
-            else if (netFile.Protocol == NetFile.AccessProtocol.Ftp || netFile.Protocol == NetFile.AccessProtocol.Unknown)
+            else if (netFile.Protocol == NetFile.AccessProtocol.FTP || netFile.Protocol == NetFile.AccessProtocol.Undefined)
             {
                 return false;
             }

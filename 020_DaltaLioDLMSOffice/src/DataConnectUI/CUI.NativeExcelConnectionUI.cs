@@ -100,12 +100,12 @@ namespace DaltaLio.DL.MSOffice.DataConnectUI
             var nfile = new EVRIVIK.Net.Internet.NetFile(txtFilePath.Text);
             // Checks run in order: base validation first, then rejection of unknown protocols and
             // FTP, then the existence check.
-            if (nfile.Protocol == EVRIVIK.Net.Internet.NetFile.AccessProtocol.Unknown)
+            if (nfile.Protocol == EVRIVIK.Net.Internet.NetFile.AccessProtocol.Undefined)
             {
                 strError = "Unknown or unsupported protocol.";
                 return false;
             }
-            else if (nfile.Protocol == EVRIVIK.Net.Internet.NetFile.AccessProtocol.Ftp)
+            else if (nfile.Protocol == EVRIVIK.Net.Internet.NetFile.AccessProtocol.FTP)
             {
                 strError = "FTP URL is not supported.";
                 return false;

@@ -22,10 +22,10 @@ namespace DaltaLio.DL.XML.DataAccess
 
 			NetFile rfile=new NetFile(ci.FileName);
 			// Web files open only for reading; FTP and unrecognised protocols never open.
-			if (rfile.Protocol==NetFile.AccessProtocol.Http)
+			if (rfile.Protocol==NetFile.AccessProtocol.Web)
 				return Provider.ProviderCapabilities.IsReader;
-			else if (rfile.Protocol == NetFile.AccessProtocol.Ftp
-				|| rfile.Protocol == NetFile.AccessProtocol.Unknown)
+			else if (rfile.Protocol == NetFile.AccessProtocol.FTP
+				|| rfile.Protocol == NetFile.AccessProtocol.Undefined)
 				return false;
 
 			// A local file opens when writing is allowed, even if it does not exist yet, or when

@@ -84,13 +84,13 @@ namespace DaltaLio.DL.XML.DataConnectUI
             NetFile file = new NetFile(txtFilePath.Text);
 
             // Unknown and FTP addresses are rejected for every provider, before any role check.
-            if (file.Protocol == NetFile.AccessProtocol.Unknown)
+            if (file.Protocol == NetFile.AccessProtocol.Undefined)
             {
                 strError = "Unknown or unsupported protocol.";
                 return false;
             }
 
-            if (file.Protocol == NetFile.AccessProtocol.Ftp)
+            if (file.Protocol == NetFile.AccessProtocol.FTP)
             {
                 strError = "FTP URL is not supported.";
                 return false;
@@ -103,7 +103,7 @@ namespace DaltaLio.DL.XML.DataConnectUI
                 // Reader rules win when a provider is both reader and writer, because the writer
                 // branch is only an else. Web addresses skip the existence check, since FileInfo
                 // can only test local paths.
-                if (file.Protocol != NetFile.AccessProtocol.Url)
+                if (file.Protocol != NetFile.AccessProtocol.Web)
                 {
                     if (!new FileInfo(txtFilePath.Text).Exists)
                     {
@@ -118,7 +118,7 @@ namespace DaltaLio.DL.XML.DataConnectUI
             { 
                 
                 // Only reached by providers that are writers but not readers.
-                if (file.Protocol == NetFile.AccessProtocol.Url)
+                if (file.Protocol == NetFile.AccessProtocol.Web)
                 {
                     strError = "Web URL is not allowed as a target path.";
                     return false;

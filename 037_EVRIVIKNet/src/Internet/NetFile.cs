@@ -12,13 +12,12 @@ using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
 using EVRIVIK.Configuration;
 using EVRIVIK.Common;
-using EVRIVIK.Data;
 using EVRIVIK.IO;
 using EVRIVIK.Reflection;
-using EVRIVIK.Reflection.EnumElement;
+using static EVRIVIK.Reflection.EnumElement;
 using EVRIVIK.Security.Crypt;
 using EVRIVIK.Security.Windows;
-using EVRIVIK.Security.Windows.UserAccount;
+using static EVRIVIK.Security.Windows.UserAccount;
 
 namespace EVRIVIK.Net.Internet
 {

@@ -6,7 +6,7 @@ using System.Runtime.InteropServices;
 using System.ComponentModel;
 using EVRIVIK.Common;
 using EVRIVIK.Configuration;
-using EVRIVIK.Security.Windows.UserAccount;
+using static EVRIVIK.Security.Windows.UserAccount;
 
 namespace EVRIVIK.Net.TCPIP
 {
@@ -16,7 +16,7 @@ namespace EVRIVIK.Net.TCPIP
 
 		public static void Configure(String netName, string strRemoteHost)
 		{
-			Configure(netName, strRemoteHost, null);
+			Configure(netName, strRemoteHost, (VPNOptions)null);
 		}
 
 		public static void Configure(String netName, string strRemoteHost, VPNOptions options)

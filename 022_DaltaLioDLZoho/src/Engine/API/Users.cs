@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using EVRIVIK.Common;
-using EVRIVIK.Net.Internet.HttpPost;
+using static EVRIVIK.Net.Internet.HttpPost;
 using EVRIVIK.IO;
 
 namespace DaltaLio.DL.Zoho.Engine.API

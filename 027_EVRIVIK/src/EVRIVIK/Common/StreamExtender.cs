@@ -15,5 +15,14 @@ namespace EVRIVIK.Common
         {
             return EVRIVIK.IO.BinaryIO.ReadStream(stream, readAll, fromCurrentPosition);
         }
+
+        /// <summary>
+        /// Copies the whole stream, from its start where it can seek, into target
+        /// </summary>
+        public static void TransferEntireStream(this Stream stream, Stream target)
+        {
+            if (stream.CanSeek) stream.Seek(0, SeekOrigin.Begin);
+            stream.CopyTo(target);
+        }
     }
 }
