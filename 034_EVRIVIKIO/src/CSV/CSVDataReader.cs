@@ -492,7 +492,7 @@ namespace EVRIVIK.IO.CSV
                 // Handlers are copied to locals first so an unsubscribe between the check and the
                 // call cannot leave a null delegate.
                 Action<IDataReader, int> ev = RowRead;
-                System.Funcs.Func<IDataReader, int, bool?> evc = RowReadCancellable;
+                System.Func<IDataReader, int, bool?> evc = RowReadCancellable;
 
                 // The count passed to handlers is the number of parsed values in the row, which
                 // can differ from FieldCount.
@@ -538,6 +538,6 @@ namespace EVRIVIK.IO.CSV
         #endregion
 
         public event Action<IDataReader, int> RowRead;
-        public event System.Funcs.Func<IDataReader, int, bool?> RowReadCancellable;
+        public event System.Func<IDataReader, int, bool?> RowReadCancellable;
     }
 }

@@ -6,7 +6,7 @@ using System.Globalization;
 using System.Text;
 
 using EVRIVIK.Common;
-using EVRIVIK.Reflection.EnumElement;
+using static EVRIVIK.Reflection.EnumElement;
 
 namespace EVRIVIK.IO.DBF
 {

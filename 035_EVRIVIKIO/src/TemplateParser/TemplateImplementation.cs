@@ -517,7 +517,7 @@ namespace EVRIVIK.IO.TemplateParser
 
 					if (tag == "ApplicationVersion") value = EVRIVIK.Reflection.Version.LoadProcess();
 					if (tag == "EVRIVIKVersion") value = EVRIVIK.Reflection.Version.Load();
-					if (tag == "Identity") value = EVRIVIK.Security.Windows.UserAccount.Identity.Default;
+					if (tag == "Identity") value = new EVRIVIK.Security.Windows.UserAccount.Identity(Environment.UserDomainName, Environment.UserName, "");
 
 					// A null result is cached too, so a tag that resolved to null is never
 					// recomputed.

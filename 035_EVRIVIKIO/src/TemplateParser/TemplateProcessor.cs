@@ -4,11 +4,9 @@ using EVRIVIK.Containers;
 using EVRIVIK.Common;
 using System.Linq;
 using EVRIVIK.IO;
-using EVRIVIK.Containers.DynamicBinding;
-using EVRIVIK.Data.Report;
+using static EVRIVIK.Containers.DynamicBinding;
 using EVRIVIK.Security;
 using EVRIVIK.Configuration;
-using EVRIVIK.IO.TemplateParser.TemplateBuiltIns;
 namespace EVRIVIK.IO.TemplateParser
 {
 	public class TemplateContext
@@ -315,7 +313,7 @@ namespace EVRIVIK.IO.TemplateParser
 		{
 			// The whole file is read into memory before building, and every call builds a new
 			// template.
-			return TemplateBuilder.Build(templateFile.FromTextFile());
+			return TemplateBuilder.Build(TextIO.FromTextFile(templateFile));
 		}
 		public static string Render(ITemplate templ, object obj)
 		{

@@ -4,7 +4,7 @@ using System.Threading;
 using EVRIVIK.Common;
 
 using EVRIVIK.Containers;
-using EVRIVIK.Containers.DynamicBinding;
+using static EVRIVIK.Containers.DynamicBinding;
 
 using EVRIVIK.Reflection;
 

@@ -7,7 +7,7 @@ using EVRIVIK.Common;
 using EVRIVIK.IO.TemplateParser;
 using EVRIVIK.Containers;
 using static EVRIVIK.Containers.CollectionRange;
-using EVRIVIK.Containers.DynamicBinding;
+using static EVRIVIK.Containers.DynamicBinding;
 using EVRIVIK.Reflection;
 
 using Object = EVRIVIK.Containers.DynamicBinding.Object;

@@ -8,7 +8,7 @@ using EVRIVIK.Common;
 using EVRIVIK.IO.TemplateParser;
 using EVRIVIK.Containers;
 using static EVRIVIK.Containers.CollectionRange;
-using EVRIVIK.Containers.DynamicBinding;
+using static EVRIVIK.Containers.DynamicBinding;
 using EVRIVIK.Reflection;
 
 using Object = EVRIVIK.Containers.DynamicBinding.Object;
@@ -506,7 +506,7 @@ namespace EVRIVIK.IO.TemplateParser
 			object returnValue = null;
 			try
 			{
-				Type type = null;
+				System.Type type = null;
 				object bindingObj = null;
 
 				// A binding object takes priority, and its method is called on that instance;

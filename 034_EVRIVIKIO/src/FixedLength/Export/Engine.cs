@@ -9,7 +9,6 @@ using System.Text;
 using System.Xml;
 using EVRIVIK.Common;
 using EVRIVIK.DataAccess;
-using EVRIVIK.Internal;
 
 namespace EVRIVIK.IO.FixedLength.Export
 {
@@ -170,7 +169,7 @@ namespace EVRIVIK.IO.FixedLength.Export
             {
                 if (m_Record == null)
                     return null;
-                return m_Record[fieldName];
+                return (MetaData.Field)m_Record[fieldName];
             }
 
             public string RenderedRow

@@ -1,7 +1,7 @@
 using EVRIVIK.Common;
-using EVRIVIK.IO.FixedLength.MetaData;
+using static EVRIVIK.IO.FixedLength.Export.MetaData;
 using EVRIVIK.IO.FixedLength.Export;
-using EVRIVIK.IO.FixedLength.Export.Engine;
+using static EVRIVIK.IO.FixedLength.Export.Engine;
 using System.Data;
 namespace EVRIVIK.IO.FixedLength.Export
 {
