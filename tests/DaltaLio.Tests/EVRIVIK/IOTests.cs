@@ -1,6 +1,9 @@
+using System.Collections.Generic;
+using System.Data;
 using System.IO;
 using System.Text;
 using EVRIVIK.IO;
+using CSV = EVRIVIK.IO.CSV;
 using Xunit;
 
 namespace DaltaLio.Tests.EVRIVIK
@@ -22,6 +25,46 @@ namespace DaltaLio.Tests.EVRIVIK
                 Assert.Equal("", TextIO.FromBinaryFile(file, Encoding.Unicode));
             }
             finally { File.Delete(file); }
+        }
+
+        // The CSV provider exports a table with a header and its delimiter, and reads it back
+        // through ImportSchema and Fill.
+        [Fact]
+        public void Csv_export_and_import_round_trip_keeps_quoted_fields_with_the_delimiter()
+        {
+            var dt = new DataTable("People");
+            dt.Columns.Add("Name");
+            dt.Columns.Add("Note");
+            dt.Columns.Add("Skipped");
+            dt.Rows.Add("Smith; John", "said \"hi\"", "x");
+            dt.Rows.Add("Ann", "", "y");
+            string file = Path.GetTempFileName();
+            try
+            {
+                CSV.DataSetOperations.Export(dt, file, Encoding.UTF8, true, ';', true, new List<string> { "Name", "Note" });
+                Assert.StartsWith("Name;Note", File.ReadAllText(file).TrimStart('\ufeff'));
+
+                DataTable read;
+                using (Stream s = File.OpenRead(file))
+                    read = CSV.DataSetOperations.ImportSchema(s, Encoding.UTF8, true, ';').Tables[0];
+                Assert.Equal(new[] { "Name", "Note" }, ColumnNames(read));
+                read.Rows.Clear();
+                using (Stream s = File.OpenRead(file))
+                    CSV.DataSetOperations.Fill(s, Encoding.UTF8, true, ';', read, false);
+
+                Assert.Equal(2, read.Rows.Count);
+                Assert.Equal("Smith; John", read.Rows[0]["Name"]);
+                Assert.Equal("said \"hi\"", read.Rows[0]["Note"]);
+                Assert.Equal("Ann", read.Rows[1]["Name"]);
+            }
+            finally { File.Delete(file); }
+        }
+
+        private static string[] ColumnNames(DataTable dt)
+        {
+            var names = new List<string>();
+            foreach (DataColumn c in dt.Columns) names.Add(c.ColumnName);
+            return names.ToArray();
         }
     }
 }
