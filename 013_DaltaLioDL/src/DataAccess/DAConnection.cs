@@ -527,7 +527,7 @@ namespace DaltaLio.DL.DataAccess
                 }
             }
 
-            Trace.Write(LoggingLevel.Vebose, "Reading", "List of columns requested",
+            Trace.Write(LoggingLevel.Debug, "Reading", "List of columns requested",
                         buffer =>
                         {
                             if (columns.IsNotEmpty(false))
@@ -545,7 +545,7 @@ namespace DaltaLio.DL.DataAccess
             // include all mandatory columns in reading
             _AdjustRequestedColumns(dt, ref columns);
 
-            Trace.Write(LoggingLevel.Vebose, "Reading", "List of columns passed for reading",
+            Trace.Write(LoggingLevel.Debug, "Reading", "List of columns passed for reading",
                         buffer =>
                         {
                             if (columns.IsNotEmpty(false))
@@ -601,7 +601,7 @@ namespace DaltaLio.DL.DataAccess
         {
             if (m_WriteStep != null)
             {
-                m_WriteStep.Status = ProgressStatus.Completed;
+                m_WriteStep.Status = ProgressStatus.Complete;
                 m_WriteStep = null;
             }
 

@@ -1,7 +1,7 @@
 using System;
 
 using EVRIVIK.Common;
-using EVRIVIK.Reflection.EnumElement;
+using static EVRIVIK.Reflection.EnumElement;
 
 namespace DaltaLio.DL.DataAccess
 {
