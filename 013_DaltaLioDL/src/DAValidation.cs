@@ -2,7 +2,7 @@ using System;
 using DaltaLio.DL;
 using EVRIVIK.Common;
 
-namespace DaltaLio.DL
+namespace DaltaLio.DL.DataAccess
 {
     /// <summary>
     /// Common class for source and target validation.
@@ -13,6 +13,17 @@ namespace DaltaLio.DL
         {
             Add,
             Update
+        }
+
+        /// <summary>
+        /// Severities passed to IRow.ReportIssue, with the engine's issue values (warning 1, error 2);
+        /// a recommendation is reported at the mildest of them.
+        /// </summary>
+        public static class ValidationIssueSeverity
+        {
+            public const int Warning = 1;
+            public const int Error = 2;
+            public const int Recommendation = Warning;
         }
 
         /// <summary>

@@ -194,7 +194,8 @@ namespace DaltaLio.DL.DataAccess
             Path,
             Image,
             Date,
-            DateTime
+            DateTime,
+            Flag
         }
 
         public enum ColumnRestrictionType
