@@ -3,7 +3,6 @@ using System.Text;
 using System.Data;
 
 using EVRIVIK.IO;
-using EVRIVIK.IO.Structured;
 using EVRIVIK.Net.Internet;
 
 using DaltaLio.DL.DataAccess;
