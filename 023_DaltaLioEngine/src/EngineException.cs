@@ -10,6 +10,10 @@ namespace DaltaLio.Engine
         public EngineException(string message, Exception e) : base(message, e)
         {
         }
+
+        public EngineException(string message) : base(message)
+        {
+        }
     }
 
 }

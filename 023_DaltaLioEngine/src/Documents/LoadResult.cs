@@ -16,7 +16,7 @@ namespace DaltaLio.Engine.Documents
             Init();
         }
         /// <summary>
-        /// Starts as FatalError, so a result counts as successful only if a loader sets NoError
+        /// Starts as FatalError, so a result counts as successful only if a loader sets Success
         /// explicitly.
         /// </summary>
         public LoadErrorTypes ReturnType = LoadErrorTypes.FatalError;
@@ -44,7 +44,7 @@ namespace DaltaLio.Engine.Documents
             {
                 // A load with no errors still fails unless a profile or a mappings document was
                 // set.
-                return ReturnType == LoadErrorTypes.NoError && 
+                return ReturnType == LoadErrorTypes.Success && 
                        ErrorReport.Count == 0 &&
                        BadMapping.Count == 0 &&
                        (Profile != null || Mappings != null);

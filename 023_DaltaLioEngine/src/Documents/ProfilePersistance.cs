@@ -7,6 +7,7 @@ using DaltaLio.DL;
 using DaltaLio.Engine.Rules;
 using DL = DaltaLio.DL;
 using SCC = EVRIVIK.Common;
+using EVRIVIK.Common;
 using SCTX = EVRIVIK.Instrumentation;
 using DaltaLio.DL.DataAccess;
 using DataAccess = DaltaLio.DL.DataAccess;
@@ -408,7 +409,7 @@ namespace DaltaLio.Engine.Documents
             if (header.m_LicenseMode != LicenseMode.Trial)
             {
                 string sLicenseMode = header.m_LicenseMode.ToString();
-                sLicenseMode = SCxS.Base64.EncryptToString(sLicenseMode);
+                sLicenseMode = SCxS.Symmetric.Encrypt(sLicenseMode);
                 eHeader.SetAttribute("LicenseMode", sLicenseMode);
             }
             AddElement(eHeader, "Name", header.Name);
@@ -818,7 +819,7 @@ namespace DaltaLio.Engine.Documents
                 DataAccess.Transformation Transformation;
                 if (xTransformation == "")
                 {
-                    Transformation = DataAccess.Transformation.DoNothing;
+                    Transformation = DataAccess.Transformation.NoTransformation;
                 }
                 else
                 {

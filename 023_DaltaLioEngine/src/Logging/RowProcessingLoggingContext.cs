@@ -127,7 +127,7 @@ namespace DaltaLio.Engine.Logging
 
         public void CollectDiagnostics(string strLine)
         {
-            CollectDiagnostics(LoggingLevel.Verbose, strLine);
+            CollectDiagnostics(LoggingLevel.Debug, strLine);
         }
 
         public void CollectDiagnostics(LoggingLevel level, string strLine)

@@ -143,7 +143,7 @@ namespace DaltaLio.Engine.Logging
 			
 			// Start operation log buffer
 			LoggingChannel.Buffer bufferOperationStart =
-				m_Channel.AllocateBuffer(LoggingLevel.LogInfo,
+				m_Channel.AllocateBuffer(LoggingLevel.Information,
 				"Merge Execution",
 				strInfoMessage, "", "");
 			// Check if did start and if so then add entry
@@ -158,14 +158,14 @@ namespace DaltaLio.Engine.Logging
 		{
 			m_nTargetRowsAfterMerge = m_TargetTable.Rows.Count;
 			
-			LoggingLevel logLevel = LoggingLevel.LogInfo;
+			LoggingLevel logLevel = LoggingLevel.Information;
 			string       strCompletionStatus = String.Format("Import for table {0} has", this.m_TargetTable.TableName);
 			// Order of priority: cancelled, then errors, then warnings. A cancelled table that
 			// also had errors is reported as a warning.
 			if (m_bCancelled)
 			{
 				strCompletionStatus += " been cancelled";
-				logLevel = LoggingLevel.Warn;
+				logLevel = LoggingLevel.Warning;
 			}
 			else if(m_nSkippedDueErrors > 0 || m_Failure.Length > 0)
 			{
@@ -175,7 +175,7 @@ namespace DaltaLio.Engine.Logging
 			else if (m_nProcessedWithWarnings > 0)
 			{
 				strCompletionStatus += " completed with warnings";
-				logLevel = LoggingLevel.Warn;
+				logLevel = LoggingLevel.Warning;
 			}
 			else
 			{

@@ -84,7 +84,7 @@ namespace DaltaLio.Engine.Merge
                 }
                 else
                 {
-                    this.m_CurrentStep.Status = ProgressStatus.Error;
+                    this.m_CurrentStep.Status = ProgressStatus.Failed;
                     this.m_RunResult.Type = RunResultType.Error;
                     this.m_RunResult.FailedTask = this.m_CurrentStep;
                     // Records every message in the inner-exception chain, outermost first.
@@ -126,7 +126,7 @@ namespace DaltaLio.Engine.Merge
                 OperationHasBeenCanceled = true;
                 m_RunResult.Type = RunResultType.Canceled;
                 currentStep.Parent.Status = ProgressStatus.Canceled;
-                throw new DaltaLio.Engine.Merge.EngineException("Operation has been canceled by user request.", null);
+                throw new EngineException("Operation has been canceled by user request.", null);
             }
         }
 

@@ -78,7 +78,7 @@ namespace DaltaLio.Engine.Merge
             tskMerge.Cancellable = true;
             tskMerge.CanBePartial = false;
             tskMerge.Description = "In progress";
-            tskMerge.StatusDisplay = StatusDisplayOption.Both;
+            tskMerge.StatusDisplay = StatusDisplayOption.ProgressBar;
 
             cu.ExecutionPlan = tskMerge;
 
@@ -117,7 +117,7 @@ namespace DaltaLio.Engine.Merge
             // each buffer is checked before use.
             LoggingChannel.Buffer buffer = 
                 this.m_LogChannel.AllocateBuffer(
-                    LoggingLevel._DETAILS_, 
+                    LoggingLevel.InformationLevel1, 
                     "Merge Controller", 
                     "Merge process started.",
                     "", 
@@ -132,7 +132,7 @@ namespace DaltaLio.Engine.Merge
 
             buffer =
                 this.m_LogChannel.AllocateBuffer(
-                LoggingLevel._DETAILS_,
+                LoggingLevel.InformationLevel1,
                 "Merge Controller",
                 "Vital information.",
                 "",
@@ -171,7 +171,7 @@ namespace DaltaLio.Engine.Merge
             string message = "";
 
             #region Prepare appropriate result message of execution completion
-            if (this.ExecutionResult.Type == RunResultType.Succeeded)
+            if (this.ExecutionResult.Type == RunResultType.Success)
             {
                 message = "Merge process successfully finished.";
             }
@@ -189,7 +189,7 @@ namespace DaltaLio.Engine.Merge
             #region Insert final info entry
             LoggingChannel.Buffer buffer =
                 m_LogChannel.AllocateBuffer(
-                    LoggingLevel._DETAILS_,
+                    LoggingLevel.InformationLevel1,
                     "Merge Controller",
                     message,
                     "", 

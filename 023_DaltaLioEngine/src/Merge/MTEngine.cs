@@ -21,7 +21,7 @@ namespace DaltaLio.Engine.Merge
 
         protected override void RunImpl()
         {
-            m_RunResult.Type = RunResultType.Succeeded;
+            m_RunResult.Type = RunResultType.Success;
         }
     }
 }

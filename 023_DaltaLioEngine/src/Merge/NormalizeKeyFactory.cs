@@ -2,8 +2,7 @@ using System;
 
 using SD = System.Diagnostics;
 using DaltaLio.DL.DataAccess;
-using DaltaLio.DL.DataAccess.DASchema;
-using DaltaLio.DL.Data;
+using static DaltaLio.DL.DataAccess.DASchema;
 
 namespace DaltaLio.Engine.Merge
 {
@@ -19,8 +18,7 @@ namespace DaltaLio.Engine.Merge
             {
                 case ColumnBusinessUsage.SSN:
                     return NormalizationType.SSN;
-                case ColumnBusinessUsage.AccountNumber:
-                case ColumnBusinessUsage.ArchiveNumber:
+                case ColumnBusinessUsage.Account:
                     return NormalizationType.Account;
                 case ColumnBusinessUsage.Phone:
                     return NormalizationType.Phone;

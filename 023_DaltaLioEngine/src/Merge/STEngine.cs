@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Windows.Forms;
+using DaltaLio.DL;
 using DaltaLio.DL.DataAccess;
 using DaltaLio.Engine.Logging;
 using DaltaLio.Engine.Rules;
@@ -150,7 +151,7 @@ namespace DaltaLio.Engine.Merge
                     // current value.
                     if (colValue.Mapped && !m_TableMapping.TargetTable.Columns[columnName].ReadOnly && !(preparedValues[GetMappedIndex(columnName)]).IsBlank && (!bInSourceReadOnly || (bInSourceReadOnly && targetAssistant == null)))
                     {
-                        colValue.Source = DAValidation.ColumnValue.ColumnSource.COLS_SOURCE;
+                        colValue.Source = DAValidation.ColumnValue.ColumnSource.Source;
 
                         colValue.Value = preparedValues[GetMappedIndex(columnName)].Clone();
                         // The $BLANK$ marker asks for the column to be cleared, so it is turned
@@ -162,12 +163,12 @@ namespace DaltaLio.Engine.Merge
                     }
                     else if (targetAssistant == null)
                     {
-                        colValue.Source = DAValidation.ColumnValue.ColumnSource.COLS_NONE;
+                        colValue.Source = DAValidation.ColumnValue.ColumnSource.NotKnown;
                         colValue.Value = new NullValue();
                     }
                     else
                     {
-                        colValue.Source = DAValidation.ColumnValue.ColumnSource.COLS_TARGET;
+                        colValue.Source = DAValidation.ColumnValue.ColumnSource.Target;
                         colValue.Value = ((ValueCollectionAssistant)targetAssistant)[(object)columnName];
                     }
 
@@ -201,7 +202,7 @@ namespace DaltaLio.Engine.Merge
 
                 DAValidation.ColumnValue colValue = new DAValidation.ColumnValue();
 
-                colValue.Source = DAValidation.ColumnValue.ColumnSource.COLS_ASSIGNED;
+                colValue.Source = DAValidation.ColumnValue.ColumnSource.Provider;
                 colValue.Value = value.Clone();
 
                 m_ColumnValues[m_TableMapping.TargetTable.Columns[tgtColumnName].Ordinal] = colValue;
@@ -256,21 +257,21 @@ namespace DaltaLio.Engine.Merge
             m_TargetPrepareStep.Cancellable = true;
             m_TargetPrepareStep.Description = "Step 1: Indexing target '" + m_TargetProviderName + "' data";
             m_TargetPrepareStep.Weight = 1;
-            m_TargetPrepareStep.StatusDisplay = StatusDisplayOption.STD_PercentAndTimeLeft;
+            m_TargetPrepareStep.StatusDisplay = StatusDisplayOption.Percentage;
             m_UnitRoot.AddSubtask(m_TargetPrepareStep);
 
             m_SourceLoadingStep = new ExecutionStep("LoadSource");
             m_SourceLoadingStep.Cancellable = true;
             m_SourceLoadingStep.Description = "Step 2: Loading source '" + m_SourceProviderName + "' data for processing";
             m_SourceLoadingStep.Weight = 4;
-            m_SourceLoadingStep.StatusDisplay = StatusDisplayOption.STD_PercentAndTimeLeft;
+            m_SourceLoadingStep.StatusDisplay = StatusDisplayOption.Percentage;
             m_UnitRoot.AddSubtask(m_SourceLoadingStep);
 
             m_ImportStep = new ExecutionStep("PerformImport");
             m_ImportStep.Cancellable = true;
             m_ImportStep.Description = "Step 3: Processing required updates";
             m_ImportStep.Weight = 3;
-            m_ImportStep.StatusDisplay = StatusDisplayOption.STD_Percent;
+            m_ImportStep.StatusDisplay = StatusDisplayOption.Percentage;
             m_ImportStep.SetTrackingPrecisionPercentage(0.75);
             m_UnitRoot.AddSubtask(m_ImportStep);
 
@@ -282,7 +283,7 @@ namespace DaltaLio.Engine.Merge
                 m_SaveStep.Cancellable = true;
                 m_SaveStep.Description = "Step 4: Write data to '" + m_TargetProviderName + "'";
                 m_SaveStep.Weight = 10;
-                m_SaveStep.StatusDisplay = StatusDisplayOption.STD_Percent;
+                m_SaveStep.StatusDisplay = StatusDisplayOption.Percentage;
                 m_UnitRoot.AddSubtask(m_SaveStep);
             }
         }
@@ -314,7 +315,7 @@ namespace DaltaLio.Engine.Merge
             foreach (KeyValuePair<string, FieldMappingRule> fieldMapping in m_TableMapping.FieldRulesCollection)
             {
                 m_MappedTargetFieldNames.Add(fieldMapping.Key);
-                if (fieldMapping.Value.MergeSource == MergeSource.SourceField)
+                if (fieldMapping.Value.MergeSource == MergeSource.SourceColumn)
                 {
                     m_MappedSourceFieldNames.Add(fieldMapping.Value.SourceFieldName);
                 }
@@ -359,7 +360,7 @@ namespace DaltaLio.Engine.Merge
             {
                 try
                 {
-                    m_RunResult.Type = RunResultType.STD_Success;
+                    m_RunResult.Type = RunResultType.Success;
 
                     m_CurrentStep = m_TargetPrepareStep;
                     PrepareTarget();
@@ -403,7 +404,7 @@ namespace DaltaLio.Engine.Merge
         /// </summary>
         private void PrepareTarget()
         {
-            m_CurrentStep.Status = ProgressStatus.PS_InProgress;
+            m_CurrentStep.Status = ProgressStatus.Executing;
             try
             {
                 m_KeyMetaData = CreateMergeKeys();
@@ -425,7 +426,7 @@ namespace DaltaLio.Engine.Merge
                 }
                 throw new EngineException("Cannot Prepare Target '" + m_TargetProviderName + "' data.", ex);
             }
-            m_CurrentStep.Status = ProgressStatus.PS_Completed;
+            m_CurrentStep.Status = ProgressStatus.Complete;
         }
 
         /// <summary>
@@ -433,7 +434,7 @@ namespace DaltaLio.Engine.Merge
         /// </summary>
         private void LoadSource()
         {
-            m_CurrentStep.Status = ProgressStatus.PS_InProgress;
+            m_CurrentStep.Status = ProgressStatus.Executing;
             try
             {
                 m_Context.Definition.Source.SetReadingOptions(new DL.DataAccess.DAConnection.ReadingOptions { PreviewCount = m_PreviewCount, RowsToSkip = m_RowsToSkip });
@@ -443,7 +444,7 @@ namespace DaltaLio.Engine.Merge
             {
                 throw new EngineException("Cannot load Source '" + m_SourceProviderName + "' data.", ex);
             }
-            m_CurrentStep.Status = ProgressStatus.PS_Completed;
+            m_CurrentStep.Status = ProgressStatus.Complete;
         }
 
         /// <summary>
@@ -507,7 +508,7 @@ namespace DaltaLio.Engine.Merge
                 if (nRowCount > 0 && (nLowRangeBound >= 0 && nLowRangeBound < m_SourceTable.Rows.Count) && (nHighRangeBound >= 0 && nHighRangeBound < m_SourceTable.Rows.Count) && nLowRangeBound <= nHighRangeBound)
                 {
                     m_CurrentStep.SetExecution(nRowCount);
-                    m_CurrentStep.Status = ProgressStatus.PS_InProgress;
+                    m_CurrentStep.Status = ProgressStatus.Executing;
 
                     foreach (DataRow drSource in m_SourceTable.Rows)
                     {
@@ -539,7 +540,7 @@ namespace DaltaLio.Engine.Merge
                 throw new EngineException("Cannot perform Import of '" + m_TargetTableName + "' table.", ex);
             }
 
-            m_CurrentStep.Status = ProgressStatus.PS_Completed;
+            m_CurrentStep.Status = ProgressStatus.Complete;
         }
 
         /// <summary>
@@ -555,7 +556,7 @@ namespace DaltaLio.Engine.Merge
 
                 INormalizeKey oNormalizer = NormalizeKeyFactory.GetNormalizator(NormalizationType.NoNormalization);
 
-                if (m_TableMapping[dtcTargetColumn.ColumnName].MergeSource == MergeSource.SourceField)
+                if (m_TableMapping[dtcTargetColumn.ColumnName].MergeSource == MergeSource.SourceColumn)
                 {
                     nSourceIndex = m_SourceTable.Columns.IndexOf(m_TableMapping[dtcTargetColumn.ColumnName].SourceColumn.ColumnName);
                 }
@@ -643,7 +644,7 @@ namespace DaltaLio.Engine.Merge
                     }
 
                     RowValidationHelper validationHelper = new RowValidationHelper(preparedValues, m_RowLogging, m_TableMapping, null);
-                    if (m_Context.Definition.Target.ValidateTableRow(m_TargetTable, validationHelper, DL.DataAccess.DAValidation.Action.ADT_Add))
+                    if (m_Context.Definition.Target.ValidateTableRow(m_TargetTable, validationHelper, DL.DAValidation.Action.Add))
                     {
                         SetTargetValues(null, validationHelper, true);
                         m_RowLogging.SetDecision(RowProcessingLoggingContext.FinalImportDecision.RecordWasAdded);
@@ -681,7 +682,7 @@ namespace DaltaLio.Engine.Merge
                         else if (m_TableMapping.MatchFoundAction == FoundMergeAction.Add)
                         {
                             RowValidationHelper validationHelper = new RowValidationHelper(preparedValues, m_RowLogging, m_TableMapping, null);
-                            if (prepareResult.CanAdd && m_Context.Definition.Target.ValidateTableRow(m_TargetTable, validationHelper, DL.DataAccess.DAValidation.Action.ADT_Add))
+                            if (prepareResult.CanAdd && m_Context.Definition.Target.ValidateTableRow(m_TargetTable, validationHelper, DL.DAValidation.Action.Add))
                             {
                                 DataRow rowAdded = SetTargetValues(null, validationHelper, true);
                                 m_RowLogging.SetDecision(RowProcessingLoggingContext.FinalImportDecision.RecordWasAdded);
@@ -708,7 +709,7 @@ namespace DaltaLio.Engine.Merge
                             foreach (DataRow matchedRow in matchedRows)
                             {
                                 RowValidationHelper validationHelper = new RowValidationHelper(preparedValues, m_RowLogging, m_TableMapping, matchedRow);
-                                if (!m_Context.Definition.Target.ValidateTableRow(m_TargetTable, validationHelper, DL.DataAccess.DAValidation.Action.ADT_Update))
+                                if (!m_Context.Definition.Target.ValidateTableRow(m_TargetTable, validationHelper, DL.DAValidation.Action.Update))
                                 {
                                     m_RowLogging.SetDecision(RowProcessingLoggingContext.FinalImportDecision.TargetRecordWasNotUpdated);
                                     return;
@@ -743,7 +744,7 @@ namespace DaltaLio.Engine.Merge
                             }
 
                             RowValidationHelper validationHelper = new RowValidationHelper(preparedValues, m_RowLogging, m_TableMapping, null);
-                            if (m_Context.Definition.Target.ValidateTableRow(m_TargetTable, validationHelper, DL.DataAccess.DAValidation.Action.ADT_Add))
+                            if (m_Context.Definition.Target.ValidateTableRow(m_TargetTable, validationHelper, DL.DAValidation.Action.Add))
                             {
                                 DataRow rowAdded = SetTargetValues(null, validationHelper, true);
                                 m_RowLogging.SetDecision(RowProcessingLoggingContext.FinalImportDecision.RecordWasAdded);
@@ -770,7 +771,7 @@ namespace DaltaLio.Engine.Merge
             {
                 DaltaLio.Support.Instrumentation.Exception(ex, "");
                 m_RowLogging.SetFailure(ex.Message);
-                m_RowLogging.CollectDiagnostics(EVRIVIK.Logging.LoggingLevel.LL_Stats, ex.ToString());
+                m_RowLogging.CollectDiagnostics(EVRIVIK.Logging.LoggingLevel.Debug, ex.ToString());
             }
             finally
             {
@@ -813,7 +814,7 @@ namespace DaltaLio.Engine.Merge
 
                 // Only values taken from the source or assigned during validation are written;
                 // target and empty columns are left as they are.
-                if (validationHelper[columnName].Source == DAValidation.ColumnValue.ColumnSource.COLS_ASSIGNED || validationHelper[columnName].Source == DAValidation.ColumnValue.ColumnSource.COLS_SOURCE)
+                if (validationHelper[columnName].Source == DAValidation.ColumnValue.ColumnSource.Provider || validationHelper[columnName].Source == DAValidation.ColumnValue.ColumnSource.Source)
                 {
                     try
                     {
@@ -888,7 +889,7 @@ namespace DaltaLio.Engine.Merge
             // barred from being added, though updates stay allowed.
             foreach (DataColumn column in m_TargetTable.Columns)
             {
-                if (DASchema.AccessColumnProperties(column).RequiredStatus == DASchema.ColumnRequiredStatus.COLR_Required && !m_TableMapping.IsFieldMappingRuleDefined(column.ColumnName))
+                if (DASchema.AccessColumnProperties(column).RequiredStatus == DASchema.ColumnRequiredStatus.Required && !m_TableMapping.IsFieldMappingRuleDefined(column.ColumnName))
                 {
                     m_RowLogging.CollectError(column, 3, "Required field is not mapped", "", true, false);
                     oResult.CanAdd = false;
@@ -913,7 +914,7 @@ namespace DaltaLio.Engine.Merge
                 Type typTargetType = m_TargetTable.Columns[fieldRule.TargetFieldName].DataType;
                 ValueAssistant sourceValue;
 
-                if (fieldRule.MergeSource == MergeSource.SourceField)
+                if (fieldRule.MergeSource == MergeSource.SourceColumn)
                 {
                     sourceValue = ((ValueCollectionAssistant)sourceDRA)[(object)fieldRule.SourceFieldName];
                 }
@@ -943,7 +944,7 @@ namespace DaltaLio.Engine.Merge
                 else
                 {
                     string strAppNote1 = "";
-                    if (fieldRule.MergeSource == MergeSource.SourceField)
+                    if (fieldRule.MergeSource == MergeSource.SourceColumn)
                     {
                         strAppNote1 = " from column [" + fieldRule.SourceFieldName + "]";
                     }
@@ -980,14 +981,14 @@ namespace DaltaLio.Engine.Merge
                     // For columns limited to a list of values, the value is replaced with the
                     // matching list entry; with no match it is logged and nulled, and a key column
                     // makes the whole key incomplete.
-                    if (columnProperties.HasRestrictions && columnProperties.TypeOfRestrictions == DASchema.ColumnRestrictionType.COLTR_CurtailedRange)
+                    if (columnProperties.HasRestrictions && columnProperties.TypeOfRestrictions == DASchema.ColumnRestrictionType.PossibleValues)
                     {
                         string matchingValue = columnProperties.GetMatchingValue((string)preparedValues[nLoopIndex]);
 
                         if (matchingValue == null)
                         {
                             string strOriginValueLocation = "";
-                            if (fieldRule.MergeSource == MergeSource.SourceField)
+                            if (fieldRule.MergeSource == MergeSource.SourceColumn)
                             {
                                 strOriginValueLocation = "coming from column [" + fieldRule.SourceFieldName + "]";
                             }
@@ -1040,7 +1041,7 @@ namespace DaltaLio.Engine.Merge
                         {
                             preparedValues[nLoopIndex] = new ObjectValue(sourceAsString.Substring(0, nTargetColumnSize));
                             string strAppNote1 = "";
-                            if (fieldRule.MergeSource == MergeSource.SourceField)
+                            if (fieldRule.MergeSource == MergeSource.SourceColumn)
                             {
                                 strAppNote1 = " from column [" + fieldRule.SourceFieldName + "]";
                             }
@@ -1055,14 +1056,14 @@ namespace DaltaLio.Engine.Merge
                     }
                 }
 
-                if (DASchema.AccessColumnProperties(m_TargetTable.Columns[fieldRule.TargetFieldName]).RequiredStatus == DASchema.ColumnRequiredStatus.COLR_Required)
+                if (DASchema.AccessColumnProperties(m_TargetTable.Columns[fieldRule.TargetFieldName]).RequiredStatus == DASchema.ColumnRequiredStatus.Required)
                 {
                     // An empty, null or $BLANK$ value in a required column blocks both adding and
                     // updating for this row.
                     if (preparedValues[nLoopIndex].IsBlank || preparedValues[nLoopIndex].IsNull || preparedValues[nLoopIndex].TextValue == "$BLANK$")
                     {
                         string strOriginValueLocation = "";
-                        if (fieldRule.MergeSource == MergeSource.SourceField)
+                        if (fieldRule.MergeSource == MergeSource.SourceColumn)
                         {
                             strOriginValueLocation = "coming from column [" + fieldRule.SourceFieldName + "]";
                         }

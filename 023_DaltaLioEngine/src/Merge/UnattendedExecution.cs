@@ -35,12 +35,12 @@ namespace DaltaLio.Engine.Merge
 
 				// NOTE: THIS METHOD MUST FIRST LOAD a document
 				// to have OC Document assigned
-				executionMessagesChannel.Write(LoggingLevel.Info, "Profile", "Loading " + strProfileName, "");
+				executionMessagesChannel.Write(LoggingLevel.Information, "Profile", "Loading " + strProfileName, "");
 
 				// The profile has to be loaded before anything else, since validation, the
 				// execution report and the merge context all read from it.
 				LoadResult loadResult = ProfileFactory.Instance.LoadProfile(strProfileName);
-				if (loadResult.ReturnType != DocumentReturnType.Success)
+				if (loadResult.ReturnType != LoadErrorTypes.Success)
 				{
 					executionMessagesChannel.Write(LoggingLevel.Error, "Profile", 
 						"Profile " + strProfileName + " cannot be loaded successfully", 
@@ -53,7 +53,7 @@ namespace DaltaLio.Engine.Merge
 
 				profile = loadResult.Profile;
 
-				executionMessagesChannel.Write(LoggingLevel.Info, "Profile", "Validating the definition");                              
+				executionMessagesChannel.Write(LoggingLevel.Information, "Profile", "Validating the definition");                              
  
 				// Validate
 				DaltaLio.Engine.Rules.DefinitionValidate val = profile.Mappings.Definition.Validate();
@@ -100,17 +100,17 @@ namespace DaltaLio.Engine.Merge
 					{
 						engine.Init(context);
 
-						executionMessagesChannel.Write(LoggingLevel.LogInfo, "Execution", "Execution begins", "");
+						executionMessagesChannel.Write(LoggingLevel.Information, "Execution", "Execution begins", "");
 
 						// here we actually do the job
 						engine.RunUnattended(execRepo);
 
-						executionMessagesChannel.Write(LoggingLevel.LogInfo, "Execution", "Execution finishes", "");
+						executionMessagesChannel.Write(LoggingLevel.Information, "Execution", "Execution finishes", "");
 					}
 
 					// Written after the engine is disposed, so the engine's own shutdown happens
 					// before this message.
-					executionMessagesChannel.Write(LoggingLevel.LogInfo, "Execution", "Execution complete",
+					executionMessagesChannel.Write(LoggingLevel.Information, "Execution", "Execution complete",
 						"See detailed execution log at " + execRepo.ReportFileName);
 
 					// update execution timestamp

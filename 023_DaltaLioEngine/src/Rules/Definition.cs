@@ -1,12 +1,10 @@
 using DaltaLio.DL.DataAccess;
 using DaltaLio.Engine.Logging;
 using DaltaLio.Support;
-using DaltaLio.Support.Core;
 using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
-using DaltaLio.DL.DataAccess.FilterSupport;
 using System.Xml;
 using DaltaLio.Engine;
 using System.Text;
@@ -281,7 +279,7 @@ namespace DaltaLio.Engine.Rules
 				// per-table entries are added.
 				if (TableMappingAvailable == false)
 				{
-					AddValidationEntry(xmlRoot, IssueSeverity.userDefined, "false",
+					AddValidationEntry(xmlRoot, IssueSeverity.Issue, "false",
 									"false", "Table Mapping has not been defined.");
 					return xmlDoc;
 				}

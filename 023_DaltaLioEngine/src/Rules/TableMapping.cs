@@ -3,16 +3,13 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using DaltaLio.Support;
-using DaltaLio.Support.Core;
 using DaltaLio.Engine.Logging;
 using EVRIVIK.Common;
 using System.Data.SqlClient;
 using EVRIVIK.Logging;
 using DaltaLio.DL.DataAccess;
 using System.Text.RegularExpressions;
-using DaltaLio.Engine.Common;
 using DaltaLio.Engine;
-using DaltaLio.DL.DataAccess.FilterSupport;
 using EVRIVIK.Validation;
 
 namespace DaltaLio.Engine.Rules
@@ -240,7 +237,7 @@ namespace DaltaLio.Engine.Rules
 		/// <returns></returns>
 		public Dictionary<string, DataColumn> GetOptionalFields()
 		{
-			return GetFieldCollection(DASchema.ColumnRequiredStatus.AcceptsDefaults);
+			return GetFieldCollection(DASchema.ColumnRequiredStatus.Optional);
 		}
 
 		/// <summary>
@@ -342,7 +339,7 @@ namespace DaltaLio.Engine.Rules
 		{
 			// The column is resolved again by name in the current source table, so colSource must
 			// belong to that table and cannot be null.
-			return CreateFieldMappingRule(targetFieldName, colSource.ColumnName, Transformation.Forward, MergeSource.SourceColumn);
+			return CreateFieldMappingRule(targetFieldName, colSource.ColumnName, Transformation.NoTransformation, MergeSource.SourceColumn);
 		}
 
 		/// <summary>

@@ -180,28 +180,28 @@ using System.Text;
                 {
                     // Missing tables and missing field rules are the only errors besides unmapped
                     // matching fields; every other entry is a warning.
-                    elemReasonComposition = AddValidationEntry(elemValidationList, IssueSeverity.io_ERROR, "false", "false", "Target Table is not available.");
+                    elemReasonComposition = AddValidationEntry(elemValidationList, IssueSeverity.Error, "false", "false", "Target Table is not available.");
                     AddItem(elemReasonComposition, TargetTableName);
                 }
                 if (false == SourceStatus)
                 {
-                    elemReasonComposition = AddValidationEntry(elemValidationList, IssueSeverity.io_ERROR, "false", "false", "Source Table is not available.");
+                    elemReasonComposition = AddValidationEntry(elemValidationList, IssueSeverity.Error, "false", "false", "Source Table is not available.");
                     AddItem(elemReasonComposition, SourceTableName);
                 }
                 if (false == FieldRulesAvailable)
                 {
-                    elemReasonComposition = AddValidationEntry(elemValidationList, IssueSeverity.io_ERROR, "false", "false", "Field Mapping Rules have not been defined.");
+                    elemReasonComposition = AddValidationEntry(elemValidationList, IssueSeverity.Error, "false", "false", "Field Mapping Rules have not been defined.");
                 }
                 if (false == KeyFieldsAvailable)
                 {
                     // No matching fields is only a warning, because rows can still be appended
                     // without matching.
-                    elemReasonComposition = AddValidationEntry(elemValidationList, IssueSeverity.io_WARNING, "true", "true", "Matching Fields have not been defined for Target. Source rows will be appended without matching.");
+                    elemReasonComposition = AddValidationEntry(elemValidationList, IssueSeverity.Warning, "true", "true", "Matching Fields have not been defined for Target. Source rows will be appended without matching.");
                 }
 
                 if (DoubleAddMergeAction == true)
                 {
-                    elemReasonComposition = AddValidationEntry(elemValidationList, IssueSeverity.io_WARNING, "true", "true", "You selected ADD merge option in all cases. This will run slower than clearing all matching fields and running in add-only mode.");
+                    elemReasonComposition = AddValidationEntry(elemValidationList, IssueSeverity.Warning, "true", "true", "You selected ADD merge option in all cases. This will run slower than clearing all matching fields and running in add-only mode.");
                 }
 
 
@@ -209,21 +209,21 @@ using System.Text;
                 {
                     // A matching field with no source cannot produce a key value, so this is an
                     // error rather than a warning.
-                    elemReasonComposition = AddValidationEntry(elemValidationList, IssueSeverity.io_ERROR, "false", "false",
+                    elemReasonComposition = AddValidationEntry(elemValidationList, IssueSeverity.Error, "false", "false",
                         "You have checked “matching” for one or more fields on the mapping screen, but have not mapped a source field for them");
                     AddItem(elemReasonComposition, unmappedKeyFieldsDisplay);
                 }
 
                 if (0 != mappedKeyFieldsDisplayIfTheyAreAll.Count)
                 {
-                    elemReasonComposition = AddValidationEntry(elemValidationList, IssueSeverity.io_WARNING, "true", "true",
+                    elemReasonComposition = AddValidationEntry(elemValidationList, IssueSeverity.Warning, "true", "true",
                         "You have checked “matching” for all fields mapped to the source");
                     AddItem(elemReasonComposition, mappedKeyFieldsDisplayIfTheyAreAllDisplay);
                 }
 
                 if (0 != unmappedRequiredFields.Count)
                 {
-                    elemReasonComposition = AddValidationEntry(elemValidationList, IssueSeverity.io_WARNING, "true", "true", "Some Required Fields have not been mapped.");
+                    elemReasonComposition = AddValidationEntry(elemValidationList, IssueSeverity.Warning, "true", "true", "Some Required Fields have not been mapped.");
                     AddItem(elemReasonComposition, unmappedRequiredFieldsDisplay);
                 }
 
@@ -231,26 +231,26 @@ using System.Text;
                 {
                     // Unmapped optional and source fields pass "true", "false" where the other
                     // warnings pass "true", "true".
-                    elemReasonComposition = AddValidationEntry(elemValidationList, IssueSeverity.io_WARNING, "true", "false", "Some Optional Fields have not been mapped.");
+                    elemReasonComposition = AddValidationEntry(elemValidationList, IssueSeverity.Warning, "true", "false", "Some Optional Fields have not been mapped.");
                     AddItem(elemReasonComposition, unmappedOptionalFieldsDisplay);
                 }
 
 
                 if (0 != unmappedSourceFields.Count)
                 {
-                    elemReasonComposition = AddValidationEntry(elemValidationList, IssueSeverity.io_WARNING, "true", "false", "Some Source Fields have not been mapped.");
+                    elemReasonComposition = AddValidationEntry(elemValidationList, IssueSeverity.Warning, "true", "false", "Some Source Fields have not been mapped.");
                     AddItem(elemReasonComposition, unmappedSourceFieldsDisplay);
                 }
 
                 if (0 != keyFieldsMappedToConstant.Count)
                 {
-                    elemReasonComposition = AddValidationEntry(elemValidationList, IssueSeverity.io_WARNING, "true", "true", "Some Matching Fields have been mapped to constant value.");
+                    elemReasonComposition = AddValidationEntry(elemValidationList, IssueSeverity.Warning, "true", "true", "Some Matching Fields have been mapped to constant value.");
                     AddItem(elemReasonComposition, keyFieldsMappedToConstantDisplay);
                 }
 
                 if (0 != mappedFieldsWithPredefinedValues.Count)
                 {
-                    elemReasonComposition = AddValidationEntry(elemValidationList, IssueSeverity.io_WARNING, "true", "true", "Make sure input matches one of accepted values.");
+                    elemReasonComposition = AddValidationEntry(elemValidationList, IssueSeverity.Warning, "true", "true", "Make sure input matches one of accepted values.");
                     AddItem(elemReasonComposition, mappedFieldsWithPredefinedValuesDisplay);
                 }
 
