@@ -446,10 +446,8 @@ namespace EVRIVIK.GUI
                                                 | BindingFlags.GetProperty)
                                   .GetValue(ctrl, null);
             // Reads the private field head. This field and the fields handler, key and next are
-            // looked up by name; if EventHandlerList uses other names, GetField returns null and
-            // the call throws.
-            return typeof(EventHandlerList)
-                                     .GetField("head",
+            // looked up by name, as .NET names them or, failing that, as Mono does (_head etc.).
+            return ListField(typeof(EventHandlerList), "head",
                                                   BindingFlags.NonPublic
                                                 | BindingFlags.Instance
                                                 | BindingFlags.Public
@@ -476,7 +474,7 @@ namespace EVRIVIK.GUI
         {
             // The handler field holds one delegate that may be multicast. It is split into its
             // invocation list so each subscriber can be compared on its own.
-            Delegate d = (Delegate)(oLink.GetType().GetField("handler",
+            Delegate d = (Delegate)(ListField(oLink.GetType(), "handler",
                                                         BindingFlags.NonPublic
                                                         | BindingFlags.Instance
                                                         | BindingFlags.Public
@@ -515,7 +513,7 @@ namespace EVRIVIK.GUI
         {
             // The key is the object the control registered the event under; it is only compared,
             // never interpreted.
-            return oLink.GetType().GetField("key",
+            return ListField(oLink.GetType(), "key",
                                         BindingFlags.NonPublic
                                         | BindingFlags.Instance
                                         | BindingFlags.Public
@@ -539,7 +537,7 @@ namespace EVRIVIK.GUI
         private static object GetNextElementOfEventHandlerList(object oLink)
         {
             // Null at the last entry, which ends both list walks.
-            return oLink.GetType().GetField("next",
+            return ListField(oLink.GetType(), "next",
                                     BindingFlags.NonPublic
                                     | BindingFlags.Instance
                                     | BindingFlags.Public
@@ -548,6 +546,15 @@ namespace EVRIVIK.GUI
                                     | BindingFlags.FlattenHierarchy
                                     | BindingFlags.GetField)
                                   .GetValue(oLink);
+        }
+
+        /// <summary>
+        /// The field of EventHandlerList (or of its entry) by its .NET name, else by Mono's name
+        /// with a leading underscore.
+        /// </summary>
+        private static FieldInfo ListField(Type type, string name, BindingFlags flags)
+        {
+            return type.GetField(name, flags) ?? type.GetField("_" + name, flags);
         }
     }
 

@@ -29,7 +29,7 @@ namespace DaltaLio.UI.Wizard {
           buttonCfg.Enabled = true;
           buttonCfg.Caption = "Start Over";
           break;
-        case WizardButtons.Previous:
+        case WizardButtons.Back:
           buttonCfg.Applicable = true;
           buttonCfg.Enabled = true;
           buttonCfg.Caption = "Another Run";

@@ -30,7 +30,7 @@ namespace DaltaLio.UI.Wizard {
           buttonCfg.Applicable = true;
           buttonCfg.Enabled = true;
           break;
-        case WizardButtons.Previous:
+        case WizardButtons.Back:
           buttonCfg.Applicable = true;
           buttonCfg.Enabled = false;
           break;
@@ -92,13 +92,13 @@ namespace DaltaLio.UI.Wizard {
       if (result != null) {
         switch (result.Type) {
           case RunResultType.Successful:
-            EnableButton(WizardButtons.Previous, true);
+            EnableButton(WizardButtons.Back, true);
             EnableButton(WizardButtons.Finish, true);
             FinalizeExecution();
             MainForm.JumpToExecutionResults();
             break;
           case RunResultType.PartialSuccessful:
-            EnableButton(WizardButtons.Previous, true);
+            EnableButton(WizardButtons.Back, true);
             EnableButton(WizardButtons.Finish, true);
             FinalizeExecution();
             MainForm.JumpToExecutionResults();
@@ -107,7 +107,7 @@ namespace DaltaLio.UI.Wizard {
           // only Previous is offered.
           case RunResultType.Canceled: {
             EVRIVIK.GUI.DevExpressEx.MessageBoxEx.Show(MainForm, "Merge has been canceled.\nPlease return to review your merge settings.", MessageBoxIcon.Information);
-            EnableButton(WizardButtons.Previous, true);
+            EnableButton(WizardButtons.Back, true);
             break;
           }
         }

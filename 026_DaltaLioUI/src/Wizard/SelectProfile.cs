@@ -88,7 +88,7 @@ namespace DaltaLio.UI.Wizard {
           buttonCfg.Enabled = true;
           buttonCfg.Caption = "Close";
           break;
-        case WizardButtons.Previous:
+        case WizardButtons.Back:
           buttonCfg.Applicable = false;
           buttonCfg.Enabled = false;
           break;
