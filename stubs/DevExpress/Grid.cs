@@ -108,7 +108,7 @@ namespace DevExpress.XtraGrid
 				dc.DataPropertyName = col.FieldName;
 				dc.HeaderText = col.OptionsColumn.ShowCaption ? col.Caption : "";
 				if (col.Width > 0) dc.Width = col.Width;
-				dc.ReadOnly = !(view.OptionsBehavior.Editable && col.OptionsColumn.AllowEdit);
+				dc.ReadOnly = col.ColumnEdit is RepositoryItemCheckEdit || !(view.OptionsBehavior.Editable && col.OptionsColumn.AllowEdit);
 				dc.SortMode = col.OptionsColumn.AllowSort == DefaultBoolean.False ? DataGridViewColumnSortMode.NotSortable : DataGridViewColumnSortMode.Automatic;
 				dc.Tag = col;
 				Columns.Add(dc);
@@ -154,15 +154,20 @@ namespace DevExpress.XtraGrid
 			InvalidateRow(row);
 		}
 
-		/// <summary>A click on a check cell is committed at once and reported through the column's CheckEdit item.</summary>
-		protected override void OnCurrentCellDirtyStateChanged(EventArgs e)
+		/// <summary>
+		/// A click on a check cell flips its value and reports it through the column's CheckEdit item. The
+		/// grid's own toggling is off (the column is read-only) so that it works alike on every runtime.
+		/// </summary>
+		protected override void OnCellContentClick(DataGridViewCellEventArgs e)
 		{
-			base.OnCurrentCellDirtyStateChanged(e);
-			if (!IsCurrentCellDirty || !(CurrentCell is DataGridViewCheckBoxCell)) return;
-			CommitEdit(DataGridViewDataErrorContexts.Commit);
-			var item = ColumnAt(CurrentCell.ColumnIndex)?.ColumnEdit as RepositoryItemCheckEdit;
-			if (item == null) return;
-			m_CellCheck.Checked = CurrentCell.Value is bool && (bool)CurrentCell.Value;
+			base.OnCellContentClick(e);
+			GridColumn col = ColumnAt(e.ColumnIndex);
+			var item = col?.ColumnEdit as RepositoryItemCheckEdit;
+			if (item == null || e.RowIndex < 0 || !View.OptionsBehavior.Editable || !col.OptionsColumn.AllowEdit) return;
+			object value = GetCellValue(e.RowIndex, col.FieldName);
+			bool on = !(value is bool && (bool)value);
+			SetCellValue(e.RowIndex, col.FieldName, on);
+			m_CellCheck.Checked = on;
 			item.RaiseCheckedChanged(m_CellCheck);
 		}
 
