@@ -417,7 +417,7 @@ namespace EVRIVIK.GUI.DevExpressEx.ProgressControl
                 Task.EndUpdating += m_EndUpdates;
 
                 // Create a timer only when the task displays its elapsed time
-                if (Task.StatusDisplay == StatusDisplayOption.StartTime)
+                if (Task.StatusDisplay == StatusDisplayOption.ExecutionTime)
                 {
                     // Passing the container ties disposal of the timer to the control's
                     // components.
@@ -576,25 +576,22 @@ namespace EVRIVIK.GUI.DevExpressEx.ProgressControl
                 StatusDisplayOption effoption = Task.EffectiveStatusDisplayOption;
                 switch (effoption)
                 {
-                    case StatusDisplayOption.None :
+                    case StatusDisplayOption.StatusDescription :
                     {
                         // Provide a bare status display
                         this.SetValue("Status", strCaption);
                         break;
                     }
 
-                    // These options leave the Status value untouched, so the cell keeps whatever
+                    // Other options leave the Status value untouched, so the cell keeps whatever
                     // an earlier update wrote.
-                    case StatusDisplayOption.SubNone:
-                    case StatusDisplayOption.SubPercentageCompletion:
-                    case StatusDisplayOption.SubUnitCompletion:
                     default :
                     {
                         break;
                     }
 
 
-                case StatusDisplayOption.UnitCompletion:
+                case StatusDisplayOption.RunningNumber:
                     {
                         // Display the number of units completed
                         this.SetValue("Status", Task.UnitsComplete);
@@ -602,7 +599,7 @@ namespace EVRIVIK.GUI.DevExpressEx.ProgressControl
                     }
 
 
-                case StatusDisplayOption.FullUnitCompletion:
+                case StatusDisplayOption.RunningNumberOfTotalUnits:
                     {
                         // Display the units completed out of the total
                         this.SetValue("Status",
@@ -611,11 +608,11 @@ namespace EVRIVIK.GUI.DevExpressEx.ProgressControl
                     }
 
 
-                // Only PercentageCompletion and ForcePercentageCompletion get the progress bar
-                // editor. SubForcePercentageCompletion shows this number as plain text.
-                case StatusDisplayOption.PercentageCompletion:
-                case StatusDisplayOption.SubForcePercentageCompletion:
-                case StatusDisplayOption.ForcePercentageCompletion:
+                // Only ProgressBar and Gauge get the progress bar editor. Percentage shows this
+                // number as plain text.
+                case StatusDisplayOption.ProgressBar:
+                case StatusDisplayOption.Percentage:
+                case StatusDisplayOption.Gauge:
                     {
                         // Set the progress bar to indicate percentage completion
                         this.SetValue("Status", Task.PercentageOfCompletion);
@@ -624,7 +621,7 @@ namespace EVRIVIK.GUI.DevExpressEx.ProgressControl
 
             
 
-                case StatusDisplayOption.StartTime:
+                case StatusDisplayOption.ExecutionTime:
                     {
                         // Display the elapsed execution time; the timer tick refreshes it
 
@@ -926,7 +923,7 @@ namespace EVRIVIK.GUI.DevExpressEx.ProgressControl
         {
             if (e.Column.FieldName == "Status")
             {
-                if (((ProgressNode)e.Node).Task.EffectiveStatusDisplayOption == StatusDisplayOption.None)
+                if (((ProgressNode)e.Node).Task.EffectiveStatusDisplayOption == StatusDisplayOption.StatusDescription)
                 {
                     e.Appearance.Font = new Font(e.Appearance.Font.FontFamily, e.Appearance.Font.SizeInPoints, FontStyle.Italic);
                 }
@@ -950,8 +947,8 @@ namespace EVRIVIK.GUI.DevExpressEx.ProgressControl
                 {
                     // Adjust the visibility for the  bar based on the state
                     StatusDisplayOption so = ln.Task.EffectiveStatusDisplayOption;
-                    if (so == StatusDisplayOption.ForcePercentageCompletion
-                        || so == StatusDisplayOption.PercentageCompletion)
+                    if (so == StatusDisplayOption.Gauge
+                        || so == StatusDisplayOption.ProgressBar)
                     {
                         e.RepositoryItem = this.treeProgress.ProgressBar;
                     }

@@ -107,6 +107,7 @@ namespace EVRIVIK.GUI.DevExpressEx.Validation {
 			public Image SeverityImage {
 				get {
 					switch( Severity ) {
+					case IssueSeverity.Error:
 					case IssueSeverity.Issue:
 						return Image.FromStream( ResourceStream.ReadResourceStream( this, "error.png" ) );
 					case IssueSeverity.Warning:
