@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Windows.Forms;
-using DaltaLio.DL;
 using DaltaLio.DL.DataAccess;
 using DaltaLio.Engine.Logging;
 using DaltaLio.Engine.Rules;
@@ -644,7 +643,7 @@ namespace DaltaLio.Engine.Merge
                     }
 
                     RowValidationHelper validationHelper = new RowValidationHelper(preparedValues, m_RowLogging, m_TableMapping, null);
-                    if (m_Context.Definition.Target.ValidateTableRow(m_TargetTable, validationHelper, DL.DAValidation.Action.Add))
+                    if (m_Context.Definition.Target.ValidateTableRow(m_TargetTable, validationHelper, DL.DataAccess.DAValidation.Action.Add))
                     {
                         SetTargetValues(null, validationHelper, true);
                         m_RowLogging.SetDecision(RowProcessingLoggingContext.FinalImportDecision.RecordWasAdded);
@@ -682,7 +681,7 @@ namespace DaltaLio.Engine.Merge
                         else if (m_TableMapping.MatchFoundAction == FoundMergeAction.Add)
                         {
                             RowValidationHelper validationHelper = new RowValidationHelper(preparedValues, m_RowLogging, m_TableMapping, null);
-                            if (prepareResult.CanAdd && m_Context.Definition.Target.ValidateTableRow(m_TargetTable, validationHelper, DL.DAValidation.Action.Add))
+                            if (prepareResult.CanAdd && m_Context.Definition.Target.ValidateTableRow(m_TargetTable, validationHelper, DL.DataAccess.DAValidation.Action.Add))
                             {
                                 DataRow rowAdded = SetTargetValues(null, validationHelper, true);
                                 m_RowLogging.SetDecision(RowProcessingLoggingContext.FinalImportDecision.RecordWasAdded);
@@ -709,7 +708,7 @@ namespace DaltaLio.Engine.Merge
                             foreach (DataRow matchedRow in matchedRows)
                             {
                                 RowValidationHelper validationHelper = new RowValidationHelper(preparedValues, m_RowLogging, m_TableMapping, matchedRow);
-                                if (!m_Context.Definition.Target.ValidateTableRow(m_TargetTable, validationHelper, DL.DAValidation.Action.Update))
+                                if (!m_Context.Definition.Target.ValidateTableRow(m_TargetTable, validationHelper, DL.DataAccess.DAValidation.Action.Update))
                                 {
                                     m_RowLogging.SetDecision(RowProcessingLoggingContext.FinalImportDecision.TargetRecordWasNotUpdated);
                                     return;
@@ -744,7 +743,7 @@ namespace DaltaLio.Engine.Merge
                             }
 
                             RowValidationHelper validationHelper = new RowValidationHelper(preparedValues, m_RowLogging, m_TableMapping, null);
-                            if (m_Context.Definition.Target.ValidateTableRow(m_TargetTable, validationHelper, DL.DAValidation.Action.Add))
+                            if (m_Context.Definition.Target.ValidateTableRow(m_TargetTable, validationHelper, DL.DataAccess.DAValidation.Action.Add))
                             {
                                 DataRow rowAdded = SetTargetValues(null, validationHelper, true);
                                 m_RowLogging.SetDecision(RowProcessingLoggingContext.FinalImportDecision.RecordWasAdded);
