@@ -548,9 +548,9 @@ namespace EVRIVIK.DataAccess
         {
             foreach (DataRow dr in dt.Rows)
             {
-                // Each row is an element named after the table, so TableName must also be a valid
-                // XML element name.
-                XmlElement eltRow = x.CreateElement(dt.TableName);
+                // Each row is an element named after the table, cleaned of punctuation like the
+                // column names below.
+                XmlElement eltRow = x.CreateElement(dt.TableName.CleanPunctuation());
                 x.DocumentElement.AppendChild(eltRow);
                 foreach (DataColumn dc in dt.Columns)
                 {
