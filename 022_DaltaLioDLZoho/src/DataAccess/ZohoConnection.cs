@@ -42,7 +42,7 @@ namespace DaltaLio.DL.Zoho.DataAccess
       }
       protected override DataSet _ReadSchema()
       {
-         return m_Zoho.CreateSchema(IsReader ? ZohoAPIEngine.SchemaPurpose.Read : ZohoAPIEngine.SchemaPurpose.Write);
+         return m_Zoho.CreateSchema(IsReader ? ZohoAPIEngine.SchemaPurpose.Export : ZohoAPIEngine.SchemaPurpose.Import);
       }
       /// <summary>
       /// Tables are returned in schema order; no dependency ordering is applied between them.
@@ -57,7 +57,7 @@ namespace DaltaLio.DL.Zoho.DataAccess
       protected override void _ReadTable(DataTable dt, List<string> columns)
       {
          // Without reading options, -1 is passed for both preview count and rows to skip.
-         m_Zoho.Read(dt, IsReader ? ZohoAPIEngine.SchemaPurpose.Read : ZohoAPIEngine.SchemaPurpose.Write, m_ReadingOptions?.PreviewCount ?? -1, m_ReadingOptions?.RowsToSkip ?? -1);
+         m_Zoho.Read(dt, IsReader ? ZohoAPIEngine.SchemaPurpose.Export : ZohoAPIEngine.SchemaPurpose.Import, m_ReadingOptions?.PreviewCount ?? -1, m_ReadingOptions?.RowsToSkip ?? -1);
       }
       protected override void _WriteTable(DataTable dt, List<string> columns)
       {

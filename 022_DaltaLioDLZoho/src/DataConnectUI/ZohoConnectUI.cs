@@ -7,7 +7,7 @@ using DevExpress.XtraEditors;
 using DaltaLio.DL.DataConnectUI;
 using EVRIVIK.Common;
 using DaltaLio.DL.Zoho.DataAccess;
-using EVRIVIK.GUI.MessageBoxServices;
+using static EVRIVIK.GUI.MessageBoxServices;
 using DaltaLio.DL.DataAccess;
 using DaltaLio.DL.Zoho.Engine;
 using EVRIVIK.GUI.DevExpressEx;

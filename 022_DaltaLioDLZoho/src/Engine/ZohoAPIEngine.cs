@@ -6,7 +6,6 @@ using System.Web;
 using System.Windows.Forms;
 
 using EVRIVIK.Common;
-using EVRIVIK.Common.Primitives;
 using EVRIVIK.Net.Internet;
 using EVRIVIK.IO;
 

@@ -5,6 +5,7 @@ using System.Windows.Forms;
 using System.Net;
 using System.IO;
 using System.Web;
+using System.Configuration;
 
 using EVRIVIK.Common;
 using EVRIVIK.Net.Internet;
@@ -24,6 +25,13 @@ namespace DaltaLio.DL.Zoho.Engine.API
 		public string ClientSecret { get; set; }
 		public string PermanentToken { get; set; }
 		public string DataLogRoot { get; set; }
+		}
+
+	//-base addresses: the program's .config may point them elsewhere (ZohoAccountsUrl, ZohoApiUrl)
+	internal static class Hosts
+		{
+		internal static string Accounts { get { return ConfigurationManager.AppSettings["ZohoAccountsUrl"] ?? "https://accounts.zoho.com"; } }
+		internal static string Api { get { return ConfigurationManager.AppSettings["ZohoApiUrl"] ?? "https://www.zohoapis.com"; } }
 		}
 
 	//-------------------------
@@ -137,7 +145,7 @@ namespace DaltaLio.DL.Zoho.Engine.API
 
 			// access_type=offline and prompt=consent are what make the token response include a
 			// refresh token, which ObtainAuthToken stores.
-			return string.Format("https://accounts.zoho.com/oauth/v2/auth?scope={0}&client_id={1}&response_type=code&access_type=offline&prompt=consent&redirect_uri={2}", scopes, Creds.ClientID, HttpUtility.UrlEncode(Creds.RedirectUrl));
+			return Hosts.Accounts + string.Format("/oauth/v2/auth?scope={0}&client_id={1}&response_type=code&access_type=offline&prompt=consent&redirect_uri={2}", scopes, Creds.ClientID, HttpUtility.UrlEncode(Creds.RedirectUrl));
 			}
 
 		internal void KeepAlive()
@@ -172,12 +180,12 @@ namespace DaltaLio.DL.Zoho.Engine.API
 
 		private string GetNewTokenUrl(string code)
 			{
-			return string.Format("https://accounts.zoho.com/oauth/v2/token?code={0}&redirect_uri={3}&client_id={1}&client_secret={2}&grant_type=authorization_code", code, Creds.ClientID, Creds.ClientSecret, HttpUtility.UrlEncode(Creds.RedirectUrl));
+			return Hosts.Accounts + string.Format("/oauth/v2/token?code={0}&redirect_uri={3}&client_id={1}&client_secret={2}&grant_type=authorization_code", code, Creds.ClientID, Creds.ClientSecret, HttpUtility.UrlEncode(Creds.RedirectUrl));
 			}
 
 		private string GetRefreshTokenUrl()
 			{
-			return string.Format("https://accounts.zoho.com/oauth/v2/token?refresh_token={0}&client_id={1}&client_secret={2}&grant_type=refresh_token", m_RefreshToken, Creds.ClientID, Creds.ClientSecret);
+			return Hosts.Accounts + string.Format("/oauth/v2/token?refresh_token={0}&client_id={1}&client_secret={2}&grant_type=refresh_token", m_RefreshToken, Creds.ClientID, Creds.ClientSecret);
 			}
 
 		internal void LogResponse(string fileName, string responseText)
@@ -339,7 +347,7 @@ namespace DaltaLio.DL.Zoho.Engine.API
 		//-access URL
 		private static string GetModulesUrl()
 			{
-			return string.Format("https://www.zohoapis.com/crm/v2/settings/modules");
+			return Hosts.Api + "/crm/v2/settings/modules";
 			}
 
 		//-get all modules
@@ -491,7 +499,7 @@ namespace DaltaLio.DL.Zoho.Engine.API
 		//-access URL
 		private static string GetFieldsUrl(string apiModule)
 			{
-			return "https://www.zohoapis.com/crm/v2/settings/fields?module=" + apiModule;
+			return Hosts.Api + "/crm/v2/settings/fields?module=" + apiModule;
 			}
 
 		//-call for fields of module

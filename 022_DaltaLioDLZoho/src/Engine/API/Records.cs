@@ -25,7 +25,7 @@ namespace DaltaLio.DL.Zoho.Engine.API
 		//-access URL
 		private static string RecordsUrl(string apiModule)
 			{
-			return string.Format("https://www.zohoapis.com/crm/v2/{0}", apiModule);
+			return Hosts.Api + string.Format("/crm/v2/{0}", apiModule);
 			}
 		private static string GetRecordsUrl(string apiModule, int pageNo, int pageSize, List<string> fields = null)
 			{

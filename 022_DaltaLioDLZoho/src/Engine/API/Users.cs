@@ -14,7 +14,7 @@ namespace DaltaLio.DL.Zoho.Engine.API
       #region Private Methods
       private static string GetUsersUrl()
       {
-         return string.Format(@"https://www.zohoapis.com/crm/v2/users?type=AllUsers");
+         return Hosts.Api + "/crm/v2/users?type=AllUsers";
       }
       #endregion
       #region Internal Methods
