@@ -2,6 +2,9 @@ using DaltaLio.DL.DataAccess;
 using DaltaLio.DL.DataConnectUI;
 using DaltaLio.DL.Zoho.DataAccess;
 using DaltaLio.DL.Zoho.DataConnectUI;
+using System.Runtime.CompilerServices;
+
+[assembly: InternalsVisibleTo("DaltaLio.Tests")]
 
 namespace DaltaLio.DL.Zoho
 {

@@ -30,8 +30,14 @@ namespace DaltaLio.DL.Zoho.Engine.API
 	//-base addresses: the program's .config may point them elsewhere (ZohoAccountsUrl, ZohoApiUrl)
 	internal static class Hosts
 		{
-		internal static string Accounts { get { return ConfigurationManager.AppSettings["ZohoAccountsUrl"] ?? "https://accounts.zoho.com"; } }
-		internal static string Api { get { return ConfigurationManager.AppSettings["ZohoApiUrl"] ?? "https://www.zohoapis.com"; } }
+		internal static string Accounts { get { return Setting("ZohoAccountsUrl") ?? "https://accounts.zoho.com"; } }
+		internal static string Api { get { return Setting("ZohoApiUrl") ?? "https://www.zohoapis.com"; } }
+
+		//-read from the .config file itself: under Mono, ConfigurationManager.AppSettings of a second application domain (a test runner's) turns empty once System.Web's HttpUtility has run
+		private static string Setting(string key)
+			{
+			return ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None).AppSettings.Settings[key]?.Value;
+			}
 		}
 
 	//-------------------------
