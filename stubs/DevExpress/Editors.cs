@@ -10,8 +10,8 @@ using DevExpress.XtraEditors.Repository;
 
 namespace DevExpress.XtraEditors
 {
-	public enum ImageLocation { Default, MiddleCenter }
-	public enum NavigatorButtonsTextLocation { None, Center }
+	public enum ImageLocation { MiddleCenter }
+	public enum NavigatorButtonsTextLocation { Center }
 	public enum SplitFixedPanel { None, Panel1, Panel2 }
 
 	/// <summary>An editor that puts the settings of its repository item onto the WinForms control.</summary>

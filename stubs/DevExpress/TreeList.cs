@@ -46,7 +46,6 @@ namespace DevExpress.XtraTreeList
 		public TreeListColumn Column { get; }
 		public object CellValue { get; }
 		public string CellText { get { return Convert.ToString(CellValue); } }
-		public bool Handled { get; set; }
 		internal RepositoryItem Editor;
 	}
 
@@ -219,7 +218,7 @@ namespace DevExpress.XtraTreeList
 					var e = new CustomDrawNodeCellEventArgs(g, cell, app, ri.Node, cb.Column, GetCellEditor(ri.Node, cb.Column), ri.Node.GetValue(cb.Column));
 					g.SetClip(cell);
 					CustomDrawNodeCell?.Invoke(this, e);
-					if (!e.Handled) Painter.DefaultPaintHelper.DrawNodeCell(e);
+					Painter.DefaultPaintHelper.DrawNodeCell(e);
 					g.ResetClip();
 				}
 			}

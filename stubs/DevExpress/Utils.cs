@@ -8,9 +8,9 @@ using System.Windows.Forms;
 namespace DevExpress.Utils
 {
 	public enum DefaultBoolean { True, False, Default }
-	public enum HorzAlignment { Default, Near, Center, Far }
-	public enum VertAlignment { Default, Top, Center, Bottom }
-	public enum WordWrap { Default, Wrap, NoWrap }
+	public enum HorzAlignment { Default, Near, Center }
+	public enum VertAlignment { Default, Top, Center }
+	public enum WordWrap { Default, Wrap }
 
 	public class TextOptions
 	{
@@ -57,8 +57,7 @@ namespace DevExpress.Utils
 
 	public class KeyShortcut
 	{
-		public KeyShortcut(Keys key) { Key = key; }
-		public Keys Key { get; }
+		public KeyShortcut(Keys key) { }
 	}
 
 	public class ToolTipControlInfo
@@ -133,7 +132,7 @@ namespace DevExpress.UserSkins
 
 namespace DevExpress.Data
 {
-	public enum ColumnSortOrder { None, Ascending, Descending }
+	public enum ColumnSortOrder { Ascending, Descending }
 }
 
 // Namespaces that the project imports without using a type from them.
