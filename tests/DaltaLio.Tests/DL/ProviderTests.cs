@@ -6,6 +6,7 @@ using DaltaLio.DL;
 using DaltaLio.DL.CSV;
 using DaltaLio.DL.CSV.DataAccess;
 using DaltaLio.DL.DataAccess;
+using DaltaLio.DL.DataConnectUI;
 using DaltaLio.DL.XML;
 using DaltaLio.DL.XML.DataAccess;
 using DaltaLio.Support;
@@ -49,7 +50,7 @@ namespace DaltaLio.Tests.DL
 
         private DAConnection OpenCsv<T>(string file)
         {
-            return Open<T>(i => { var c = (CSVConnectionInfo)i; c.FileName = file; c.FirstRowAsHeader = true; c.Delimiter = ';'; });
+            return Open<T>(i => { var c = (CSVConnectionInfo)i; c.FileName = file; c.FirstRowAsHeader = true; c.Delimiter = ';'; c.EncodingSelection = ""; });
         }
 
         private DAConnection OpenXml<T>(string file)
@@ -132,6 +133,33 @@ namespace DaltaLio.Tests.DL
                 DataTable dt = back.GetTableForData(back.OrderOfTables().Single().TableName);
                 back.ReadTable(dt);
                 Assert.Equal(new[] { "Anna/Oslo", "Ben/Rome" }, Names(dt));
+            }
+        }
+    
+        /// <summary>
+        /// The wizard's provider picker: a saved connection selects its provider, shows the
+        /// provider's connection editor filled from it, and gives the same connection back.
+        /// </summary>
+        [Fact]
+        public void ProviderPicker_InitFromConnection_ShowsEditorAndGivesConnectionBack()
+        {
+            string csv = Path.Combine(m_Folder, "people.csv");
+            File.WriteAllText(csv, "Name;City\nAnna;Oslo\n");
+            DataAccessInfo saved;
+            using (DAConnection conn = OpenCsv<CSVDataAccessProvider>(csv))
+                saved = conn.DataAccessInfo;
+
+            using (SelectProviderConnectionUI picker = new SelectProviderConnectionUI { CurrentProviderType = SelectProviderConnectionUI.ProviderType.IsReader })
+            {
+                picker.Init(saved);
+
+                Assert.IsType<CSVDataAccessProvider>(picker.DAProvider);
+                string error = "";
+                Assert.True(picker.Validate(ref error), error);
+                bool providerChanged, connectionChanged;
+                Assert.False(picker.HasChanged(saved, out providerChanged, out connectionChanged));
+                using (DAConnection conn = picker.GetConnection())
+                    Assert.Equal(csv, ((CSVConnectionInfo)conn.ConnectionInfo).FileName);
             }
         }
     }
