@@ -223,12 +223,12 @@ namespace EVRIVIK.GUI.DevExpressEx.Validation {
 					cont = false;
 				}
 
-				if( errorLine.Severity == IssueSeverity.Issue ) {
+				if( errorLine.Severity == IssueSeverity.Issue || errorLine.Severity == IssueSeverity.Error ) {
 					hasIssues = true;
 				}
 			}
 
-			// Any Issue entry blocks continuing, whatever the canContinue attributes say.
+			// Any Issue or Error entry blocks continuing, whatever the canContinue attributes say.
 			if( hasIssues ) {
 				cont = false;
 			}
