@@ -119,7 +119,7 @@ namespace EVRIVIK.DataAccess
                         ExceptionInstrumentation.Trace(new InstrumentedException("Provider is down.", e)
                         {
                             AdditionalDetails = prov.ConnectionString
-                        }, ExceptionInstrumentation.TraceDetails.Error);
+                        }, ExceptionInstrumentation.TraceDetails.Full);
                     }
                 }
                 // Throws only when every node failed in the same pass. If at least one node was

@@ -529,7 +529,7 @@ and (@extra is null or ExtraTargets = @extra)
 
                     if (reload)
                     {
-                        base.ReloadSignal();
+                        base.ReloadSignal(null);
                     }
 
                     return key;
@@ -540,7 +540,7 @@ and (@extra is null or ExtraTargets = @extra)
 
         internal void BatchAddingComplete()
         {
-            ReloadSignal();  
+            ReloadSignal(null);  
         }
 
         /// <summary>

@@ -43,16 +43,16 @@ namespace EVRIVIK.DataAccess
       if (m_Channel == null)
         return;
 
-      if (!m_Channel.PassLogging(LoggingLevel.Development))
+      if (!m_Channel.PassLogging(LoggingLevel.DebugSQL))
         return;
 
       // Below Action level the command is logged once, with no begin/complete pair and no timer.
-      if (!m_Channel.PassLogging(LoggingLevel.Action))
+      if (!m_Channel.PassLogging(LoggingLevel.DebugUltra))
         wrapCall = false;
 
       m_Method = StackTraceAssistant.GetCallerOutsideOfNamespace(this.GetType(), 0).Signature();
 
-      m_Channel.Write(LoggingLevel.Development, m_LoggingCategory, m_Method + (wrapCall ? " - Begin statement" : ""),
+      m_Channel.Write(LoggingLevel.DebugSQL, m_LoggingCategory, m_Method + (wrapCall ? " - Begin statement" : ""),
         delegate(LoggingChannel.Buffer buffer)
         {
           buffer.SetEncrypted(false);
@@ -81,7 +81,7 @@ namespace EVRIVIK.DataAccess
 
       if (m_Method.IsNotEmpty())
       {
-        m_Channel.Write(LoggingLevel.Development, m_LoggingCategory,
+        m_Channel.Write(LoggingLevel.DebugSQL, m_LoggingCategory,
           m_Method + " - Statement completed",
           String.Format("Execution time: {0}", m_ET.Time.AssistedObjectValue().DisplayedAsFloatingTime));
 

@@ -1,6 +1,6 @@
 using System;
 
-using EVRIVIK.Reflection.EnumElement;
+using EVRIVIK.Reflection;
 using EVRIVIK.Common;
 
 namespace EVRIVIK.DataAccess

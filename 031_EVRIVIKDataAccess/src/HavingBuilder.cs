@@ -1,4 +1,4 @@
-using EVRIVIK.Reflection.EnumElement;
+using static EVRIVIK.Reflection.EnumElement;
 using EVRIVIK.Common;
 
 namespace EVRIVIK.DataAccess

@@ -4,9 +4,6 @@ namespace EVRIVIK.DataAccess {
     using System.Data.SqlClient;
 
     using EVRIVIK.Common;
-	using EVRIVIK.Common.Exceptions;
-	using EVRIVIK.Common.Reporting;
-	using EVRIVIK.Common.Validation;
     using EVRIVIK.Reflection;
 
     public class IDServer {

@@ -61,6 +61,15 @@ namespace EVRIVIK.DataAccess
             return parameters.Add(param);
         }
 
+        /// <summary>
+        /// True when the text can be used as an XML element name as it stands.
+        /// </summary>
+        internal static bool VerifyXmlName(this string name)
+        {
+            try { XmlConvert.VerifyName(name); return true; }
+            catch { return false; }
+        }
+
         #endregion
         #region List<int>
 

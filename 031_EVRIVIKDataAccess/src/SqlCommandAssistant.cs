@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using EVRIVIK.Instrumentation;
 using EVRIVIK.Common;
 
-using Log = EVRIVIK.Instrumentation.Logger;
 
 namespace EVRIVIK.DataAccess
 {

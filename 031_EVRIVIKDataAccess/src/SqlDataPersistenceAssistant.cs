@@ -11,12 +11,10 @@ using EVRIVIK.Reflection;
 using EVRIVIK.Common;
 using EVRIVIK.Logging;
 using EVRIVIK.Instrumentation;
-using EVRIVIK.Runtime;
 using EVRIVIK.Configuration;
 using EVRIVIK.Security.Crypt;
 
 using LogDev = EVRIVIK.Logging.LoggingChannel.Globals;
-using SecDev = EVRIVIK.Runtime.SecurityKey.Globals;
 using EnumExceptionDetails = EVRIVIK.Instrumentation.ExceptionInstrumentation.TraceDetails;
 using SQLClient = System.Data.SqlClient;
 
@@ -69,7 +67,7 @@ namespace EVRIVIK.DataAccess
         /// <summary>
         /// Unmapped CLR types fall back to Variant instead of throwing.
         /// </summary>
-        public static SqlDbType SystemType2DbType(Type type) { try { return s_mapSystem2Sql[type]; } catch { return SqlDbType.Variant; } }
+        public static SqlDbType SystemType2DbType(this Type type) { try { return s_mapSystem2Sql[type]; } catch { return SqlDbType.Variant; } }
         public static SqlDbType DbTypeText2DbType(string sqlTypeName) { return EnumElement.ToEnum<SqlDbType>(sqlTypeName, true); }
         public static Type DbType2SystemType(SqlDbType sqlType) { try { return s_mapSql2System[sqlType]; } catch { return typeof(object); } }
         public static Type DbType2SystemType(string sqlTypeName)
@@ -1106,7 +1104,7 @@ $",
                     // rows keep their pending state.
                     if (AllowEmptyUpdate)
                     {
-                        ExceptionInstrumentation.Trace(LogDev.Trace, dbcex, "No rows updated", EnumExceptionDetails.IgnoreWithTrace);
+                        ExceptionInstrumentation.Trace(LogDev.Trace, dbcex, "No rows updated", EnumExceptionDetails.Shallow);
                     }
                     else
                     { throw; }
@@ -1213,7 +1211,7 @@ $",
         private static String ParameterName(String columnName, String prefix = "", String suffix = "", String name = "", String fullName = "", Dictionary<string, string> dictNameResolver = null)
         { return columnName.ParameterName(prefix, suffix, name, fullName, dictNameResolver); }
 
-        public static void BuildAdapterCommands(SQLClient.SqlDataAdapter da, DataTable dt, TableReference tbref, AssistantOptions options, DataTable dtDBSchema = null)
+        public static void BuildAdapterCommands(SQLClient.SqlDataAdapter da, DataTable dt, TableReference tbref, AssistantOptions options = null, DataTable dtDBSchema = null)
         {
             if (tbref == null) tbref = new TableReference(dt);
             if (options == null) options = new AssistantOptions();

@@ -1,10 +1,8 @@
 using System;
 using EVRIVIK.Instrumentation;
 using EVRIVIK.Common;
-using EVRIVIK.Instrumentation.ExceptionInstrumentation;
-using EVRIVIK.Enums;
+using static EVRIVIK.Instrumentation.ExceptionInstrumentation;
 using System.Data.SqlClient;
-using Log = EVRIVIK.Instrumentation.Logger;
 
 namespace EVRIVIK.DataAccess
 {

@@ -68,12 +68,12 @@ namespace EVRIVIK.DataAccess
 
     public static class SqlParameterCollectionExtenders
     {
-        internal static string ParameterName(DataColumn col, string prefix = "", string suffix = "", string name = "", string fullName = "", Dictionary<string, string> dictNameResolver = null)
+        internal static string ParameterName(this DataColumn col, string prefix = "", string suffix = "", string name = "", string fullName = "", Dictionary<string, string> dictNameResolver = null)
         {
             return ParameterName(col.ColumnName, prefix, suffix, name, fullName, dictNameResolver);
         }
 
-        internal static string ParameterName(string columnName, string prefix = "", string suffix = "", string name = "", string fullName = "", Dictionary<string, string> dictNameResolver = null)
+        internal static string ParameterName(this string columnName, string prefix = "", string suffix = "", string name = "", string fullName = "", Dictionary<string, string> dictNameResolver = null)
         {
             var sName = fullName;
             if (StringExtenders.IsNullOrEmpty(sName))
@@ -158,7 +158,7 @@ namespace EVRIVIK.DataAccess
         /// Null always becomes DBNull. An empty string becomes DBNull only when blankAsNull is
         /// true; otherwise it is sent as an empty string.
         /// </summary>
-        public static SqlParameter AddWithVarCharValue(this SqlParameterCollection parameters, string paramName, string value, bool blankAsNull)
+        public static SqlParameter AddWithVarCharValue(this SqlParameterCollection parameters, string paramName, string value, bool blankAsNull = false)
         {
             SqlParameter item = parameters.Add(paramName.FixSqlParamName(), SqlDbType.VarChar);
             if (value == null)
@@ -189,7 +189,7 @@ namespace EVRIVIK.DataAccess
             return parameters.AddWithStringValue(paramName, value, true);
         }
 
-        public static SqlParameter AddWithStringValue(this SqlParameterCollection parameters, string paramName, string value, bool blankAsNull)
+        public static SqlParameter AddWithStringValue(this SqlParameterCollection parameters, string paramName, string value, bool blankAsNull = false)
         {
             return parameters.AddWithStringValue(paramName, new SqlParameterAssistant.StringParam() { Value = value, BlankAsNull = blankAsNull });
         }

@@ -3,6 +3,8 @@ using System.Linq;
 using System.Threading;
 using EVRIVIK.Common;
 
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("EVRIVIK.DataAccess")]
+
 namespace EVRIVIK.Instrumentation
 	{
 	/// <summary>

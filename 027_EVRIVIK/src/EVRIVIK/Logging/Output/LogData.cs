@@ -38,6 +38,7 @@ namespace EVRIVIK.Logging.Output
                     Columns.Add(name, typeof(bool)).DefaultValue = false;
             }
 
+            public int Count { get { return Rows.Count; } }
             public LogEntryRow this[int index] { get { return (LogEntryRow)Rows[index]; } }
             public LogEntryRow NewLogEntryRow() { return (LogEntryRow)NewRow(); }
             public void AddLogEntryRow(LogEntryRow row) { Rows.Add(row); }
