@@ -85,6 +85,11 @@ namespace EVRIVIK.DataAccess
 			Type tpCS = objConnectionToken.GetType();
 			Type[] args = new Type[] { tpCS };
 
+			// Mono has no OLE DB: a connection made there, even one whose constructor throws, is
+			// finalised later and its finaliser ends the process, so none is made.
+			if ((tpConnection == typeof(System.Data.OleDb.OleDbConnection)) && (Type.GetType("Mono.Runtime") != null))
+				throw new NotSupportedException("OLE DB is not available on this runtime.");
+
 			ConstructorInfo ci = tpConnection.GetConstructor(args);
 			if (ci == null)
 				return null;

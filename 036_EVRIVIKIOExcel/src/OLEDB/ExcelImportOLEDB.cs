@@ -1,7 +1,6 @@
 using System;
 using System.Data;
 using EVRIVIK.DataAccess;
-using EVRIVIK.Internal;
 using System.Data.OleDb;
 using EVRIVIK.Common;
 using EVRIVIK.Instrumentation;
