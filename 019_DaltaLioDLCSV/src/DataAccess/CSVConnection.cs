@@ -3,7 +3,6 @@ using System.Text;
 using System.Data;
 
 using EVRIVIK.IO;
-using EVRIVIK.IO.Structured;
 using EVRIVIK.Net.Internet;
 
 using DaltaLio.DL.DataAccess;
@@ -29,8 +28,8 @@ namespace DaltaLio.DL.CSV.DataAccess
                 return Provider.ProviderCapabilities.IsReader;
             }
 
-            // Paths that might be UNC or that cannot be classified are refused outright.
-            if (csvFile.Protocol == NetFile.AccessProtocol.PossibleUNC || csvFile.Protocol == NetFile.AccessProtocol.Unknown)
+            // Paths that cannot be classified are refused outright.
+            if (csvFile.Protocol == NetFile.AccessProtocol.Undefined)
             {
                 return false;
             }
