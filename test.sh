@@ -5,6 +5,7 @@ cd "$(dirname "$0")"
 dotnet build DaltaLio.sln -nologo -v q -clp:ErrorsOnly
 runner="$HOME/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
 export MONO_IOMAP=all
+rm -f bin/TestResults.xml
 status=0
 xvfb-run -a mono "$runner" bin/DaltaLio.Tests.dll -noshadow -parallel none -xml bin/TestResults.xml "$@" || status=$?
 python3 - <<'PY'
