@@ -1,4 +1,4 @@
-using DaltaLio.DL.DataAccessProvider;
+using static DaltaLio.DL.DataAccessProvider;
 using DaltaLio.Support;
 
 using EVRIVIK.Common;

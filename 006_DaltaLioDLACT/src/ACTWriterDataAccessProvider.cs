@@ -1,7 +1,7 @@
 using System;
 using EVRIVIK.Common;
 using DaltaLio.Support;
-using DaltaLio.DL.DataAccessProvider;
+using static DaltaLio.DL.DataAccessProvider;
 
 namespace DaltaLio.DL.ACT
 {

@@ -294,8 +294,8 @@ namespace DaltaLio.DL.ACT.DataAccess
 
       AppendGUIDColumn(dt);
 
-      DASchema.AccessColumnProperties(dt.Columns["DETAILS"]).Usage = DASchema.ColumnBusinessUsage.Comments;
-      DASchema.AccessColumnProperties(dt.Columns["ATTACHMENT_FILENAME"]).Usage = DASchema.ColumnBusinessUsage.AttachmentToPackage;
+      DASchema.AccessColumnProperties(dt.Columns["DETAILS"]).Usage = DASchema.ColumnBusinessUsage.Memo;
+      DASchema.AccessColumnProperties(dt.Columns["ATTACHMENT_FILENAME"]).Usage = DASchema.ColumnBusinessUsage.Path;
       DASchema.AccessColumnProperties(dt.Columns["REGARDING"]).FieldSize = 255;
       DASchema.AccessColumnProperties(dt.Columns["HISTORY_TYPE"]).DefaultPossibleValueMatch = defaultHistoryType;
 
@@ -408,8 +408,8 @@ namespace DaltaLio.DL.ACT.DataAccess
       BuildManualTable(dt, activities);
       AppendGUIDColumn(dt);
 
-      DASchema.AccessColumnProperties(dt.Columns["DETAILS"]).Usage = DASchema.ColumnBusinessUsage.Comments;
-      DASchema.AccessColumnProperties(dt.Columns["ATTACHMENT_FILENAME"]).Usage = DASchema.ColumnBusinessUsage.AttachmentToPackage;
+      DASchema.AccessColumnProperties(dt.Columns["DETAILS"]).Usage = DASchema.ColumnBusinessUsage.Memo;
+      DASchema.AccessColumnProperties(dt.Columns["ATTACHMENT_FILENAME"]).Usage = DASchema.ColumnBusinessUsage.Path;
       DASchema.AccessColumnProperties(dt.Columns["REGARDING"]).FieldSize = 255;
       DASchema.AccessColumnProperties(dt.Columns["ACTIVITY_TYPE"]).DefaultPossibleValueMatch = defaultActivityType;
 
@@ -462,8 +462,8 @@ namespace DaltaLio.DL.ACT.DataAccess
       BuildManualTable(dt, notes);
       AppendGUIDColumn(dt);
 
-      DASchema.AccessColumnProperties(dt.Columns["NOTE_TEXT"]).Usage = DASchema.ColumnBusinessUsage.Comments;
-      DASchema.AccessColumnProperties(dt.Columns["ATTACHMENT_FILENAME"]).Usage = DASchema.ColumnBusinessUsage.AttachmentToPackage;
+      DASchema.AccessColumnProperties(dt.Columns["NOTE_TEXT"]).Usage = DASchema.ColumnBusinessUsage.Memo;
+      DASchema.AccessColumnProperties(dt.Columns["ATTACHMENT_FILENAME"]).Usage = DASchema.ColumnBusinessUsage.Path;
 
       DASchema.ColumnProperties cpCreationDate = DASchema.AccessColumnProperties(dt.Columns["CREATEDATE"]);
       DASchema.ColumnProperties cpLastUpdate = DASchema.AccessColumnProperties(dt.Columns["EDITDATE"]);

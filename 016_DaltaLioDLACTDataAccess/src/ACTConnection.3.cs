@@ -62,21 +62,21 @@ namespace DaltaLio.DL.ACT.DataAccess
 			// Usage tags let the merge tool treat these columns as phone, email, web or address
 			// fields.
 			DASchema.AccessColumnProperties(dtSecContacts.Columns["BUSINESS_PHONE"])
-				.Usage = DASchema.ColumnBusinessUsage.PhoneNumber;
+				.Usage = DASchema.ColumnBusinessUsage.Phone;
 			DASchema.AccessColumnProperties(dtSecContacts.Columns["MOBILE_PHONE"])
-				.Usage = DASchema.ColumnBusinessUsage.PhoneNumber;
+				.Usage = DASchema.ColumnBusinessUsage.Phone;
 			DASchema.AccessColumnProperties(dtSecContacts.Columns["FAX_PHONE"])
-				.Usage = DASchema.ColumnBusinessUsage.PhoneNumber;
+				.Usage = DASchema.ColumnBusinessUsage.Phone;
 			DASchema.AccessColumnProperties(dtSecContacts.Columns["BUSINESS_EMAIL"])
 				.Usage = DASchema.ColumnBusinessUsage.Email;
 			DASchema.AccessColumnProperties(dtSecContacts.Columns["CONTACTWEBADDRESS"])
 				.Usage = DASchema.ColumnBusinessUsage.URL;
 			DASchema.AccessColumnProperties(dtSecContacts.Columns["BUSINESS_LINE1"])
-				.Usage = DASchema.ColumnBusinessUsage.StreetAddress;
+				.Usage = DASchema.ColumnBusinessUsage.Address;
 			DASchema.AccessColumnProperties(dtSecContacts.Columns["BUSINESS_LINE2"])
-				.Usage = DASchema.ColumnBusinessUsage.StreetAddress;
+				.Usage = DASchema.ColumnBusinessUsage.Address;
 			DASchema.AccessColumnProperties(dtSecContacts.Columns["BUSINESS_LINE3"])
-				.Usage = DASchema.ColumnBusinessUsage.StreetAddress;
+				.Usage = DASchema.ColumnBusinessUsage.Address;
 
 			var lstPicklist = GetPickListValues("Contact ID/Status");
 			// Possible values are only set when the pick list has entries, so an empty list leaves
@@ -287,15 +287,15 @@ namespace DaltaLio.DL.ACT.DataAccess
 				case (FieldDataType)16:
 					return DASchema.ColumnBusinessUsage.Email;
 				case (FieldDataType)5:
-					return DASchema.ColumnBusinessUsage.TextBox;
+					return DASchema.ColumnBusinessUsage.Memo;
 				case (FieldDataType)17:
-					return DASchema.ColumnBusinessUsage.PhoneNumber;
+					return DASchema.ColumnBusinessUsage.Phone;
 				case (FieldDataType)14:
 					return DASchema.ColumnBusinessUsage.Image;
 				case (FieldDataType)6:
 					return DASchema.ColumnBusinessUsage.URL;
 				default:
-					return DASchema.ColumnBusinessUsage.Unknown;
+					return DASchema.ColumnBusinessUsage.General;
 			}
 		}
 		private ContactList ReadingFilter()
@@ -348,7 +348,7 @@ namespace DaltaLio.DL.ACT.DataAccess
 			// 200 and so on. The check also fires when the row count is zero.
 			if ((dt.Rows.Count % SDKBUFFER) == 0)
 			{
-				Instrumentation.Trace.Write(LoggingLevel.Status4, "Reading", string.Format("{0} - {1}", 
+				Instrumentation.Trace.Write(LoggingLevel.InformationLevel3, "Reading", string.Format("{0} - {1}", 
 					dt.TableName, dt.Rows.Count));
 				Application.DoEvents();
 				Thread.Sleep(SDKBUFFER);

@@ -5,9 +5,7 @@ using System.Windows.Forms;
 
 using DaltaLio.DL;
 using DaltaLio.DL.DataAccess;
-using DaltaLio.DL.DataAccess.DAMappings;
-using DaltaLio.DL.DataAccess.DAValidation;
-using DaltaLio.DL.DataAccess.UserInterface.Forms.SupportForms;
+using static DaltaLio.DL.DataAccess.DAValidation;
 using DaltaLio.Support;
 using Act.Framework.ComponentModel;
 using Act.Framework.Companies;
@@ -22,8 +20,6 @@ using Act.Framework.Users;
 using EVRIVIK;
 using EVRIVIK.Common;
 using EVRIVIK.DataAccess;
-using EVRIVIK.Exceptions;
-using EVRIVIK.General;
 using EVRIVIK.Logging;
 using Act.Framework.Support;
 using Act.Framework.Activities;
@@ -170,7 +166,7 @@ namespace DaltaLio.DL.ACT.DataAccess
 
             // Only new contacts with every name part blank are checked; updates may leave names
             // blank.
-            if (action == DaltaLio.DL.DataAccess.DAValidation.Action.Create &&
+            if (action == DaltaLio.DL.DataAccess.DAValidation.Action.Add &&
                 vaFullName.IsBlank && vaFirstName.IsBlank && vaLastName.IsBlank && vaMiddleName.IsBlank)
             {
                 // When only FULLNAME is mapped, a blank new contact gets "." as its full name and
@@ -217,7 +213,7 @@ namespace DaltaLio.DL.ACT.DataAccess
             ValueAssistant valStage = rowValidation[StageColumn].Value;
             OpportunityProcess process = null;
 
-            if (action == DaltaLio.DL.DataAccess.DAValidation.Action.Create)
+            if (action == DaltaLio.DL.DataAccess.DAValidation.Action.Add)
             {
                 if (valProcess.IsBlank)
                 {
@@ -294,7 +290,7 @@ namespace DaltaLio.DL.ACT.DataAccess
         private bool ValidateOppProductsRow(DataTable dt, IRow rowValidation, DaltaLio.DL.DataAccess.DAValidation.Action action)
         {
             bool bResult = true;
-            if (action == DaltaLio.DL.DataAccess.DAValidation.Action.Create)
+            if (action == DaltaLio.DL.DataAccess.DAValidation.Action.Add)
             {
                 ValueAssistant vaOppGUID = rowValidation[LinkColumnOpportunity_GUID].Value;
                 ValueAssistant vaOppName = rowValidation[LinkColumnOpportunity_Name].Value;
@@ -338,7 +334,7 @@ namespace DaltaLio.DL.ACT.DataAccess
             ValueAssistant vaOppName = rowValidation[LinkColumnOpportunity_Name].Value;
             ValueAssistant vaOppOMID = dt.Columns.Contains(LinkColumnOpportunity_OMID) ? rowValidation[LinkColumnOpportunity_OMID].Value : new NullValue();
             ValueAssistant vaGroupName = rowValidation[LinkColumnGroup_Name].Value;
-            if (action == DaltaLio.DL.DataAccess.DAValidation.Action.Create)
+            if (action == DaltaLio.DL.DataAccess.DAValidation.Action.Add)
             {
                 // A new custom table row passes when any one link to a contact, company,
                 // opportunity or group is set.
@@ -383,7 +379,7 @@ namespace DaltaLio.DL.ACT.DataAccess
                     string szOldNew = string.Format("START_TIME: {0:MM/dd/yyyy HH:mm:ss}; END_TIME: {1:MM/dd/yyyy HH:mm:ss}", dtStart, dtEnd);
                     // An end before the start is an error on create, or when the end date came
                     // from the source; otherwise the existing end date is cleared with a warning.
-                    if (action == DaltaLio.DL.DataAccess.DAValidation.Action.Create || cEnd.IsComingFromSource)
+                    if (action == DaltaLio.DL.DataAccess.DAValidation.Action.Add || cEnd.IsComingFromSource)
                     {
                         rowValidation.ReportIssue("END_TIME", ValidationIssueSeverity.Error, "End date is less than start date.", szOldNew);
                         bResult = false;
@@ -454,7 +450,7 @@ namespace DaltaLio.DL.ACT.DataAccess
             // loop; with a buffer of 100, rows 100, 200 and 300 report.
             if (iR % SDKBUFFER == 0)
             {
-                DaltaLio.Support.Instrumentation.Trace.Write(LoggingLevel.Verbose, "Writing", string.Format("{0} - {1}", dt.TableName, iR), "");
+                DaltaLio.Support.Instrumentation.Trace.Write(LoggingLevel.Debug, "Writing", string.Format("{0} - {1}", dt.TableName, iR), "");
                 try
                 {
                     // An exception from the progress update is taken as the user's cancel request

@@ -12,7 +12,7 @@ using Act.Shared.Collections;
 using DaltaLio.DL.DataAccess;
 using EVRIVIK.Common;
 using EVRIVIK.DataAccess;
-using EVRIVIK.Reflection.EnumElement;
+using static EVRIVIK.Reflection.EnumElement;
 using System;
 using System.Collections;
 using System.Collections.Generic;

@@ -25,11 +25,7 @@ using Act.Framework.Lookups;
 using Act.Shared.Collections;
 
 using DaltaLio.Support;
-using DaltaLio.Support.Core;
-using DaltaLio.DL.ModelObjects;
 using DaltaLio.DL.DataAccess;
-using DaltaLio.DL.DataAccess.Database;
-using DaltaLio.DL.DataAccess.Guarded;
 
 #endregion
 
@@ -156,13 +152,13 @@ namespace DaltaLio.DL.ACT.DataAccess
                         this.ReadCustomTable(dt, columns);
                         break;
                 }
-                Instrumentation.Trace.Write(LoggingLevel.Verbose1, "Reading", String.Format("Completing {0} - {1}", dt.TableName, dt.Rows.Count), "");
+                Instrumentation.Trace.Write(LoggingLevel.DebugDetailedLevel1, "Reading", String.Format("Completing {0} - {1}", dt.TableName, dt.Rows.Count), "");
             }
             catch
             {
                 // The inner catch stops a failing trace write from replacing the exception being
                 // rethrown.
-                try { Instrumentation.Trace.Write(LoggingLevel.Verbose1, "Reading", String.Format("Exception for {0} - {1}", dt.TableName, dt.Rows.Count), ""); } catch { }
+                try { Instrumentation.Trace.Write(LoggingLevel.DebugDetailedLevel1, "Reading", String.Format("Exception for {0} - {1}", dt.TableName, dt.Rows.Count), ""); } catch { }
                 throw;
             }
         }

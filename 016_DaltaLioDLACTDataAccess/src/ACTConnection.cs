@@ -8,7 +8,6 @@ using System.Windows.Forms;
 using System.Runtime.InteropServices;
 
 using EVRIVIK.Common;
-using EVRIVIK.Graphics;
 using EVRIVIK.Reflection;
 using SACS = Act.Shared.Collections;
 

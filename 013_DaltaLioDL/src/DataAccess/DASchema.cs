@@ -176,7 +176,8 @@ namespace DaltaLio.DL.DataAccess
             NotRequired = 0,
             Optional = 1,
             [EnumElement.TagAttribute("The source must be specified")]
-            Required = 2
+            Required = 2,
+            RequiredIfInserting = 3
         }
 
         public enum ColumnBusinessUsage
