@@ -271,7 +271,7 @@ namespace DaltaLio.DL.ACT.DataAccess
 					{
 						/// load an existing if modified or deleting...
 						///
-						System.Guid id = (Guid)GuidValue.Get((Guid)viewx[constACTEntityIDField]);
+						System.Guid id = (Guid)GuidValue.Get((string)viewx[constACTEntityIDField]);
 						// Element [0] assumes the ID resolves to exactly one opportunity. A
 						// missing record throws, which is caught and logged for that row.
 						o = ACTFM.Opportunities.GetOpportunities(new System.Guid[] { id }, null)[0];
@@ -507,7 +507,7 @@ namespace DaltaLio.DL.ACT.DataAccess
 					{
 						/// load an existing if modified or deleting...
 						///
-						System.Guid id = (Guid)GuidValue.Get((Guid)viewx[constACTEntityIDField]);
+						System.Guid id = (Guid)GuidValue.Get((string)viewx[constACTEntityIDField]);
 						Product p2 = GetProduct(id);
 						// A modified or deleted row whose ID matches no cached product is skipped
 						// quietly without any log entry.
