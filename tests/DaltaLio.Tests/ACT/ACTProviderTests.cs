@@ -2,6 +2,7 @@ using System;
 using System.Data;
 using System.IO;
 using System.Linq;
+using DaltaLio.DL;
 using DaltaLio.DL.ACT;
 using DaltaLio.DL.ACT.DataAccess;
 using DaltaLio.DL.DataAccess;
@@ -33,7 +34,7 @@ namespace DaltaLio.Tests.ACT
             return path;
         }
 
-        internal static DAConnection Connect(DL.DataAccessProvider provider, string database)
+        internal static DAConnection Connect(DataAccessProvider provider, string database)
         {
             ActConnectionInfo info = (ActConnectionInfo)provider.GetConnectionInfo();
             info.Database = database;
