@@ -107,6 +107,7 @@ namespace EVRIVIK.GUI.DevExpressEx.Validation {
 			public Image SeverityImage {
 				get {
 					switch( Severity ) {
+					case IssueSeverity.Error:
 					case IssueSeverity.Issue:
 						return Image.FromStream( ResourceStream.ReadResourceStream( this, "error.png" ) );
 					case IssueSeverity.Warning:
@@ -222,12 +223,12 @@ namespace EVRIVIK.GUI.DevExpressEx.Validation {
 					cont = false;
 				}
 
-				if( errorLine.Severity == IssueSeverity.Issue ) {
+				if( errorLine.Severity == IssueSeverity.Issue || errorLine.Severity == IssueSeverity.Error ) {
 					hasIssues = true;
 				}
 			}
 
-			// Any Issue entry blocks continuing, whatever the canContinue attributes say.
+			// Any Issue or Error entry blocks continuing, whatever the canContinue attributes say.
 			if( hasIssues ) {
 				cont = false;
 			}
