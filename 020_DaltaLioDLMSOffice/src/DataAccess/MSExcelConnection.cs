@@ -155,7 +155,7 @@ namespace DaltaLio.DL.MSOffice.DataAccess
 
                 for (int j = 0; j < oleColumns.Rows.Count; j++)
                 {
-                    Type dbType = OleDbDataPersistenceAssistant.DbType2SystemType((OleDbType)int.Parse(oleColumns.Rows[j].ItemArray[9].ToString()));
+                    Type dbType = OleDbDataPersistenceAssistant.DbType2SystemType((OleDbType)int.Parse(oleColumns.Rows[j].ItemArray[11].ToString()));
 
                     // Column order follows the order of the schema rows, and index 3 of a Columns
                     // schema row is COLUMN_NAME.
