@@ -81,7 +81,7 @@ namespace DaltaLio.DL.ActWebAPI.API
                 url = QueryStringServices.MergeQueryString(url, "$filter=" + HttpUtility.UrlEncode(strFilter), false);
             var objStr = "";
             if (objIn != null)
-                objStr = JSON.Serialize(objIn, null);
+                objStr = JSON.Serialize(objIn);
             using (var req = conn.m_Conn.CreateRequest(url, method))
             {
                 if (objStr.IsNotEmpty())

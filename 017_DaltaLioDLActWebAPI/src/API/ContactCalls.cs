@@ -34,7 +34,7 @@ namespace DaltaLio.DL.ActWebAPI.API
       var customFieldsMetadata = conn.MakeCall<List<Classes.Metadata>>(
         "metadata/fields",
         "GET", null,
-        queryString: "recordType=Contact");
+        strQS: "recordType=Contact");
       // Only metadata named under the customFields/ prefix describes the CustomFields dictionary;
       // the other fields come from the Contact properties.
       customFieldsMetadata = customFieldsMetadata.Where(md => md.Name.StartsWith("customFields/")).ToList();

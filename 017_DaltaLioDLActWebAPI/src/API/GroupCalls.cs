@@ -25,7 +25,7 @@ namespace DaltaLio.DL.ActWebAPI.API
     public void AddContacts(Connection conn, string groupId, List<string> contacts)
     {
       // The group is read first because its current contacts are needed to merge with the new ids.
-      Group group = this.Get(conn, (object)groupId) as Group;
+      Group group = this.Get(conn, groupId) as Group;
       this.AddContacts(conn, group, contacts);
     }
 

@@ -5,7 +5,7 @@ using System.Data;
 using EVRIVIK.Common;
 using EVRIVIK.DataAccess;
 using EVRIVIK.Logging;
-using LogLevel = EVRIVIK.Logging.Logger.LogLevel;
+using LogLevel = EVRIVIK.Logging.LoggingLevel;
 using DaltaLio.DL.DataAccess;
 using System.Windows.Forms;
 using DaltaLio.DL.ActWebAPI.API;
