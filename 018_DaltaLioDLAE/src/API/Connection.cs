@@ -21,7 +21,7 @@ namespace DaltaLio.DL.AE.API
     {
         private EVRIVIK.Net.Internet.HttpPost.Connection m_Conn = null;
 
-        internal const string BaseURL = @"https://mycloud.act.com/act/api/";
+        internal static readonly string BaseURL = System.Configuration.ConfigurationManager.AppSettings["DaltaLio.DL.AE.BaseURL"] ?? @"https://mycloud.act.com/act/api/";
 
         public Connection(string APIKey, string DevKey)
         {

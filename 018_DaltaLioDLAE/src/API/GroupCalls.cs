@@ -4,9 +4,6 @@ using System.Linq;
 using DaltaLio.DL.AE.API.Classes;
 using DaltaLio.DL;
 using DaltaLio.Support;
-using EVRIVIKMerge.Common;
-using EVRIVIKMerge.Common.Extensions;
-using EVRIVIKMerge.Common.Net;
 using System.Data;
 
 namespace DaltaLio.DL.AE.API

@@ -1,7 +1,5 @@
 using DaltaLio.DL.AE.API;
-using DaltaLio.DL.CompuBaseSQLTableAdapters;
 using Newtonsoft.Json;
-using EVRIVIKMerge.Common;
 using EVRIVIK.Common;
 using System;
 using System.Collections.Generic;
