@@ -1,0 +1,166 @@
+using System;
+using System.Data;
+using System.IO;
+using System.Linq;
+using DaltaLio.DL;
+using DaltaLio.DL.ActWebAPI;
+using DaltaLio.DL.ActWebAPI.DataAccess;
+using DaltaLio.DL.AE;
+using DaltaLio.DL.AE.DataAccess;
+using DaltaLio.DL.CSV;
+using DaltaLio.DL.CSV.DataAccess;
+using DaltaLio.DL.DataAccess;
+using DaltaLio.Support;
+using Xunit;
+
+namespace DaltaLio.Tests.Web
+{
+    /// <summary>
+    /// The Act! Web API (017) and AE (018) providers against the stand-in CrmServer: rows read from
+    /// CSV are written through each writer's connection and read back through its reader.
+    /// </summary>
+    public class WebProviderTests : IClassFixture<CrmServerFixture>, IDisposable
+    {
+        private readonly CrmServerFixture m_Server;
+        private readonly string m_Folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
+        // One store per test: the server keeps a store per Act! database and per AE API key.
+        private readonly string m_Store = Guid.NewGuid().ToString("N");
+
+        public WebProviderTests(CrmServerFixture server)
+        {
+            m_Server = server;
+            License.Current = new LicenseInfo { LicenseProductID = "ACT", Mode = LicenseMode.Pro, SubscriptionMode = true };
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(m_Folder, true);
+        }
+
+        private DataTable ReadCsv(string text)
+        {
+            string file = Path.Combine(m_Folder, Guid.NewGuid().ToString("N") + ".csv");
+            File.WriteAllText(file, text);
+            var provider = new CSVDataAccessProvider();
+            var info = (CSVConnectionInfo)provider.GetConnectionInfo();
+            info.FileName = file;
+            info.FirstRowAsHeader = true;
+            info.Delimiter = ';';
+            using (DAConnection conn = provider.GetConnection(info.ConnectionString))
+            {
+                Assert.True(conn.Open());
+                DataTable dt = conn.GetTableForData(conn.OrderOfTables().Single().TableName);
+                conn.ReadTable(dt);
+                return dt;
+            }
+        }
+
+        private DAConnection OpenAW(DataAccessProvider provider)
+        {
+            var info = (AWConnectionInfo)provider.GetConnectionInfo();
+            info.URL = m_Server.Url;
+            info.Database = m_Store;
+            info.User = "anna";
+            info.Password = "secret";
+            DAConnection conn = provider.GetConnection(info.ConnectionString);
+            Assert.True(conn.Open());
+            return conn;
+        }
+
+        private DAConnection OpenAE(DataAccessProvider provider)
+        {
+            var info = (AEConnectionInfo)provider.GetConnectionInfo();
+            info.APIKey = m_Store;
+            DAConnection conn = provider.GetConnection(info.ConnectionString);
+            Assert.True(conn.Open());
+            return conn;
+        }
+
+        /// <summary>Adds the rows to the named table by column name, as mapped, and writes it.</summary>
+        private static void Write(DAConnection conn, string table, DataTable rows)
+        {
+            DataTable dt = conn.GetTableForData(table);
+            foreach (DataRow src in rows.Rows)
+            {
+                DataRow dr = dt.NewRow();
+                foreach (DataColumn dc in rows.Columns)
+                    dr[dc.ColumnName] = src[dc];
+                dt.Rows.Add(dr);
+            }
+            conn.WriteTable(dt);
+        }
+
+        private static DataTable Read(DAConnection conn, string table)
+        {
+            DataTable dt = conn.GetTableForData(table);
+            conn.ReadTable(dt);
+            return dt;
+        }
+
+        private static string[] Values(DataTable dt, params string[] columns)
+        {
+            return dt.Rows.Cast<DataRow>().Select(r => string.Join("/", columns.Select(c => r[c].ToString()))).OrderBy(s => s).ToArray();
+        }
+
+        [Fact]
+        public void ActWebAPI_CsvContactsAndHistory_WrittenThenReadBack()
+        {
+            DataTable contacts = ReadCsv("FirstName;LastName;BusinessAddress_City\nAnna;Berg;Oslo\nBen;Holm;Rome\n");
+            using (DAConnection writer = OpenAW(new AWDataWriter()))
+                Write(writer, "Contacts", contacts);
+
+            DataTable read;
+            using (DAConnection reader = OpenAW(new AWDataReader()))
+                read = Read(reader, "Contacts");
+            Assert.Equal(new[] { "Anna/Berg/Oslo", "Ben/Holm/Rome" }, Values(read, "FirstName", "LastName", "BusinessAddress_City"));
+            string annaId = (string)read.Select("FirstName = 'Anna'").Single()["Id"];
+
+            // History links to a contact through REF_ContactId, and reads back with LIST_Contacts.
+            DataTable history = ReadCsv("Regarding;StartTime;HistoryTypeId;REF_ContactId\nCalled;2024-03-01 10:00;1;" + annaId + "\n");
+            using (DAConnection writer = OpenAW(new AWDataWriter()))
+                Write(writer, "History", history);
+            using (DAConnection reader = OpenAW(new AWDataReader()))
+                Assert.Equal(new[] { "Called/" + annaId }, Values(Read(reader, "History"), "Regarding", "LIST_Contacts"));
+        }
+
+        [Fact]
+        public void AE_CsvContactsAndActivities_WrittenThenReadBackOpenAndCompleted()
+        {
+            DataTable contacts = ReadCsv("FirstName;LastName;EmailAddress\nAnna;Berg;anna@example.com\nBen;Holm;ben@example.com\n");
+            using (DAConnection writer = OpenAE(new AEDataWriter()))
+                Write(writer, "Contacts", contacts);
+
+            string benId;
+            using (DAConnection reader = OpenAE(new AEDataReader()))
+            {
+                DataTable read = Read(reader, "Contacts");
+                Assert.Equal(new[] { "Anna/Berg/anna@example.com", "Ben/Holm/ben@example.com" }, Values(read, "FirstName", "LastName", "EmailAddress"));
+                benId = (string)read.Select("FirstName = 'Ben'").Single()["Id"];
+            }
+
+            DataTable activities = ReadCsv("Regarding;StartTime;IsCompleted;REF_ContactId\nMeet;2024-03-01 10:00;false;" + benId + "\nCall;2024-02-01 09:00;true;" + benId + "\n");
+            using (DAConnection writer = OpenAE(new AEDataWriter()))
+                Write(writer, "Activities", activities);
+            using (DAConnection reader = OpenAE(new AEDataReader()))
+            {
+                Assert.Equal(new[] { "Meet/" + benId }, Values(Read(reader, "Open Activities"), "Regarding", "LIST_Contacts"));
+                Assert.Equal(new[] { "Call/" + benId }, Values(Read(reader, "Completed Activities"), "Regarding", "LIST_Contacts"));
+            }
+        }
+
+        // Contacts come 100 to a page; reading goes on while pages are full.
+        [Fact]
+        public void ActWebAPI_ContactsPastOnePage_AllReadBack()
+        {
+            DataTable contacts = new DataTable();
+            contacts.Columns.Add("LastName");
+            for (int i = 0; i < 150; i++)
+                contacts.Rows.Add("N" + i.ToString("000"));
+            using (DAConnection writer = OpenAW(new AWDataWriter()))
+                Write(writer, "Contacts", contacts);
+
+            using (DAConnection reader = OpenAW(new AWDataReader()))
+                Assert.Equal(Values(contacts, "LastName"), Values(Read(reader, "Contacts"), "LastName"));
+        }
+    }
+}
