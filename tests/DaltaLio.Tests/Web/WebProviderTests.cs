@@ -10,14 +10,17 @@ using DaltaLio.DL.AE.DataAccess;
 using DaltaLio.DL.CSV;
 using DaltaLio.DL.CSV.DataAccess;
 using DaltaLio.DL.DataAccess;
+using DaltaLio.Engine.Documents;
+using DaltaLio.Engine.Merge;
+using DaltaLio.Engine.Rules;
 using DaltaLio.Support;
 using Xunit;
 
 namespace DaltaLio.Tests.Web
 {
     /// <summary>
-    /// The Act! Web API (017) and AE (018) providers against the stand-in CrmServer: rows read from
-    /// CSV are written through each writer's connection and read back through its reader.
+    /// The Act! Web API (017) and AE (018) providers against the stand-in CrmServer: unattended runs
+    /// of saved profiles write CSV rows into them, and their readers read the rows back.
     /// </summary>
     public class WebProviderTests : IClassFixture<CrmServerFixture>, IDisposable
     {
@@ -35,24 +38,43 @@ namespace DaltaLio.Tests.Web
         public void Dispose()
         {
             Directory.Delete(m_Folder, true);
+            // The profiles and the runs' logs and reports carry the store's name.
+            foreach (string folder in new[] { "Profiles", "Logs" })
+                foreach (string file in Directory.GetFiles(Folders.GetSupportFolder(folder), "*" + m_Store + "*"))
+                    File.Delete(file);
         }
 
-        private DataTable ReadCsv(string text)
+        /// <summary>
+        /// Saves a profile that moves the CSV's columns into the target's columns of the same names,
+        /// with rows matched on the key column, and runs it unattended, as the launcher does.
+        /// </summary>
+        private void RunUnattended(string csv, DAConnection target, string table, string key)
         {
             string file = Path.Combine(m_Folder, Guid.NewGuid().ToString("N") + ".csv");
-            File.WriteAllText(file, text);
-            var provider = new CSVDataAccessProvider();
-            var info = (CSVConnectionInfo)provider.GetConnectionInfo();
+            File.WriteAllText(file, csv);
+            DataAccessProvider csvProvider = DataProviderFactory.Instance.GetDataProvider(typeof(CSVDataAccessProvider).FullName);
+            var info = (CSVConnectionInfo)csvProvider.GetConnectionInfo();
             info.FileName = file;
             info.FirstRowAsHeader = true;
             info.Delimiter = ';';
-            using (DAConnection conn = provider.GetConnection(info.ConnectionString))
-            {
-                Assert.True(conn.Open());
-                DataTable dt = conn.GetTableForData(conn.OrderOfTables().Single().TableName);
-                conn.ReadTable(dt);
-                return dt;
-            }
+            DAConnection source = csvProvider.GetConnection(info.ConnectionString);
+            Assert.True(source.Open());
+
+            target.ReadSchema(source);
+            Definition definition = new Definition(target, source);
+            TableMapping tm = definition.CreateTableMapping(table);
+            DataTable sourceTable = source.OrderOfTables().Single();
+            tm.AssignSourceTable(sourceTable.TableName);
+            foreach (DataColumn dc in sourceTable.Columns)
+                tm.CreateFieldMappingRule(dc.ColumnName, dc.ColumnName, Transformation.NoTransformation, MergeSource.SourceColumn);
+            // Matched on a mapped column instead of the service's Id.
+            tm.ResetKeys();
+            tm.AddKey(key);
+            definition[table] = tm;
+            string name = "Web " + m_Store + " " + table;
+            ProfileFactory.Instance.SaveProfile(new ProfileDocument(name) { Mappings = new MappingsDocument { Definition = definition } });
+
+            UnattendedExecution.Execute(name, "");
         }
 
         private DAConnection OpenAW(DataAccessProvider provider)
@@ -74,6 +96,12 @@ namespace DaltaLio.Tests.Web
             DAConnection conn = provider.GetConnection(info.ConnectionString);
             Assert.True(conn.Open());
             return conn;
+        }
+
+        /// <summary>The writer as the program finds it, by its name in bin/.</summary>
+        private static DataAccessProvider Writer<T>()
+        {
+            return DataProviderFactory.Instance.GetDataProvider(typeof(T).FullName);
         }
 
         /// <summary>Adds the rows to the named table by column name, as mapped, and writes it.</summary>
@@ -103,11 +131,9 @@ namespace DaltaLio.Tests.Web
         }
 
         [Fact]
-        public void ActWebAPI_CsvContactsAndHistory_WrittenThenReadBack()
+        public void ActWebAPI_UnattendedRunsFromCsv_ContactsAndLinkedHistoryReadBack()
         {
-            DataTable contacts = ReadCsv("FirstName;LastName;BusinessAddress_City\nAnna;Berg;Oslo\nBen;Holm;Rome\n");
-            using (DAConnection writer = OpenAW(new AWDataWriter()))
-                Write(writer, "Contacts", contacts);
+            RunUnattended("FirstName;LastName;BusinessAddress_City\nAnna;Berg;Oslo\nBen;Holm;Rome\n", OpenAW(Writer<AWDataWriter>()), "Contacts", "LastName");
 
             DataTable read;
             using (DAConnection reader = OpenAW(new AWDataReader()))
@@ -116,19 +142,15 @@ namespace DaltaLio.Tests.Web
             string annaId = (string)read.Select("FirstName = 'Anna'").Single()["Id"];
 
             // History links to a contact through REF_ContactId, and reads back with LIST_Contacts.
-            DataTable history = ReadCsv("Regarding;StartTime;HistoryTypeId;REF_ContactId\nCalled;2024-03-01 10:00;1;" + annaId + "\n");
-            using (DAConnection writer = OpenAW(new AWDataWriter()))
-                Write(writer, "History", history);
+            RunUnattended("Regarding;StartTime;HistoryTypeId;REF_ContactId\nCalled;2024-03-01 10:00;1;" + annaId + "\n", OpenAW(Writer<AWDataWriter>()), "History", "Regarding");
             using (DAConnection reader = OpenAW(new AWDataReader()))
                 Assert.Equal(new[] { "Called/" + annaId }, Values(Read(reader, "History"), "Regarding", "LIST_Contacts"));
         }
 
         [Fact]
-        public void AE_CsvContactsAndActivities_WrittenThenReadBackOpenAndCompleted()
+        public void AE_UnattendedRunsFromCsv_ContactsAndOpenAndCompletedActivitiesReadBack()
         {
-            DataTable contacts = ReadCsv("FirstName;LastName;EmailAddress\nAnna;Berg;anna@example.com\nBen;Holm;ben@example.com\n");
-            using (DAConnection writer = OpenAE(new AEDataWriter()))
-                Write(writer, "Contacts", contacts);
+            RunUnattended("FirstName;LastName;EmailAddress\nAnna;Berg;anna@example.com\nBen;Holm;ben@example.com\n", OpenAE(Writer<AEDataWriter>()), "Contacts", "LastName");
 
             string benId;
             using (DAConnection reader = OpenAE(new AEDataReader()))
@@ -138,9 +160,7 @@ namespace DaltaLio.Tests.Web
                 benId = (string)read.Select("FirstName = 'Ben'").Single()["Id"];
             }
 
-            DataTable activities = ReadCsv("Regarding;StartTime;IsCompleted;REF_ContactId\nMeet;2024-03-01 10:00;false;" + benId + "\nCall;2024-02-01 09:00;true;" + benId + "\n");
-            using (DAConnection writer = OpenAE(new AEDataWriter()))
-                Write(writer, "Activities", activities);
+            RunUnattended("Regarding;StartTime;IsCompleted;REF_ContactId\nMeet;2024-03-01 10:00;false;" + benId + "\nCall;2024-02-01 09:00;true;" + benId + "\n", OpenAE(Writer<AEDataWriter>()), "Activities", "Regarding");
             using (DAConnection reader = OpenAE(new AEDataReader()))
             {
                 Assert.Equal(new[] { "Meet/" + benId }, Values(Read(reader, "Open Activities"), "Regarding", "LIST_Contacts"));
