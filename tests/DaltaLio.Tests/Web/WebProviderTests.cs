@@ -10,6 +10,7 @@ using DaltaLio.DL.AE.DataAccess;
 using DaltaLio.DL.CSV;
 using DaltaLio.DL.CSV.DataAccess;
 using DaltaLio.DL.DataAccess;
+using DaltaLio.DL.DataConnectUI;
 using DaltaLio.Engine.Documents;
 using DaltaLio.Engine.Merge;
 using DaltaLio.Engine.Rules;
@@ -181,6 +182,39 @@ namespace DaltaLio.Tests.Web
 
             using (DAConnection reader = OpenAW(new AWDataReader()))
                 Assert.Equal(Values(contacts, "LastName"), Values(Read(reader, "Contacts"), "LastName"));
+        }
+
+        // The wizard shows each provider's connection UI with the saved connection, and takes it back.
+        [Fact]
+        public void ConnectUIs_GiveBackTheConnectionTheyShow_AndReportAMissingField()
+        {
+            DataAccessProvider aw = new AWDataWriter(), ae = new AEDataWriter();
+            var awInfo = (AWConnectionInfo)aw.GetConnectionInfo();
+            awInfo.URL = m_Server.Url;
+            awInfo.Database = "Sales";
+            awInfo.User = "anna";
+            awInfo.Password = "secret";
+            var aeInfo = (AEConnectionInfo)ae.GetConnectionInfo();
+            aeInfo.APIKey = "key";
+            string error = null;
+
+            using (DAConnectionUI ui = aw.GetConnectionUI())
+            {
+                ui.ConnectionString = awInfo.ConnectionString;
+                var back = (AWConnectionInfo)ui.GetConnectionInfo();
+                Assert.Equal(new[] { m_Server.Url, "Sales", "anna", "secret" }, new[] { back.URL, back.Database, back.User, back.Password });
+                ui.Reset();
+                Assert.False(ui.Validate(ref error));
+                Assert.Equal("URL is missing.", error);
+            }
+            using (DAConnectionUI ui = ae.GetConnectionUI())
+            {
+                ui.ConnectionString = aeInfo.ConnectionString;
+                Assert.Equal("key", ((AEConnectionInfo)ui.GetConnectionInfo()).APIKey);
+                ui.Reset();
+                Assert.False(ui.Validate(ref error));
+                Assert.Equal("API Key is missing.", error);
+            }
         }
     }
 }
