@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Runtime.InteropServices;
 
 namespace Evrivik.IO
@@ -24,9 +25,9 @@ namespace Evrivik.IO
 		/// </summary>
 		public void Init()
 		{
-			QueryPerformanceFrequency(ref _frequency);
+			_frequency = Stopwatch.Frequency;
 			_frequencyMs = _frequency / 1000.0 ;
-			QueryPerformanceCounter(ref _start);
+			_start = Stopwatch.GetTimestamp();
 		}
 
 
@@ -36,11 +37,20 @@ namespace Evrivik.IO
 		/// <returns>Milliseconds elapsed.</returns>
 		public double QueryMs()
 		{
-			QueryPerformanceCounter(ref _current);
+			_current = Stopwatch.GetTimestamp();
 			double val = (_current - _start) / _frequencyMs;
-			QueryPerformanceCounter(ref _start);
+			_start = Stopwatch.GetTimestamp();
 
 			return val;
+		}
+
+
+		/// <summary>
+		/// Restart the count from now.
+		/// </summary>
+		public void Reset()
+		{
+			_start = Stopwatch.GetTimestamp();
 		}
 	}
 }

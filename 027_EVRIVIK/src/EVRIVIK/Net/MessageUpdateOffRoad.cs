@@ -76,6 +76,7 @@ namespace Evrivik.Net
         public void Receive(SctpClient client)
         {
             _serialNumber = client.Client.ReadString();
+            _worked = client.Client.ReadInt32() != 0;
         }
 
         /// <summary>
@@ -86,6 +87,7 @@ namespace Evrivik.Net
         {
             client.Client.Write(MessageType.UpdateOffRoad);
             client.Client.Write(_serialNumber);
+            client.Client.Write(_worked ? 1 : 0);
             client.Client.Send();
         }
     }

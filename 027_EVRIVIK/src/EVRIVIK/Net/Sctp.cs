@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using Evrivik.IO;
 
 namespace Evrivik.Net
 {

@@ -5,10 +5,7 @@ using System.Net.Sockets;
 using System.Windows.Forms;
 using System.Threading;
 
-using WDIOCadenceSDK.WdApiC;
-using XcalCli;
-
-using Evrivik.Net.User;
+using Evrivik.IO;
 
 namespace Evrivik.Net
 {
@@ -95,7 +92,7 @@ namespace Evrivik.Net
          get { return _timeout; }
          set
          {
-            if (_timeout < 0)
+            if (value < 0)
                throw new ArgumentOutOfRangeException();
 
             _timeout = value;
@@ -355,7 +352,7 @@ namespace Evrivik.Net
 
       public MessageDongleInfo RequestDongleInfo(uint serial)
       {
-          MessageRequestDongleInfo rDongleInfo = new MessageRequestDongleInfo(0);
+          MessageRequestDongleInfo rDongleInfo = new MessageRequestDongleInfo(serial);
           rDongleInfo.Send(this);
 
           IMessage message = WaitForMessage();
@@ -410,7 +407,7 @@ namespace Evrivik.Net
          info.Send(this);
       }
 
-      public void SendDongleInfo2(int flags, Evrivik.Types.PackageId packages, int userLevel, ushort burns, DateTime lastUpdate, DateTime usage, int allowedSoftwareOpens, int numberSoftwareOpens, int allowedSoftwareUsage, int usageNumber, int totalNumberFlashes, int creditReflashes)
+      public void SendDongleInfo2(int flags, PackageId packages, int userLevel, ushort burns, DateTime lastUpdate, DateTime usage, int allowedSoftwareOpens, int numberSoftwareOpens, int allowedSoftwareUsage, int usageNumber, int totalNumberFlashes, int creditReflashes)
       {
           MessageDongleInfo2 rDongleInfo = new MessageDongleInfo2(flags, packages, userLevel, burns, lastUpdate, usage, allowedSoftwareOpens, numberSoftwareOpens, allowedSoftwareUsage, usageNumber, totalNumberFlashes, creditReflashes);
           rDongleInfo.Send(this);
@@ -683,7 +680,7 @@ namespace Evrivik.Net
           pNotFound.Send(this);
       }
 
-      public MessagePackageName2 RequestPackageName2(Evrivik.Types.PackageId package)
+      public MessagePackageName2 RequestPackageName2(PackageId package)
       {
           MessageRequestPackageName2 r = new MessageRequestPackageName2(package);
           r.Send(this);
@@ -701,13 +698,13 @@ namespace Evrivik.Net
           return (MessagePackageName2) message;
       }
 
-      public void SendPackageName2(Evrivik.Types.PackageId package, string name)
+      public void SendPackageName2(PackageId package, string name)
       {
           MessagePackageName2 pName = new MessagePackageName2(package, name);
           pName.Send(this);
       }
 
-      public void SendPackageNotFound2(Evrivik.Types.PackageId package)
+      public void SendPackageNotFound2(PackageId package)
       {
           MessagePackageNotFound2 pNotFound = new MessagePackageNotFound2(package);
           pNotFound.Send(this);
@@ -1029,7 +1026,7 @@ namespace Evrivik.Net
                   case Evrivik.Net.MessageType.RequestXCalFirmwareVersion:
                      return new MessageRequestXCalFirmwareVersion(this);
                   case Evrivik.Net.MessageType.XCalFirmwareVersion:
-                     return new MessageXCalFirmware(this);
+                     return new MessageXCalFirmwareVersion(this);
                   case Evrivik.Net.MessageType.RequestXCalFirmware:
                      return new MessageRequestXCalFirmware(this);
                   case Evrivik.Net.MessageType.XCalFirmware:

@@ -1,0 +1,11 @@
+using System;
+
+namespace Evrivik.Net
+{
+   public class CodeNotFoundException : Exception
+   {
+      public CodeNotFoundException(string message) : base(message)
+      {
+      }
+   }
+}
