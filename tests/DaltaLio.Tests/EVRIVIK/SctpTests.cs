@@ -46,6 +46,11 @@ namespace DaltaLio.Tests.EVRIVIK
                 Assert.Equal(40000, lastBytes);
                 Assert.Equal(40000, lastTotal);
 
+                // With nothing sent, the wait ends after its timeout with no message.
+                Task<IMessage> idle = Task.Run(() => client.WaitForMessage(100));
+                Assert.True(idle.Wait(5000));
+                Assert.Null(idle.Result);
+
                 client.Close();
                 Assert.True(server.Wait(5000));
                 Assert.Equal(MessageType.Disconnect, server.Result.MessageType);
