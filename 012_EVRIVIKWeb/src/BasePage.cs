@@ -10,7 +10,7 @@ using EVRIVIK.Common;
 using EVRIVIK.Containers;
 
 using EVRIVIK.Web.ClientInfoEx;
-using EVRIVIKApplication;
+using static EVRIVIK.Web.EVRIVIKApplication;
 using EVRIVIK.Web.Scripts;
 
 namespace EVRIVIK.Web
