@@ -9,11 +9,9 @@ using DaltaLio.DL.CSV.DataAccess;
 using DaltaLio.DL.DataAccess;
 using DaltaLio.DL.Zoho;
 using DaltaLio.Engine.Documents;
-using DaltaLio.Engine.Logging;
 using DaltaLio.Engine.Merge;
 using DaltaLio.Engine.Rules;
 using DaltaLio.Support;
-using EVRIVIK.Progress;
 using Xunit;
 
 namespace DaltaLio.Tests.Web
@@ -26,6 +24,8 @@ namespace DaltaLio.Tests.Web
     public class ZohoTests : IDisposable
     {
         private readonly string m_Folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
+        private readonly string m_Profile = "ZohoTest_" + Guid.NewGuid().ToString("N");
+        private readonly LicenseInfo m_License = License.Current;
 
         public ZohoTests()
         {
@@ -34,6 +34,10 @@ namespace DaltaLio.Tests.Web
 
         public void Dispose()
         {
+            License.Current = m_License;
+            foreach (string folder in new[] { "Profiles", "Logs" })
+                foreach (string file in Directory.GetFiles(Folders.GetSupportFolder(folder), m_Profile + "*"))
+                    File.Delete(file);
             Directory.Delete(m_Folder, true);
         }
 
@@ -58,7 +62,7 @@ namespace DaltaLio.Tests.Web
         }
 
         [Fact]
-        public void UnattendedRun_CsvIntoContacts_UpdatesByKeyAddsTheRest_ReadBackWithAccountLookup()
+        public void UnattendedProfile_CsvIntoContacts_UpdatesByKeyAddsTheRest_ReadBackWithAccountLookup()
         {
             using (var server = new ZohoServer())
             {
@@ -86,16 +90,12 @@ namespace DaltaLio.Tests.Web
                     tm.CreateFieldMappingRule(rule.Split(':')[0], rule.Split(':')[1], Transformation.NoTransformation, MergeSource.SourceColumn);
                 definition["Contacts"] = tm;
 
-                ProfileDocument profile = new ProfileDocument("Zoho test") { Mappings = new MappingsDocument { Definition = definition } };
-                ExecutionReport report = new ExecutionReport(Path.Combine(m_Folder, "zoho.run.log.xml"));
-                report.Start();
-                using (EngineController engine = new EngineController())
-                {
-                    engine.Init(new MergeContext(RunType.FullRun, -1, 0, profile, RowProcessingLoggingContext.Level.Full));
-                    engine.RunUnattended(report);
-                    report.Finish();
-                    Assert.Equal(RunResultType.Success, engine.ExecutionResult.Type);
-                }
+                ProfileDocument profile = new ProfileDocument(m_Profile) { Mappings = new MappingsDocument { Definition = definition } };
+                ProfileFactory.Instance.SaveProfile(profile);
+                source.Close();
+                target.Close();
+
+                UnattendedExecution.Execute(m_Profile, "");
 
                 DataTable contacts = Read(server.Open(new ZohoReaderDataAccessProvider()), "Contacts");
                 Assert.Equal(new[] { "Ann Lee ann@acme.example Acme Administrator", "Ben Ode ben@acme.example Acme Administrator" },
