@@ -21,7 +21,8 @@ namespace DaltaLio.DL.AE.API
     {
         private EVRIVIK.Net.Internet.HttpPost.Connection m_Conn = null;
 
-        internal static readonly string BaseURL = System.Configuration.ConfigurationManager.AppSettings["DaltaLio.DL.AE.BaseURL"] ?? @"https://mycloud.act.com/act/api/";
+        // Read from the .config file itself: under Mono, ConfigurationManager.AppSettings of a second application domain (a test runner's) turns empty once System.Web's HttpUtility has run.
+        internal static readonly string BaseURL = System.Configuration.ConfigurationManager.OpenExeConfiguration(System.Configuration.ConfigurationUserLevel.None).AppSettings.Settings["DaltaLio.DL.AE.BaseURL"]?.Value ?? @"https://mycloud.act.com/act/api/";
 
         public Connection(string APIKey, string DevKey)
         {

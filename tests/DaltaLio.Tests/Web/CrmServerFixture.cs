@@ -19,7 +19,8 @@ namespace DaltaLio.Tests.Web
         public CrmServerFixture()
         {
             // The port is the one that the AE base URL setting names (app.config), so that AE finds it too.
-            int port = new Uri(ConfigurationManager.AppSettings[AEBaseURLKey]).Port;
+            // Read as 018 reads it: Mono empties ConfigurationManager.AppSettings here once HttpUtility has run.
+            int port = new Uri(ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None).AppSettings.Settings[AEBaseURLKey].Value).Port;
             Url = "http://127.0.0.1:" + port;
 
             var started = new ManualResetEventSlim();
