@@ -57,7 +57,7 @@ namespace EVRIVIK.IO.PDF
             using (PdfWriter writer = template != null ? new PdfCopy(doc, destStream) :
                                                          PdfWriter.GetInstance(doc, destStream))
             {
-                writer.SetPdfVersion(PdfWriter.PDF_VERSION_1_5);
+                writer.SetPdfVersion(PdfWriter.PdfVersion15);
                 writer.CompressionLevel = PdfStream.BEST_COMPRESSION;
                 writer.CloseStream = false;
                 doc.Open();

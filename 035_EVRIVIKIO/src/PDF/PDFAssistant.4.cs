@@ -3,6 +3,8 @@ using System.IO;
 using iTextSharp.text;
 using iTextSharp.text.pdf;
 
+using EVRIVIK.Common;
+
 namespace EVRIVIK.IO.PDF
 {
     /// <summary>
@@ -75,7 +77,7 @@ namespace EVRIVIK.IO.PDF
                 bottom = (borderY * fPointsPerInch);
             }
 
-            Rectangle size = PageSize.LETTER;
+            Rectangle size = PageSize.Letter;
             // A custom size needs both dimensions; if either is -1, letter size (612 × 792 points)
             // is used.
             if (documentWidth != -1 && documentHeight != -1)

@@ -46,7 +46,7 @@ namespace EVRIVIK.IO.PDF
             using (Document doc = new Document())
             using (PdfCopy copy = new PdfCopy(doc, destStream))
             {
-                copy.SetPdfVersion(PdfWriter.PDF_VERSION_1_5);
+                copy.SetPdfVersion(PdfWriter.PdfVersion15);
                 copy.CompressionLevel = PdfStream.BEST_COMPRESSION;
                 // Keeps the destination stream open after the copy closes, so the caller can
                 // rewind and read it.

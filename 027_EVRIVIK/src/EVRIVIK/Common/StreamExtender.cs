@@ -24,5 +24,16 @@ namespace EVRIVIK.Common
             if (stream.CanSeek) stream.Seek(0, SeekOrigin.Begin);
             stream.CopyTo(target);
         }
+
+        /// <summary>
+        /// A memory copy of the whole stream, positioned at its start
+        /// </summary>
+        public static Stream CloneStream(this Stream stream)
+        {
+            MemoryStream clone = new MemoryStream();
+            stream.TransferEntireStream(clone);
+            clone.Position = 0;
+            return clone;
+        }
     }
 }
