@@ -4,7 +4,6 @@ using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
 
 using EVRIVIK.Common;
-using EVRIVIK.Internal;
 using EVRIVIK.Instrumentation;
 
 namespace EVRIVIK.IO.Excel.Interop
