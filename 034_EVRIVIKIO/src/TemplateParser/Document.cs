@@ -5,7 +5,7 @@ using System.Data;
 using System.Linq;
 using System.Text;
 
-namespace EVRIVIK.IO.TemplateParser
+namespace EVRIVIK.IO.TemplateParser.Legacy
 {
     /// <summary>
     /// 表示變數
@@ -30,7 +30,8 @@ namespace EVRIVIK.IO.TemplateParser
         /// <param name="type">型態</param>
         /// <param name="format">輸出格式</param>
         /// <param name="defaultValue">預設值</param>
-        public Variable(string name, string format, Variable.Type type, string defaultValue)
+        public Variable(string name, Variable.Type type, string format, string defaultValue, bool nested)
+            : base(name, format, defaultValue, nested)
         {
             this.m_Name = name;
             this.m_FormatString = format;
@@ -48,7 +49,7 @@ namespace EVRIVIK.IO.TemplateParser
         {
             // Non-System branches land in tester. An empty or null result falls back to
             // m_DefaultValue, so a blank environment value renders the default.
-            string tester = "";
+            object tester = null;
             switch (this.m_Type)
             {
                 // System names return typed values, DateTime for TODAY and NOW and int for
@@ -86,7 +87,7 @@ namespace EVRIVIK.IO.TemplateParser
                     return null;
             }
 
-            if (tester.IsNullOrEmpty())
+            if (ObjectValue.Get(tester).IsBlank)
                 tester = this.m_DefaultValue;
 
             return tester;
@@ -306,7 +307,7 @@ namespace EVRIVIK.IO.TemplateParser
         public override bool ValidateRender(DataTable dt)
         {
             // 根據指定名稱找到 DataTable
-            DataRow[] detailRows = DataSetAssistant.TraverseDataSet(dt, m_TableName);
+            DataRelation detailRows = DataSetAssistant.TraverseDataSet(dt, m_TableName);
             if (detailRows == null)
             {
                 return false;

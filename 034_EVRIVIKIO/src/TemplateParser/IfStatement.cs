@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Text;
 
-namespace EVRIVIK.IO.TemplateParser
+namespace EVRIVIK.IO.TemplateParser.Legacy
 {
     /// <summary>
     /// 範本的分支陳述

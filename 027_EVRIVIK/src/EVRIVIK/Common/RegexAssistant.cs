@@ -22,7 +22,11 @@ namespace EVRIVIK.Common
         /// </summary>
         public RegexAssistant(string pattern, bool matchComplete) : this(matchComplete ? "^(?:" + pattern + ")$" : pattern) { }
 
-        public RegexAssistant(string pattern, RegexOptions options) { m_Regex = new Regex(pattern, options); }
+        /// <summary>
+        /// Patterns are written spread over lines, with \x20 for a space, so white space in them is
+        /// ignored.
+        /// </summary>
+        public RegexAssistant(string pattern, RegexOptions options) { m_Regex = new Regex(pattern, options | RegexOptions.IgnorePatternWhitespace); }
 
         public Match Match(string input) { return m_Regex.Match(input); }
 

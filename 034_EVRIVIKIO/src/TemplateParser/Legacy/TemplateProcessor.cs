@@ -908,7 +908,7 @@ func(tion)?\.
             // Any text after the last token, or the whole template when it has no tokens, is
             // appended here.
             if (iStart < template.Length)
-                ce.AddElement(new SimpleText(template.Substring(iStart), true));
+                ce.AddElement(new SimpleText(template.Substring(iStart), bSkipLeadingCRLF));
         }
         #endregion
     }
