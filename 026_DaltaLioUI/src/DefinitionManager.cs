@@ -11,7 +11,6 @@ using DaltaLio.DL;
 using DaltaLio.DL.DataAccess;
 using DevExpress.XtraGrid.Columns;
 using DevExpress.XtraGrid;
-using DaltaLio.GL;
 using DevExpress.XtraSplashScreen;
 
 namespace DaltaLio.UI
@@ -53,12 +52,12 @@ namespace DaltaLio.UI
                             newFieldMapping = tmNew.CreateFieldMappingRule(dcolTarget.ColumnName, oldFieldMapping.SourceColumn);
                             newFieldMapping.MergeTransformation = oldFieldMapping.MergeTransformation;
                             newFieldMapping.SourceConstant = oldFieldMapping.SourceConstant;
-                            // Rules that fail validation are dropped silently instead of being
-                            // added half-built.
-                            if (newFieldMapping.IsValid)
+                            // CreateFieldMappingRule files the rule under its target column;
+                            // rules that fail validation are dropped silently instead of being
+                            // kept half-built.
+                            if (!newFieldMapping.IsValid)
                             {
-                                // Rules are filed under the target table name of the new mapping.
-                                tmNew.FieldRulesCollection.Add(tmNew.TargetTableName, newFieldMapping);
+                                tmNew.FieldRulesCollection.Remove(dcolTarget.ColumnName);
                             }
                         }
                     }
@@ -70,7 +69,7 @@ namespace DaltaLio.UI
         {
             foreach (DataColumn dcolTarget in tm.TargetTable.Columns)
             {
-                // Any column that is not Optional counts, so Recommended columns also make this
+                // Any column that is not Optional counts, so NotRequired columns also make this
                 // return true.
                 if (DASchema.AccessColumnProperties(dcolTarget).RequiredStatus != DASchema.ColumnRequiredStatus.Optional)
                 {
@@ -108,7 +107,7 @@ namespace DaltaLio.UI
                     {
                         // A column with no earlier rule starts unmapped, with no transformation
                         // and the import as its source.
-                        mappedTarget = new MappingInfo(dcolTarget, (string)DefinitionManager.SkipColumn, tm.KeyFields.ContainsKey(dcolTarget.ColumnName), Transformation.NoTransformation, MergeSource.Import);
+                        mappedTarget = new MappingInfo(dcolTarget, (string)DefinitionManager.SkipColumn, tm.KeyFields.ContainsKey(dcolTarget.ColumnName), Transformation.NoTransformation, MergeSource.SourceColumn);
                     }
                     else
                     {
@@ -193,10 +192,10 @@ namespace DaltaLio.UI
             {
                 get
                 {
-                    // A key column is always shown as Essential, whatever the schema says.
+                    // A key column is always shown as Required, whatever the schema says.
                     if (m_bKey == true)
                     {
-                        return DASchema.ColumnRequiredStatus.Essential;
+                        return DASchema.ColumnRequiredStatus.Required;
                     }
 
                     return DASchema.AccessColumnProperties(m_TargetColumn).RequiredStatus;
@@ -294,7 +293,7 @@ namespace DaltaLio.UI
                 set
                 {
                     m_bKey = value;
-                    // Refreshes the required marker, since a key column is always Essential.
+                    // Refreshes the required marker, since a key column is always Required.
                     UpdateRequiredStatus();
                 }
             }
@@ -394,15 +393,15 @@ namespace DaltaLio.UI
             private Bitmap GetRequiredStatusImage(DASchema.ColumnRequiredStatus ReqStatus)
             {
                 Bitmap img = null;
-                // Recommended shows no marker, the same as Optional; only Essential shows the
+                // NotRequired shows no marker, the same as Optional; only Required shows the
                 // required image.
                 switch (ReqStatus)
                 {
                     case DASchema.ColumnRequiredStatus.Optional:
-                    case DASchema.ColumnRequiredStatus.Recommended:
+                    case DASchema.ColumnRequiredStatus.NotRequired:
                         img = new Bitmap(1, 1);
                         break;
-                    case DASchema.ColumnRequiredStatus.Essential:
+                    case DASchema.ColumnRequiredStatus.Required:
                         img = (Bitmap)Image.FromStream(ResourceStream.ReadResourceStream("DaltaLio.UI.Images.Required.gif"));
                         break;
                 }

@@ -2,7 +2,6 @@ using System;
 using System.Windows.Forms;
 
 using EVRIVIK.Common;
-using EVRIVIK.GUI.DevExpress;
 
 namespace DaltaLio.UI
 {

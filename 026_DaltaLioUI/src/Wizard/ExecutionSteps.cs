@@ -91,7 +91,7 @@ namespace DaltaLio.UI.Wizard {
       // A null result or any other type leaves only Close enabled.
       if (result != null) {
         switch (result.Type) {
-          case RunResultType.Successful:
+          case RunResultType.Success:
             EnableButton(WizardButtons.Back, true);
             EnableButton(WizardButtons.Finish, true);
             FinalizeExecution();
