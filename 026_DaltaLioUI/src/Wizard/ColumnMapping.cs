@@ -191,7 +191,7 @@ namespace DaltaLio.UI.Wizard
             this.Controls.Add(this.cmdLoadMapping);
             this.Name = "ColumnMapping";
             this.Size = new System.Drawing.Size(560, 402);
-            this.grpColumns.ResumeLayout(false);
+            this.grpColumns.ResumeLayout(true);
             this.ResumeLayout(false);
         }
     }

@@ -57,7 +57,8 @@ namespace DaltaLio.UI.Wizard
             this.grpTables.SuspendLayout();
             this.SuspendLayout();
             this.grpTables.Controls.Add(this.lstTables);
-            this.grpTables.Dock = DockStyle.Fill;
+            this.grpTables.Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right;
+            this.grpTables.Size = new System.Drawing.Size(179, 402);
             this.grpTables.Text = "DESTINATION TABLES";
             this.lstTables.Dock = DockStyle.Fill;
             this.lstTables.Name = "lstTables";
@@ -66,7 +67,7 @@ namespace DaltaLio.UI.Wizard
             this.Controls.Add(this.grpTables);
             this.Name = "TargetTables";
             this.Size = new System.Drawing.Size(179, 402);
-            this.grpTables.ResumeLayout(false);
+            this.grpTables.ResumeLayout(true);
             this.ResumeLayout(false);
         }
     }

@@ -161,6 +161,12 @@ namespace DaltaLio.Tests.UI
             XmlDocument written = new XmlDocument();
             written.Load(xml);
             Assert.Contains("bob@example.com", written.OuterXml);
+            // The saved profile runs unattended, as "DaltaLio.exe <profile>" runs it behind the
+            // licence check.
+            File.Delete(xml);
+            DaltaLio.Engine.Merge.UnattendedExecution.Execute(m_Name, "");
+            written.Load(xml);
+            Assert.Contains("ann@example.com", written.OuterXml);
             Assert.Contains(ProfileFactory.Instance.GetProfileList().ProfileList.Rows.Cast<ProfileDataSet.ProfileListRow>(), r => r.Name == m_Name && r.MappingName == m_Name);
         }
     }
