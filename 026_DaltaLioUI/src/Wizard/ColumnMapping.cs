@@ -18,7 +18,6 @@ namespace DaltaLio.UI.Wizard
     public class ColumnMapping : UserControl
     {
         private TableMapping m_CurrentMapping;
-        private string m_strSourceTableName = "";
         private List<DefinitionManager.MappingInfo> m_Rows;
 
         private DevExpress.XtraEditors.GroupControl grpColumns;
@@ -53,10 +52,9 @@ namespace DaltaLio.UI.Wizard
         /// </summary>
         public string SourceTableName
         {
-            get { return m_strSourceTableName; }
+            get { return m_CurrentMapping == null ? "" : m_CurrentMapping.SourceTableName; }
             set
             {
-                m_strSourceTableName = value;
                 if (m_CurrentMapping != null && value.Length > 0)
                 {
                     m_CurrentMapping.AssignSourceTable(value);
