@@ -16,17 +16,25 @@ namespace DaltaLio.Tests.Web
         public readonly string Url;
         private readonly Process m_Server;
 
+        // The port is the one that the AE base URL setting names (app.config), so that AE finds it too.
+        // Read as 018 reads it: Mono empties ConfigurationManager.AppSettings here once HttpUtility has run.
         public CrmServerFixture()
+            : this(new Uri(ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None).AppSettings.Settings[AEBaseURLKey].Value).Port)
         {
-            // The port is the one that the AE base URL setting names (app.config), so that AE finds it too.
-            // Read as 018 reads it: Mono empties ConfigurationManager.AppSettings here once HttpUtility has run.
-            int port = new Uri(ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None).AppSettings.Settings[AEBaseURLKey].Value).Port;
+        }
+
+        /// <summary>Starts it on the port, its access tokens lapsing after tokenSeconds (internal: xunit takes a fixture with one public constructor).</summary>
+        internal CrmServerFixture(int port, int tokenSeconds = 3600)
+        {
             Url = "http://127.0.0.1:" + port;
 
+            string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "CrmServer.exe");
+            string args = port + " " + tokenSeconds;
+            bool mono = Type.GetType("Mono.Runtime") != null;
             var started = new ManualResetEventSlim();
             m_Server = new Process
             {
-                StartInfo = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "CrmServer.exe") + "\" " + port)
+                StartInfo = new ProcessStartInfo(mono ? "mono" : exe, mono ? "\"" + exe + "\" " + args : args)
                 {
                     UseShellExecute = false,
                     RedirectStandardOutput = true,

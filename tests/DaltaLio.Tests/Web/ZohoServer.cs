@@ -1,8 +1,5 @@
 using System;
-using System.Diagnostics;
-using System.IO;
 using System.Net;
-using System.Threading;
 using DaltaLio.DL.DataAccess;
 using DaltaLio.DL.Zoho;
 using DaltaLio.DL.Zoho.DataAccess;
@@ -17,20 +14,13 @@ namespace DaltaLio.Tests.Web
     /// </summary>
     public sealed class ZohoServer : IDisposable
     {
-        private readonly Process m_Process;
+        private readonly CrmServerFixture m_Server;
         public readonly string ClientID = Guid.NewGuid().ToString("N");
         public readonly string Token;
 
         public ZohoServer(int tokenSeconds = 3600)
         {
-            string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "CrmServer.exe");
-            string args = new Uri(Hosts.Api).Port + " " + tokenSeconds;
-            bool mono = Type.GetType("Mono.Runtime") != null;
-            m_Process = Process.Start(new ProcessStartInfo(mono ? "mono" : exe, mono ? "\"" + exe + "\" " + args : args) { UseShellExecute = false, RedirectStandardOutput = true });
-            var listening = new ManualResetEventSlim();
-            m_Process.OutputDataReceived += (s, e) => listening.Set();
-            m_Process.BeginOutputReadLine();
-            Assert.True(listening.Wait(30000), "CrmServer did not start");
+            m_Server = new CrmServerFixture(new Uri(Hosts.Api).Port, tokenSeconds);
             try
             {
                 Token = ObtainToken();
@@ -44,8 +34,7 @@ namespace DaltaLio.Tests.Web
 
         public void Dispose()
         {
-            m_Process.Kill();
-            m_Process.WaitForExit();
+            m_Server.Dispose();
         }
 
         /// <summary>
