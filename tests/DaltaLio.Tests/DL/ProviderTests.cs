@@ -8,9 +8,9 @@ using DaltaLio.DL.CSV.DataAccess;
 using DaltaLio.DL.DataAccess;
 using DaltaLio.DL.DataConnectUI;
 using DaltaLio.DL.XML;
-using DaltaLio.DL.XML.DataAccess;
 using DaltaLio.Support;
 using Xunit;
+using static DaltaLio.Tests.DL.Connections;
 
 namespace DaltaLio.Tests.DL
 {
@@ -36,26 +36,6 @@ namespace DaltaLio.Tests.DL
         private static DataAccessProvider Provider<T>()
         {
             return DataProviderFactory.Instance.GetDataProvider(typeof(T).FullName);
-        }
-
-        private static DAConnection Open<T>(Action<DAConnectionInfo> setup)
-        {
-            DataAccessProvider provider = Provider<T>();
-            DAConnectionInfo info = provider.GetConnectionInfo();
-            setup(info);
-            DAConnection conn = provider.GetConnection(info.ConnectionString);
-            Assert.True(conn.Open());
-            return conn;
-        }
-
-        private DAConnection OpenCsv<T>(string file)
-        {
-            return Open<T>(i => { var c = (CSVConnectionInfo)i; c.FileName = file; c.FirstRowAsHeader = true; c.Delimiter = ';'; c.EncodingSelection = ""; });
-        }
-
-        private DAConnection OpenXml<T>(string file)
-        {
-            return Open<T>(i => ((XMLConnectionInfo)i).FileName = file);
         }
 
         /// <summary>Copies every table of the source into the target, as the engine's write step does.</summary>
@@ -94,14 +74,14 @@ namespace DaltaLio.Tests.DL
             string csv = Path.Combine(m_Folder, "people.csv"), xml = Path.Combine(m_Folder, "people.xml");
             File.WriteAllText(csv, "Name;City\nAnna;Oslo\nBen;\"Rome; Italy\"\n");
 
-            using (DAConnection src = OpenCsv<CSVDataAccessProvider>(csv))
-            using (DAConnection tgt = OpenXml<XMLWriterDataAccessProvider>(xml))
+            using (DAConnection src = Csv<CSVDataAccessProvider>(csv))
+            using (DAConnection tgt = Xml<XMLWriterDataAccessProvider>(xml))
             {
                 Assert.NotNull(tgt.ReadSchema(src));
                 Copy(src, tgt);
             }
 
-            using (DAConnection back = OpenXml<XMLDataAccessProvider>(xml))
+            using (DAConnection back = Xml<XMLDataAccessProvider>(xml))
             {
                 DataTable dt = back.GetTableForData(back.OrderOfTables().Single().TableName);
                 back.ReadTable(dt);
@@ -121,14 +101,14 @@ namespace DaltaLio.Tests.DL
             people.Rows.Add("Ben", "Rome");
             ds.WriteXml(xml, XmlWriteMode.WriteSchema);
 
-            using (DAConnection src = OpenXml<XMLDataAccessProvider>(xml))
-            using (DAConnection tgt = OpenCsv<CSVWriterDataAccessProvider>(csv))
+            using (DAConnection src = Xml<XMLDataAccessProvider>(xml))
+            using (DAConnection tgt = Csv<CSVWriterDataAccessProvider>(csv))
             {
                 tgt.ReadSchema(src);
                 Copy(src, tgt);
             }
 
-            using (DAConnection back = OpenCsv<CSVDataAccessProvider>(csv))
+            using (DAConnection back = Csv<CSVDataAccessProvider>(csv))
             {
                 DataTable dt = back.GetTableForData(back.OrderOfTables().Single().TableName);
                 back.ReadTable(dt);
@@ -146,7 +126,7 @@ namespace DaltaLio.Tests.DL
             string csv = Path.Combine(m_Folder, "people.csv");
             File.WriteAllText(csv, "Name;City\nAnna;Oslo\n");
             DataAccessInfo saved;
-            using (DAConnection conn = OpenCsv<CSVDataAccessProvider>(csv))
+            using (DAConnection conn = Csv<CSVDataAccessProvider>(csv))
                 saved = conn.DataAccessInfo;
 
             using (SelectProviderConnectionUI picker = new SelectProviderConnectionUI { CurrentProviderType = SelectProviderConnectionUI.ProviderType.IsReader })

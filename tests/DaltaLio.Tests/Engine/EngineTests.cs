@@ -2,9 +2,7 @@ using System;
 using System.Data;
 using System.IO;
 using System.Linq;
-using DaltaLio.DL;
 using DaltaLio.DL.CSV;
-using DaltaLio.DL.CSV.DataAccess;
 using DaltaLio.DL.DataAccess;
 using DaltaLio.Engine.Documents;
 using DaltaLio.Engine.Logging;
@@ -13,6 +11,7 @@ using DaltaLio.Engine.Rules;
 using DaltaLio.Support;
 using EVRIVIK.Progress;
 using Xunit;
+using static DaltaLio.Tests.DL.Connections;
 
 namespace DaltaLio.Tests.Engine
 {
@@ -41,14 +40,9 @@ namespace DaltaLio.Tests.Engine
         {
             string file = Path.Combine(m_Folder, "src.csv");
             File.WriteAllText(file, csv);
-            DataAccessProvider csvProvider = DataProviderFactory.Instance.GetDataProvider(typeof(CSVDataAccessProvider).FullName);
-            CSVConnectionInfo info = (CSVConnectionInfo)csvProvider.GetConnectionInfo();
-            info.FileName = file;
-            info.FirstRowAsHeader = true;
-            info.Delimiter = ';';
-            DAConnection source = csvProvider.GetConnection(info.ConnectionString);
+            DAConnection source = Csv<CSVDataAccessProvider>(file);
             DAConnection target = new MemoryProvider().GetConnection("<connection Store=\"" + m_Store + "\" />");
-            Assert.True(source.Open() && target.Open());
+            Assert.True(target.Open());
             target.ReadSchema(source);
 
             Definition definition = new Definition(target, source);

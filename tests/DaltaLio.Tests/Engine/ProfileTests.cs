@@ -4,15 +4,14 @@ using System.IO;
 using System.Linq;
 using DaltaLio.DL;
 using DaltaLio.DL.CSV;
-using DaltaLio.DL.CSV.DataAccess;
 using DaltaLio.DL.DataAccess;
 using DaltaLio.DL.XML;
-using DaltaLio.DL.XML.DataAccess;
 using DaltaLio.Engine.Documents;
 using DaltaLio.Engine.Logging;
 using DaltaLio.Engine.Merge;
 using DaltaLio.Engine.Rules;
 using DaltaLio.Support;
+using static DaltaLio.Tests.DL.Connections;
 using Xunit;
 
 namespace DaltaLio.Tests.Engine
@@ -36,33 +35,11 @@ namespace DaltaLio.Tests.Engine
             License.Current = new LicenseInfo { ProductID = "ACT", Mode = LicenseMode.Pro };
             Directory.Delete(m_Folder, true);
             // The profiles and the run's logs and reports carry the profile's name.
-            foreach (string folder in new[] { "Profiles", "Logs" })
-                foreach (string file in Directory.GetFiles(Folders.GetSupportFolder(folder), "*" + m_Name.Split(' ')[1] + "*"))
-                    File.Delete(file);
-        }
-
-        private static DAConnection Connect<T>(Action<DAConnectionInfo> setup)
-        {
-            DataAccessProvider provider = DataProviderFactory.Instance.GetDataProvider(typeof(T).FullName);
-            DAConnectionInfo info = provider.GetConnectionInfo();
-            setup(info);
-            DAConnection conn = provider.GetConnection(info.ConnectionString);
-            Assert.True(conn.Open());
-            return conn;
-        }
-
-        private static DAConnection Csv<T>(string file)
-        {
-            return Connect<T>(i => { var c = (CSVConnectionInfo)i; c.FileName = file; c.FirstRowAsHeader = true; c.Delimiter = ';'; });
-        }
-
-        private static DAConnection Xml<T>(string file)
-        {
-            return Connect<T>(i => ((XMLConnectionInfo)i).FileName = file);
+            DeleteSupportFiles("*" + m_Name.Split(' ')[1] + "*");
         }
 
         /// <summary>Saves a profile moving every column of the source's table into the target, matched by name.</summary>
-        private static ProfileDocument SaveProfile(string name, DAConnection source, DAConnection target, string key = null)
+        internal static ProfileDocument SaveProfile(string name, DAConnection source, DAConnection target, string key = null)
         {
             target.ReadSchema(source);
             Definition definition = new Definition(target, source);

@@ -7,13 +7,12 @@ using DaltaLio.DL.DataAccess;
 using DaltaLio.DL.MSOffice;
 using DaltaLio.DL.MSOffice.DataAccess;
 using DaltaLio.DL.XML;
-using DaltaLio.DL.XML.DataAccess;
-using DaltaLio.Engine.Documents;
 using DaltaLio.Engine.Merge;
-using DaltaLio.Engine.Rules;
 using DaltaLio.Support;
+using DaltaLio.Tests.Engine;
 using OfficeOpenXml;
 using Xunit;
+using static DaltaLio.Tests.DL.Connections;
 
 namespace DaltaLio.Tests.MSOffice
 {
@@ -34,19 +33,7 @@ namespace DaltaLio.Tests.MSOffice
         public void Dispose()
         {
             Directory.Delete(m_Folder, true);
-            foreach (string folder in new[] { "Profiles", "Logs" })
-                foreach (string file in Directory.GetFiles(Folders.GetSupportFolder(folder), "*" + m_Name.Split(' ')[1] + "*"))
-                    File.Delete(file);
-        }
-
-        private static DAConnection Connect<T>(Action<DAConnectionInfo> setup)
-        {
-            DataAccessProvider provider = DataProviderFactory.Instance.GetDataProvider(typeof(T).FullName);
-            DAConnectionInfo info = provider.GetConnectionInfo();
-            setup(info);
-            DAConnection conn = provider.GetConnection(info.ConnectionString);
-            Assert.True(conn.Open());
-            return conn;
+            DeleteSupportFiles("*" + m_Name.Split(' ')[1] + "*");
         }
 
         [Fact]
@@ -61,23 +48,12 @@ namespace DaltaLio.Tests.MSOffice
                 sheet.Cells["A3"].Value = "Ben"; sheet.Cells["B3"].Value = 41.5;
                 pkg.Save();
             }
-            DAConnection source = Connect<NativeExcelDataAccessProvider>(i => { var c = (NativeExcelConnectionInfo)i; c.FileName = xlsx; c.FirstRowAsHeader = true; });
-            DAConnection target = Connect<XMLWriterDataAccessProvider>(i => ((XMLConnectionInfo)i).FileName = xml);
-
-            target.ReadSchema(source);
-            Definition definition = new Definition(target, source);
-            string table = target.OrderOfTables().Single().TableName;
-            TableMapping tm = definition.CreateTableMapping(table);
-            tm.AssignSourceTable("People");
-            TableMapping.AutoMatch(tm, true);
-            definition[table] = tm;
-            ProfileDocument profile = new ProfileDocument(m_Name);
-            profile.Mappings = new MappingsDocument { Definition = definition };
-            ProfileFactory.Instance.SaveProfile(profile);
+            DAConnection source = Open<NativeExcelDataAccessProvider>(i => { var c = (NativeExcelConnectionInfo)i; c.FileName = xlsx; c.FirstRowAsHeader = true; });
+            ProfileTests.SaveProfile(m_Name, source, Xml<XMLWriterDataAccessProvider>(xml));
 
             UnattendedExecution.Execute(m_Name, "");
 
-            DAConnection result = Connect<XMLDataAccessProvider>(i => ((XMLConnectionInfo)i).FileName = xml);
+            DAConnection result = Xml<XMLDataAccessProvider>(xml);
             DataTable dt = result.GetTableForData(result.OrderOfTables().Single().TableName);
             result.ReadTable(dt);
             Assert.Equal(new[] { "Anna/30", "Ben/41.5" }, dt.Rows.Cast<DataRow>().Select(r => r["Name"] + "/" + r["Age"]).ToArray());

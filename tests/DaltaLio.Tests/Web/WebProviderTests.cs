@@ -8,7 +8,6 @@ using DaltaLio.DL.ActWebAPI.DataAccess;
 using DaltaLio.DL.AE;
 using DaltaLio.DL.AE.DataAccess;
 using DaltaLio.DL.CSV;
-using DaltaLio.DL.CSV.DataAccess;
 using DaltaLio.DL.DataAccess;
 using DaltaLio.DL.DataConnectUI;
 using DaltaLio.Engine.Documents;
@@ -16,6 +15,7 @@ using DaltaLio.Engine.Merge;
 using DaltaLio.Engine.Rules;
 using DaltaLio.Support;
 using Xunit;
+using static DaltaLio.Tests.DL.Connections;
 
 namespace DaltaLio.Tests.Web
 {
@@ -40,9 +40,7 @@ namespace DaltaLio.Tests.Web
         {
             Directory.Delete(m_Folder, true);
             // The profiles and the runs' logs and reports carry the store's name.
-            foreach (string folder in new[] { "Profiles", "Logs" })
-                foreach (string file in Directory.GetFiles(Folders.GetSupportFolder(folder), "*" + m_Store + "*"))
-                    File.Delete(file);
+            DeleteSupportFiles("*" + m_Store + "*");
         }
 
         /// <summary>
@@ -53,13 +51,7 @@ namespace DaltaLio.Tests.Web
         {
             string file = Path.Combine(m_Folder, Guid.NewGuid().ToString("N") + ".csv");
             File.WriteAllText(file, csv);
-            DataAccessProvider csvProvider = DataProviderFactory.Instance.GetDataProvider(typeof(CSVDataAccessProvider).FullName);
-            var info = (CSVConnectionInfo)csvProvider.GetConnectionInfo();
-            info.FileName = file;
-            info.FirstRowAsHeader = true;
-            info.Delimiter = ';';
-            DAConnection source = csvProvider.GetConnection(info.ConnectionString);
-            Assert.True(source.Open());
+            DAConnection source = Csv<CSVDataAccessProvider>(file);
 
             target.ReadSchema(source);
             Definition definition = new Definition(target, source);

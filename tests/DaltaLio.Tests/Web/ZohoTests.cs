@@ -5,7 +5,6 @@ using System.Linq;
 using System.Threading;
 using DaltaLio.DL;
 using DaltaLio.DL.CSV;
-using DaltaLio.DL.CSV.DataAccess;
 using DaltaLio.DL.DataAccess;
 using DaltaLio.DL.Zoho;
 using DaltaLio.Engine.Documents;
@@ -13,6 +12,7 @@ using DaltaLio.Engine.Merge;
 using DaltaLio.Engine.Rules;
 using DaltaLio.Support;
 using Xunit;
+using static DaltaLio.Tests.DL.Connections;
 
 namespace DaltaLio.Tests.Web
 {
@@ -35,9 +35,7 @@ namespace DaltaLio.Tests.Web
         public void Dispose()
         {
             License.Current = m_License;
-            foreach (string folder in new[] { "Profiles", "Logs" })
-                foreach (string file in Directory.GetFiles(Folders.GetSupportFolder(folder), m_Profile + "*"))
-                    File.Delete(file);
+            DeleteSupportFiles(m_Profile + "*");
             Directory.Delete(m_Folder, true);
         }
 
@@ -72,13 +70,7 @@ namespace DaltaLio.Tests.Web
 
                 string file = Path.Combine(m_Folder, "contacts.csv");
                 File.WriteAllText(file, "First;Last;Mail;Company\nAnn;Lee;ann@acme.example;Acme\nBen;Ode;ben@acme.example;Acme\n");
-                DataAccessProvider csvProvider = DataProviderFactory.Instance.GetDataProvider(typeof(CSVDataAccessProvider).FullName);
-                var csv = (CSVConnectionInfo)csvProvider.GetConnectionInfo();
-                csv.FileName = file;
-                csv.FirstRowAsHeader = true;
-                csv.Delimiter = ';';
-                DAConnection source = csvProvider.GetConnection(csv.ConnectionString);
-                Assert.True(source.Open());
+                DAConnection source = Csv<CSVDataAccessProvider>(file);
 
                 Definition definition = new Definition(target, source);
                 TableMapping tm = definition.CreateTableMapping("Contacts");
