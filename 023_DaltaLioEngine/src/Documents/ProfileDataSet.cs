@@ -60,7 +60,6 @@ namespace DaltaLio.Engine.Documents
             {
             }
 
-            public bool Use { get { return (bool)this["Use"]; } set { this["Use"] = value; } }
             public string Name { get { return (string)this["Name"]; } set { this["Name"] = value; } }
             public string Description { get { return (string)this["Description"]; } set { this["Description"] = value; } }
             public DateTime CreationTime { get { return (DateTime)this["CreationTime"]; } set { this["CreationTime"] = value; } }
