@@ -1,4 +1,5 @@
 using System;
+using System.Data;
 using System.IO;
 using DaltaLio.DL;
 using DaltaLio.DL.CSV.DataAccess;
@@ -10,8 +11,8 @@ using Xunit;
 namespace DaltaLio.Tests.DL
 {
     /// <summary>
-    /// Test helper: open connections of the providers that DataProviderFactory finds in bin/, and
-    /// the removal of what a test's saved profiles and runs leave in the support folders.
+    /// Test helper: open connections of the providers that DataProviderFactory finds in bin/, their
+    /// tables read, and the removal of what a test's saved profiles and runs leave in the support folders.
     /// </summary>
     public static class Connections
     {
@@ -34,6 +35,14 @@ namespace DaltaLio.Tests.DL
         public static DAConnection Xml<T>(string file)
         {
             return Open<T>(i => ((XMLConnectionInfo)i).FileName = file);
+        }
+
+        /// <summary>The rows of the connection's table.</summary>
+        public static DataTable Read(DAConnection conn, string table)
+        {
+            DataTable dt = conn.GetTableForData(table);
+            conn.ReadTable(dt);
+            return dt;
         }
 
         /// <summary>Deletes the files of the Profiles and Logs support folders whose names match the pattern.</summary>

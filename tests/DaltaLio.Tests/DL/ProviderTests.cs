@@ -83,8 +83,7 @@ namespace DaltaLio.Tests.DL
 
             using (DAConnection back = Xml<XMLDataAccessProvider>(xml))
             {
-                DataTable dt = back.GetTableForData(back.OrderOfTables().Single().TableName);
-                back.ReadTable(dt);
+                DataTable dt = Read(back, back.OrderOfTables().Single().TableName);
                 Assert.Equal(new[] { "Anna/Oslo", "Ben/Rome; Italy" }, Names(dt));
             }
         }
@@ -110,8 +109,7 @@ namespace DaltaLio.Tests.DL
 
             using (DAConnection back = Csv<CSVDataAccessProvider>(csv))
             {
-                DataTable dt = back.GetTableForData(back.OrderOfTables().Single().TableName);
-                back.ReadTable(dt);
+                DataTable dt = Read(back, back.OrderOfTables().Single().TableName);
                 Assert.Equal(new[] { "Anna/Oslo", "Ben/Rome" }, Names(dt));
             }
         }

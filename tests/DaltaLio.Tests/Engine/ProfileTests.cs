@@ -59,8 +59,7 @@ namespace DaltaLio.Tests.Engine
 
         private static string[] Rows(DAConnection conn)
         {
-            DataTable dt = conn.GetTableForData(conn.OrderOfTables().Single().TableName);
-            conn.ReadTable(dt);
+            DataTable dt = Read(conn, conn.OrderOfTables().Single().TableName);
             return dt.Rows.Cast<DataRow>().Select(r => r["Name"] + "/" + r["City"]).ToArray();
         }
 

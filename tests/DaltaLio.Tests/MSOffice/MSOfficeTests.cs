@@ -54,8 +54,7 @@ namespace DaltaLio.Tests.MSOffice
             UnattendedExecution.Execute(m_Name, "");
 
             DAConnection result = Xml<XMLDataAccessProvider>(xml);
-            DataTable dt = result.GetTableForData(result.OrderOfTables().Single().TableName);
-            result.ReadTable(dt);
+            DataTable dt = Read(result, result.OrderOfTables().Single().TableName);
             Assert.Equal(new[] { "Anna/30", "Ben/41.5" }, dt.Rows.Cast<DataRow>().Select(r => r["Name"] + "/" + r["Age"]).ToArray());
         }
 

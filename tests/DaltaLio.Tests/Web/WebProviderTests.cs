@@ -111,13 +111,6 @@ namespace DaltaLio.Tests.Web
             conn.WriteTable(dt);
         }
 
-        private static DataTable Read(DAConnection conn, string table)
-        {
-            DataTable dt = conn.GetTableForData(table);
-            conn.ReadTable(dt);
-            return dt;
-        }
-
         private static string[] Values(DataTable dt, params string[] columns)
         {
             return dt.Rows.Cast<DataRow>().Select(r => string.Join("/", columns.Select(c => r[c].ToString()))).OrderBy(s => s).ToArray();

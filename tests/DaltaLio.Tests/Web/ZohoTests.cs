@@ -52,13 +52,6 @@ namespace DaltaLio.Tests.Web
             writer.WriteTable(dt);
         }
 
-        private static DataTable Read(DAConnection reader, string table)
-        {
-            DataTable dt = reader.GetTableForData(table);
-            reader.ReadTable(dt);
-            return dt;
-        }
-
         [Fact]
         public void UnattendedProfile_CsvIntoContacts_UpdatesByKeyAddsTheRest_ReadBackWithAccountLookup()
         {
