@@ -46,7 +46,7 @@ namespace EVRIVIK.DataAccess
       if (!m_Channel.PassLogging(LoggingLevel.DebugSQL))
         return;
 
-      // Below Action level the command is logged once, with no begin/complete pair and no timer.
+      // Below DebugUltra level the command is logged once, with no begin/complete pair and no timer.
       if (!m_Channel.PassLogging(LoggingLevel.DebugUltra))
         wrapCall = false;
 
