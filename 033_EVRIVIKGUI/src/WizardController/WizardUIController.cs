@@ -118,7 +118,6 @@ namespace EVRIVIK.GUI.WizardController
 				old.Leaving();
 			}
 			m_Process.PanelActivating(panel);
-			panel.Initialize(this, m_Process);
 			foreach (KeyValuePair<WizardButtons, WizardButton> button in m_Buttons)
 			{
 				panel.Configure(button.Value, button.Key);
