@@ -432,24 +432,15 @@ namespace DevExpress.XtraEditors.Registrator
 	[AttributeUsage(AttributeTargets.Class)]
 	public class UserRepositoryItemAttribute : Attribute
 	{
-		public UserRepositoryItemAttribute(string registerMethodName) { RegisterMethodName = registerMethodName; }
-		public string RegisterMethodName { get; }
+		public UserRepositoryItemAttribute(string registerMethodName) { }
 	}
 
 	public class EditorClassInfo
 	{
-		public EditorClassInfo(string name, Type editorType, Type propertiesType, Type viewInfoType, object painter, bool designTimeVisible, Image image)
-		{
-			Name = name;
-			EditorType = editorType;
-			PropertiesType = propertiesType;
-		}
-		public string Name { get; }
-		public Type EditorType { get; }
-		public Type PropertiesType { get; }
+		public EditorClassInfo(string name, Type editorType, Type propertiesType, Type viewInfoType, object painter, bool designTimeVisible, Image image) { }
 	}
 
-	/// <summary>The editors registered by name.</summary>
+	/// <summary>The registered editors.</summary>
 	public class EditorRegistrationInfo
 	{
 		public static EditorRegistrationInfo Default { get; } = new EditorRegistrationInfo();

@@ -312,12 +312,10 @@ namespace DevExpress.XtraTreeList.Nodes
 
 		public TreeListNode(int id, TreeListNodes owner)
 		{
-			Id = id;
 			Owner = owner;
 			Nodes = new TreeListNodes(owner.TreeList, this);
 		}
 
-		public int Id { get; }
 		public TreeListNodes Owner { get; }
 		public TreeListNodes Nodes { get; }
 		public TreeList TreeList { get { return Owner.TreeList; } }
