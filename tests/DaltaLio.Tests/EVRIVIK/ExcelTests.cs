@@ -1,6 +1,7 @@
 using System;
 using System.Data;
 using System.IO;
+using System.Linq;
 using EVRIVIK.IO.Excel.EDR;
 using EVRIVIK.IO.Excel.OLEDB;
 using OfficeOpenXml;
@@ -47,7 +48,7 @@ namespace DaltaLio.Tests.EVRIVIK
             }
             Assert.Equal(new[] { "People", "Codes" }, new[] { ds.Tables[0].TableName, ds.Tables[1].TableName });
             DataTable dt = ds.Tables["People"];
-            Assert.Equal(new[] { "Column2", "Column2_1", "Name", "Column4" }, Columns(dt));
+            Assert.Equal(new[] { "Column2", "Column2_1", "Name", "Column4" }, dt.Columns.Cast<DataColumn>().Select(c => c.ColumnName));
 
             using (var strm = File.OpenRead(m_File))
             using (var edr = Core.Open(strm))
@@ -72,7 +73,7 @@ namespace DaltaLio.Tests.EVRIVIK
             using (var edr = Core.Open(strm))
             {
                 DataTable dt = DataSetOperations.LoadTable(edr, null, null, "Codes", false);
-                Assert.Equal(new[] { "Column1", "Column2" }, Columns(dt));
+                Assert.Equal(new[] { "Column1", "Column2" }, dt.Columns.Cast<DataColumn>().Select(c => c.ColumnName));
                 Assert.Equal(new object[] { "X1", "Y1" }, dt.Rows[0].ItemArray);
                 Assert.Equal(2, dt.Rows.Count);
             }
@@ -102,13 +103,6 @@ namespace DaltaLio.Tests.EVRIVIK
             Assert.IsType<NotSupportedException>(ex.GetBaseException());
             GC.Collect();
             GC.WaitForPendingFinalizers();
-        }
-
-        private static string[] Columns(DataTable dt)
-        {
-            var names = new string[dt.Columns.Count];
-            for (int i = 0; i < names.Length; i++) names[i] = dt.Columns[i].ColumnName;
-            return names;
         }
     }
 }

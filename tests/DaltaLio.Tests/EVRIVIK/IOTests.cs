@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Data;
 using System.IO;
+using System.Linq;
 using System.Text;
 using EVRIVIK.IO;
 using CSV = EVRIVIK.IO.CSV;
@@ -47,7 +48,7 @@ namespace DaltaLio.Tests.EVRIVIK
                 DataTable read;
                 using (Stream s = File.OpenRead(file))
                     read = CSV.DataSetOperations.ImportSchema(s, Encoding.UTF8, true, ';').Tables[0];
-                Assert.Equal(new[] { "Name", "Note" }, ColumnNames(read));
+                Assert.Equal(new[] { "Name", "Note" }, read.Columns.Cast<DataColumn>().Select(c => c.ColumnName));
                 read.Rows.Clear();
                 using (Stream s = File.OpenRead(file))
                     CSV.DataSetOperations.Fill(s, Encoding.UTF8, true, ';', read, false);
@@ -58,13 +59,6 @@ namespace DaltaLio.Tests.EVRIVIK
                 Assert.Equal("Ann", read.Rows[1]["Name"]);
             }
             finally { File.Delete(file); }
-        }
-
-        private static string[] ColumnNames(DataTable dt)
-        {
-            var names = new List<string>();
-            foreach (DataColumn c in dt.Columns) names.Add(c.ColumnName);
-            return names.ToArray();
         }
     }
 }
