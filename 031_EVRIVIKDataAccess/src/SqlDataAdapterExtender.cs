@@ -131,6 +131,45 @@ namespace EVRIVIK.DataAccess
 			return _HandleFillSchema(da, dtSrc);
 		}
 		/// <summary>
+		/// Executes a FillSchema operation on the argument SqlDataAdapter.
+		/// When the SchemaType argument is SchemaType.Source, the seed and step of the first AutoIncrement column are set to -1,
+		/// and, unless the SelectCommand is a StoredProcedure, the table-wise defaults are queried and applied to the table being handled.
+		/// Table defaults may contain defaults for columns not in the query.
+		/// </summary>
+		/// <param name="da"></param>
+		/// <param name="dt"></param>
+		/// <param name="st"></param>
+		public static void FillSchemaEx(this SqlDataAdapter da, DataTable dt, SchemaType st)
+		{
+			da.FillSchema(dt, st);
+			if (st == SchemaType.Source)
+			{
+				foreach (DataColumn c in dt.Columns)
+				{
+					if (c.AutoIncrement)
+					{
+						// Negative seed and step keep client-side keys for new rows from clashing
+						// with positive keys already stored in the database.
+						c.AutoIncrementSeed = -1;
+						c.AutoIncrementStep = -1;
+						// Only the first AutoIncrement column is changed; any later ones keep the
+						// schema's seed and step.
+						break;
+					}
+				}
+				// Table defaults are queried from the select command, which is skipped for stored
+				// procedures, whose text is a procedure name rather than a query.
+				if (da.SelectCommand.CommandType != CommandType.StoredProcedure)
+				{
+					var defaultValues = SqlDataPersistenceAssistant.TableDefaults(da.SelectCommand);
+					// A null result means no defaults were obtained, and the table is left with
+					// the schema as filled.
+					if( defaultValues != null )
+						SqlDataPersistenceAssistant.ApplyTableDefaults(defaultValues, dt, false, true);
+				}
+			}
+		}
+		/// <summary>
 		/// Get schemay of select command of data adapter.
 		/// </summary>
 		/// <param name="da"></param>
