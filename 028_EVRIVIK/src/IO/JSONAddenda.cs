@@ -132,13 +132,13 @@ namespace EVRIVIK.IO {
     public class CharEnumConverter<T> : JsonConverter<T> {
 
         public override void WriteJson(JsonWriter writer, T value, JsonSerializer serializer) {
-            var chr = EnumElement.ToChar(value);
+            var chr = value.ToChar();
             writer.WriteValue(chr.ToString());
         }
 
         public override T ReadJson(JsonReader reader, Type objectType, T existingValue, bool hasExistingValue, JsonSerializer serializer) {
             // Only the first character is read, so an empty string throws.
-            return (T)EnumElement.ToEnum(typeof(T), ((string)reader.Value)[0]);
+            return ((string)reader.Value)[0].ToEnum<T>();
         }
     }
 
