@@ -1959,14 +1959,13 @@ namespace EVRIVIK.Common {
 		/// Adds the other collection's keys to this one and returns this one. A key already here
 		/// keeps its value unless overrideExisting.
 		/// </summary>
-		public NameValueCollectionAssistant Merge(NameValueCollection other, bool overrideExisting){
-			foreach(string k in other.AllKeys)
+		public NameValueCollectionAssistant Merge(NameValueCollectionAssistant other, bool overrideExisting){
+			foreach(string k in other.Collection.AllKeys)
 				if (overrideExisting || Collection[k] == null)
-					Collection[k] = other[k];
+					Collection[k] = other.Collection[k];
 			ResetCache();
 			return this;
 		}
-		public NameValueCollectionAssistant Merge(NameValueCollectionAssistant other, bool overrideExisting) { return Merge(other.Collection, overrideExisting); }
 
 		/// <summary>
 		/// Joins with the first default element separator, which is '&amp;' for the default
