@@ -17,14 +17,6 @@ namespace EVRIVIK.Containers
       m_VCA = vca;
     }
 
-    /// <summary>
-    /// Returns the underlying collection assistant
-    /// </summary>
-    public ValueCollectionAssistant VCA
-    {
-      get { return m_VCA; }
-    }
-
     public override bool TryGetMember(GetMemberBinder binder, out object result)
     {
       result = m_VCA[binder.Name];
