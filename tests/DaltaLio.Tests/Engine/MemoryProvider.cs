@@ -11,7 +11,7 @@ namespace DaltaLio.Tests.Engine
     /// 8 long, City, Row int), kept in memory under the connection string's Store name, so the
     /// engine can match, update and check against rows that are already there.
     /// </summary>
-    public class MemoryProvider : DataAccessProvider
+    internal class MemoryProvider : DataAccessProvider
     {
         public static readonly Dictionary<string, DataTable> Stores = new Dictionary<string, DataTable>();
 
