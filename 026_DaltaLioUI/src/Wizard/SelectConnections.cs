@@ -95,9 +95,19 @@ namespace DaltaLio.UI.Wizard
                     // tables from the source's schema.
                     DAConnection source = conSource.GetConnection();
                     DAConnection target = conTarget.GetConnection();
-                    if (!source.Open() || source.ReadSchema() == null || !target.Open() || target.ReadSchema(source) == null)
+                    try
                     {
-                        MessageBoxEx.Show(MainForm, "The source or the destination cannot be opened.", MessageBoxIcon.Exclamation);
+                        if (!source.Open() || source.ReadSchema() == null || !target.Open() || target.ReadSchema(source) == null)
+                            strError = "The source or the destination cannot be opened.";
+                    }
+                    catch (System.Exception xp)
+                    {
+                        // The providers pass their failures on for the page to show.
+                        strError = xp.Message;
+                    }
+                    if (strError.Length > 0)
+                    {
+                        MessageBoxEx.Show(MainForm, strError, MessageBoxIcon.Exclamation);
                         return false;
                     }
                     if (profile.Mappings != null)
