@@ -50,17 +50,20 @@ namespace DaltaLio.Tests.UI
         }
 
         /// <summary>
-        /// Closes, from a timer on the UI thread, every window that opens, and records its title.
+        /// Closes, from a timer on the UI thread, every window that opens but <paramref name="keep"/>,
+        /// and records its title and the message of a message box.
         /// </summary>
-        private static List<string> CloseEveryWindow()
+        private static List<string> CloseEveryWindow(Form keep = null)
         {
             List<string> titles = new List<string>();
             System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer() { Interval = 500 };
             timer.Tick += delegate
             {
-                foreach (Form form in Application.OpenForms.Cast<Form>().ToList())
+                foreach (Form form in Application.OpenForms.Cast<Form>().Where(f => f != keep).ToList())
                 {
                     titles.Add(form.GetType().Name + ":" + form.Text);
+                    Control message = Find<Control>(form, "lblMessage");
+                    if (message != null) titles.Add(message.Text);
                     form.Close();
                 }
             };
@@ -90,6 +93,29 @@ namespace DaltaLio.Tests.UI
             return null;
         }
 
+        /// <summary>
+        /// Shows the wizard behind the licence check and goes on to SelectConnections, with a new
+        /// profile named and a CSV source chosen: people.csv of Name and Email, with a header row.
+        /// </summary>
+        private SelectConnections ShowWithCsvSource(MainForm form)
+        {
+            string csv = Path.Combine(m_Folder, "people.csv");
+            License.Current = new LicenseInfo { ProductID = "ACT", Mode = LicenseMode.Pro };
+            File.WriteAllText(csv, "Name,Email\r\nAnn,ann@example.com\r\nBob,bob@example.com\r\n");
+            form.Show();
+            WizardUIController wizard = Find<WizardUIController>(form);
+            Assert.IsType<SelectProfile>(wizard.CurrentPanel);
+            wizard.CurrentPanel.ClickButton(WizardButtons.Next);
+            SelectConnections connections = Assert.IsType<SelectConnections>(wizard.CurrentPanel);
+            Find<TextBox>(connections, "txtName").Text = m_Name;
+            SelectProviderConnectionUI source = Find<SelectProviderConnectionUI>(connections, "conSource");
+            Find<DevExpress.XtraEditors.ComboBoxEdit>(source).EditValue = DataProviderFactory.Instance.GetDataProvider(typeof(CSVDataAccessProvider).FullName).DisplayName;
+            CSVConnectionUI csvUI = Find<CSVConnectionUI>(source);
+            csvUI.FilePath = csv;
+            csvUI.FirstRowAsHeader = true;
+            return connections;
+        }
+
         [Fact]
         public void Launcher_WithTheRefusingLicence_ShowsLicensingErrorAndEnds()
         {
@@ -106,26 +132,13 @@ namespace DaltaLio.Tests.UI
         [Fact]
         public void Wizard_NewProfile_CsvToXml_RunsSavesAndListsIt()
         {
-            License.Current = new LicenseInfo { ProductID = "ACT", Mode = LicenseMode.Pro };
-            string csv = Path.Combine(m_Folder, "people.csv");
             string xml = Path.Combine(m_Folder, "people.xml");
-            File.WriteAllText(csv, "Name,Email\r\nAnn,ann@example.com\r\nBob,bob@example.com\r\n");
             RunSta(() =>
             {
                 MainForm form = new MainForm() { DefaultWriteProvider = typeof(XMLWriterDataAccessProvider).FullName };
-                form.Show();
-                WizardUIController wizard = Find<WizardUIController>(form);
-                Assert.IsType<SelectProfile>(wizard.CurrentPanel);
-                wizard.CurrentPanel.ClickButton(WizardButtons.Next);
-
                 // Source and destination: the destination list starts on the launcher's writer.
-                SelectConnections connections = Assert.IsType<SelectConnections>(wizard.CurrentPanel);
-                Find<TextBox>(connections, "txtName").Text = m_Name;
-                SelectProviderConnectionUI source = Find<SelectProviderConnectionUI>(connections, "conSource");
-                Find<DevExpress.XtraEditors.ComboBoxEdit>(source).EditValue = DataProviderFactory.Instance.GetDataProvider(typeof(CSVDataAccessProvider).FullName).DisplayName;
-                CSVConnectionUI csvUI = Find<CSVConnectionUI>(source);
-                csvUI.FilePath = csv;
-                csvUI.FirstRowAsHeader = true;
+                SelectConnections connections = ShowWithCsvSource(form);
+                WizardUIController wizard = Find<WizardUIController>(form);
                 Find<XMLConnectionUI>(Find<SelectProviderConnectionUI>(connections, "conTarget")).FilePath = xml;
                 wizard.CurrentPanel.ClickButton(WizardButtons.Next);
 
@@ -168,6 +181,25 @@ namespace DaltaLio.Tests.UI
             written.Load(xml);
             Assert.Contains("ann@example.com", written.OuterXml);
             Assert.Contains(ProfileFactory.Instance.GetProfileList().ProfileList.Rows.Cast<ProfileDataSet.ProfileListRow>(), r => r.Name == m_Name && r.MappingName == m_Name);
+        }
+
+        [Fact]
+        public void Wizard_DestinationThatThrowsOnOpen_ShowsTheReasonAndStaysOnThePage()
+        {
+            string pad = Path.Combine(m_Folder, "missing.pad");
+            List<string> shown = null;
+            RunSta(() =>
+            {
+                // An ACT! destination whose database file does not exist: its Open throws.
+                MainForm form = new MainForm() { DefaultWriteProvider = typeof(DaltaLio.DL.ACT.ACTWriterDataAccessProvider).FullName };
+                SelectConnections connections = ShowWithCsvSource(form);
+                shown = CloseEveryWindow(form);
+                Find<DaltaLio.DL.ACT.DataConnectUI.ACTConnectionUI>(connections).Database = pad;
+                connections.ClickButton(WizardButtons.Next);
+                Assert.Same(connections, Find<WizardUIController>(form).CurrentPanel);
+                form.Close();
+            });
+            Assert.Contains(shown, t => t.Contains(pad));
         }
     }
 }
