@@ -29,7 +29,7 @@ namespace DevExpress.XtraEditors
 
 	public class LabelControl : Label
 	{
-		public LabelControl() { Appearance.Changed += delegate { Appearance.ApplyTo(this); }; }
+		public LabelControl() { AutoSize = true; Appearance.Changed += delegate { Appearance.ApplyTo(this); }; }
 		public AppearanceObject Appearance { get; } = new AppearanceObject();
 	}
 
