@@ -38,17 +38,29 @@ namespace DaltaLio.UI.Wizard
         }
 
         /// <summary>
+        /// Keeps the edits of the table shown in the definition, or drops its mapping when it maps
+        /// no column, so that the definition holds only the tables the user mapped.
+        /// </summary>
+        private void ApplyMapping()
+        {
+            columnMapping1.ApplyMapping();
+            TableMapping tm = columnMapping1.CurrentMapping;
+            if (tm != null && tm.FieldRulesCollection.Count > 0)
+                MainForm.CurrentProfile.Mappings.Definition[tm.TargetTableName] = tm;
+            else if (tm != null)
+                MainForm.CurrentProfile.Mappings.Definition.TableMappingCollection.Remove(tm.TargetTableName);
+        }
+
+        /// <summary>
         /// Keeps the edits of the table left, then shows the selected one, creating its mapping
         /// from the source's table on first use (the engine reads single-table sources).
         /// </summary>
         private void targetTables1_SelectedTableChanged(object sender, EventArgs e)
         {
-            columnMapping1.ApplyMapping();
+            ApplyMapping();
             Definition definition = MainForm.CurrentProfile.Mappings.Definition;
             string strTable = targetTables1.SelectedTable;
-            if (!definition.IsTableMappingDefined(strTable))
-                definition[strTable] = definition.CreateTableMapping(strTable);
-            TableMapping tm = definition[strTable];
+            TableMapping tm = definition[strTable] ?? definition.CreateTableMapping(strTable);
             columnMapping1.CurrentMapping = tm;
             columnMapping1.SourceTableName = tm.SourceTableName.Length > 0 ? tm.SourceTableName : definition.Source.OrderOfTables()[0].TableName;
         }
@@ -60,7 +72,7 @@ namespace DaltaLio.UI.Wizard
         {
             if (!base.AfterButtonClick(button))
                 return false;
-            columnMapping1.ApplyMapping();
+            ApplyMapping();
             if (button == WizardButtons.Next)
                 return EVRIVIK.GUI.DevExpressEx.Validation.Validation.Validate(MainForm.CurrentProfile.Mappings.Definition.Validate().ValidateXML);
             return true;
