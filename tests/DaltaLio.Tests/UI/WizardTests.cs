@@ -7,13 +7,14 @@ using System.Threading;
 using System.Windows.Forms;
 using System.Xml;
 using DaltaLio.DL;
+using DaltaLio.DL.ACT;
+using DaltaLio.DL.ACT.DataConnectUI;
 using DaltaLio.DL.CSV;
 using DaltaLio.DL.CSV.DataConnectUI;
 using DaltaLio.DL.DataConnectUI;
-using DaltaLio.DL.XML;
-using DaltaLio.DL.XML.DataConnectUI;
 using DaltaLio.Engine.Documents;
 using DaltaLio.Support;
+using DaltaLio.Tests.ACT;
 using DaltaLio.UI;
 using DaltaLio.UI.Wizard;
 using EVRIVIK.GUI.WizardController;
@@ -104,15 +105,15 @@ namespace DaltaLio.Tests.UI
         }
 
         [Fact]
-        public void Wizard_NewProfile_CsvToXml_RunsSavesAndListsIt()
+        public void Wizard_NewProfile_CsvToActContacts_RunsSavesAndListsIt()
         {
             License.Current = new LicenseInfo { ProductID = "ACT", Mode = LicenseMode.Pro };
             string csv = Path.Combine(m_Folder, "people.csv");
-            string xml = Path.Combine(m_Folder, "people.xml");
-            File.WriteAllText(csv, "Name,Email\r\nAnn,ann@example.com\r\nBob,bob@example.com\r\n");
+            string db = ACTProviderTests.NewDatabase(m_Folder);
+            File.WriteAllText(csv, "Contact,Email,City\r\nAnn,ann@example.com,Oslo\r\nBob,bob@example.com,Rome\r\n");
             RunSta(() =>
             {
-                MainForm form = new MainForm() { DefaultWriteProvider = typeof(XMLWriterDataAccessProvider).FullName };
+                MainForm form = new MainForm() { DefaultWriteProvider = typeof(ACTWriterDataAccessProvider).FullName };
                 form.Show();
                 WizardUIController wizard = Find<WizardUIController>(form);
                 Assert.IsType<SelectProfile>(wizard.CurrentPanel);
@@ -126,20 +127,29 @@ namespace DaltaLio.Tests.UI
                 CSVConnectionUI csvUI = Find<CSVConnectionUI>(source);
                 csvUI.FilePath = csv;
                 csvUI.FirstRowAsHeader = true;
-                Find<XMLConnectionUI>(Find<SelectProviderConnectionUI>(connections, "conTarget")).FilePath = xml;
+                ACTConnectionUI actUI = Find<ACTConnectionUI>(Find<SelectProviderConnectionUI>(connections, "conTarget"));
+                actUI.Database = db;
+                actUI.UserId = "admin";
+                actUI.Password = "pw";
                 wizard.CurrentPanel.ClickButton(WizardButtons.Next);
 
-                // Mapping: auto-match pairs the columns of the same names.
+                // Mapping: the first table, Groups, is shown and left unmapped; Contacts is picked
+                // and auto-match pairs the columns of the same names. A validation box is refused.
                 Assert.IsType<MultiMapping>(wizard.CurrentPanel);
+                ListBox tables = Find<ListBox>(wizard.CurrentPanel, "lstTables");
+                Assert.Equal("Groups", tables.SelectedItem);
+                tables.SelectedItem = "Contacts";
                 ColumnMapping mapping = Find<ColumnMapping>(wizard.CurrentPanel);
                 mapping.AutoMatch();
-                Assert.Equal(new[] { "Email", "Name" }, mapping.CurrentMapping.FieldRulesCollection.Keys.OrderBy(k => k));
+                Assert.Equal(new[] { "BUSINESS_CITY", "BUSINESS_EMAIL", "FULLNAME" }, mapping.CurrentMapping.FieldRulesCollection.Keys.OrderBy(k => k));
+                System.Windows.Forms.Timer refuse = new System.Windows.Forms.Timer() { Interval = 500, Enabled = true };
+                refuse.Tick += delegate { Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList().ForEach(f => f.Close()); };
                 wizard.CurrentPanel.ClickButton(WizardButtons.Next);
 
                 // The run ends on the results page, with the profile saved.
                 Assert.IsType<ExecutionSteps>(wizard.CurrentPanel);
                 WaitFor(() => wizard.CurrentPanel is ExecutionResults);
-                Assert.True(File.Exists(form.LastExecutionReport.ReportFileName));
+                Assert.Contains("Table Contacts", File.ReadAllText(form.LastExecutionReport.ReportFileName));
                 wizard.CurrentPanel.ClickButton(WizardButtons.Cancel);
                 Assert.IsType<SelectProfile>(wizard.CurrentPanel);
                 form.Close();
@@ -159,13 +169,13 @@ namespace DaltaLio.Tests.UI
             });
 
             XmlDocument written = new XmlDocument();
-            written.Load(xml);
-            Assert.Contains("bob@example.com", written.OuterXml);
+            written.Load(db);
+            Assert.Equal(new[] { "Ann", "Bob" }, written.SelectNodes("//record[@table='TBL_CONTACT']/@FULLNAME").Cast<XmlNode>().Select(n => n.Value));
             // The saved profile runs unattended, as "DaltaLio.exe <profile>" runs it behind the
             // licence check.
-            File.Delete(xml);
+            ACTProviderTests.NewDatabase(m_Folder);
             DaltaLio.Engine.Merge.UnattendedExecution.Execute(m_Name, "");
-            written.Load(xml);
+            written.Load(db);
             Assert.Contains("ann@example.com", written.OuterXml);
             Assert.Contains(ProfileFactory.Instance.GetProfileList().ProfileList.Rows.Cast<ProfileDataSet.ProfileListRow>(), r => r.Name == m_Name && r.MappingName == m_Name);
         }
