@@ -141,6 +141,8 @@ namespace DevExpress.XtraTreeList
 			if (ri == null) return info;
 			info.Node = ri.Node;
 			info.Column = ViewInfo.ColumnAt(pt.X);
+			// As in the control, a cell under the point has its editor picked, painted yet or not.
+			if (info.Column != null) GetCellEditor(info.Node, info.Column);
 			return info;
 		}
 
