@@ -88,6 +88,28 @@ namespace DaltaLio.Tests.GUI
         }
 
         /// <summary>
+        /// The pointer may rest over a task's status before the tree first paints it, as when the
+        /// validation box's Yes closes over the ExecutionSteps page: the move keeps the default cursor.
+        /// </summary>
+        [Fact]
+        public void ExecutionProgress_MouseMoveOverUnpaintedStatus_KeepsDefaultCursor()
+        {
+            using (Form form = new Form { Text = "Progress", Width = 500, Height = 300 })
+            {
+                ExecutionProgress progress = new ExecutionProgress { Dock = DockStyle.Fill };
+                form.Controls.Add(progress);
+                form.Show();
+                progress.LoadTasks(new List<ExecutionTask> { new ExecutionUnit("merge") { Description = "Merge" } });
+
+                TreeList tree = form.GetControlsOfType<TreeList>().Single();
+                var move = new MouseEventArgs(MouseButtons.None, 0, tree.ClientSize.Width - 5, tree.ViewInfo.RowsInfo[0].Bounds.Y + 2, 0);
+                typeof(Control).GetMethod("OnMouseMove", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(tree, new object[] { move });
+
+                Assert.Equal(Cursors.Default, tree.Cursor);
+            }
+        }
+
+        /// <summary>
         /// An error blocks the run: the dialog offers only Close, and Validate answers false.
         /// </summary>
         [Fact]
