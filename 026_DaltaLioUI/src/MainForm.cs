@@ -24,6 +24,7 @@ namespace DaltaLio.UI
         private readonly ExecutionSteps m_ExecutionSteps = new ExecutionSteps();
         private readonly ExecutionResults m_ExecutionResults = new ExecutionResults();
         private readonly WizardWorkAreaPanel[] m_Pages;
+        private bool m_bMapped;
 
         public MainForm()
         {
@@ -66,12 +67,17 @@ namespace DaltaLio.UI
         }
 
         /// <summary>
-        /// Stores the run time of the profile and its mappings; a profile not yet on disk is saved
-        /// whole.
+        /// Stores the run time of the profile and its mappings; after the mapping page both files
+        /// are saved whole, with what the run used, while a Merge from the profile list keeps them.
         /// </summary>
         public void SaveSession()
         {
             ProfileFactory.Instance.SaveSession(CurrentProfile);
+            if (m_bMapped)
+            {
+                ProfileFactory.Instance.SaveProfile(CurrentProfile);
+                ProfileFactory.Instance.SaveMappings(CurrentProfile.Mappings);
+            }
         }
 
         /// <summary>
@@ -121,7 +127,11 @@ namespace DaltaLio.UI
 
         public bool ConfirmFinish(WizardWorkAreaPanel panel) { return true; }
         public bool ConfirmCancel(WizardWorkAreaPanel panel) { return true; }
-        public void PanelActivated(WizardWorkAreaPanel panel) { }
+        public void PanelActivated(WizardWorkAreaPanel panel)
+        {
+            // The profile list starts a pass, and the mapping page may change what the run uses.
+            if (panel == m_SelectProfile || panel == m_MultiMapping) m_bMapped = panel == m_MultiMapping;
+        }
         public void PanelActivating(WizardWorkAreaPanel panel) { }
         public void PanelLeft(WizardWorkAreaPanel panel) { }
         public void PanelLeaving(WizardWorkAreaPanel panel) { }
