@@ -90,6 +90,17 @@ namespace DaltaLio.Tests.UI
             return null;
         }
 
+        /// <summary>
+        /// Ticks "Use" on the row of the given name, as a click on the check box does.
+        /// </summary>
+        private static void PickRow(DataGridView grid, string name)
+        {
+            int row = grid.Rows.Cast<DataGridViewRow>().Single(r => r.Cells.Cast<DataGridViewCell>().Any(c => name.Equals(c.Value))).Index;
+            int use = grid.Columns.Cast<DataGridViewColumn>().Single(c => c.DataPropertyName == "Use").Index;
+            grid.CurrentCell = grid.Rows[row].Cells[use];
+            typeof(DataGridView).GetMethod("OnCellContentClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(grid, new object[] { new DataGridViewCellEventArgs(use, row) });
+        }
+
         [Fact]
         public void Launcher_WithTheRefusingLicence_ShowsLicensingErrorAndEnds()
         {
@@ -144,14 +155,23 @@ namespace DaltaLio.Tests.UI
                 Assert.IsType<SelectProfile>(wizard.CurrentPanel);
                 form.Close();
 
+                // Picked on the Welcome page of a new window and re-mapped, the profile is saved as run.
+                form = new MainForm();
+                form.Show();
+                wizard = Find<WizardUIController>(form);
+                PickRow(Find<DataGridView>(wizard.CurrentPanel), m_Name);
+                wizard.CurrentPanel.ClickButton(WizardButtons.Next);
+                wizard.CurrentPanel.ClickButton(WizardButtons.Next);
+                foreach (DataGridViewRow column in Find<DataGridView>(Find<ColumnMapping>(wizard.CurrentPanel)).Rows)
+                    column.Cells[4].Value = "Name".Equals(column.Cells[3].Value) ? "Email" : "Name";
+                wizard.CurrentPanel.ClickButton(WizardButtons.Next);
+                WaitFor(() => wizard.CurrentPanel is ExecutionResults);
+                form.Close();
+
                 // The saved mapping is listed and picked in MappingList.
                 MappingList list = new MappingList();
                 list.Show();
-                DataGridView grid = Find<DataGridView>(list);
-                int row = grid.Rows.Cast<DataGridViewRow>().Single(r => grid.Rows[r.Index].Cells.Cast<DataGridViewCell>().Any(c => m_Name.Equals(c.Value))).Index;
-                int use = grid.Columns.Cast<DataGridViewColumn>().Single(c => c.DataPropertyName == "Use").Index;
-                grid.CurrentCell = grid.Rows[row].Cells[use];
-                typeof(DataGridView).GetMethod("OnCellContentClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(grid, new object[] { new DataGridViewCellEventArgs(use, row) });
+                PickRow(Find<DataGridView>(list), m_Name);
                 Find<DevExpress.XtraEditors.SimpleButton>(list, "cmbOK").PerformClick();
                 Assert.Equal(DialogResult.OK, list.DialogResult);
                 Assert.Equal(m_Name, list.ProfileName);
@@ -166,7 +186,9 @@ namespace DaltaLio.Tests.UI
             File.Delete(xml);
             DaltaLio.Engine.Merge.UnattendedExecution.Execute(m_Name, "");
             written.Load(xml);
-            Assert.Contains("ann@example.com", written.OuterXml);
+            Assert.Contains("<Email>Ann</Email>", written.OuterXml);
+            written.Load(Path.Combine(Folders.GetSupportFolder("Profiles"), m_Name + ".mapping.xml"));
+            Assert.Equal("Name", written.SelectSingleNode("//FieldRule[TargetFieldName='Email']/SourceFieldName").InnerText);
             Assert.Contains(ProfileFactory.Instance.GetProfileList().ProfileList.Rows.Cast<ProfileDataSet.ProfileListRow>(), r => r.Name == m_Name && r.MappingName == m_Name);
         }
     }
