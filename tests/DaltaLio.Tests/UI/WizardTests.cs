@@ -118,6 +118,24 @@ namespace DaltaLio.Tests.UI
             return connections;
         }
 
+        /// <summary>
+        /// Ticks "Use" on the row of the given name, as a click on the check box does.
+        /// </summary>
+        private static void PickRow(DataGridView grid, string name)
+        {
+            int row = grid.Rows.Cast<DataGridViewRow>().Single(r => r.Cells.Cast<DataGridViewCell>().Any(c => name.Equals(c.Value))).Index;
+            int use = grid.Columns.Cast<DataGridViewColumn>().Single(c => c.DataPropertyName == "Use").Index;
+            grid.CurrentCell = grid.Rows[row].Cells[use];
+            typeof(DataGridView).GetMethod("OnCellContentClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(grid, new object[] { new DataGridViewCellEventArgs(use, row) });
+        }
+
+        private static string[] Contacts(string db)
+        {
+            XmlDocument written = new XmlDocument();
+            written.Load(db);
+            return written.SelectNodes("//record[@table='TBL_CONTACT']/@FULLNAME").Cast<XmlNode>().Select(n => n.Value).ToArray();
+        }
+
         [Fact]
         public void Launcher_WithTheRefusingLicence_ShowsLicensingErrorAndEnds()
         {
@@ -132,7 +150,7 @@ namespace DaltaLio.Tests.UI
         }
 
         [Fact]
-        public void Wizard_NewProfile_CsvToActContacts_RunsSavesAndListsIt()
+        public void Wizard_NewProfile_CsvToActContacts_RunsSavesRemapsAndListsIt()
         {
             string db = ACTProviderTests.NewDatabase(m_Folder);
             RunSta(() =>
@@ -167,30 +185,43 @@ namespace DaltaLio.Tests.UI
                 wizard.CurrentPanel.ClickButton(WizardButtons.Cancel);
                 Assert.IsType<SelectProfile>(wizard.CurrentPanel);
                 form.Close();
+                Assert.Equal(new[] { "Ann", "Bob" }, Contacts(db));
+
+                // Picked on the Welcome page of a new window and re-mapped (the sources of Contact
+                // and Email swapped), the profile is saved as run.
+                form = new MainForm();
+                form.Show();
+                wizard = Find<WizardUIController>(form);
+                PickRow(Find<DataGridView>(wizard.CurrentPanel), m_Name);
+                wizard.CurrentPanel.ClickButton(WizardButtons.Next);
+                wizard.CurrentPanel.ClickButton(WizardButtons.Next);
+                Find<ListBox>(wizard.CurrentPanel, "lstTables").SelectedItem = "Contacts";
+                DataGridViewRow[] rows = Find<DataGridView>(Find<ColumnMapping>(wizard.CurrentPanel)).Rows.Cast<DataGridViewRow>().ToArray();
+                DataGridViewRow contact = rows.Single(r => "Contact".Equals(r.Cells[4].Value)), email = rows.Single(r => "Email".Equals(r.Cells[4].Value));
+                contact.Cells[4].Value = "Email";
+                email.Cells[4].Value = "Contact";
+                wizard.CurrentPanel.ClickButton(WizardButtons.Next);
+                WaitFor(() => wizard.CurrentPanel is ExecutionResults);
+                form.Close();
 
                 // The saved mapping is listed and picked in MappingList.
                 MappingList list = new MappingList();
                 list.Show();
-                DataGridView grid = Find<DataGridView>(list);
-                int row = grid.Rows.Cast<DataGridViewRow>().Single(r => grid.Rows[r.Index].Cells.Cast<DataGridViewCell>().Any(c => m_Name.Equals(c.Value))).Index;
-                int use = grid.Columns.Cast<DataGridViewColumn>().Single(c => c.DataPropertyName == "Use").Index;
-                grid.CurrentCell = grid.Rows[row].Cells[use];
-                typeof(DataGridView).GetMethod("OnCellContentClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(grid, new object[] { new DataGridViewCellEventArgs(use, row) });
+                PickRow(Find<DataGridView>(list), m_Name);
                 Find<DevExpress.XtraEditors.SimpleButton>(list, "cmbOK").PerformClick();
                 Assert.Equal(DialogResult.OK, list.DialogResult);
                 Assert.Equal(m_Name, list.ProfileName);
                 list.Close();
             });
 
-            XmlDocument written = new XmlDocument();
-            written.Load(db);
-            Assert.Equal(new[] { "Ann", "Bob" }, written.SelectNodes("//record[@table='TBL_CONTACT']/@FULLNAME").Cast<XmlNode>().Select(n => n.Value));
             // The saved profile runs unattended, as "DaltaLio.exe <profile>" runs it behind the
             // licence check.
             ACTProviderTests.NewDatabase(m_Folder);
             DaltaLio.Engine.Merge.UnattendedExecution.Execute(m_Name, "");
-            written.Load(db);
-            Assert.Contains("ann@example.com", written.OuterXml);
+            Assert.Equal(new[] { "ann@example.com", "bob@example.com" }, Contacts(db));
+            XmlDocument written = new XmlDocument();
+            written.Load(Path.Combine(Folders.GetSupportFolder("Profiles"), m_Name + ".mapping.xml"));
+            Assert.Equal("Email", written.SelectSingleNode("//FieldRule[TargetFieldName='FULLNAME']/SourceFieldName").InnerText);
             Assert.Contains(ProfileFactory.Instance.GetProfileList().ProfileList.Rows.Cast<ProfileDataSet.ProfileListRow>(), r => r.Name == m_Name && r.MappingName == m_Name);
         }
 
