@@ -115,10 +115,14 @@ namespace DaltaLio.UI.Wizard
                     profile.Mappings = new MappingsDocument() { Definition = new Definition(target, source) };
                 }
             }
-            profile.Header.Name = txtName.Text.Trim();
+            // A header's name set again counts as a rename, which resets its creation time.
+            string strName = txtName.Text.Trim();
+            if (profile.Header.Name != strName)
+                profile.Header.Name = strName;
             profile.Header.Description = txtDescription.Text;
             // The mappings are saved under the profile's name, so that they can be picked again.
-            profile.Mappings.Header.Name = profile.Header.Name;
+            if (profile.Mappings.Header.Name != strName)
+                profile.Mappings.Header.Name = strName;
             return true;
         }
 
