@@ -182,7 +182,7 @@ namespace EVRIVIK.GUI.DevExpressEx
 			Rectangle rc;
 			// Returns screen coordinates, matching the popup bounds it is compared with.
 			if (ctrl is Form) rc = ctrl.RectangleToScreen(ctrl.ClientRectangle);
-			else rc = ctrl.Parent.RectangleToScreen(ctrl.ClientRectangle);
+			else rc = ctrl.Parent.RectangleToScreen(ctrl.Bounds);
 			return rc;
 		}
 
