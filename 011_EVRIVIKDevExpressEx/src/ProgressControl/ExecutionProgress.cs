@@ -295,7 +295,7 @@ namespace EVRIVIK.DevExpressEx.ProgressControl
 
 				// CurrentEditor is set in CustomNodeCellEdit, so it is only present on rows the
 				// grid has already asked to paint.
-				if (node.CurrentEditor.EditorTypeName != LinkEdit.EditorTypeName)
+				if (node.CurrentEditor == null || node.CurrentEditor.EditorTypeName != LinkEdit.EditorTypeName)
 				{
 					this.Cursor = Cursors.Default;
 					return;
@@ -674,6 +674,14 @@ namespace EVRIVIK.DevExpressEx.ProgressControl
 
 		protected override void Dispose(bool disposing)
 		{
+			if (disposing)
+			{
+				foreach (ProgressNode nd in m_mapTaskToNode.Values)
+				{
+					nd.Uninitialize();
+				}
+				m_mapTaskToNode.Clear();
+			}
 			if (disposing && components != null)
 			{
 				components.Dispose();
