@@ -37,9 +37,8 @@ namespace EVRIVIK.Web.DataSetDataSource.Design
             get
             {
                 if (m_DataTable == null) return null;
-                // The schema is built from the DataTable type and its first view is returned.
-                TypeSchema schema = new TypeSchema(m_DataTable.GetType());
-                return schema.GetViews()[0];
+                // The schema is built from the DataTable instance and its columns.
+                return new DataSetViewSchema(m_DataTable);
             }
         }
     }
