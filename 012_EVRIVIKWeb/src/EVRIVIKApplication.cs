@@ -244,9 +244,13 @@ namespace EVRIVIK.Web
     {
       get
       {
-        // Takes the lock when it is free and never releases it, so after this call returns false
-        // the calling thread keeps holding it.
-        return !System.Threading.Monitor.TryEnter(s_SessionAccessLock, 0);
+        // Takes the lock briefly when it is free and releases it again before returning false.
+        if (System.Threading.Monitor.TryEnter(s_SessionAccessLock, 0))
+        {
+          System.Threading.Monitor.Exit(s_SessionAccessLock);
+          return false;
+        }
+        return true;
       }
     }
 
@@ -701,7 +705,8 @@ namespace EVRIVIK.Web
       /// </summary>
       public T Get<T>(Func<T> defltFunc)
       {
-        var devlt = Get<T>();
+        var stored = this[typeof(T).FullName];
+        var devlt = stored == null ? default(T) : (T)stored;
         if (object.Equals(default(T), devlt))
         {
           devlt = defltFunc();
@@ -786,6 +791,8 @@ namespace EVRIVIK.Web
             if (EVRIVIKApplication.IsExtendedSessionUtilized)
             {
               psc = EVRIVIKApplication.ExtendedSession[PAGE_STATE] as PageStateContainer;
+              if (psc == null)
+                psc = EVRIVIKApplication.Session[PAGE_STATE] as PageStateContainer;
             }
             else
             {
