@@ -118,7 +118,7 @@ namespace EVRIVIK.Web.MarkupEditor
 			writer.WriteBeginTag("input");
 			writer.WriteAttribute("type", "hidden");
 			writer.WriteAttribute("name", UniqueID);
-			writer.WriteEndTag("input");
+			writer.Write(HtmlTextWriter.SelfClosingTagEnd);
 		}
 
 		public void RaisePostDataChangedEvent()
