@@ -24,6 +24,7 @@ namespace EVRIVIK.Web
 
 		bool somethingSelected = false;
 		object lastSelectedData = null;
+		bool executingSelectCount = false;
 
 		public ObjectDataSource()
 		{
@@ -43,6 +44,9 @@ namespace EVRIVIK.Web
 
 		private void OnSelected(object sender, ObjectDataSourceStatusEventArgs ea)
 		{
+			if (executingSelectCount) {
+				return;
+			}
 			LastSelectedData = ea.ReturnValue;
 		}
 
@@ -127,6 +131,7 @@ namespace EVRIVIK.Web
 			// Set before the method check, so a select by plain method name also counts for
 			// LastSelectedData.
 			somethingSelected = true;
+			executingSelectCount = ea.ExecutingSelectCount;
 
 			if (selectMethodWithArgs != SelectMethod)
 			{
