@@ -14,7 +14,8 @@ namespace EVRIVIK.Web.RDC
 {
     /// <summary>
     /// Page control that renders a hidden ActiveX remote desktop client and drives it through
-    /// startup script. Connection settings are kept in view state, so they survive postbacks.
+    /// startup script. Connection settings other than the password are kept in view state, so
+    /// they survive postbacks; the password is held only for the current request.
     /// </summary>
     public class RdcControl : WebControl
     {
@@ -284,13 +285,14 @@ namespace EVRIVIK.Web.RDC
         {
             get
             {
-                return GetProperty("Password");
+                return m_Password;
             }
             set
             {
-                SetProperty("Password", value);
+                m_Password = value;
             }
         }
+        private string m_Password = "";
         #endregion
         #region Domain
         /// <summary>
