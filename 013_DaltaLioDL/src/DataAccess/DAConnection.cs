@@ -340,12 +340,12 @@ namespace DaltaLio.DL.DataAccess
             if (dsSchema == null)
                 return null;
 
-            // DataSet.Clone copies extended properties by reference, so the relink below points
-            // each property object at its cloned owner.
+            // DataSet.Clone copies extended properties by reference, so the relink below copies
+            // each property object and points it at its cloned owner.
             DataSet dsSchemaClone = dsSchema.Clone();
 
             // Relink all cloned schema related extended properties to their parents
-            RelinkExtendedProperties(dsSchemaClone, false);
+            RelinkExtendedProperties(dsSchemaClone, true);
 
             return dsSchemaClone;
         }
