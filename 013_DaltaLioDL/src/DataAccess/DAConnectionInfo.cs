@@ -65,7 +65,7 @@ namespace DaltaLio.DL.DataAccess
             get
             {
                 if (m_ParametersDictionary.ContainsKey(param))
-                    return Symmetric.Decrypt(m_ParametersDictionary[param]).ToEmptyIfBlank();
+                    return (EncryptionRequired(param) ? Symmetric.Decrypt(m_ParametersDictionary[param]) : m_ParametersDictionary[param]).ToEmptyIfBlank();
                 else
                     return string.Empty;
             }
@@ -158,10 +158,10 @@ namespace DaltaLio.DL.DataAccess
 
             foreach (XmlAttribute attribute in xmlDoc.DocumentElement.Attributes)
             {
-                // Add throws on a name already stored, so setting ConnectionString twice on the
-                // same instance fails unless the names are new. Values are stored as parsed,
+                // A name already stored gets its value replaced, so ConnectionString can be set
+                // again on the same instance. Values are stored as parsed,
                 // without encryption.
-                m_ParametersDictionary.Add(attribute.Name, attribute.Value);
+                m_ParametersDictionary[attribute.Name] = attribute.Value;
             }
 
             // Have chance to process in derived
