@@ -305,8 +305,8 @@ namespace DaltaLio.DL.DataConnectUI
 			if (curDaInfo == null)
 			{
 				// With no editor, both flags stay false and the result is true only when daInfo is
-				// null.
-				return daInfo == null;
+				// not null.
+				return daInfo != null;
 			}
 			return !DataAccess.DAConnectionInfo.Compare(curDaInfo, daInfo, out bProviderChanged, out bConnectionStringChanged);
 		}
@@ -319,8 +319,8 @@ namespace DaltaLio.DL.DataConnectUI
 			if (curDaInfo == null)
 			{
 				// With no editor, both flags stay false and the result is true only when daInfo is
-				// null.
-				return daInfo == null;
+				// not null.
+				return daInfo != null;
 			}
 			return !DataAccessInfo.Compare(curDaInfo, daInfo, out bProviderChanged, out bConnectionStringChanged);
 		}
