@@ -265,11 +265,11 @@ namespace DaltaLio.DL
 		private string[] ProviderAssemblyFoldersDelegate(string assemblyFullName, string assemblyExpectedFileName)
 		{
 			// Folder list is computed once and cached; providers registered later would not be
-			// added. Only writer providers contribute folders.
+			// added. Every registered provider contributes its folders.
 			if (m_ExtraAssemblyFolders == null)
 			{
 				List<string> list = new List<string>();
-				foreach (DataAccessProvider targetProvider in GetTargetProviders())
+				foreach (DataAccessProvider targetProvider in GetDataProviders())
 				{
 					string[] providerDLLFolders = targetProvider.ProviderDLLFolders;
 					if (providerDLLFolders != null)
