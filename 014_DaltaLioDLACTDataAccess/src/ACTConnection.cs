@@ -2553,6 +2553,8 @@ namespace DaltaLio.DL.ACT.DataAccess
 					{
 						op.SetOpportunityField(i - 1, dra[FullColumnName(ACTTableOpportunities, "USER" + i.ToString())].TextValue);
 					}
+
+					op.Update();
 				}
 				catch (Exception ex)
 				{
@@ -2620,7 +2622,7 @@ namespace DaltaLio.DL.ACT.DataAccess
                        dlProducts[0] = p;
 						          rowDeleted = dr.RowState == DataRowState.Deleted;
 
-						          if (rowDeleted || blnProcessed)
+						          if (rowDeleted)
 						          {
 							          ACTFM.Products.DeleteProducts(dlProducts);
 						          }
@@ -2633,7 +2635,7 @@ namespace DaltaLio.DL.ACT.DataAccess
                     }
 					}
 
-					if (dr.RowState == DataRowState.Added || blnProcessed)
+					if (dr.RowState == DataRowState.Added)
 					{
 						// Product creation also adds the new product to the cache. A duplicate ID
 						// is ignored.
