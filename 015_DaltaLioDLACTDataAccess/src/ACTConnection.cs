@@ -555,10 +555,12 @@ namespace DaltaLio.DL.ACT.DataAccess
 			{
 				return;
 			}
-			// Every contact row is given the same access level value.
+			// Only contacts without limited access are marked public.
 			string strAccessLevel = "$PUBLIC$";
-			con.IsLimitedAccess();
-			dr["__ACCESS_LEVEL__"] = strAccessLevel;
+			if (!con.IsLimitedAccess())
+			{
+				dr["__ACCESS_LEVEL__"] = strAccessLevel;
+			}
 		}
 
 		private void ReadOpportunities(DataTable dt, List<string> columns)
