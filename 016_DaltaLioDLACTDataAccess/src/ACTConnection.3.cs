@@ -551,7 +551,7 @@ namespace DaltaLio.DL.ACT.DataAccess
 						// reading the schema, so _ReadSchema must run before rows are read.
 						if (m_OMID_Contact != null)
 						{
-							AssignValue(dr, LinkColumnContact_OMID, m_OMID_Contact.GetValue(objLinkContact).ToString(),
+							AssignValue(dr, LinkColumnContact_OMID, () => { return m_OMID_Contact.GetValue(objLinkContact).ToString(); },
 								columns);
 						}
 					}
@@ -563,7 +563,7 @@ namespace DaltaLio.DL.ACT.DataAccess
 							columns);
 						if (m_OMID_Company != null)
 						{
-							AssignValue(dr, LinkColumnCompany_OMID, m_OMID_Company.GetValue(objLinkCompany).ToString(),
+							AssignValue(dr, LinkColumnCompany_OMID, () => { return m_OMID_Company.GetValue(objLinkCompany).ToString(); },
 								columns);
 						}
 					}
@@ -582,7 +582,7 @@ namespace DaltaLio.DL.ACT.DataAccess
 							columns);
 						if (m_OMID_Opportunity != null)
 						{
-							AssignValue(dr, LinkColumnOpportunity_OMID, m_OMID_Opportunity.GetValue(objLinkOpp).ToString(),
+							AssignValue(dr, LinkColumnOpportunity_OMID, () => { return m_OMID_Opportunity.GetValue(objLinkOpp).ToString(); },
 								columns);
 						}
 					}
