@@ -71,9 +71,9 @@ namespace DaltaLio.DL.ACT.DataAccess
                     AssignValue(dr, LinkColumnContact_Name, parent.FullName, cols);
                     if (null != this.m_OMID_Contact)
                     {
-                        // The value is converted with ToString, so an OMID value that is null for
-                        // this parent would throw here. The caller catches that per parent.
-                        AssignValue(dr, LinkColumnContact_OMID, m_OMID_Contact.GetValue(parent).ToString(), cols);
+                        // The value is converted with Convert.ToString, so an OMID value that is
+                        // null for this parent is written as an empty string.
+                        AssignValue(dr, LinkColumnContact_OMID, Convert.ToString(m_OMID_Contact.GetValue(parent)), cols);
                     }
                 });
         }
