@@ -203,6 +203,7 @@ namespace DaltaLio.DL.ActWebAPI.DataAccess
                 }
                 catch (Exception)
                 {
+                    throw;
                 }
 
                 ++progress;
