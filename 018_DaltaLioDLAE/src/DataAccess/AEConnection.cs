@@ -277,6 +277,7 @@ namespace DaltaLio.DL.AE.DataAccess
 				}
 				catch (Exception)
 				{
+					throw;
 				}
 
 				// Every 100 rows the UI message loop is pumped, keeping the form responsive during
