@@ -124,6 +124,7 @@ namespace DaltaLio.DL.MSOffice.DataConnectUI
                 if (nfile.Protocol == EVRIVIK.Net.Internet.NetFile.AccessProtocol.Web)
                 {
                     strError = "Web URL is not allowed as a target path.";
+                    return false;
                 }
             }
 
