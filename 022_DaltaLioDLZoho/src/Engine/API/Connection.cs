@@ -255,6 +255,7 @@ namespace DaltaLio.DL.Zoho.Engine.API
 			catch(WebException we )
 				{
 				ExceptionHandler(conn, we, callErrorHandler);
+				throw;
 				}
 			}
 
