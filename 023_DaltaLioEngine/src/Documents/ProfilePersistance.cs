@@ -330,7 +330,7 @@ namespace DaltaLio.Engine.Documents
                 }
                 try
                 {
-                    ActivateDAConnection(m_Mappings.Definition.Target, sourceConn);
+                    ActivateDAConnection(m_Mappings.Definition.Target, m_Mappings.Definition.Source);
                 }
                 catch (System.Exception e)
                 {
