@@ -486,7 +486,18 @@ namespace DaltaLio.Engine.Rules
 		public bool ValidateRequiredFields(out List<string> unmappedRequiredFields)
 		{
 			unmappedRequiredFields = new List<string>();
-			ICollection<string> requiredFields = GetRequiredFields().Keys;
+			List<string> requiredFields = new List<string>();
+			DataTable targetTable = this.TargetTable;
+			if (targetTable != null)
+			{
+				foreach (DataColumn targetColumn in targetTable.Columns)
+				{
+					if (DASchema.AccessColumnProperties(targetColumn).RequiredStatus == DASchema.ColumnRequiredStatus.Required)
+					{
+						requiredFields.Add(targetColumn.ColumnName);
+					}
+				}
+			}
 			if (requiredFields.Count == 0)
 				return true;
 			else
@@ -549,8 +560,12 @@ namespace DaltaLio.Engine.Rules
 		{
 			unmappedSourceFields = new List<string>();
 
-			// Throws when no source table is assigned or the name is missing from the schema;
-			// Validate calls this even when SourceStatus is false.
+			// With no source table assigned, or the name missing from the schema, nothing is
+			// listed here; Validate reports that case through SourceStatus.
+			if (!this.Definition.Source.Schema.Tables.Contains(this.m_SourceTableName))
+			{
+				return true;
+			}
 			foreach(DataColumn sourceColumn in this.Definition.Source.Schema.Tables[this.m_SourceTableName].Columns)
 			{
 				DASchema.ColumnProperties sourceCP = DASchema.AccessColumnProperties(sourceColumn);
