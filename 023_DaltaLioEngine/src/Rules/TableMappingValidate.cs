@@ -242,6 +242,12 @@ using System.Text;
                     AddItem(elemReasonComposition, unmappedSourceFieldsDisplay);
                 }
 
+                if (0 != multipleMappedSourceFields.Count)
+                {
+                    elemReasonComposition = AddValidationEntry(elemValidationList, IssueSeverity.Warning, "true", "true", "Some Source Fields have been mapped to multiple Target Fields.");
+                    AddItem(elemReasonComposition, multipleMappedSourceFieldsDisplay);
+                }
+
                 if (0 != keyFieldsMappedToConstant.Count)
                 {
                     elemReasonComposition = AddValidationEntry(elemValidationList, IssueSeverity.Warning, "true", "true", "Some Matching Fields have been mapped to constant value.");
