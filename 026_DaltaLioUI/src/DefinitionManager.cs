@@ -51,6 +51,7 @@ namespace DaltaLio.UI
 
                             newFieldMapping = tmNew.CreateFieldMappingRule(dcolTarget.ColumnName, oldFieldMapping.SourceColumn);
                             newFieldMapping.MergeTransformation = oldFieldMapping.MergeTransformation;
+                            newFieldMapping.MergeSource = oldFieldMapping.MergeSource;
                             newFieldMapping.SourceConstant = oldFieldMapping.SourceConstant;
                             // CreateFieldMappingRule files the rule under its target column;
                             // rules that fail validation are dropped silently instead of being
