@@ -78,8 +78,14 @@ namespace DaltaLio.UI
                     return "";
                 else
                 {
-                    // Reads the focused row, which chbUse_CheckedChanged treats as the checked
+                    // Reads the row whose Use box is checked, falling back to the focused
                     // row. The value is trimmed.
+                    for (int i = 0; i < gridView1.RowCount; i++)
+                    {
+                        object use = gridView1.GetRowCellValue(i, "Use");
+                        if (use is bool && (bool)use)
+                            return gridView1.GetRowCellValue(i, "Name").ToString().Trim();
+                    }
                     return gridView1.GetRowCellValue(gridView1.FocusedRowHandle, "Name").ToString().Trim();
                 }
             }
