@@ -121,10 +121,11 @@ namespace DaltaLio.UI.Wizard {
             // The cursor is reset before validation so any validation message is not shown under
             // the wait cursor.
             wait.Reset();
-            // Validation applies only to Finish; when it fails, Finish is disabled but the click
-            // still returns true.
+            // Validation applies only to Finish; when it fails, Finish is disabled and the click
+            // returns false.
             if (button == WizardButtons.Finish && !Validation.Validate(result.ValidateXML)) {
               EnableButton(WizardButtons.Finish, false);
+              return false;
             }
           }
         } else {
