@@ -112,17 +112,19 @@ namespace EVRIVIK.Business
                     // Steps forward from StartDate until reaching or passing the exclusive end,
                     // then takes one step back to the last period start. Runs at least once, so a
                     // StartDate at or after dateUntil still yields one period.
-                    do { dateFrom = dateFrom.AddMonths(m_Units); }
+                    int nMonthSteps = 0;
+                    do { dateFrom = StartDate.AddMonths(++nMonthSteps * m_Units); }
                     while (dateFrom < dateUntil);
-                    dateFrom = dateFrom.AddMonths(-1 * m_Units);
+                    dateFrom = StartDate.AddMonths((nMonthSteps - 1) * m_Units);
                     break;
                 case Type.PeriodicYears:
                     if (StartDate == DateTime.MinValue)
                         throw new InvalidOperationException("For periodic day series, need to have the starting date");
                     dateFrom = StartDate;
-                    do { dateFrom = dateFrom.AddYears(m_Units); }
+                    int nYearSteps = 0;
+                    do { dateFrom = StartDate.AddYears(++nYearSteps * m_Units); }
                     while (dateFrom < dateUntil);
-                    dateFrom = dateFrom.AddYears(-1 * m_Units);
+                    dateFrom = StartDate.AddYears((nYearSteps - 1) * m_Units);
                     break;
                 case Type.CalendarWeeks:
                     dateFrom = TimePeriod.ThisWeekDayOfWeek(dateUntil, m_CalendarWeekStart);
