@@ -391,8 +391,9 @@ namespace EVRIVIK.Business
                     {
                     }
                 }
-                // Init throws ArgumentException for Custom, and that exception is not caught here.
-                if (pt != null) Init((PeriodType)pt);
+                // Custom has no computed range, so only the type is set and the stored dates apply.
+                if (pt == PeriodType.Custom) m_Type = PeriodType.Custom;
+                else if (pt != null) Init((PeriodType)pt);
                 DateTime dt;
                 // Each date is applied only when its key exists and the text parses with the
                 // current culture. Otherwise that end stays unchanged.
@@ -500,7 +501,7 @@ namespace EVRIVIK.Business
                         m_DateTo = m_BaseDate.AddDays(7D);
                         break;
                     case PeriodType.WeekForwardBack:
-                        m_DateFrom = m_BaseDate.AddDays(-1D);
+                        m_DateFrom = m_BaseDate.AddDays(-7D);
                         m_DateTo = m_BaseDate.AddDays(7D);
                         break;
                     case PeriodType.BiWeeklyStartingThisWeek:
@@ -672,9 +673,8 @@ namespace EVRIVIK.Business
                         m_DateFrom = m_BaseDate.AddYears(-1);
                         break;
                     case PeriodType.YearForward:
-                        m_DateFrom = m_BaseDate.AddYears(1);
-                        // Both bounds lie after the base date. The start is one year ahead and the
-                        // end is one more year plus a day.
+                        m_DateFrom = m_BaseDate;
+                        // Starts at the base date and ends one year plus a day after it.
                         m_DateTo = m_DateFrom.AddYears(1).AddDays(1);
                         break;
                     case PeriodType.YearForwardBack:
