@@ -281,9 +281,8 @@ namespace EVRIVIK.Business
 
                 case ComputingAlgorithm.BasedOnFromTo:
                     timeRange.DateFrom = selectedDate.AddHours(HrsFrom).AddMinutes(MinFrom);
-                    // BasedOnFromTo ends at selectedTime, like BasedOnFromNow, and HrsTo and MinTo
-                    // are not read in this case.
-                    timeRange.DateTo = selectedTime;
+                    // BasedOnFromTo ends at the entered To time on selectedDate.
+                    timeRange.DateTo = selectedDate.AddHours(HrsTo).AddMinutes(MinTo);
                     break;
 
                 case ComputingAlgorithm.BasedOnFromNow:
