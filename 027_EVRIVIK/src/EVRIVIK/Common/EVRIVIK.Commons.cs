@@ -227,9 +227,13 @@ namespace EVRIVIK.Common {
 		//     An System.Object to compare with this instance.
 		//
 		// Returns:
-		//     true if obj is a System.String and its value is the same as this instance; otherwise,
+		//     true if obj is a System.String or StringValue and its value is the same as this instance; otherwise,
 		//     false. If obj is null, the method returns false.
-		public override bool Equals(object obj) { return TextValue.Equals(obj); }
+		public override bool Equals(object obj) {
+			StringValue sv = obj as StringValue;
+			if (sv != null) return ReferenceEquals(this, sv) || (m_Txt != null && m_Txt == sv.m_Txt);
+			return TextValue.Equals(obj);
+		}
 
 		//
 		// Summary:
@@ -1574,10 +1578,14 @@ namespace EVRIVIK.Common {
 		public StringValue MergeMultiLine(string delimiter) { return (StringValue)base.TextValue.MergeMultiLine(delimiter); }
 
 		/// <summary>
-		/// Delegates to string.CompareTo(object), which accepts only string or null. Passing
-		/// another StringValue throws ArgumentException.
+		/// Delegates to string.CompareTo(object), which accepts only string or null. Another
+		/// StringValue is compared by its text.
 		/// </summary>
-		int IComparable.CompareTo(object obj) { return TextValue.CompareTo(obj); }
+		int IComparable.CompareTo(object obj) {
+			StringValue sv = obj as StringValue;
+			if (sv != null) return TextValue.CompareTo(sv.TextValue);
+			return TextValue.CompareTo(obj);
+		}
 
 		/// <summary>
 		/// The clone holds the same string instance, which is immutable, so the two objects never
