@@ -284,7 +284,27 @@ public static class StringExtenders {
 		}
 
 		public static string JoinToJSON(this IEnumerable ienum, string delimiter="", char chWrap='\0') { 
+			if (delimiter.IsNullOrEmpty() && chWrap == '\0') {
+				var sbJson = new StringBuilder();
+				foreach (var val in ienum) { if (sbJson.Length > 0) sbJson.Append(','); sbJson.Append(ToJSONValue(val)); }
+				return "[" + sbJson.ToString() + "]";
+			}
 			return "[" + ienum.Join(delimiter, chWrap) + "]";
+		}
+
+		private static string ToJSONValue(object val) {
+			if (val == null) return "null";
+			if (val is bool) return ((bool)val) ? "true" : "false";
+			if (val is sbyte || val is byte || val is short || val is ushort || val is int || val is uint || val is long || val is ulong || val is float || val is double || val is decimal)
+				return Convert.ToString(val, System.Globalization.CultureInfo.InvariantCulture);
+			var sbVal = new StringBuilder("\"");
+			foreach (char ch in val.ToString()) {
+				if (ch == '"') sbVal.Append("\\\"");
+				else if (ch == '\\') sbVal.Append("\\\\");
+				else if (ch < 32) sbVal.Append("\\u" + ((int)ch).ToString("X4"));
+				else sbVal.Append(ch);
+			}
+			return sbVal.Append('"').ToString();
 		}
 
 	/* End AppendDelimited */
@@ -502,7 +522,7 @@ public static class StringExtenders {
 		foreach(char ch in chars) {
 			if (sb != null) {
 				int charType = GetCharClass(ch);
-				if (charType != lastCharType) {
+				if (charType != lastCharType || charType == UPPERCASE_LEVEL) {
 					bool digitsHaveNewGroup = (charType == DIGIT_LEVEL);
 					bool upperCaseAlwaysNewGroup = (charType == UPPERCASE_LEVEL);
 					// A lowercase letter continues a subgroup only when it follows a single
