@@ -208,10 +208,10 @@ namespace EVRIVIK.Common
         {
             Init();
             // The hash comes from the raw value, so a null value hashes like the empty string.
-            if (m_Value == null)
+            if (IsBlank)
                 return "".GetHashCode();
             else
-                return m_Value.GetHashCode();
+                return m_Value.ToString().GetHashCode();
         }
         #endregion Object methods
 
@@ -1071,7 +1071,7 @@ namespace EVRIVIK.Common
                             "HH:mm:ss.fff",
                             "MMM dd HH:mm",
                             "MMM dd yyyy",
-                        }, CultureInfo.InvariantCulture.DateTimeFormat, DateTimeStyles.None);
+                        }, CultureInfo.InvariantCulture.DateTimeFormat, DateTimeStyles.NoCurrentDateDefault);
                 }
                 catch
                 {
@@ -2175,7 +2175,7 @@ namespace EVRIVIK.Common
                 (m_Value is ulong))
             {
 				// Integer values convert through ulong, so any non-zero value is true.
-				ulong ul = Convert.ToUInt64(m_Value);
+				ulong ul = (m_Value is ulong) ? (ulong)m_Value : (ulong)Convert.ToInt64(m_Value);
                 bVal = ul != 0;
             }
             else
@@ -2755,11 +2755,11 @@ namespace EVRIVIK.Common
                     {
                         DateTime dt = ParseDateTime();
                         if (dt.HasDateTime())
-                            dt.ToString("MM/dd/yyyy HH:mm:ss");
+                            return dt.ToString("MM/dd/yyyy HH:mm:ss");
                         else if (dt.HasDate())
-                            dt.ToString("MM/dd/yyyy");
+                            return dt.ToString("MM/dd/yyyy");
                         else if (dt.HasTime())
-                            DateTimeUtils.DisplayUsingTimeFormat(dt.TimeValue(), "{2:00}:{4:00}:{7:00}.{9:000}");
+                            return DateTimeUtils.DisplayUsingTimeFormat(dt.TimeValue(), "{2:00}:{4:00}:{7:00}.{9:000}");
                     }
                     catch
                     {
