@@ -253,7 +253,7 @@ namespace EVRIVIK.Common
                             // run to that word, so "don't" stays one word.
                             if (previous == '`' || (previous == '\'' && singleQuotePos == CaretPos - 1))
                             {
-                                newWord = result.Words[result.Words.Count - 1];
+                                newWord = (result.Words.Count > 0) ? result.Words[result.Words.Count - 1] : null;
                             }
                             else if (previous == '"' || previous == '\'')
                             {
@@ -287,6 +287,8 @@ namespace EVRIVIK.Common
                     }
                     else
                     {
+                        if (newWord == null)
+                            continue;
                         // By default the word ends on the character before this boundary; the
                         // cases below move the end to take in a closing quote or bracket.
                         CaretPos--;
@@ -356,8 +358,8 @@ namespace EVRIVIK.Common
                 {
                     // Input that fits the limit in total stays one subline.
                     case Unit.Character: needsSubline = (request.Length > request.Options.Limit); break;
-                    case Unit.Word: needsSubline = (request.Words.Count > request.Options.Limit); break;
-                    case Unit.Custom: needsSubline = (request.CustomUnits > request.Options.Limit); break;
+                    case Unit.Word: needsSubline = (result.Words.Count > request.Options.Limit); break;
+                    case Unit.Custom: needsSubline = (result.CustomUnits > request.Options.Limit); break;
                 }
             }
 
@@ -447,7 +449,7 @@ namespace EVRIVIK.Common
                 switch (context.request.Options.Unit)
                 {
                     case Unit.Word: res++; break;
-                    case Unit.Character: res += nextWord.Length; break;
+                    case Unit.Character: res += (wordsCollected.Count > 0) ? nextWord.EndPosInOriginal - wordsCollected[wordsCollected.Count - 1].EndPosInOriginal : nextWord.Length; break;
                     case Unit.Custom: res += nextWord.CustomUnits; break;
                 }
             }
