@@ -168,6 +168,8 @@ namespace EVRIVIK.Configuration
 		#endregion 
 		
 		#region Configuration Access
+		[ThreadStatic] private static HashSet<string> s_RedirectChain;
+
 		public static ConfigurationCategory TrackCategory(string strConfigurationSection) {
 			return ConfigurationFactory.TrackCategory(strConfigurationSection, null);
 		}
@@ -230,14 +232,20 @@ namespace EVRIVIK.Configuration
 				{
 					string infilestr = (string)inFile;
 					// The redirect is skipped when it targets the file that is being read now.
-					// This stops a file that points to itself, but longer loops between several
-					// files are not detected.
+					// This stops a file that points to itself. Longer loops between several
+					// files are stopped by the redirect chain below.
 					okToRedirect = fullpath != infilestr && redp != infilestr;
 				}
-				if (okToRedirect)
+				string chainKey = strConfigurationSection + "|" + fullpath;
+				if (s_RedirectChain == null) s_RedirectChain = new HashSet<string>();
+				if (okToRedirect && s_RedirectChain.Add(chainKey))
 				{
-					ConfigurationCategory invcat = ConfigurationFactory.TrackCategory(strConfigurationSection, fullpath);
-					if (invcat != null) cat = invcat;
+					try
+					{
+						ConfigurationCategory invcat = ConfigurationFactory.TrackCategory(strConfigurationSection, fullpath);
+						if (invcat != null) cat = invcat;
+					}
+					finally { s_RedirectChain.Remove(chainKey); }
 				}
 			}
 			return cat;
