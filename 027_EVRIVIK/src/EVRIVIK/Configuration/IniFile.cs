@@ -15,7 +15,7 @@ namespace EVRIVIK.Configuration
 
 	/// <summary>
 	/// Holds an INI file in memory as ordered sections of lines. Lines before the first section
-	/// header are kept apart, and Save never writes them back.
+	/// header are kept apart, and Save writes them back ahead of the sections.
 	/// </summary>
 	public class IniFile
 	{
@@ -313,6 +313,7 @@ namespace EVRIVIK.Configuration
 			// With no sections the file is left untouched rather than emptied.
 			if (m_Sections.Count == 0) return ;
 			StringBuilder sb = new StringBuilder();
+			foreach (Line line in m_Comments) line.StreamOut(sb) ;
 			foreach (Section section in m_Sections) section.StreamOut(sb) ;
 
 			// FileMode.Create truncates an existing file before writing.
