@@ -204,7 +204,7 @@ namespace EVRIVIK.Containers
 
 				// Only public properties of the common type become columns, and all of them are
 				// read-only until AllowEdit is called.
-				PropertyInfo [] propInfo = tpItem.GetProperties();
+				PropertyInfo [] propInfo = Array.FindAll(tpItem.GetProperties(), p => p.GetGetMethod() != null && p.GetIndexParameters().Length == 0);
 
 				int index = 0;
 				PBagPropertyDescriptor[] list;
