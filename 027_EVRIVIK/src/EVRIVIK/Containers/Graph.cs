@@ -512,7 +512,7 @@ namespace EVRIVIK.Containers
                 // with a null ID creates a separate node.
                 m_mapNodes.Add(nodeID!=null ? nodeID : node.GetHashCode(), node);
                 // Two different nodes with equal hash codes would make Add throw here.
-                m_mapReverse.Add(node.GetHashCode(), nodeID);
+                m_mapReverse.Add(node.GetHashCode(), nodeID!=null ? nodeID : node.GetHashCode());
             }
 
             // now set the data members
