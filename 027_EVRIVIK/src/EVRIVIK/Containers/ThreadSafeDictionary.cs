@@ -55,7 +55,7 @@ namespace EVRIVIK.Containers
       { 
         using (LockContainer())
         {
-          return m_dictionary.Values;
+          return new List<TValue>(m_dictionary.Values);
         }
       }
     }
@@ -66,7 +66,7 @@ namespace EVRIVIK.Containers
 
     public void Add(TKey key, TValue value)
     {
-      lock (LockContainer())
+      using (LockContainer())
       {
         m_dictionary.Add(key, value);
       }
@@ -74,7 +74,7 @@ namespace EVRIVIK.Containers
 
     public void Add(KeyValuePair<TKey, TValue> item)
     {
-      lock (LockContainer())
+      using (LockContainer())
       {
         m_dictionary.Add(item.Key, item.Value);
       }
@@ -202,7 +202,10 @@ namespace EVRIVIK.Containers
 
     public bool TryGetValue(TKey key, out TValue value)
     {
+      using (LockContainer())
+      {
         return m_dictionary.TryGetValue(key, out value);
+      }
     }
 
     #endregion
