@@ -111,6 +111,8 @@ namespace Evrivik.Data.SqliteClient
             {
             }
             SqliteResult r = Sqlite.sqlite3_finalize(_statement);
+            if (r != SqliteResult.OK)
+                throw new SqliteException("Error executing sql statement.");
 
             // Reports rows changed by the most recent insert, update or delete on this connection;
             // other statement types can return a stale count.
@@ -119,9 +121,8 @@ namespace Evrivik.Data.SqliteClient
 
         public void Prepare()
         {
-            // Passes the character count as the byte length, which matches only when each
-            // character becomes one byte.
-            if (Sqlite.sqlite3_prepare(_connection.DatabasePtr, _commandText, _commandText.Length, out _statement, out _tail) != SqliteResult.OK)
+            // Passes a negative length so the text is read up to its terminating null.
+            if (Sqlite.sqlite3_prepare(_connection.DatabasePtr, _commandText, -1, out _statement, out _tail) != SqliteResult.OK)
                 throw new SqliteException("Error in sql statement.");
         }
 
@@ -132,7 +133,7 @@ namespace Evrivik.Data.SqliteClient
         private void BindParameter(SqliteParameter parameter, int index)
         {
             if (parameter.DbType == System.Data.DbType.Binary)
-                Sqlite.sqlite3_bind_blob(_statement, index, (byte[])parameter.Value, parameter.Size, IntPtr.Zero);
+                Sqlite.sqlite3_bind_blob(_statement, index, (byte[])parameter.Value, parameter.Size, new IntPtr(-1));
             else
                 throw new SqliteException("Unsupported data type!");
         }
