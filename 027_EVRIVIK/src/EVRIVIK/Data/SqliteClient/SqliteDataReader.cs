@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Data.SqlClient;
 using System.ComponentModel;
 using System.Data;
@@ -42,6 +43,13 @@ namespace Evrivik.Data.SqliteClient
             _connection.SetState(ConnectionState.Open);
         }
 
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing)
+                Close();
+            base.Dispose(disposing);
+        }
+
         public int Depth
         {
             get { return 0; }
@@ -72,7 +80,12 @@ namespace Evrivik.Data.SqliteClient
                 _connection.SetState(ConnectionState.Executing);
             }
 
-            return Sqlite.sqlite3_step(_statement) == SqliteResult.Row;
+            SqliteResult r = Sqlite.sqlite3_step(_statement);
+            if (r == SqliteResult.Row)
+                return true;
+            if (r == SqliteResult.Done)
+                return false;
+            throw new SqliteException("Step failed: " + r);
         }
 
         public int RecordsAffected
@@ -123,8 +136,8 @@ namespace Evrivik.Data.SqliteClient
                 case "float":
                     return GetFloat(i);
                 case "integer":
-                    // Integer columns are narrowed to 32 bits here.
-                    return GetInt32(i);
+                    // Integer columns are read as 64-bit values here.
+                    return GetInt64(i);
                 case "text":
                     return GetString(i);
                 case "real":
@@ -197,7 +210,7 @@ namespace Evrivik.Data.SqliteClient
             switch (Sqlite.sqlite3_column_type(_statement, i))
             {
                 case SqliteType.Integer:
-                    return typeof(int);
+                    return typeof(long);
                 case SqliteType.Float:
                     return typeof(float);
                 case SqliteType.Text:
@@ -212,8 +225,8 @@ namespace Evrivik.Data.SqliteClient
         {
             if (i >= FieldCount)
                 throw new IndexOutOfRangeException();
-            // Parses with the current culture.
-            return (decimal)decimal.Parse((Sqlite.sqlite3_column_text(_statement, i)));
+            // Parses with the invariant culture.
+            return (decimal)decimal.Parse((Sqlite.sqlite3_column_text(_statement, i)), CultureInfo.InvariantCulture);
         }
 
         public int GetValues(object[] values)
