@@ -295,7 +295,7 @@ namespace EVRIVIK.DataAccess
             }
             else if (newRowState == DataRowState.Deleted)
             {
-                // mark all rows as deleted, then accept the changes
+                // accept the added rows, then mark all rows as deleted
                 // Simplest approach: copy over into List<DataRow>, then cycle the list an mark rows as deleted
                 List<DataRow> lstDR = new List<DataRow>();
                 foreach (DataRow dr in dtTarget.Rows)
@@ -305,6 +305,8 @@ namespace EVRIVIK.DataAccess
 
                 foreach (DataRow dr in lstDR)
                 {
+                    if (dr.RowState == DataRowState.Added)
+                        dr.AcceptChanges();
                     dr.Delete();
                 }
                 
@@ -313,6 +315,8 @@ namespace EVRIVIK.DataAccess
             {
                 foreach (DataRow dr in dtTarget.Rows)
                 {
+                    if (dr.RowState == DataRowState.Added)
+                        dr.AcceptChanges();
                     dr.SetModified();
                 }
             }
@@ -471,7 +475,7 @@ namespace EVRIVIK.DataAccess
                     continue;
                 }
                 
-                if ((!skipAutoIncrement && dcTgt.AutoIncrement))
+                if ((skipAutoIncrement && dcTgt.AutoIncrement))
                 {
                     continue;
                 }
