@@ -247,8 +247,8 @@ namespace EVRIVIK.DataAccess
     //----------------------------------
     public static void ValdateModified(this System.Data.DataRow dr, bool allColumns)
     {
-      // true gives an empty list and false gives null; the two lead to different column scopes.
-      ValdateModified(dr, allColumns ? new List<string>() : null);
+      // true gives the names of every column and false gives null; the two lead to different column scopes.
+      ValdateModified(dr, allColumns && dr != null ? dr.Table.Columns.Cast<DataColumn>().Select(c => c.ColumnName).ToList() : null);
     }
 
     /// <summary>
@@ -268,7 +268,7 @@ namespace EVRIVIK.DataAccess
 
     public static void ValdateModified(this System.Data.DataTable dt, bool allColumns)
     {
-      ValdateModified(dt, allColumns ? new List<string>() : null);
+      ValdateModified(dt, allColumns && dt != null ? dt.Columns.Cast<DataColumn>().Select(c => c.ColumnName).ToList() : null);
     }
 
     public static void ValdateModified(this System.Data.DataTable dt, System.Collections.Generic.List<string> columns = null)
