@@ -544,6 +544,10 @@ namespace Evrivik.IO
 				progress.Maximum = 5;
 				progress.Value = 0;
 			}
+			else
+			{
+				progress = new ProgressBar();
+			}
 
 			this.TurnPowerOn();
             Thread.Sleep(400);
@@ -595,6 +599,10 @@ namespace Evrivik.IO
 				progress.Minimum = 0;
 				progress.Maximum = 12;
 				progress.Value = 0;
+			}
+			else
+			{
+				progress = new ProgressBar();
 			}
 
 			if (_australianChipper == true)
