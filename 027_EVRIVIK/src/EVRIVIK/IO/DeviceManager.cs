@@ -190,17 +190,18 @@ namespace Evrivik.IO
         {
             try
             {
-                // Clean up the mutex
-                if (_hMutex != null)_hMutex.Close();
-
                 // Free the devices
                 for (int index = 0; index < PDevicesList.Count; index++)
                 {
                     ((JungoDevice)PDevicesList[index]).Dispose();
                 }
+                PDevicesList.Clear();
 
                 // Uninit the driver - best to do this only at the end of your application
                 wdu_lib_decl.WDU_Uninit(_hDriver);
+
+                // Clean up the mutex
+                if (_hMutex != null)_hMutex.Close();
             }
             catch (Exception) { }
         }
