@@ -95,7 +95,9 @@ namespace Evrivik.IO
 			byte[] data = transform.TransformFinalBlock(input, 0, input.Length);
 			transform.Dispose();
 
-			_stream = new MemoryStream(data, true);
+			_stream = new MemoryStream();
+			_stream.Write(data, 0, data.Length);
+			_stream.Position = 0;
 			_writeStream = new BinaryWriter(_stream);
 			_readStream = new BinaryReader(_stream);
 
