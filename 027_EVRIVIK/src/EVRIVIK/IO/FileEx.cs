@@ -108,6 +108,11 @@ namespace EVRIVIK.IO
         }
       } while (!bFileDoesntExist && (counter <= MAX_NUMBER_OF_DUPLICATES || MAX_NUMBER_OF_DUPLICATES == IGNORE_IT));
 
+      if (!bFileDoesntExist && File.Exists(fileFullName))
+      {
+        throw new IOException("No unique file name found within the given number of duplicates.");
+      }
+
       return fileFullName;
     }
   }
