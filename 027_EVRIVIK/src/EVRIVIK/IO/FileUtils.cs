@@ -154,7 +154,7 @@ namespace EVRIVIK.IO
 
         if (sPrivateBinPath.IsNotEmpty() && sBaseDirectory.IsNotEmpty())
         {
-          sRootDirectory =  options.PrioritizePrivateBinPath ? sPrivateBinPath : sBaseDirectory;
+          sRootDirectory =  options.PrioritizePrivateBinPath ? Path.Combine(sBaseDirectory, sPrivateBinPath.Split(';')[0]) : sBaseDirectory;
         }
         else
         if (sBaseDirectory.IsNotEmpty())
@@ -164,13 +164,13 @@ namespace EVRIVIK.IO
         else
         if (sPrivateBinPath.IsNotEmpty())
         {
-          sRootDirectory = sPrivateBinPath;
+          sRootDirectory = sPrivateBinPath.Split(';')[0];
         }
       }
 
       // If both folders are ignored or empty, the root stays null or empty and the path resolves
       // against the current directory, which is how FromCurrentDirectory works.
-      strFileName = Path.Combine(sRootDirectory, strFileName);
+      strFileName = Path.Combine(sRootDirectory ?? "", strFileName);
       // FileInfo collapses "." and ".." segments, so "..\x" under "C:\app\" becomes "C:\x".
       var normalizedPath = new FileInfo(strFileName);
       return normalizedPath.FullName;
