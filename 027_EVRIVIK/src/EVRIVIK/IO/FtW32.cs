@@ -27,12 +27,20 @@ namespace Evrivik.IO
         FileAttributes flagsAndAttributes,
         IntPtr templateFile);
         
-        [DllImport("ftd2xx.dll")]
-        public static extern uint FT_ListDevices(
+        public static uint FT_ListDevices(
+        int input, 
+        byte[] buffer, 
+        ulong parms)
+        {
+            return FT_ListDevicesNative(input, buffer, (uint)parms);
+        }
+
+        [DllImport("ftd2xx.dll", EntryPoint = "FT_ListDevices")]
+        private static extern uint FT_ListDevicesNative(
         int input, 
         [MarshalAs(UnmanagedType.LPArray)] 
         byte[] buffer, 
-        ulong parms);
+        uint parms);
 
         [DllImport("ftd2xx.dll")]
         public static extern bool FT_W32_CloseHandle(
