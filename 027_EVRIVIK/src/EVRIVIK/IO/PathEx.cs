@@ -55,9 +55,9 @@ namespace EVRIVIK.IO
       // compare equal.
       rootPath = FileUtils.NormalizePath(rootPath).TrimEnd('\\');
       innerPath = FileUtils.NormalizePath(innerPath).TrimEnd('\\');
-      // The check is a case-insensitive prefix match, so root "C:\ab" also accepts inner
-      // "C:\abc\x" and returns "c\x".
-      if (innerPath.ToUpper().StartsWith(rootPath.ToUpper()))
+      // The check is a case-insensitive prefix match on whole path segments, so root "C:\ab"
+      // does not accept inner "C:\abc\x".
+      if (innerPath.ToUpper() == rootPath.ToUpper() || innerPath.ToUpper().StartsWith(rootPath.ToUpper() + "\\"))
       {
         // Equal paths give an empty relative path.
         return innerPath.SafeSubstring(rootPath.Length).TrimStart('\\');
@@ -189,7 +189,7 @@ namespace EVRIVIK.IO
 
       string root = null;
       // The path root is kept unchanged because its ':' and '\' would otherwise be replaced.
-      if (isFilenameOnly)
+      if (!isFilenameOnly)
       {
         root = Path.GetPathRoot(path);
         path = path.Remove(0, root.Length);
