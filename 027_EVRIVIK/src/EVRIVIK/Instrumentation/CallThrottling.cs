@@ -354,7 +354,9 @@ namespace EVRIVIK.Instrumentation
 
                                         if (BasedOnCompletionTime)
                                         {
-                                            if (ceTop.TSCompleted > ceTop.TS)
+                                            if (!ceTop.Executed)
+                                                dtLimitExpiration = DateTime.Now;
+                                            else if (ceTop.TSCompleted > ceTop.TS)
                                                 dtLimitExpiration = ceTop.TSCompleted;
                                             else
                                                 dtLimitExpiration = ceTop.TS ;
@@ -398,6 +400,11 @@ namespace EVRIVIK.Instrumentation
                                 if (l != null)
                                 {
                                     l.RequestsLog.Enqueue(ce);
+
+                                    // Slots are counted only for references with a concurrency limit. Exit
+                                    // decrements them under the same condition.
+                                    if (l.ConcurrentCallsLimit > 0)
+                                        l.ConcurrentCallsCount++;
                                 }
                             }
                         }
@@ -436,21 +443,6 @@ namespace EVRIVIK.Instrumentation
                     // admission time once it is set.
                     ce.TS = DateTime.Now;
                     ce.WaitingComplete = true ;
-
-                    foreach (string strReference in ce.References)
-                    {
-                        Limit l = null;
-
-                        m_RegisteredLimits.TryGetValue(strReference, out l);
-
-                        if (l != null)
-                        {
-                            // Slots are counted only for references with a concurrency limit. Exit
-                            // decrements them under the same condition.
-                            if (l.ConcurrentCallsLimit > 0)
-                                l.ConcurrentCallsCount++;
-                        }
-                    }
                 }
 
                 return ce;
