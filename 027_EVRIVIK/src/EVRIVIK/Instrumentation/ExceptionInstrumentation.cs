@@ -327,7 +327,7 @@ namespace EVRIVIK.Instrumentation
 		/// <summary>
 		/// Leading tabs become two &amp;nbsp; each and leading spaces one &amp;nbsp; each, so the
 		/// indentation survives in HTML. For example, "\t  x" becomes six &amp;nbsp; followed by
-		/// "x&lt;BR&gt;". The text itself is not HTML-encoded.
+		/// "x&lt;BR&gt;". The text itself is HTML-encoded.
 		/// </summary>
 		public static string DumpToHTML(Exception ex, TraceDetails scope = TraceDetails.Full)
 		{
@@ -338,6 +338,7 @@ namespace EVRIVIK.Instrumentation
 
 			while((line = rd.ReadLine()) != null)
 			{
+				line = HttpUtility.HtmlEncode(line);
 				line = line.Replace("\t", "&nbsp;&nbsp;");
 				int l = line.Length;
 				line = line.TrimStart(" ".ToCharArray());
