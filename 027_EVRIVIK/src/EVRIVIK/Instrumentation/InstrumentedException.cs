@@ -142,6 +142,8 @@ namespace EVRIVIK.Instrumentation
         {
             // Each entry ends with a newline, so the text always stays line-terminated and
             // parseable.
+            if (!string.IsNullOrEmpty(_additionalDetails) && !_additionalDetails.EndsWith(Environment.NewLine))
+                _additionalDetails += Environment.NewLine;
             _additionalDetails += string.Format("{0}={1}{2}", strKey, strValue, Environment.NewLine);
             // Drop the parsed collection so the new entry is seen.
             m_Collection = null;
@@ -150,7 +152,7 @@ namespace EVRIVIK.Instrumentation
         public override string ToString()
         {
             string strPrototype = base.ToString();
-            if (_additionalDetails.Length == 0)
+            if (string.IsNullOrEmpty(_additionalDetails))
                 return strPrototype;
 
             string strMessage = strPrototype + Environment.NewLine;
