@@ -193,7 +193,7 @@ namespace EVRIVIK.Instrumentation
         {
             while (true)
             {
-                lock (m_Workitems)
+                lock (m_MainLock)
                 {
                     // Without waitUntilCompletion, this only waits for the queue to empty. With
                     // it, this also waits until no item is dispatched-but-unstarted or running.
@@ -390,11 +390,11 @@ namespace EVRIVIK.Instrumentation
 
         private InstrumentedThreadWorkItem QueueWorkItem(ThreadStart ts, ParameterizedThreadStart pts, ParameterizedThreadStartWithReturnValue ptsr, bool impersonateAsParent, Object state)
         {
-            // CheckDisposed takes the same lock, so calling it outside the lock leaves a small
-            // window in which Dispose can begin before the enqueue below.
-            CheckDisposed();
+            // CheckDisposed takes the same lock, which is re-entrant, so checking inside the lock
+            // keeps the check and the enqueue below together.
             lock (m_MainLock)
             {
+                CheckDisposed();
                 int nNotNull = 0;
                 if(null != ts) nNotNull++;
                 if(null != pts) nNotNull++;
