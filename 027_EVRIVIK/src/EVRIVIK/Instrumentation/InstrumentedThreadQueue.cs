@@ -66,8 +66,8 @@ namespace EVRIVIK.Instrumentation
 			// A second Dispose does nothing, because m_evtExit is null after the first.
 			if(m_evtExit!=null)
 				{
-				// Does not set m_evtExit. Dispose before Stop blocks while the monitoring thread
-				// is still running.
+				// Sets m_evtExit, so the monitoring thread ends even when Stop was not called.
+				m_evtExit.Set();
 				WaitComplete();
 				m_evtExit.Close();
 				m_evtObjectArrived.Close();
