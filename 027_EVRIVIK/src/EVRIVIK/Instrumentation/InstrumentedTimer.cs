@@ -34,7 +34,7 @@ namespace EVRIVIK.Instrumentation
 
         #region Configurable options
 
-        private string m_MainLock = "TimerMainLock";
+        private string m_MainLock = new string("TimerMainLock".ToCharArray());
 
         private int m_nInterval = 100;
 
@@ -147,8 +147,8 @@ namespace EVRIVIK.Instrumentation
                 if (IsRunning)
                 {
                     // Calling Start again with the same interval on a running timer does nothing,
-                    // even if the delay differs. A different interval forces a stop and restart.
-                    if (m_nInterval != nInterval) this.Stop();
+                    // even if the delay differs. A different interval or an ended timer thread forces a stop and restart.
+                    if (m_nInterval != nInterval || m_WorkItem.ExecutionThread?.IsAlive != true) this.Stop();
                     else return;
                 }
                 m_nInitialDelay = nInitialDelay;
@@ -233,6 +233,7 @@ namespace EVRIVIK.Instrumentation
 
         public void WaitUntilStopped()
         {
+            Thread stopThread;
             lock (m_MainLock)
             {
                 if (null == m_StopThread)
@@ -240,9 +241,10 @@ namespace EVRIVIK.Instrumentation
                     RequestStop();
                     if (null == m_StopThread) return;
                 }
+                stopThread = m_StopThread;
             }
             // Wait until completion. It avoids sync snag for disposed and null of wi.
-            m_StopThread.Join(2 * STOP_WAIT + 100);
+            stopThread.Join(2 * STOP_WAIT + 100);
             lock (m_MainLock)
             {
                 m_StopThread = null;
@@ -317,7 +319,7 @@ namespace EVRIVIK.Instrumentation
             int nInitialDelay = 0;
             int nInterval = 0;
             InstrumentedThreadWorkItem wi = null;
-            lock (m_MainLock)
+            // Set before this thread was started; no lock here, since a caller stopping this thread may hold it.
             {
                 nInitialDelay = m_nInitialDelay;
                 nInterval = m_nInterval;
