@@ -33,8 +33,6 @@ namespace EVRIVIK.Instrumentation
         {
             bool bThrow = ThrowOnAssertFailure;
             bool bFatal = AssertAsFatalException;
-            bThrow = true;
-            bFatal = true;
 
             // A passing condition always returns before any exception is built.
             if (bCondition)
@@ -45,7 +43,7 @@ namespace EVRIVIK.Instrumentation
             // To be here we have to have had a failure and we're checking for
             // a throw.  If we've determined we should throw the exception, do so
             if (bFatal)
-                new AssertExceptionAsFatalException(strMessage, ex);
+                throw new AssertExceptionAsFatalException(strMessage, ex);
             else
             {
                 // The failure is traced in full before it is thrown, so it is recorded even if a
