@@ -147,7 +147,15 @@ namespace EVRIVIK.Instrumentation
                 {
                     if (m_ObjectsPool[iAlloc] == null)
                     {
-                        m_ObjectsPool[iAlloc] = new PoolNode(m_NewObjectHandler());
+                        try
+                        {
+                            m_ObjectsPool[iAlloc] = new PoolNode(m_NewObjectHandler());
+                        }
+                        catch
+                        {
+                            m_Semaphore.Release();
+                            throw;
+                        }
                         return new ServedObject(this, m_ObjectsPool[iAlloc]);
                     }
                 }
