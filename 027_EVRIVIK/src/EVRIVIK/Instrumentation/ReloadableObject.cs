@@ -151,11 +151,15 @@ namespace EVRIVIK.Instrumentation
 			if(!IsReloadNeeded)
 				return;
 
-			EVRIVIK.Common.Singleton<ThreadInstrumentation>.Instance.StartLinkedThread(new ParameterizedThreadStart(_ReloadSignal),state);
-			// Waits on the handler event, which may still be set from an earlier run. The call can
-			// return before the new handler has started.
+			// When waiting, the handler is started on this thread first, so the handler event has
+			// been reset by the new handler before the wait begins.
 			if(waitUntilReloadComplete)
+				{
+				_ReloadSignal(state);
 				m_evtSignalHandlerComplete.WaitOne();
+				}
+			else
+				EVRIVIK.Common.Singleton<ThreadInstrumentation>.Instance.StartLinkedThread(new ParameterizedThreadStart(_ReloadSignal),state);
 			}
 		// This void is necessary because of the potential race condition related to  m_evtCancelSignalHandler.Reset() called
 		// in _SignalHandler().  This conflict with the trigger: m_evtCancelSignalHandler.Set() called in SignalHandler() below.
