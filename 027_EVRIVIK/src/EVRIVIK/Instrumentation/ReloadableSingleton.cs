@@ -137,9 +137,13 @@ namespace EVRIVIK.Instrumentation
 			if(!IsReloadNeeded)
 				return;
 
-			ThreadInstrumentation.Instance.StartLinkedThread(new ParameterizedThreadStart(_ReloadSignal),state);
 			if(waitUntilReloadComplete)
+				{
+				_ReloadSignal(state);
 				m_evtSignalHandlerComplete.WaitOne();
+				}
+			else
+				ThreadInstrumentation.Instance.StartLinkedThread(new ParameterizedThreadStart(_ReloadSignal),state);
 			}
 		// This void is necessary because of the potential race condition related to  m_evtCancelSignalHandler.Reset() called
 		// in _SignalHandler().  This conflict with the trigger: m_evtCancelSignalHandler.Set() called in SignalHandler() below.
