@@ -77,7 +77,7 @@ namespace EVRIVIK.Instrumentation
             public bool Predicate(MethodBase mb)
             {
                 string nsChk = m_Namespace;
-                string nsMb = mb.DeclaringType.Namespace;
+                string nsMb = mb.DeclaringType.Namespace ?? string.Empty;
 
                 // Comparing split segments keeps "A.B" from matching "A.BC". For example, "A.B"
                 // matches "A.B" and "A.B.C" but not "A.BC" or "A".
