@@ -19,8 +19,8 @@ namespace EVRIVIK.Instrumentation
 
 		#region .NET Base Exceptions
 		/// <summary>
-		/// Types and LoaderExceptions are paired by index. Null types print as empty quotes, and
-		/// loader messages are added only when that index exists.
+		/// Types are listed first, then LoaderExceptions messages. Null types print as empty quotes, and
+		/// null loader entries are skipped.
 		/// </summary>
 		[ExceptionInstrumentation.AdditionalDetailsHandler(typeof(System.Reflection.ReflectionTypeLoadException))]
 		internal static string ReflectionTypeLoadExceptionAdditionalDetails(System.Exception ex)
@@ -33,11 +33,17 @@ namespace EVRIVIK.Instrumentation
 			for(int i = 0; i<rt.Types.Length; i++)
 			{
 				sb.Append("Type:'").Append(rt.Types[i] != null ? rt.Types[i].FullName : "").Append("'");
-				if(rt.LoaderExceptions != null && rt.LoaderExceptions.Length > i)
-				{
-					sb.Append("\n\tMessage:'").Append(rt.LoaderExceptions[i].Message).Append("'");
-				}
 				sb.AppendLine();
+			}
+			if(rt.LoaderExceptions != null)
+			{
+				for(int i = 0; i<rt.LoaderExceptions.Length; i++)
+				{
+					if(rt.LoaderExceptions[i] != null)
+					{
+						sb.Append("\tMessage:'").Append(rt.LoaderExceptions[i].Message).Append("'").AppendLine();
+					}
+				}
 			}
 			return "Additional Details: \n" + sb.ToString();
 		}
