@@ -656,8 +656,10 @@ namespace EVRIVIK.Instrumentation
 					{
 						// An End point is expected to close the innermost open Begin of the same
 						// name. On a mismatch the frame is popped anyway, which keeps the stack
-						// depth in step with Begin/End counts. An End with no open Begin leaves
-						// peCur null.
+						// depth in step with Begin/End counts. An End with no open Begin is
+						// skipped.
+						if (peCur == null)
+							continue;
 						if (!peCur.Finish(te))
 						{
 							string s = string.Format("Time point is unbalanced: balancing {0}, expected balance for {1}", te.Description, peCur.Leg.Description);
