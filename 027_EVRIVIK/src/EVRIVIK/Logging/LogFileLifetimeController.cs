@@ -113,7 +113,10 @@ namespace EVRIVIK.Logging
 
                 using (monitoringUnit.EnterMonitoring())
                 {
-                    monitoringUnit.Watchers.Remove(watcher.GetType().FullName);
+                    LogFileLifetimeWatcher registered = null;
+                    monitoringUnit.Watchers.TryGetValue(watcher.GetType().FullName, out registered);
+                    if (object.ReferenceEquals(registered, watcher))
+                        monitoringUnit.Watchers.Remove(watcher.GetType().FullName);
 
                     // The unit is dropped from the map once its last watcher is gone.
                     if (monitoringUnit.Watchers.Count == 0)
