@@ -36,6 +36,7 @@ namespace EVRIVIK.Logging
         /// </summary>
         protected override void _Start()
         {
+            Directory.CreateDirectory(Folder);
             m_WatchFiles = new FileSystemWatcher(Folder, FileMask);
             // Only size changes and creations trigger a pass. Renames and deletions made elsewhere
             // are picked up only after the cache is dropped.
