@@ -1412,9 +1412,9 @@ namespace EVRIVIK.Logging
                 foreach (XmlElement pair in xelAttrs)
                 {
                     string strName = pair.GetAttribute("name");
-                    // InnerXml keeps markup escaping, so a value written as "a&b" is read back as
-                    // "a&amp;b".
-                    string strValue = pair.InnerXml;
+                    // InnerText removes markup escaping, so a value written as "a&b" is read back
+                    // as "a&b".
+                    string strValue = pair.InnerText;
 
                     mapAttributes[strName] = strValue;
                 }
@@ -1438,7 +1438,7 @@ namespace EVRIVIK.Logging
             /// <summary>
             /// The stacks are kept per thread id and guarded by this dictionary's monitor.
             /// </summary>
-            private static Dictionary<int, Stack<T>> s_Threads = new Dictionary<int, Stack<T>>();
+            private Dictionary<int, Stack<T>> s_Threads = new Dictionary<int, Stack<T>>();
 
             private int _CurrentThreadID
             {
