@@ -105,8 +105,8 @@ namespace EVRIVIK.Logging.Output
         /// <summary>
         /// Assumes the file ends with exactly the text of HTMLLogEnd.htm, as written by
         /// FinishHTMLFile. The length is counted in characters and used as a byte count, so this
-        /// only holds while the ending is single-byte text. A file closed without that ending loses
-        /// real content.
+        /// only holds while the ending is single-byte text. A file closed without that ending is
+        /// left as it is.
         /// </summary>
         private void PrepareHTMLFileForAppend(string strFullFileName)
         { 
@@ -115,8 +115,21 @@ namespace EVRIVIK.Logging.Output
 
             using(FileStream fs = new FileStream(strFullFileName, FileMode.Open,FileAccess.ReadWrite))
             {
-                fs.Seek(0, SeekOrigin.End);
-                fs.SetLength(fs.Position - logEndingLength);
+                if (fs.Length >= logEndingLength)
+                {
+                    byte[] tail = new byte[logEndingLength];
+                    fs.Seek(-logEndingLength, SeekOrigin.End);
+                    int read = 0;
+                    while (read < tail.Length)
+                    {
+                        int n = fs.Read(tail, read, tail.Length - read);
+                        if (n <= 0)
+                            break;
+                        read += n;
+                    }
+                    if (read == tail.Length && Encoding.UTF8.GetString(tail) == strHTMLLogEnd)
+                        fs.SetLength(fs.Length - logEndingLength);
+                }
                 fs.Close();
             }
         }
