@@ -31,15 +31,16 @@ namespace EVRIVIK.Logging.Output
 		{
 			lock(m_Lock)
 			{
-				// This flag makes the nested Stop and Start calls return early while a replacement
-				// is in progress. Both are called here under the same lock.
+				// This flag is set only while the writer itself is swapped, so the Stop and Start
+				// calls here run normally. Both are called here under the same lock.
 				if(m_bReplacementMode) return;
-				m_bReplacementMode = true;
 
 				// Stop current thread and replace writer
 				bool bRunning = IsRunning;
 				Stop(bFlushBuffer);
+				m_bReplacementMode = true;
 				m_writer = writer;
+				m_bReplacementMode = false;
 
 				// Restart if needed
 				if(m_writer != null & bRunning)
@@ -203,7 +204,7 @@ namespace EVRIVIK.Logging.Output
 			}
 			try
 			{
-				m_writer.Flush(true);
+				lock(m_qBuffer) m_writer.Flush(true);
 			}
 			catch
 			{
@@ -222,10 +223,10 @@ namespace EVRIVIK.Logging.Output
 				{
 					// The event is reset under the queue lock, so a Set from Push cannot be lost
 					// between the empty check and the reset.
-					m_evtNewData.Reset();
+					if(m_evtNewData != null) m_evtNewData.Reset();
 					return false;
 				}
-			}
+			// The write stays under the queue lock so entries keep their order across threads.
 			// If writing fails, bad luck...
 			try
 			{
@@ -239,6 +240,7 @@ namespace EVRIVIK.Logging.Output
 			catch
 			{
 				// Eat exceptions
+			}
 			}
 			return true;
 		}
