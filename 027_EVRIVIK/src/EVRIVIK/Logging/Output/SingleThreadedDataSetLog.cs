@@ -21,12 +21,12 @@ namespace EVRIVIK.Logging.Output
         public event FlushHandler OnFlush;
 
         /// <summary>
-        /// Every call adds another inner handler, so subscribing twice makes each flush run the
-        /// handlers twice.
+        /// The inner handler is attached to the writer only once, however many handlers subscribe.
         /// </summary>
         public void Subscribe(FlushHandler handler)
         {
             OnFlush += handler;
+            m_wr.OnFlush -= new DataSetWriter.FlushHandler(_FlushHandler);
             m_wr.OnFlush += new DataSetWriter.FlushHandler(_FlushHandler);
         }
 
