@@ -22,12 +22,13 @@ namespace EVRIVIK.Logging.Output
         public event FlushHandler OnFlush;
 
         /// <summary>
-        /// Each call adds another inner handler, so repeated calls make each flush invoke the
-        /// handlers more than once.
+        /// Each call adds the handler; only one inner handler is kept on the writer, so each
+        /// flush invokes every handler once.
         /// </summary>
         public void Subscribe(FlushHandler handler)
         {
             OnFlush += handler;
+            m_wr.OnFlush -= new DataSetWriter.FlushHandler(_FlushHandler);
             m_wr.OnFlush += new DataSetWriter.FlushHandler(_FlushHandler);
         }
 
