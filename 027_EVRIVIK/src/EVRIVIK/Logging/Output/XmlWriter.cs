@@ -70,7 +70,8 @@ namespace EVRIVIK.Logging.Output
         /// </summary>
         public void Dispose()
         {
-            // Dispose throws away unflushed entries without saving them; Close flushes them.
+            // Dispose flushes unflushed entries like Close, then clears the buffer.
+            Flush(true);
             Reset();
             m_mapThreads.Clear();
         }
