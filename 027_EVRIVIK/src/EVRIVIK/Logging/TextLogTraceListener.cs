@@ -14,6 +14,7 @@ namespace EVRIVIK.Logging
     public class TextLogTraceListener : TextWriterTraceListener
     {
         private string m_FilePath;
+        private bool m_closed;
 
         /// <summary>
         /// The path may hold placeholders such as {0:yyyyMMdd}, filled with the construction time,
@@ -49,7 +50,9 @@ namespace EVRIVIK.Logging
 
         public override void Close()
         {
-            Implementation.Instance[m_FilePath].Close();
+            if (m_closed) return;
+            m_closed = true;
+            Implementation.Instance.UnregisterWriter(m_FilePath);
         }
 
         /// <summary>
@@ -58,6 +61,7 @@ namespace EVRIVIK.Logging
         private class WriterImpl
         {
             private StreamWriter m_traceWriter;
+            internal int RefCount;
 
             internal WriterImpl(string filePath)
             {
@@ -101,8 +105,22 @@ namespace EVRIVIK.Logging
                     // Only the first listener for a path opens the file, and later ones share that
                     // writer. Keys compare case-sensitively, so paths differing only in case get
                     // separate writers.
-                    if (m_writers.ContainsKey(filePath)) return;
-                    m_writers[filePath] = new WriterImpl(filePath);
+                    WriterImpl writer;
+                    if (!m_writers.TryGetValue(filePath, out writer))
+                        m_writers[filePath] = writer = new WriterImpl(filePath);
+                    writer.RefCount++;
+                }
+            }
+
+            public void UnregisterWriter(string filePath)
+            {
+                lock (m_writers)
+                {
+                    WriterImpl writer;
+                    if (!m_writers.TryGetValue(filePath, out writer)) return;
+                    if (--writer.RefCount > 0) return;
+                    m_writers.Remove(filePath);
+                    writer.Close();
                 }
             }
 
