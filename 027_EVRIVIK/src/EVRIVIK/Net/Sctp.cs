@@ -67,7 +67,7 @@ namespace Evrivik.Net
         public Sctp(AddressFamily family) :
             base(family)
         {
-            Initialize();
+            InitializeStream();
         }
 
         public Sctp() : base()
@@ -77,7 +77,7 @@ namespace Evrivik.Net
         public Sctp(IPEndPoint localEp) :
             base(localEp)
         {
-            Initialize();
+            InitializeStream();
         }
 
         internal void Initialize()
