@@ -49,9 +49,12 @@ namespace Evrivik.Net
          string retVal = "";
 
          bool leading = true;
-         while (stream.DataAvailable)
+         while (true)
          {
-            char value = (char) stream.ReadByte();
+            int read = stream.ReadByte();
+            if (read == -1)
+               break;
+            char value = (char) read;
             if (Char.IsWhiteSpace(value))
             {
                if (!leading)
