@@ -160,11 +160,18 @@ namespace EVRIVIK.Reflection
                 // Determine the name of the assembly into which to load our proxy class. 
                 var assemblyName = typeof(DomainProxy).Assembly.FullName;
 
-                // Create the proxy object in our secondary app domain 
-                DomainProxy proxy = (DomainProxy)currentDomain.CreateInstanceAndUnwrap(assemblyName, domainProxyType);
+                try
+                {
+                    // Create the proxy object in our secondary app domain 
+                    DomainProxy proxy = (DomainProxy)currentDomain.CreateInstanceAndUnwrap(assemblyName, domainProxyType);
 
-                // the proxy creates the code class inside the new app domain and runs it
-                proxy.Launch(objectToFill);
+                    // the proxy creates the code class inside the new app domain and runs it
+                    proxy.Launch(objectToFill);
+                }
+                finally
+                {
+                    AppDomain.Unload(currentDomain);
+                }
             }
 
             private class DomainProxy : MarshalByRefObject
