@@ -39,7 +39,7 @@ namespace EVRIVIK.Reflection
                     var declaringType = ei.DeclaringType;
 
                     if (string.IsNullOrEmpty(fevt))
-                        fevt = evt;
+                        fevt = ei.Name;
                     // find the base event
                     var fldinfo = declaringType.GetField(
                                                                 fevt,
