@@ -1356,7 +1356,7 @@ namespace EVRIVIK.Reflection
                     Type tpElementType = ft.GetElementType();
                     // Element types that are neither classes nor primitives, such as enums or
                     // decimal, get a null array assigned.
-                    if (tpElementType.IsClass)
+                    if (tpElementType.IsClass && tpElementType != typeof(string))
                     {
                         ConfigurationNode[] cfgList = cfg.GetList(fi.Name, tpElementType.Name);
                         newArray = Array.CreateInstance(tpElementType, cfgList.Length);
@@ -1366,7 +1366,7 @@ namespace EVRIVIK.Reflection
                             newArray.SetValue(ObjectReference(tpElementType, cfgList[i]), i);
                         }
                     }
-                    else if (tpElementType.IsPrimitive)
+                    else if (tpElementType.IsPrimitive || tpElementType == typeof(string))
                     {
                         StringValue[] cfgList = cfg.GetList(fi.Name);
                         newArray = Array.CreateInstance(tpElementType, cfgList.Length);
