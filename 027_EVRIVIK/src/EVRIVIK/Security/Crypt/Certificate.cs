@@ -130,10 +130,11 @@ namespace EVRIVIK.Security.Crypt
 					{
 						// Create PFX data, which can be used for exporting X-509 certificates
 						// through WinAPI
-						byte[]	data	= cert.ToBytes("A1B2C3D4E5");
+						string	strPfxPassword	= Guid.NewGuid().ToString("N");
+						byte[]	data	= cert.ToBytes(strPfxPassword);
 
 						// Import PFX data (this makes internal WinAPI certificate exportable)
-						IntPtr	hCertStore		= UploadPFXData(data, "A1B2C3D4E5");
+						IntPtr	hCertStore		= UploadPFXData(data, strPfxPassword);
 						if (hCertStore == IntPtr.Zero)
 						{
 							// PFXImportCertStore returns zero on failure, and the Win32 error is
@@ -685,7 +686,7 @@ namespace EVRIVIK.Security.Crypt
 						// the store enumeration. The temporary wrapper resets the enumerated
 						// certificate when it is disposed.
 						using (Certificate result	= new Certificate(cert))
-						{	return result.Clone();	}
+						{	return new Certificate(new X509Certificate2(result.Object));	}
 					}
 				}
 			}
@@ -881,8 +882,9 @@ namespace EVRIVIK.Security.Crypt
 					// with them. Certificates without one are copied as plain X509 data. If the
 					// export fails, Load receives null data and the clone stays empty or throws,
 					// depending on RethrowExceptions.
-					byte[]	data	= ToBytes("A1B2C3D4E5");
-					result.Load(data, "A1B2C3D4E5");
+					string	strPfxPassword	= Guid.NewGuid().ToString("N");
+					byte[]	data	= ToBytes(strPfxPassword);
+					result.Load(data, strPfxPassword);
 				}
 				else
 				{
