@@ -722,12 +722,15 @@ namespace EVRIVIK.Security.Crypt
 					}
 					if (dtSrc.PrimaryKey != null) {
 						srcPrimaryKey = dtSrc.PrimaryKey;
+						List<DataColumn> dstKey = new List<DataColumn>();
 						foreach (DataColumn dc in srcPrimaryKey) {
 							DataColumn dcNew = new DataColumn();
 							dcNew.ColumnName = dc.ColumnName;
 							dcNew.DataType = dc.DataType;
 							dtDst.Columns.Add(dcNew);
+							dstKey.Add(dcNew);
 						}
+						dtDst.PrimaryKey = dstKey.ToArray();
 					}
 					for (int i = 0; i < arrSrcColumns.Length; i++) {
 						string csn = arrSrcColumns[i];
