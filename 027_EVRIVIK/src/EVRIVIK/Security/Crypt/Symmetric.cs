@@ -941,6 +941,7 @@ namespace EVRIVIK.Security.Crypt
             public void Initialize(byte[] iv, byte[] key)
             {
                 InitializeAlgorithm(m_Algo, iv, key);
+                Reset();
             }
             public void Initialize(string saltPhrase, string passPhrase, int noIterations, HashAlgorithm? hashMethod = null)
             {
@@ -1028,7 +1029,7 @@ namespace EVRIVIK.Security.Crypt
                         lock (m_lock)
                         {
                             if (m_NextBuffer != null) return;
-                            System.Threading.Thread.Sleep(10);
+                            System.Threading.Monitor.Wait(m_lock, 10);
                         }
                     }
                 }
