@@ -211,7 +211,7 @@ namespace EVRIVIK.Security.Crypt
 
         /// <summary>
         /// Using the profile's data, will attempt to load the symmetric implementation (no exceptions thrown), returning
-        /// a default null-encryption implementation as a fallback
+        /// a null-encryption implementation when the profile requests it, otherwise null on failure
         /// </summary>
         /// <param name="profile"></param>
         /// <returns></returns>
@@ -310,6 +310,7 @@ namespace EVRIVIK.Security.Crypt
                 EVRIVIK.Instrumentation.ExceptionInstrumentation.Trace(error, EVRIVIK.Instrumentation.ExceptionInstrumentation.TraceDetails.Full);
 
                 // Default fallback for the 
+                if (!profile.NullEncryption) return null;
                 return new Symmetric.NullEncryption();
             }
         }
