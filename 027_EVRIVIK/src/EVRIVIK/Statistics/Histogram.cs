@@ -80,15 +80,16 @@ namespace EVRIVIK.Statistics
         }
 
         /// <summary>
-        /// Compares through decimal so that equality holds across the value type. An empty
-        /// histogram reports MaxValue as default(T), so every zero-valued slot matches.
+        /// Compares through decimal so that equality holds across the value type. The maximum is
+        /// taken over the slot totals, so when nothing was collected every zero-valued slot matches.
         /// </summary>
         protected List<object> GetSlotsWithMaxValue()
         {
-            decimal dMax = FromT<decimal>(MaxValue);
-
             List<object> max = new List<object>();
             List<object> keys = GetKeys();
+
+            decimal dMax = decimal.MinValue;
+            foreach (object key in keys) dMax = Math.Max(dMax, FromT<decimal>(GetValue(key)));
             foreach (object key in keys)
             {
                 decimal dValue = FromT<decimal>(GetValue(key));
@@ -193,7 +194,7 @@ namespace EVRIVIK.Statistics
         /// Each slot is repeated by its weight, that block is repeated until it reaches targetSize,
         /// and the result is shuffled down to targetSize. Example: weights 30 and 70 with
         /// targetSize 250 repeat the 100-item block three times, 300 items, before shuffling. If
-        /// there are no keys, the block is empty and the loop never ends.
+        /// there are no keys, the block is empty and an empty list is returned.
         /// </summary>
         public List<object> BuildMatchingSequence(int targetSize)
         {
@@ -221,6 +222,7 @@ namespace EVRIVIK.Statistics
 
             // 3. Build the complete sequence
             List<object> lstSequence = new List<object>();
+            if (lstResourceElements.Count == 0) return lstSequence;
 
             while (lstSequence.Count < targetSize)
             {
