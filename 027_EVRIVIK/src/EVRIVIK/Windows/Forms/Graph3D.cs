@@ -388,8 +388,9 @@ namespace Evrivik.Windows.Forms
 				if (_mousePrev.X != mouse.X)
 				{
 					// Each pixel of horizontal drag turns the view 0.1°. Dragging right lowers
-					// Rotation. Nothing wraps the value.
+					// Rotation. The value is kept within 0..360.
 					Rotation += (_mousePrev.X - mouse.X) * 0.1f;
+					Rotation = ((Rotation % 360f) + 360f) % 360f;
 					_mousePrev = mouse;
 					this.Invalidate();
 				}
@@ -948,11 +949,11 @@ namespace Evrivik.Windows.Forms
 		}
 		
 		/// <summary>
-		/// Leaves the divisions in place; only the value table is emptied.
+		/// Leaves the divisions in place; only the value table is zeroed.
 		/// </summary>
 		public void ClearValues()
 		{
-			_values = new float[0, 0]; 
+			_values = new float[_divX.Count, _divY.Count]; 
 		}
 	}
 }
