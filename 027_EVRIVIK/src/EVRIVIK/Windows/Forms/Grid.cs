@@ -844,7 +844,7 @@ namespace Evrivik.Windows.Forms
 			this._endDrag = PointToCell(e.X, e.Y);
 
 			// Ordinary drag between two cells gives a rectangular area.
-			if (_endDrag.X >= 0 && _endDrag.Y >= 0)
+			if (_startDrag.X >= 0 && _startDrag.Y >= 0 && _endDrag.X >= 0 && _endDrag.Y >= 0)
 			{
 				DeselectAll();
 				SelectArea(_startDrag, _endDrag);
@@ -891,7 +891,7 @@ namespace Evrivik.Windows.Forms
 
 			// Only the 12 px checkbox square in the row-name column toggles a row's check. A click
 			// anywhere else in that column falls through to row selection.
-			if (_showCheckboxes && cell.X == -1)
+			if (_showCheckboxes && cell.X == -1 && cell.Y >= 0)
 			{
 				// Matches the checkbox position used in DrawRow: the client is inset 2 px, plus
 				// the axis strip when it is shown.
