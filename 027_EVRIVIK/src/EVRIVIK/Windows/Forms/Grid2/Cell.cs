@@ -39,7 +39,7 @@ namespace Evrivik.Windows.Forms.Grid2
 		public virtual bool ReadOnly
 		{
 			get { return _readOnly; }
-			set { _readOnly = value; Invalidate(); }
+			set { _readOnly = value; if (_row != null) Invalidate(); }
 		}
 
 		/// <summary>
@@ -245,7 +245,8 @@ namespace Evrivik.Windows.Forms.Grid2
 		{
 			// Cells not attached to a row keep a required size of zero.
 			if (_row == null) return;
-			SizeF s = _row.Parent.CreateGraphics().MeasureString(Text, GetFont());
+			SizeF s;
+			using (Graphics g = _row.Parent.CreateGraphics()) s = g.MeasureString(Text, GetFont());
 			// Truncating and adding 1 rounds up, so 40.3 x 13.8 becomes 41 x 14.
 			_requiredSize = new Size((int)s.Width + 1, (int)s.Height + 1);
 		}
