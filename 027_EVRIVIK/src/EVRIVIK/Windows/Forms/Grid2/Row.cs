@@ -282,7 +282,9 @@ namespace Evrivik.Windows.Forms.Grid2
 		/// </summary>
 		private void Measure()
 		{
-			SizeF size = _parent.CreateGraphics().MeasureString(_text, _parent.Font);
+			SizeF size;
+			using (Graphics g = _parent.CreateGraphics())
+				size = g.MeasureString(_text, _parent.Font);
 			// The +1 makes up for the fraction the int cast drops.
 			_requiredSize = new Size((int)size.Width + 1, (int)size.Height + 1);
 			int oldDisplayHeight = _displayHeight;
