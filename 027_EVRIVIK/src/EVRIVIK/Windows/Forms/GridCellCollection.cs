@@ -13,6 +13,19 @@ namespace Evrivik.Windows.Forms {
 		public GridCell this[int index] {
 			get { return (GridCell)List[index]; }
 			set {
+				GridCell old = (GridCell)List[index];
+				if(old != null) {
+					// Unhook replaced cell events.
+					old.BackColorChanged -= new EventHandler(cell_BackColorChanged);
+					old.ForeColorChanged -= new EventHandler(cell_ForeColorChanged);
+					old.TextChanged -= new EventHandler(cell_TextChanged);
+				}
+				if(value != null) {
+					// Hook up child events.
+					value.BackColorChanged += new EventHandler(cell_BackColorChanged);
+					value.ForeColorChanged += new EventHandler(cell_ForeColorChanged);
+					value.TextChanged += new EventHandler(cell_TextChanged);
+				}
 				List[index] = value;
 				// Notify callers.
 				if(CellChanged != null)
