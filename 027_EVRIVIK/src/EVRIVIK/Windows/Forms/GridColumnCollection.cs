@@ -12,6 +12,12 @@ namespace Evrivik.Windows.Forms {
 		public GridColumn this[int index] {
 			get { return (GridColumn)List[index]; }
 			set {
+				// Unhook old child events and hook up new ones.
+				GridColumn old = (GridColumn)List[index];
+				old.SizeChanged -= new EventHandler(column_SizeChanged);
+				old.TextChanged -= new EventHandler(column_TextChanged);
+				value.SizeChanged += new EventHandler(column_SizeChanged);
+				value.TextChanged += new EventHandler(column_TextChanged);
 				List[index] = value;
 				// Notify callers.
 				if(ColumnChanged != null)
