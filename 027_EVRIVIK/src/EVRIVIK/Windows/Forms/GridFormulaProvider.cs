@@ -16,7 +16,7 @@ namespace Evrivik.Windows.Forms {
 
 				// Cell references are written as {column,row}, for example {2,5}, which reads
 				// column 2 of row 5.
-				Regex parser = new Regex(@"({[^}]+})|(/)|(\*)|(\+)|(-)|([0-9.]^*[0-9.]+[0-9.])");
+				Regex parser = new Regex(@"({[^}]+})|(/)|(\*)|(\+)|(-)|([0-9.]+)");
 				Match m = parser.Match(formula);
 
 				while(m != null && m.Success) {
