@@ -94,7 +94,7 @@ namespace Evrivik.Windows.Forms.Reporting
 
 		/// <summary>
 		/// Arrow and page keys move the visible bar by SmallChange or LargeChange, clamped to
-		/// Minimum..Maximum, and return true to consume the key. When the matching bar is hidden,
+		/// Minimum..Maximum - LargeChange + 1, and return true to consume the key. When the matching bar is hidden,
 		/// the key falls through to the base handler.
 		/// </summary>
 		protected override bool ProcessCmdKey(ref Message msg, Keys keyData)
@@ -104,10 +104,10 @@ namespace Evrivik.Windows.Forms.Reporting
 			{
 				if (_vscroll.Visible)
 				{
-					if (_vscroll.Value + _vscroll.SmallChange <= _vscroll.Maximum)
+					if (_vscroll.Value + _vscroll.SmallChange <= _vscroll.Maximum - _vscroll.LargeChange + 1)
 						_vscroll.Value += _vscroll.SmallChange;
 					else
-						_vscroll.Value = _vscroll.Maximum;
+						_vscroll.Value = _vscroll.Maximum - _vscroll.LargeChange + 1;
 					return true;
 				}
 			}
@@ -126,10 +126,10 @@ namespace Evrivik.Windows.Forms.Reporting
 			{
 				if (_hscroll.Visible)
 				{
-					if (_hscroll.Value + _hscroll.SmallChange <= _hscroll.Maximum)
+					if (_hscroll.Value + _hscroll.SmallChange <= _hscroll.Maximum - _hscroll.LargeChange + 1)
 						_hscroll.Value += _hscroll.SmallChange;
 					else
-						_hscroll.Value = _hscroll.Maximum;
+						_hscroll.Value = _hscroll.Maximum - _hscroll.LargeChange + 1;
 					return true;
 				}
 			}
@@ -148,10 +148,10 @@ namespace Evrivik.Windows.Forms.Reporting
 			{
 				if (_vscroll.Visible)
 				{
-					if (_vscroll.Value + _vscroll.LargeChange <= _vscroll.Maximum)
+					if (_vscroll.Value + _vscroll.LargeChange <= _vscroll.Maximum - _vscroll.LargeChange + 1)
 						_vscroll.Value += _vscroll.LargeChange;
 					else
-						_vscroll.Value = _vscroll.Maximum;
+						_vscroll.Value = _vscroll.Maximum - _vscroll.LargeChange + 1;
 					return true;
 				}
 			}
@@ -181,8 +181,8 @@ namespace Evrivik.Windows.Forms.Reporting
 			// nothing.
 			int delta = e.Delta * SystemInformation.MouseWheelScrollLines / 120 * 8;
 
-			// A positive delta scrolls up. A step that would pass Minimum or Maximum is dropped,
-			// not clamped.
+			// A positive delta scrolls up. A step that would pass Minimum or the last position
+			// (Maximum - LargeChange + 1) is dropped, not clamped.
 			if (delta > 0)
 			{
 				int newValue = _vscroll.Value - delta;
@@ -192,7 +192,7 @@ namespace Evrivik.Windows.Forms.Reporting
 			else if (delta < 0)
 			{
 				int newValue = _vscroll.Value - delta;
-				if (newValue >= _vscroll.Minimum && newValue <= _vscroll.Maximum)
+				if (newValue >= _vscroll.Minimum && newValue <= _vscroll.Maximum - _vscroll.LargeChange + 1)
 					_vscroll.Value = newValue;
 			}
 
