@@ -67,7 +67,7 @@ namespace Evrivik.Windows.Forms
 		private byte[] GetUnicodeString(string str)
 		{
 			// Characters outside ASCII become '?' in the ASCII step before they are widened.
-			return Encoding.Convert(Encoding.ASCII, Encoding.Unicode, Encoding.ASCII.GetBytes(str));
+			return Encoding.Convert(Encoding.ASCII, Encoding.Unicode, Encoding.ASCII.GetBytes(str + "\0"));
 		}
 
 		public void DrawBackground(ThemeParts part, Graphics g, Rectangle client)
