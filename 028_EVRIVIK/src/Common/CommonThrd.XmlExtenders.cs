@@ -84,13 +84,17 @@ namespace EVRIVIK.Common
         /// <summary>
         /// Node-set results give only the value of their first node. Elements yield all descendant
         /// text, and attributes and text nodes yield their value. An empty set gives NullValue. A
-        /// set that starts with another node kind, and other results, are wrapped in ObjectValue.
+        /// set that starts with another node kind, and other non-string results, are wrapped in
+        /// ObjectValue.
         /// </summary>
         protected override ValueAssistant Resolve(object key)
         {
             var retVal = m_Node.XPathEvaluate(key.ToString());
             if (retVal == null)
                 return new NullValue();
+
+            if (retVal is string)
+                return new StringValue((string)retVal);
 
             if (retVal is IEnumerable)
             {
