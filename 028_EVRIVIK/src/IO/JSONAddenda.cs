@@ -108,8 +108,8 @@ namespace EVRIVIK.IO {
         }
 
         /// <summary>
-        /// One object becomes a one-item list and an array reads as a list; any other token gives
-        /// null.
+        /// One object or lone primitive value becomes a one-item list and an array reads as a list;
+        /// any other token gives null.
         /// </summary>
         public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer) {
 
@@ -119,6 +119,12 @@ namespace EVRIVIK.IO {
                 };
             } else if (reader.TokenType == JsonToken.StartArray) {
                 return serializer.Deserialize<List<T>>(reader);
+            } else if (reader.TokenType == JsonToken.String || reader.TokenType == JsonToken.Integer
+                || reader.TokenType == JsonToken.Float || reader.TokenType == JsonToken.Boolean
+                || reader.TokenType == JsonToken.Date) {
+                return new List<T> {
+                    serializer.Deserialize<T>(reader)
+                };
             }
 
             return null;
