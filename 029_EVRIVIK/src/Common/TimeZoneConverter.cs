@@ -364,7 +364,7 @@ namespace EVRIVIK.Common
             {
                 if (dtLocal.Kind == DateTimeKind.Utc) return dtLocal;
 
-                return TimeZoneInfo.ConvertTimeToUtc(dtLocal, srcZone);
+                return TimeZoneInfo.ConvertTimeToUtc(DateTime.SpecifyKind(dtLocal, DateTimeKind.Unspecified), srcZone);
             }
             public override DateTime ToUtc(DateTime dtLocal, string ianaZoneId)
             {
@@ -486,7 +486,7 @@ namespace EVRIVIK.Common
             {
                 if (dtLocal.Kind == DateTimeKind.Utc) return dtLocal;
 
-                return TimeZoneInfo.ConvertTimeToUtc(dtLocal, srcZone);
+                return TimeZoneInfo.ConvertTimeToUtc(DateTime.SpecifyKind(dtLocal, DateTimeKind.Unspecified), srcZone);
             }
             public override DateTime ToUtc(DateTime dtLocal, string ianaZoneId)
             {
