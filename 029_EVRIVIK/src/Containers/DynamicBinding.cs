@@ -1285,6 +1285,7 @@ namespace EVRIVIK.Containers
                 if (__Count == 0) return dict;
                 foreach (var o in m_Source)
                 {
+                    if (!o.Valid) continue;
                     dict.Merge(
                         o.Metadata.ToDictionary(mdf => mdf.Name, mdf => mdf), // we are binding to a JSON - allow for duplicates
                         true, true, false, true
@@ -1640,10 +1641,11 @@ namespace EVRIVIK.Containers
                         var col = new Collection(obj);
                         var lst = col.Items;
                         if (leg.Range != null)
-                            obj = leg.Range.ExecuteEx(lst).Where(itm => itm != null && itm.Item != null).ToList().FirstOrDefault().Item;
+                            obj = leg.Range.ExecuteEx(lst).Where(itm => itm != null && itm.Item != null).ToList().FirstOrDefault()?.Item;
                         else
                             obj = lst.Where(itm => itm != null).FirstOrDefault();
                     }
+                    if (obj == null) return null;
 
                     // The raw object is returned, not the wrapper. A last leg that resolved to a
                     // collection yields the raw first element, not the collection itself.
