@@ -36,6 +36,8 @@ namespace EVRIVIK.Containers
         public SparseArray(IDictionary<long, TValue> seedValues) : this()
         {
             m_Dictionary.Merge<long, TValue>(seedValues, true, true, false);
+            m_KnownIndices.AddRange(m_Dictionary.Keys);
+            m_KnownIndices.Sort();
         }
 
         #region Index utility functions
