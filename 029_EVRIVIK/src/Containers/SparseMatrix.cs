@@ -96,7 +96,7 @@ namespace EVRIVIK.Containers
 		/// offset counted from the top-left cell. For example, with min row 10, min column -2 and 5
 		/// columns, cell (12, 1) gives (12-10)*5 + (1+2) = 13.
 		/// </summary>
-		private int _ToLinearIndex(int rowIndex, int colIndex)
+		private long _ToLinearIndex(int rowIndex, int colIndex)
 		{
 			// Check validity of indices
 			if (rowIndex < m_MinRowIndex || rowIndex > m_MaxRowIndex ||
@@ -104,7 +104,7 @@ namespace EVRIVIK.Containers
 				throw new IndexOutOfRangeException();
 
 			// Return linear index
-			return (rowIndex - m_MinRowIndex) * m_NoColumns + (colIndex - m_MinColIndex);
+			return (long)(rowIndex - m_MinRowIndex) * m_NoColumns + (colIndex - m_MinColIndex);
 		}
 
 		/// <summary>
@@ -115,8 +115,8 @@ namespace EVRIVIK.Containers
 		{
 			// Continuing the example: 13 / 5 = 2, plus 10 gives row 12. 13 % 5 = 3, plus -2 gives
 			// column 1.
-			rowIndex = (int)li / m_NoColumns + m_MinRowIndex;
-			colIndex = (int)li % m_NoColumns + m_MinColIndex;
+			rowIndex = (int)(li / m_NoColumns) + m_MinRowIndex;
+			colIndex = (int)(li % m_NoColumns) + m_MinColIndex;
 		}
 		#endregion
 
@@ -163,7 +163,7 @@ namespace EVRIVIK.Containers
 			// cell yields the default value.
 			get
 			{
-				int linearIndex = _ToLinearIndex(rowIndex, colIndex);
+				long linearIndex = _ToLinearIndex(rowIndex, colIndex);
 				return m_underlyingArray[linearIndex];
 			}
 			set
@@ -182,7 +182,7 @@ namespace EVRIVIK.Containers
 		/// </summary>
 		public TValue GetForUpdate(int rowIndex, int colIndex)
 		{
-			int linearIndex = _ToLinearIndex(rowIndex, colIndex);
+			long linearIndex = _ToLinearIndex(rowIndex, colIndex);
 			return m_underlyingArray.GetForUpdate(linearIndex);
 		}
 
@@ -191,7 +191,7 @@ namespace EVRIVIK.Containers
 		/// </summary>
 		public void Set(int rowIndex, int colIndex, TValue value)
 		{
-			int linearIndex = _ToLinearIndex(rowIndex, colIndex);
+			long linearIndex = _ToLinearIndex(rowIndex, colIndex);
 			m_underlyingArray.Set(linearIndex, value);
 		}
 
@@ -202,7 +202,7 @@ namespace EVRIVIK.Containers
 		/// <param name="colIndex"></param>
 		public void Remove(int rowIndex, int colIndex)
 		{
-			int linearIndex = _ToLinearIndex(rowIndex, colIndex);
+			long linearIndex = _ToLinearIndex(rowIndex, colIndex);
 			m_underlyingArray.Remove(linearIndex);
 		}
 
@@ -414,7 +414,7 @@ namespace EVRIVIK.Containers
 			bool ret = true;
 			foreach (var i in knownIndices)
 			{
-				var ii = (int)i; // convert to int32; they're in INT32 range nevertheless
+				var ii = i;
 				// The moment we pass the upper limit of the range, stop the checking
 				if (ii > rangeEnd)
 					break;
@@ -961,6 +961,8 @@ namespace EVRIVIK.Containers
 				}
 				// The list is walked in step with the row index. This relies on GetNonEmptyRows
 				// being in ascending order.
+				while (m_IndexOfCurrentNonEmptyRow < m_NonEmptyRows.Count - 1 && m_NonEmptyRows[m_IndexOfCurrentNonEmptyRow + 1] < m_RowIndex)
+					m_IndexOfCurrentNonEmptyRow++;
 				if (m_IndexOfCurrentNonEmptyRow < m_NonEmptyRows.Count - 1 && m_RowIndex == m_NonEmptyRows[m_IndexOfCurrentNonEmptyRow + 1])
 				{
 					m_IndexOfCurrentNonEmptyRow++;
@@ -978,6 +980,7 @@ namespace EVRIVIK.Containers
 			{
 				// We're going to initialize in the first MoveNext() call. The competing semantics of "Current" as row index and data pose quite the problem here with large values.
 				this.m_RowIndex = Int32.MinValue;
+				m_IndexOfCurrentNonEmptyRow = -1;
 				m_InitialState = true;
 			}
 		}
