@@ -16,7 +16,7 @@ namespace EVRIVIK.Helpers
             // The field is looked up by the value's name on T, not on value's own type, so T must
             // be the enum that value belongs to. A name missing from T makes GetField return null.
             return type.GetField(value.ToString())
-                .GetCustomAttributes(typeof(DescriptionAttribute), false)
+                ?.GetCustomAttributes(typeof(DescriptionAttribute), false)
                 .SingleOrDefault() is DescriptionAttribute attribute ? attribute.Description : value.ToString();
 
         }
