@@ -22,9 +22,9 @@ namespace EVRIVIK.IO
             if (inStream is MemoryStream msInFile)
             {
                 // will access the memory stream buffer directly, try to use the internal buffer of the stream to avoid extra data copy
-                msInFile.TryGetBuffer(out ret);
-                // Skips to the current position so offset counts from there; TryGetBuffer yields
-                // an empty segment for a stream without an exposed buffer.
+                if (!msInFile.TryGetBuffer(out ret)) ret = new ArraySegment<byte>(msInFile.ToArray());
+                // Skips to the current position so offset counts from there; a stream without an
+                // exposed buffer is copied out first.
                 ret = ret.Mid(fromCurrentPosition ? (int)msInFile.Position : 0);
                 ret = ret.Mid(offset, count);
             }
