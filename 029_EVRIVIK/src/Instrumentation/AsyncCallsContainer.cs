@@ -241,7 +241,7 @@ namespace EVRIVIK.Instrumentation
             {
                 if (m_ManagedCalls.Count > 0)
                 {
-                    foreach (var call in m_ManagedCalls.Values)
+                    foreach (var call in m_ManagedCalls.Values.Where(c => c.Status != AsyncCallStatus.New))
                     {
                         call.WaitUntilFinished(timeout);
                     }
