@@ -140,6 +140,7 @@ namespace EVRIVIK.Instrumentation {
 					m_LifeTimeControl.Dispose();
 					m_LifeTimeControl = null;
 				}
+				m_evtComplete.Set();
 			}
 		}
 		#endregion
