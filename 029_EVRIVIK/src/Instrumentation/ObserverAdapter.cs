@@ -19,20 +19,30 @@ namespace EVRIVIK.Instrumentation {
     /// </summary>
     private class UnderlyingObserver<T> : SimpleObserver<T> {
       private ObserverAdapter m_Adapter;
+      [ThreadStatic]
+      private static ObserverAdapter s_Constructing;
+      private static IObservable<T> Prepare(ObserverAdapter adapter, IObservable<T> source) {
+        s_Constructing = adapter;
+        return source;
+      }
+      private ObserverAdapter Adapter {
+        get { return m_Adapter ?? s_Constructing; }
+      }
       public UnderlyingObserver(ObserverAdapter adapter, IObservable<T> source)
-        : base(source) {
-        // A source that pushes synchronously during Subscribe would reach the forwarders while
-        // this is still null.
+        : base(Prepare(adapter, source)) {
+        // A source that pushes synchronously during Subscribe reaches the forwarders through
+        // the thread's pending adapter until this is assigned.
         m_Adapter = adapter;
+        s_Constructing = null;
       }
       public override void OnNext(T value) {
-        m_Adapter.OnNext(value);
+        Adapter.OnNext(value);
       }
       public override void OnCompleted() {
-        m_Adapter.OnCompleted();
+        Adapter.OnCompleted();
       }
       public override void OnError(Exception error) {
-        m_Adapter.OnError(error);
+        Adapter.OnError(error);
       }
     }
 
@@ -120,6 +130,10 @@ namespace EVRIVIK.Instrumentation {
         // itself is used; First throws when it has none.
         var typ = (observableInterface ?? sourceObservable.GetType()).GetGenericArguments().First();
         Type constructed = typeof(UnderlyingObserver<>).MakeGenericType(typ);
+        if (m_UnderlyingObserver != null) {
+          m_UnderlyingObserver.Dispose();
+          m_UnderlyingObserver = null;
+        }
         // Constructing the bridge subscribes it; disposing it later unsubscribes through
         // SimpleObserver.Dispose.
         m_UnderlyingObserver = (IDisposable)Activator.CreateInstance(constructed, this, sourceObservable);
