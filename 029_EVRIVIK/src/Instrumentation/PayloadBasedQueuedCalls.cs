@@ -175,6 +175,7 @@ namespace EVRIVIK.Instrumentation {
         Action<TExecutionEntryRequestorId, TPayload> disposalHandler = null
       )
         : base(idRequestor, (me) => ExecutionHandler(me)) {
+        base.SetErrorNotification((me, ex) => ExceptionHandler(me, ex));
         // Set before the queue merges its defaults, so these constructor handlers are the ones
         // that stick.
         SetHandlers(executionHandler, disposalHandler);
