@@ -76,8 +76,8 @@ namespace EVRIVIK.Instrumentation
 
                     if (thisId.RequestorType == checkId.RequestorType)
                     {
-                        // Throws if this id's UniqueRef is null.
-                        return thisId.UniqueRef.Equals(checkId.UniqueRef);
+                        // A null UniqueRef equals only another null UniqueRef.
+                        return EqualityComparer<TUnderlyingType>.Default.Equals(thisId.UniqueRef, checkId.UniqueRef);
                     } else
                     {
                         return false;
