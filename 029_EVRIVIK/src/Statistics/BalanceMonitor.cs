@@ -163,9 +163,9 @@ namespace EVRIVIK.Statistics
 				nextAssignment.Value.Init(TimeOfUnit(nUnitIndex), balanceToCarry);
 			}
 
-			// Padding is on here, so the time since the last transaction is weighted into the
-			// stats before the new value is added.
-			nextAssignment.Value.PostBalance(balance, true);
+			// Padding is on for updates in the current slot, so the time since the last transaction
+			// is weighted into the stats before the new value is added.
+			nextAssignment.Value.PostBalance(balance, nUnitIndex == _CurrentSlot());
 		}
 
 		public TBalance GetCurrentBalance()
@@ -486,9 +486,9 @@ namespace EVRIVIK.Statistics
 
 				long firstIdx, lastIdx; m_Parent.m_Container.GetKnownRange(out firstIdx, out lastIdx);
 
-				// A last index of 0 or less, which includes -1 for an empty container, gives no
-				// bursts at all, even when slot 0 on its own is active.
-				if (lastIdx > 0)
+				// A last index below 0, which means -1 for an empty container, gives no
+				// bursts at all.
+				if (lastIdx >= 0)
 				{
 					IEnumerable<KeyValuePair<long, Entry>> rangeEnumerable = m_Parent.m_Container.EnumerateRange(0, lastIdx);
 					m_SparseArrayEnumerator = rangeEnumerable.GetEnumerator();
