@@ -567,9 +567,20 @@ namespace EVRIVIK.DataAccess
             // Every successful connection takes one slot. The caller must give it back through
             // ReleaseConnection once the connection is finished.
             WaitSemaphore();
-            TDbConnection conn = _ConstructConnection(ConnectionString);
-            if (bOpen)
-                conn.Open();
+            TDbConnection conn = null;
+            try
+            {
+                conn = _ConstructConnection(ConnectionString);
+                if (bOpen)
+                    conn.Open();
+            }
+            catch
+            {
+                if (conn != null)
+                    conn.Dispose();
+                ReleaseConnection();
+                throw;
+            }
             return conn;
         }
 
@@ -646,7 +657,6 @@ namespace EVRIVIK.DataAccess
 				ClearPool();
 				tca = Connect(level);
 			}
-			tca.AbortTransaction();
 			return tca;
 		}
 
@@ -664,7 +674,14 @@ namespace EVRIVIK.DataAccess
                     // in clearing is swallowed so that the retry still runs.
                     using (TDbConnection conn = CreateConnection(false))
                     {
-                        mi.Invoke(null, new object[] { conn });
+                        try
+                        {
+                            mi.Invoke(null, new object[] { conn });
+                        }
+                        finally
+                        {
+                            ReleaseConnection();
+                        }
                     }
                 }
             }
