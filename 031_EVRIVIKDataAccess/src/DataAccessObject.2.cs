@@ -41,9 +41,9 @@ namespace EVRIVIK.DataAccess
          /// <summary>Static method provides default behavior for resolving connecting objects from other objects</summary>
       internal static TConnectionProvider DefaultResolve(Type tpDataAccessImpl, object connectionSource=null)
       {
-         // This branch checks for TConnectionProvider, but casts to SqlConnectionProvider.
+         // This branch checks for TConnectionProvider and casts to TConnectionProvider.
          if (connectionSource != null && connectionSource is TConnectionProvider)
-            return _ConstructProvider(connectionSource as SqlConnectionProvider);
+            return _ConstructProvider(connectionSource as TConnectionProvider);
          if (connectionSource != null && connectionSource is ConfigurationNode)
             return _ConstructProvider(connectionSource as ConfigurationNode);
          if (connectionSource != null && connectionSource is NameValueCollection)
