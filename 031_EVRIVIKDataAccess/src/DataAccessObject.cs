@@ -324,12 +324,13 @@ namespace EVRIVIK.DataAccess
          {
             get
             {
-               // NodeName and Category are read from this attribute, not from the effective one.
-               // The effective attribute only decides whether the result is empty.
-               if (GetEffectiveAttribute()==null) return "";
-               var ouputNode = NodeName;
-               if (Category.IsNotEmpty())
-                  ouputNode = "CAT:" + Category + "|PATH:" + ouputNode;
+               // NodeName and Category are read from the effective attribute.
+               // The result is empty when there is no effective attribute.
+               var effective = GetEffectiveAttribute();
+               if (effective==null) return "";
+               var ouputNode = effective.NodeName;
+               if (effective.Category.IsNotEmpty())
+                  ouputNode = "CAT:" + effective.Category + "|PATH:" + ouputNode;
                return ouputNode;
             }
          }
