@@ -104,7 +104,10 @@ namespace EVRIVIK.DataAccess
 
                     foreach (Constraint constraint in constraints)
                     {
-                        constraint.Table.Constraints.Remove(constraint);
+                        // A unique constraint that another relation still needs, or that an
+                        // earlier relation already removed, stays.
+                        if (constraint.Table.Constraints.IndexOf(constraint) >= 0 && constraint.Table.Constraints.CanRemove(constraint))
+                            constraint.Table.Constraints.Remove(constraint);
                     }
 
                     ds.Relations.Remove(rel);
@@ -228,8 +231,8 @@ namespace EVRIVIK.DataAccess
                 dcTgt = dtTgtSchema.Columns[dc.ColumnName];
                 // Read-only target columns are never written. Assigning to one would throw.
                 if (dcTgt.ReadOnly) continue;
-                // Auto-increment target columns are skipped only when skipAutoIncrement is false.
-                if (!skipAutoIncrement && dcTgt.AutoIncrement) continue;
+                // Auto-increment target columns are skipped when skipAutoIncrement is true.
+                if (skipAutoIncrement && dcTgt.AutoIncrement) continue;
                 // With skipNullValues set, a DBNull in the source leaves the target value
                 // unchanged and does not blank it.
                 if (skipNullValues && drSrc.IsNull(dc.ColumnName)) continue;
@@ -594,13 +597,13 @@ namespace EVRIVIK.DataAccess
                 {
                     if (!pi.CanRead) continue;
                     if (lstColumns != null && !lstColumns.Contains(pi.Name)) continue;
-                    dt.Columns.Add(pi.Name, pi.PropertyType);
+                    dt.Columns.Add(pi.Name, Nullable.GetUnderlyingType(pi.PropertyType) ?? pi.PropertyType);
                 }
 
                 foreach (FieldInfo fi in fis)
                 {
                     if (lstColumns != null && !lstColumns.Contains(fi.Name)) continue;
-                    dt.Columns.Add(fi.Name, fi.FieldType);
+                    dt.Columns.Add(fi.Name, Nullable.GetUnderlyingType(fi.FieldType) ?? fi.FieldType);
                 }
 
                 if (bUseToString)
@@ -619,7 +622,7 @@ namespace EVRIVIK.DataAccess
                 // columns than the object has.
                 if (dt.Columns.Contains(pi.Name))
                 {
-                    dr[pi.Name] = pi.GetValue(objSource, null);
+                    dr[pi.Name] = pi.GetValue(objSource, null) ?? DBNull.Value;
                 }
             }
 
@@ -627,7 +630,7 @@ namespace EVRIVIK.DataAccess
             {
                 if (dt.Columns.Contains(fi.Name))
                 {
-                    dr[fi.Name] = fi.GetValue(objSource);
+                    dr[fi.Name] = fi.GetValue(objSource) ?? DBNull.Value;
                 }
             }
 
