@@ -20,9 +20,9 @@ namespace EVRIVIK.DataAccess
             [EnumElement.Tag("RIGHT OUTER JOIN")]
             RightOuter,
             /// <summary>
-            /// Tagged "OUTER JOIN", not "FULL OUTER JOIN".
+            /// Tagged "FULL OUTER JOIN".
             /// </summary>
-            [EnumElement.Tag("OUTER JOIN")]
+            [EnumElement.Tag("FULL OUTER JOIN")]
             FullOuter
         }
 
