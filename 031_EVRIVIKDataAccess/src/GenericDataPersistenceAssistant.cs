@@ -32,7 +32,7 @@ namespace EVRIVIK.DataAccess
 			s_mapTypeConversion.Add(typeof(char), DbType.String);
 			s_mapTypeConversion.Add(typeof(DateTime), DbType.DateTime);
 			s_mapTypeConversion.Add(typeof(TimeSpan), DbType.Time);
-			s_mapTypeConversion.Add(typeof(byte[]), DbType.Byte);
+			s_mapTypeConversion.Add(typeof(byte[]), DbType.Binary);
 			s_mapTypeConversion.Add(typeof(Guid), DbType.Guid);
 		}
 		/// <summary>
