@@ -111,15 +111,16 @@ namespace EVRIVIK.DataAccess
             // FromList's single column is built for.
             SqlParameter parameter = parameters.Add(paramName, SqlDbType.Structured);
             parameter.TypeName = typeName;
-            // A null list leaves the structured parameter's value null, while an empty list
-            // produces an empty record list.
+            // A null list leaves the structured parameter's value null, and so does an empty
+            // list, since an empty record list is not accepted as a value.
             if (list == null)
             {
                 parameter.Value = null;
             }
             else
             {
-                parameter.Value = FromList(list, fieldName);
+                List<SqlDataRecord> records = FromList(list, fieldName);
+                parameter.Value = records.Count > 0 ? records : null;
             }
 
             return parameter;
@@ -138,7 +139,8 @@ namespace EVRIVIK.DataAccess
             }
             else
             {
-                parameter.Value = FromList(list, fieldName);
+                List<SqlDataRecord> records = FromList(list, fieldName);
+                parameter.Value = records.Count > 0 ? records : null;
             }
 
             return parameter;
@@ -153,7 +155,8 @@ namespace EVRIVIK.DataAccess
             parameter.TypeName = typeName;
             // There is no null branch here, unlike the list overloads, so dv is passed straight to
             // FromDataView.
-            parameter.Value = FromDataView(dv, sortColumns);
+            List<SqlDataRecord> records = FromDataView(dv, sortColumns);
+            parameter.Value = records.Count > 0 ? records : null;
 
             return parameter;
         }
