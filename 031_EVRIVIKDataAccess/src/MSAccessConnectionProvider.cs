@@ -90,7 +90,7 @@ namespace EVRIVIK.DataAccess
         /// </summary>
         protected override bool IsPropertyValid(string strProp, string strValue)
         {
-            return strProp.ToUpper().In("Provider".ToUpper(), strProp.ToUpper(), FILENAME_ATTR.ToUpper(), USER_ATTR.ToUpper(), PWD_ATTR.ToUpper(), PWD_ONLY_ATTR.ToUpper());
+            return strProp.ToUpper().In("Provider".ToUpper(), FILENAME_ATTR.ToUpper(), USER_ATTR.ToUpper(), PWD_ATTR.ToUpper(), PWD_ONLY_ATTR.ToUpper());
         }
 
         protected override NameValueCollection BuildConnectionStringElements(bool bSecure)
