@@ -222,12 +222,18 @@ namespace EVRIVIK.DataAccess
             {
             internal SqlConnectionAssistant Parent;
             public string LockName;
+            internal SessionAppLockProxy Previous;
             public void Dispose()
                 {
                 if(Parent != null)
                     {
                     Parent.ReleaseLock(LockName, "Session");
                     Parent = null;
+                    }
+                if(Previous != null)
+                    {
+                    Previous.Dispose();
+                    Previous = null;
                     }
                 }
             }
@@ -246,7 +252,7 @@ namespace EVRIVIK.DataAccess
         public void LockConnection(string strLockName)
             {
             Lock(strLockName, "Session");
-            m_LockProxy = new SessionAppLockProxy(){Parent=this, LockName=strLockName};
+            m_LockProxy = new SessionAppLockProxy(){Parent=this, LockName=strLockName, Previous=m_LockProxy};
             }
 
 
