@@ -1092,7 +1092,14 @@ $",
                     m_DA.RowUpdating += OnRowUpdating;
                     // Deletes run before inserts and updates. A row deleted and a new row added
                     // with the same key in one batch therefore do not collide on the key.
-                    if (toDelete.Count > 0) m_DA.Update(toDelete.ToArray());
+                    if (toDelete.Count > 0)
+                    {
+                        try { m_DA.Update(toDelete.ToArray()); }
+                        catch (DBConcurrencyException dbcexDelete) when (AllowEmptyUpdate)
+                        {
+                            ExceptionInstrumentation.Trace(LogDev.Trace, dbcexDelete, "No rows updated", EnumExceptionDetails.Shallow);
+                        }
+                    }
                     if (toModify.Count > 0) m_DA.Update(toModify.ToArray());
                     m_DA.RowUpdating -= OnRowUpdating;
                     m_DT.AcceptChanges();
@@ -1451,7 +1458,7 @@ $",
 
         #region "GetDBTableDefaults"
         public static Dictionary<String, Object> TableDefaults(SqlConnectionProvider connProvider, TableReference tbref)
-        { return TableDefaults(connProvider.Connect(), tbref); }
+        { using (var conn = connProvider.Connect()) { return TableDefaults(conn, tbref); } }
 
         public static Dictionary<String, Object> TableDefaults(SqlConnectionAssistant conn, TableReference tbref)
         { return TableDefaults(conn.Connection, conn.Transaction, tbref); }
@@ -1471,7 +1478,7 @@ $",
         public static void ApplyTableDefaults(SQLClient.SqlConnection conn, SQLClient.SqlTransaction tran, TableReference tbref, DataTable dt)
         {
             var values = _TableDefaults(conn, tran, tbref);
-            if (values != null) ApplyTableDefaults(values, dt);
+            if (values != null) ApplyTableDefaults(values, dt, true);
         }
 
         public static void ApplyTableDefaults(Dictionary<String, Object> defaultValues, DataTable dt, Boolean bApplyToData = false, Boolean bApplyToNewOnly = true)
