@@ -94,6 +94,7 @@ and	q.name = @queueName
 			}
 
 			m_ConnectionString = connectionString;
+			m_QueueName = queueName;
 			//Start the monitoring command against that queue.
 			m_FirstListener = SqlDependency.Start(m_ConnectionString, queueName);
 			m_Initialized = true;
@@ -105,6 +106,7 @@ and	q.name = @queueName
 		private Boolean m_FirstListener = false;
 		private String m_ConnectionString;
 		private String m_NotificationOptionsString;
+		private String m_QueueName;
 
 		/// <summary>
 		/// Attaches a logging channel to this object.
@@ -145,7 +147,7 @@ and	q.name = @queueName
 			if (m_Initialized)
 			{
 				m_Logging.Write(LoggingLevel.Trace, "SqlDependencyAssistant.Dispose");
-				SqlDependency.Stop(m_ConnectionString);
+				SqlDependency.Stop(m_ConnectionString, m_QueueName);
 				m_Initialized = false;
 				GC.SuppressFinalize(this);
 			}
@@ -415,7 +417,7 @@ and	q.name = @queueName
 			lock (m_Lock)
 			{
                 // This is the condition for command execution
-                Boolean bNewNotification = m_Cmd == null;
+                Boolean bNewNotification = m_Cmd == null || m_Dependency == null;
 				if (m_Async && m_TP == null)
 				{
 					m_Logging.Write(LoggingLevel.Trace, "SqlNotificationAssistant._Subscribe - creating thread pool");
