@@ -1029,6 +1029,10 @@ namespace EVRIVIK.GraphicsEx
                         rcomponents = NormalUp(red/2, red, size, blevel);
                         break;
 
+                    case ColorGradientStyle.RGBDark:
+                    case ColorGradientStyle.RGBStepDark:
+                    case ColorGradientStyle.RGBGradientDark:
+                    case ColorGradientStyle.SpectrumDark:
                     case ColorGradientStyle.RGBSpectrumDark:
                         red = red <= 0 ? 128 : red;
                         gcomponents = NormalUp(0, green, size, blevel);
@@ -1051,12 +1055,15 @@ namespace EVRIVIK.GraphicsEx
                         rcomponents = NormalDown(0, red, size, blevel);
                         break;
 
+                    case ColorGradientStyle.RGBDark:
+                    case ColorGradientStyle.RGBStepDark:
+                    case ColorGradientStyle.RGBGradientDark:
+                    case ColorGradientStyle.SpectrumDark:
                     case ColorGradientStyle.RGBSpectrumDark:
-                        // Here the red value is defaulted, not the green one. With no seed, green
-                        // remains 0, so the green curve is all zeros.
-                        red = red <= 0 ? 128 : red;
-                        gcomponents = NormalUp(0, green, size, blevel);
-                        rcomponents = NormalUp(red / 2, red, size, blevel);
+                        // A missing or zero green seed falls back to half intensity green.
+                        green = green <= 0 ? 128 : green;
+                        gcomponents = NormalDown(green / 2, green, size, blevel);
+                        rcomponents = NormalDown(0, red, size, blevel);
                         break;
                 }
             }
