@@ -182,10 +182,10 @@ namespace EVRIVIK.GUI
                 }
                 else if (type == ColorSectionType.RedGreen)
                 {
-                    // For RedGreen, each half is generated in its forward direction and the halves
-                    // are not reversed.
-                    filler1 = SupplyColorsForCompositeSection(size / 2, ColorSectionType.YellowRed, cgs);
-                    filler2 = SupplyColorsForCompositeSection(size - size/2, ColorSectionType.GreenYellow, cgs);
+                    // For RedGreen, the first half runs red to yellow and the second half runs
+                    // yellow to green.
+                    filler1 = SupplyColorsForCompositeSection(size / 2, ColorSectionType.RedYellow, cgs);
+                    filler2 = SupplyColorsForCompositeSection(size - size/2, ColorSectionType.YellowGreen, cgs);
                 }
 
                 Color[] ret = new Color[size];
@@ -589,12 +589,12 @@ namespace EVRIVIK.GUI
             for (int i = 0; i < sizes.Length; i++)
             {
                 int sectionSize = sizes[i];
-                // A zero-length section ends the loop, so later sections are skipped even if they
-                // are non-empty. Any entries left unfilled stay Color.Empty.
+                // A zero-length section is skipped, and later non-empty sections are still
+                // filled.
                 if (sectionSize == 0)
                 {
-                    // no more sections
-                    break;
+                    // nothing to fill for this section
+                    continue;
                 }
                 ColorSectionType type = types[i];
                 Color[] oneSetOfColors = SupplyColorsForCompositeSection(sectionSize, type);
