@@ -85,7 +85,7 @@ namespace EVRIVIK.GUI
                 throw new ApplicationException(String.Format("Wrong event name {0}", eventName));
             }
             // first we get all previous event handlers and put them to the stack
-            List<Delegate> directEventHandlers = GetEventHandlers(ctrl, theEvent);
+            List<Delegate> directEventHandlers = GetEventHandlers(ctrl, theEvent) ?? new List<Delegate>();
 
             // An event can only append a handler at the end. So the existing handlers are taken
             // off, the new one is added, and the old ones are re-added in their original order. A
@@ -483,6 +483,10 @@ namespace EVRIVIK.GUI
                                                         | BindingFlags.FlattenHierarchy
                                                         | BindingFlags.GetField)
                                                       .GetValue(oLink));
+            if (d == null)
+            {
+                return new List<Delegate>();
+            }
             Delegate[] ds = d.GetInvocationList();
             List<Delegate> lds = new List<Delegate>();
             if (ds.Length != 0)
