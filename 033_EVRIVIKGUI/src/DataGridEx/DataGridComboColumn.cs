@@ -97,8 +97,8 @@ namespace EVRIVIK.GUI.DataGridEx
             Rectangle rect = ParentGrid.GetCurrentCellBounds();
             ColumnComboBox.Location = new Point(rect.Location.X, rect.Location.Y - 1);
             ColumnComboBox.Size = rect.Size;
-            // Adds another handler on each Edit on top of the one from the constructor, so the
-            // consumer callback runs once more per completed edit.
+            // Re-attaches the handler so only one stays attached, as from the constructor.
+            ColumnComboBox.SelectedIndexChanged -= new EventHandler(ComboIndexChanged);
             ColumnComboBox.SelectedIndexChanged += new EventHandler(ComboIndexChanged);
             TextBox.Visible = false;
 
