@@ -101,7 +101,7 @@ namespace EVRIVIK.GUI.DataGridEx
         {
             // Read-only cells return before base.Edit, so no edit context is created and Commit
             // for that row does nothing.
-            if(this.IsReadOnly(source, rowNum))
+            if(readOnly || this.IsReadOnly(source, rowNum))
                 return;
 
             // Base edit must run first because it positions and fills the inner TextBox that the
@@ -217,6 +217,9 @@ namespace EVRIVIK.GUI.DataGridEx
             // OnTextChanged.
             m_Editing = null;
 
+            if(null == this.txt)
+                return;
+
             //Remove Event Handler
             txt.TextChanged -= new EventHandler(OnTextChanged);
             // Hide the overlayed box
@@ -235,6 +238,7 @@ namespace EVRIVIK.GUI.DataGridEx
             {
                 // cancel the editing
                 this.m_Editing.wasChanged = false;
+                _finishEditing();
             }
 
             base.Abort (rowNum);
