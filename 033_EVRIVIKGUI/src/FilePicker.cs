@@ -356,11 +356,18 @@ namespace EVRIVIK.GUI
                     // For "C:\data\a.txt" this gives "C:\data" and "a.txt", which override
                     // InitialPath for this dialog. Characters that are invalid in paths make these
                     // calls throw ArgumentException.
-                    string  strDir = System.IO.Path.GetDirectoryName(txtFile.Text);
-                    string  strFile= System.IO.Path.GetFileName(txtFile.Text);
+                    try
+                    {
+                        string  strDir = System.IO.Path.GetDirectoryName(txtFile.Text);
+                        string  strFile= System.IO.Path.GetFileName(txtFile.Text);
 
-                    dlg.InitialDirectory = strDir;
-                    dlg.FileName = strFile;
+                        dlg.InitialDirectory = strDir;
+                        dlg.FileName = strFile;
+                    }
+                    catch (ArgumentException)
+                    {
+                        // the text is not a valid path, so the dialog opens without it
+                    }
                 }
                 // this array will hold the filters
                 List<string> filters = new List<string>();
