@@ -82,7 +82,7 @@ namespace EVRIVIK.GUI
                 }
 
                 // create the destination output image
-                using (Bitmap outputImage = new Bitmap(nDstW, nDstH, inputImage.PixelFormat))
+                using (Bitmap outputImage = new Bitmap(nDstW, nDstH, (inputImage.PixelFormat & PixelFormat.Indexed) != 0 ? PixelFormat.Format32bppArgb : inputImage.PixelFormat))
                 {
                     // create graphics to perform drawing
                     using (Graphics graphics = Graphics.FromImage(outputImage))
@@ -98,8 +98,8 @@ namespace EVRIVIK.GUI
 
                         // draw the input image on top of the filled  destination output image
                         Rectangle rcScaled = new Rectangle((outputImage.Width - nScaledImageW) / 2, (outputImage.Height - nScaledImageH) / 2, nScaledImageW, nScaledImageH);
-                        // The output keeps the input's PixelFormat. Graphics.FromImage throws for
-                        // indexed pixel formats, so such inputs fail here.
+                        // The output keeps the input's PixelFormat, except that indexed formats are
+                        // drawn on a 32bpp ARGB canvas, since Graphics.FromImage throws for them.
                         graphics.DrawImage(inputImage, rcScaled);
                     }
 
