@@ -463,7 +463,7 @@ namespace EVRIVIK.IO.CSV
 
         /// <summary>
         /// The first call returns the row parsed in the constructor. At end of input the reader
-        /// closes itself without disposing the source; disposal happens only in Close/Dispose.
+        /// closes itself through Close, which disposes the source when closeReader is set.
         /// </summary>
         public bool Read()
         {
@@ -482,7 +482,7 @@ namespace EVRIVIK.IO.CSV
                 }
                 else
                 {
-                    innerReader = null;
+                    Close();
                     values = null;
                 }
             }
