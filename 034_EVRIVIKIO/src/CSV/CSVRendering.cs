@@ -33,7 +33,7 @@ namespace EVRIVIK.IO.CSV
             // Null and empty input both come back as an empty string, never quoted.
             if (fieldValue.IsNotEmpty())
             {
-                bool quoting = false;
+                bool quoting = options == CSVRendering.QuotingOptions.QuoteAlways;
 
                 char[] chars = fieldValue.ToCharArray();
                 StringBuilder sb = new StringBuilder(chars.Length + 10);
