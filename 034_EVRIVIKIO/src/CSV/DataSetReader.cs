@@ -263,7 +263,7 @@ namespace EVRIVIK.IO.CSV
                     else if (bAddColumns)
                     {
                         _lstSourceColumns.Add(strColumnName);
-                        m_dt.Columns.Add(strColumnName);
+                        strColumnName = m_dt.Columns.Add(strColumnName).ColumnName;
                         _mapInputOrdinalToColumnName.Add(iOrdinal, strColumnName);
                     }
                 }
