@@ -174,9 +174,9 @@ namespace EVRIVIK.IO.CSV
                     bEOF = Read();
                     if (_reader.Values.Count > 0)
                     {
-                        // With blank lines ignored, a row is skipped when its first field is
-                        // empty, even if later fields hold data.
-                        if (!s_bIgnoreBlankLines || _reader.Values[0].ToString().Length > 0)
+                        // With blank lines ignored, a row is skipped only when every field is
+                        // empty.
+                        if (!s_bIgnoreBlankLines || _reader.Values.Exists(v => !string.IsNullOrEmpty(v)))
                         {
                             if (OnReadNewRow != null)
                                 if (!OnReadNewRow(_reader.OriginalLine, _reader.Values))
