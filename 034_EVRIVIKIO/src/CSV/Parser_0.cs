@@ -319,7 +319,7 @@ namespace EVRIVIK.IO.CSV
                         iQuoteCount++;
                         // A quote at the start of a field opens quoting. It is not counted, and it
                         // is not part of the value.
-                        if (state == ReaderState.Initial || state == ReaderState.Delimiter)
+                        if (!tok.Quoted && (state == ReaderState.Initial || state == ReaderState.Delimiter))
                         {
                             iQuoteCount--;
                             tok.Quoted = true;
@@ -354,6 +354,10 @@ namespace EVRIVIK.IO.CSV
                                     iQuoteCount = 0;
                                     _values.Add(tok.Value);
                                     tok = new Token("", false);
+                                }
+                                else
+                                {
+                                    tok.Append(ch);
                                 }
                             }
                             else
