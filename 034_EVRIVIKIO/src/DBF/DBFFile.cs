@@ -819,7 +819,7 @@ namespace EVRIVIK.IO.DBF
 								// Builds a format such as {0,10:F2}, which right-aligns the value
 								// in the field width with DecimalCount decimals. Values that are
 								// too wide get cut off by SetFieldValue.
-								strValue = String.Format(String.Format("{{0,{0}:F{1}}}", fh.FieldLength, fh.DecimalCount), value.DecimalValue);
+								strValue = String.Format(CultureInfo.InvariantCulture, String.Format("{{0,{0}:F{1}}}", fh.FieldLength, fh.DecimalCount), value.DecimalValue);
 								break;
 							case DataType.Logical:
 								if (value.IsNull)
@@ -1058,6 +1058,8 @@ namespace EVRIVIK.IO.DBF
 				// -1 means reading continues from the current file position.
 				if (nFirstRecord != -1)
 					PositionAtRecord(nFirstRecord);
+				else
+					nFirstRecord = this.CurrentRecord;
 
 				// Clamps the range to the record count. The loop still reads at least one record,
 				// and stops at the end of the file when ReadRecord returns null.
