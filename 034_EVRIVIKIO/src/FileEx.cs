@@ -122,8 +122,13 @@ namespace EVRIVIK.IO
             } while (bIsUnique == false &&
                 (iDuplicateCount <= MAX_NUMBER_OF_DUPLICATES || MAX_NUMBER_OF_DUPLICATES == IGNORE_IT));
 
-            // With a bound, the last candidate built is returned even when it still exists; with a
+            // With a bound, null is returned when the last candidate built still exists; with a
             // bound of 0, only "name_0.ext" is tried.
+            if (bIsUnique == false && File.Exists(fileFullName))
+            {
+                return null;
+            }
+
             return fileFullName;
         }
 
