@@ -332,10 +332,10 @@ namespace EVRIVIK.IO.FixedLength
             {
                 foreach (BField f in Columns)
                 {
-                    // A match means an existing field's start or end lies inside [nStartPos,
-                    // nEndPos]. An existing field that fully encloses the range, such as 1..10
-                    // against 3..5, is not matched here.
-                    if ((f.StartPos >= nStartPos && f.StartPos <= nEndPos) || (f.EndPos >= nStartPos && f.EndPos <= nEndPos))
+                    // A match means an existing field shares any position with [nStartPos,
+                    // nEndPos], including an existing field that fully encloses the range, such
+                    // as 1..10 against 3..5.
+                    if (f.StartPos <= nEndPos && f.EndPos >= nStartPos)
                         return f;
                 }
 
