@@ -96,9 +96,8 @@ namespace EVRIVIK.IO.FixedLength.Import
                         l_e.RowNo = l_nRowNo;
                         OnRowImported(l_e);
                         // After Stop the current line is not read and the final handler call below
-                        // still runs. The last reported row is therefore passed to the handler a
-                        // second time.
-                        if (l_e.Stop) break; // if Stop, caller is not interested in further rows
+                        // is skipped, since the reported row has already been handed over.
+                        if (l_e.Stop) { drPrevLoadedRecord = null; break; } // if Stop, caller is not interested in further rows
                     }
                 }
 
@@ -310,11 +309,17 @@ namespace EVRIVIK.IO.FixedLength.Import
                     drTgt[fld.DataSetColumn] = ReadField(srcRow, fld);
                 }
 
-                if (rec.ParentKeyFieldExists)
+                if (rec.ParentType.Length > 0)
                 {
                     // Takes the parent key from the stored load context, whose values begin as
-                    // empty strings set up by _Init.
+                    // empty strings set up by _Init; the column may be the child's own field or the
+                    // foreign key column added for it.
                     drTgt[rec.ParentKeyField.DataSetColumn] = ReadLoadedValue(rec.ParentType, rec.ParentKeyFieldName);
+                }
+
+                foreach (string key in rec.KeyFields)
+                {
+                    UpdateLoadedValue(rec.Type, key, drTgt[((MetaData.Field)rec[key]).DataSetColumn].ToString());
                 }
             }
             catch (Exception ex)
