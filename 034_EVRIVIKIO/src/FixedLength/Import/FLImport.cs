@@ -319,9 +319,9 @@ namespace EVRIVIK.IO.FixedLength.Import
                 // column name is just the name of the parent key field name
                 if (ParentKeyFieldName.Length > 0 && !ParentKeyFieldExists)
                 {
-                    // The added foreign key column has no explicit type, so it is a string column
-                    // named after the parent key's data set column.
-                    dt.Columns.Add(new DataColumn(ParentKeyField.DataSetColumn));
+                    // The added foreign key column takes the parent key's data type and is named
+                    // after the parent key's data set column.
+                    dt.Columns.Add(new DataColumn(ParentKeyField.DataSetColumn, ParentKeyField.DataType));
                 }
 
                 // Only a newly created table is attached; a reused one already belongs to the data
@@ -472,9 +472,9 @@ namespace EVRIVIK.IO.FixedLength.Import
                 if (record.ParentType.Length > 0)
                 {
                     Record rec = (Record)m_types[record.ParentType];
-                    DataTable dtParent = dsInstance.Tables[record.ParentType];
+                    DataTable dtParent = dsInstance.Tables[rec.DataSetTable];
 
-                    DataColumn dcFK = dsInstance.Tables[record.Type].Columns[record.ParentKeyFieldName];
+                    DataColumn dcFK = dsInstance.Tables[record.DataSetTable].Columns[((Field)rec[record.ParentKeyFieldName]).DataSetColumn];
 
                     Field parentKeyField = (Field)rec[record.ParentKeyFieldName];
                     DataColumn dcPK = dtParent.Columns[parentKeyField.DataSetColumn];
