@@ -98,8 +98,8 @@ namespace EVRIVIK.IO.PDF
                 float imageWidth = size.Width - (left + right);
                 // The natural image size in points: 300 pixels at 150 DPI gives 2 inches, which is
                 // 144 points.
-                float heightInch = image.PlainHeight / image.DpiY * fPointsPerInch;
-                float widthInch = image.PlainWidth / image.DpiX * fPointsPerInch;
+                float heightInch = image.PlainHeight / (image.DpiY > 0 ? image.DpiY : fPointsPerInch) * fPointsPerInch;
+                float widthInch = image.PlainWidth / (image.DpiX > 0 ? image.DpiX : fPointsPerInch) * fPointsPerInch;
 
                 // When scaling applies, width and height are set on their own, so the aspect ratio
                 // is not kept.
