@@ -79,10 +79,12 @@ namespace EVRIVIK.IO.PDF
                         copy.AddDocument(reader);
 
                         // Once merging is on, this flag is true, so later sources without
-                        // MaintainFields are also left undisposed here and are not in the bucket
-                        // either.
+                        // MaintainFields are also left undisposed here and are put in the bucket
+                        // instead.
                         if (!fInitialized)                              // Because if not the source was not added ( was not disposed)
                             source.Dispose();                           // Not using bucket
+                        else if (!source.MaintainFields)
+                            bucket.Using(source);                       // Kept alive until the copy is closed
                     }
                 }
 
