@@ -299,11 +299,11 @@ $$$LEGACY_PORTION$$$
 \]\s*$
 
 (
-(?<Text>(.*\n?)*?)
+(?<Text>[\s\S]*?)
+^\s*\[@@ELSE_\k<tag>@@\]\s*$
+(?<TextElse>[\s\S]*?)
 |
 (?<Text>(.*\n?)*?)
-^\s*\[@@ELSE_\k<tag>@@\]\s*$
-(?<TextElse>(.*\n?)*?)
 )
 ^\s*\[/@@\k<tag>\]\s*$
 ";
@@ -892,6 +892,7 @@ pattern
                 {
                     ROUTESubstitute bs = (ROUTESubstitute)sp;
                     Route conditional = new Route();
+                    currentBranch.AddElement(conditional);
                     foreach (WHENBranchSubstitute wb in bs.WHENBranches)
                     {
                         ConditionalBranch cb = new ConditionalBranch(conditional);
@@ -909,6 +910,7 @@ pattern
                 {
                     SELECTSubstitute bs = (SELECTSubstitute)sp;
                     Select selection = new Select();
+                    currentBranch.AddElement(selection);
                     selection.SelectionValue = BuildValueElement(selection, bs.ConditionObjectTraversalDefinition);
                     foreach (var cb in bs.CASEBranches)
                     {
