@@ -111,15 +111,26 @@ namespace EVRIVIK.IO.TemplateParser
 			StringBuilder sbContent = new StringBuilder();
 			RenderingContext ctx = new RenderingContext(this.m_RootBranch, DynamicBinding.Get(obj), 0) { TemplateState = this.TemplateState, RenderingState = renderingState };
 			// The session counter is raised before rendering and lowered in RenderingSessionEnd.
-			// If rendering throws, the end call is skipped, the count stays raised, and Dispose
-			// will wait indefinitely.
-			this.RenderingSessionBegin(ctx);
+			// If rendering or a session handler throws, the count is lowered in the finally block.
+			bool sessionEnded = false;
+			try
+			{
+				this.RenderingSessionBegin(ctx);
 
-			this.m_RootBranch.Render(sbContent, ctx);
+				this.m_RootBranch.Render(sbContent, ctx);
 
-			RenderingOutput output = this._PrepareOutput(sbContent.ToString(), ctx);
-			this.RenderingSessionEnd(ctx, output);
-			return output;
+				RenderingOutput output = this._PrepareOutput(sbContent.ToString(), ctx);
+				this.RenderingSessionEnd(ctx, output);
+				sessionEnded = true;
+				return output;
+			}
+			finally
+			{
+				if (!sessionEnded)
+				{
+					lock (this.m_Lock) { this.m_ActiveRenderingSessions--; }
+				}
+			}
 		}
 
 		protected virtual void RenderingSessionBegin(RenderingContext ctx)
@@ -333,7 +344,10 @@ namespace EVRIVIK.IO.TemplateParser
 			//	 Root of current context
 			//	===========================================================
 			if (tag == "this" || tag == "row")
+			{
 				objBinding = ctx.Obj;
+				if (objBinding == null) return null;
+			}
 
 
 			//	 Bubble our super tree structure by one or more levels
