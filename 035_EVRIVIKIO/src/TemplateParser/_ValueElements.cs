@@ -150,9 +150,8 @@ namespace EVRIVIK.IO.TemplateParser
 			Object bObj = new Object(bindingObject, null);
 
 			object obj = m_ValueTraversal?.TraverseForValue(bObj);
-			// m_ValueTraversal[0] is indexed with no null check, even though the traversal is null
-			// when the definition fails to parse.
-			obj = m_Implementation.PostProcess(ctx, Keyword, m_ValueTraversal[0].Property, obj);
+			// The traversal is null when the definition fails to parse, so it is indexed with a null check.
+			obj = m_Implementation.PostProcess(ctx, Keyword, m_ValueTraversal?[0].Property, obj);
 
 			return obj;
 
