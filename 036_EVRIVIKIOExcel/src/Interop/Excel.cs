@@ -85,7 +85,7 @@ namespace EVRIVIK.IO.Excel.Interop
         public CellCursor(string cellRef)
         {
             cellRef = cellRef.ToUpper();
-            using (RegexAssistant assistant = new RegexAssistant(@"((?<C>[A-Z]+)(?<R>\d+))|(R(?<R>\d+)C(?<C>\d+))", true))
+            using (RegexAssistant assistant = new RegexAssistant(@"(R(?<R>\d+)C(?<C>\d+))|((?<C>[A-Z]+)(?<R>\d+))", true))
             {
                 Match match = assistant.Match(cellRef);
                 if (match.Success)
