@@ -40,6 +40,8 @@ namespace EVRIVIK.IO.Excel.Interop
             using (SafeCOM<Excel.Application> safeapp = new SafeCOM<Microsoft.Office.Interop.Excel.Application>(new Excel.ApplicationClass()))
             {
                 Excel.Application m_objexcel = safeapp.Object;
+                try
+                {
 
                 using (SafeCOM<Excel.Workbooks> safewb = new SafeCOM<Microsoft.Office.Interop.Excel.Workbooks>(m_objexcel.Workbooks))
                 {
@@ -139,9 +141,13 @@ namespace EVRIVIK.IO.Excel.Interop
                 }
 
 
-                // Quit runs before the application wrapper is released, so no application process
-                // is left behind.
-                m_objexcel.Quit();
+                }
+                finally
+                {
+                    // Quit runs before the application wrapper is released, so no application process
+                    // is left behind.
+                    m_objexcel.Quit();
+                }
             }
         }
 
