@@ -896,6 +896,10 @@ namespace EVRIVIK.Net.Internet
                             "The URI format does not match the speified protocol."
                             );
                     }
+
+                    settings = new FTPSettings();
+                    path = settings.PrepareFullFilePath(uri, uri);
+                    settings.BaseURI = path;
                 }
 
                 return settings;
