@@ -512,6 +512,10 @@ namespace EVRIVIK.Net.TCPIP {
                 // Accepting the next client only after the current session ends keeps at most one
                 // session at a time.
                 ListenIfListener();
+
+                // In client mode the session socket is the connecting socket, so it is released too.
+                if (!IsListener)
+                    Close();
             }
 		}
 
