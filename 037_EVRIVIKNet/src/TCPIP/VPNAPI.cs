@@ -310,8 +310,9 @@ namespace EVRIVIK.Net.TCPIP
 			// is not checked.
 			Win32.RasGetEntryProperties_StructureSize(IntPtr.Zero, netName, IntPtr.Zero, ref dwSize, IntPtr.Zero, IntPtr.Zero);
 
-			// The size from the first call is passed back in. The entry's remote host is returned,
+			// The size of the declared layout is passed in. The entry's remote host is returned,
 			// and options is left unchanged.
+			dwSize = entry.dwSize;
 			Win32.RasGetEntryProperties_XP(IntPtr.Zero, netName, entry, ref dwSize, IntPtr.Zero, IntPtr.Zero);
 
 			return entry.szLocalPhoneNumber;
@@ -326,8 +327,9 @@ namespace EVRIVIK.Net.TCPIP
 			// is not checked.
 			Win32.RasGetEntryProperties_StructureSize(IntPtr.Zero, netName, IntPtr.Zero, ref dwSize, IntPtr.Zero, IntPtr.Zero);
 
-			// The size from the first call is passed back in. The entry's remote host is returned,
+			// The size of the declared layout is passed in. The entry's remote host is returned,
 			// and options is left unchanged.
+			dwSize = entry.dwSize;
 			Win32.RasGetEntryProperties_Vista(IntPtr.Zero, netName, entry, ref dwSize, IntPtr.Zero, IntPtr.Zero);
 
 			return entry.szLocalPhoneNumber;
@@ -365,7 +367,11 @@ namespace EVRIVIK.Net.TCPIP
 			// A zero handle counts as failure even when the return code is 0, and in that case the
 			// exception carries code 0.
 			if(dwRet != 0 || ret == IntPtr.Zero)
+			{
+				if(ret != IntPtr.Zero)
+					Win32.RasHangUp(ret);
 				throw new System.ComponentModel.Win32Exception((int)dwRet);
+			}
 
 			return ret;
 		}
@@ -904,10 +910,10 @@ namespace EVRIVIK.Net.TCPIP
 
 				public uint dwRedialCount;
 				public uint dwRedialPause;
-				[MarshalAs(UnmanagedType.ByValArray, SizeConst=32)]
-				private byte[] ipv6addrDns = new byte[32];
-				[MarshalAs(UnmanagedType.ByValArray, SizeConst=32)]
-				private byte[] ipv6addrDnsAlt = new byte[32];
+				[MarshalAs(UnmanagedType.ByValArray, SizeConst=16)]
+				private byte[] ipv6addrDns = new byte[16];
+				[MarshalAs(UnmanagedType.ByValArray, SizeConst=16)]
+				private byte[] ipv6addrDnsAlt = new byte[16];
 				private uint dwIPv4InterfaceMetric;
 				private uint dwIPv6InterfaceMetric;
 				
