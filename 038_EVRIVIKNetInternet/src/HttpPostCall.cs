@@ -107,7 +107,7 @@ namespace EVRIVIK.Net.Internet
             Action<CallErrorHandler> errorHandler = null)
         {
             _Call(
-                conn, null, null,
+                conn, null, prepareConnectionHandler,
                 null, null,
                 createRequestHandler, reqOptions,
                 prepareRequestHandler, processResponseHandler, errorHandler);
@@ -123,7 +123,7 @@ namespace EVRIVIK.Net.Internet
             Action<CallErrorHandler> errorHandler = null)
         {
             _Call(
-                null, createConnectionHandler, null,
+                null, createConnectionHandler, prepareConnectionHandler,
                 null, null,
                 createRequestHandler, reqOptions,
                 prepareRequestHandler, processResponseHandler, errorHandler);
