@@ -21,7 +21,7 @@ namespace EVRIVIK.Progress
 
         private bool m_bCanBeCanceled = true;
         private bool m_bCancelRequested = false;
-        private string m_lockObject = "";
+        private string m_lockObject = Guid.NewGuid().ToString();
 
         /// <summary>
         /// Returns or sets if send operation could be canceled right now. Set it to FALSE
@@ -31,8 +31,8 @@ namespace EVRIVIK.Progress
         {
             get
             {
-                // Lock target is a string literal field. Literals are interned, so instances whose
-                // field holds the same literal share one lock.
+                // Lock target is a string field created per instance, so instances do not share
+                // one lock.
                 lock (m_lockObject) return m_bCanBeCanceled;
             }
             set
@@ -236,7 +236,7 @@ namespace EVRIVIK.Progress
         private Thread m_ExecutionThread;
         private bool m_Executing;
         protected ThreadPriority m_ThreadPriority = ThreadPriority.Normal;
-        private string m_lockObject = "";
+        private string m_lockObject = Guid.NewGuid().ToString();
 
         private TaskUpdate m_delTaskUpdate;
         private Notify m_delCancellableStatusChanged;
@@ -314,7 +314,7 @@ namespace EVRIVIK.Progress
                 // Set before the thread starts so a second Execute or AddExecutionUnit is rejected
                 // immediately.
                 m_Executing = true;
-                m_ExecutionThread = Singleton<ThreadInstrumentation>.Instance.GetLinkedThread(ExecutionImpl);
+                m_ExecutionThread = Singleton<ThreadInstrumentation>.Instance.GetLinkedThread(ExecutionImplAsync);
                 m_ExecutionThread.Priority = this.Priority;
                 m_ExecutionThread.Start();
 
@@ -359,9 +359,10 @@ namespace EVRIVIK.Progress
         /// </summary>
         private void ExecutionImpl()
         {
-            // Thrown on the worker thread in async mode, where no caller can catch it.
+            // In async mode this is caught by ExecutionImplAsync and recorded as an Error result.
             if (m_Units == null || m_Units.Count == 0)
                 throw new InvalidOperationException("Attempt of executing controller without execution units.");
+            lock (m_lockObject) m_LastExecution = null;
 
             // Delegates are kept in fields so the same instance can be unsubscribed after each
             // unit.
@@ -421,8 +422,7 @@ namespace EVRIVIK.Progress
             lock (m_lockObject)
             {
                 // A result recorded by a failure or a cancel wins. Otherwise the last unit's
-                // Success result is used. m_LastExecution is never reset, so on a rerun the old
-                // value wins.
+                // Success result is used. m_LastExecution is reset at the start of each run.
                 if (m_LastExecution == null) m_LastExecution = res;
                 m_LastExecution.ExecutionTime = totalTime;
                 m_Executing = false;
@@ -431,6 +431,29 @@ namespace EVRIVIK.Progress
                 AfterExecutionFinish();
                 if (ExecutionCompleteEvent != null)
                     ExecutionCompleteEvent();
+            }
+        }
+        private void ExecutionImplAsync()
+        {
+            try
+            {
+                ExecutionImpl();
+            }
+            catch (Exception ex)
+            {
+                lock (m_lockObject)
+                {
+                    // A run that already finished keeps its result; one that broke off is
+                    // reported as an Error and completed, so a waiting caller is released.
+                    if (!m_Executing) return;
+                    m_LastExecution = new RunResult();
+                    m_LastExecution.Type = RunResultType.Error;
+                    m_LastExecution.ErrorList.Add(ex.Message);
+                    m_Executing = false;
+                    AfterExecutionFinish();
+                    if (ExecutionCompleteEvent != null)
+                        ExecutionCompleteEvent();
+                }
             }
         }
         Controllable m_CurrentUnitOfExecution;
