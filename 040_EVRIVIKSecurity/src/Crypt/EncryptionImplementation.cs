@@ -1063,6 +1063,7 @@ namespace EVRIVIK.Security.Crypt
 						DataColumn c = new DataColumn();
 						c.ColumnName = dc.ColumnName;
 						c.DataType = dc.DataType;
+						dtDst.Columns.Add(c);
 					}
 				}
 				else if (dtSrc.Columns.Count != dtDst.Columns.Count)
