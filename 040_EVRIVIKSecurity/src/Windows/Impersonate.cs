@@ -130,11 +130,15 @@ namespace EVRIVIK.Security.Windows
 
             m_Profile = UserAccount.LoadProfile(m_WID);
             if(m_Profile == null)
+                {
+                m_Ctx = m_WID.Impersonate();
                 return false;
+                }
             if(!m_Profile.Loaded)
                 {
                 m_Profile.Dispose();
                 m_Profile = null;
+                m_Ctx = m_WID.Impersonate();
                 return false;
                 }
 
