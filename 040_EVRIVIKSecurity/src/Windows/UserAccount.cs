@@ -220,7 +220,7 @@ namespace EVRIVIK.Security.Windows
 
       public static Identity Parse(string id)
       {
-        string[] parts = id.Split(":".ToCharArray());
+        string[] parts = id.Split(":".ToCharArray(), 2);
         if (parts.IsNullOrEmpty())
         {
           return new Identity();
