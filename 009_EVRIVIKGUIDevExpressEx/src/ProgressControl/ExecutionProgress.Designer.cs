@@ -13,6 +13,15 @@ namespace EVRIVIK.GUI.DevExpressEx.ProgressControl
         /// <param name="disposing">true if managed resources should be disposed; otherwise, false.</param>
         protected override void Dispose(bool disposing)
         {
+            if (disposing)
+            {
+                // Unhook the nodes from their tasks, which may outlive the control.
+                foreach (ProgressNode node in m_mapTaskToNode.Values)
+                {
+                    node.Uninitialize();
+                }
+                m_mapTaskToNode.Clear();
+            }
             if (disposing && components != null)
             {
                 components.Dispose();
