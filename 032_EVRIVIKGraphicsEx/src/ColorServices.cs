@@ -1350,10 +1350,9 @@ namespace EVRIVIK.GraphicsEx
             {
                 int rsize = sizes[iSize];
 
-                // A zero-sized part ends the loop. Parts after it are skipped, even if they have a
-                // nonzero size.
+                // A zero-sized part is skipped; parts after it are still filled.
                 if (rsize == 0)
-                    break;
+                    continue;
 
                 ColorSectionType cst = csts[iSize];
 
