@@ -76,7 +76,7 @@ namespace EVRIVIK.GUI.DataGridEx
         protected override void Edit(CurrencyManager source, int rowNum, Rectangle bounds, 
             bool readOnly, string instantText, bool cellIsVisible)
         {
-            if(this.IsReadOnly(source, rowNum))
+            if(readOnly || this.IsReadOnly(source, rowNum))
                 return;
 
             base.Edit (source, rowNum, bounds, readOnly, instantText, cellIsVisible);
