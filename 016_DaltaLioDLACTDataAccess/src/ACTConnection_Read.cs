@@ -123,7 +123,7 @@ namespace DaltaLio.DL.ACT.DataAccess
                                 // resolved; otherwise it is left empty.
                                 if (m_OMID_Contact != null)
                                 {
-                                    AssignValue(dataline, LinkColumnContact_OMID, m_OMID_Contact.GetValue(contact).ToString(), columns);
+                                    AssignValue(dataline, LinkColumnContact_OMID, () => { return m_OMID_Contact.GetValue(contact).ToString(); }, columns);
                                 }
                             }
                             else deleteRow = true;
@@ -138,7 +138,7 @@ namespace DaltaLio.DL.ACT.DataAccess
                                 AssignValue(dataline, LinkColumnCompany_Name, company.Name, columns);
                                 if (m_OMID_Company != null)
                                 {
-                                    AssignValue(dataline, LinkColumnCompany_OMID, m_OMID_Company.GetValue(company).ToString(), columns);
+                                    AssignValue(dataline, LinkColumnCompany_OMID, () => { return m_OMID_Company.GetValue(company).ToString(); }, columns);
                                 }
                             }
                             else deleteRow = true;
@@ -153,7 +153,7 @@ namespace DaltaLio.DL.ACT.DataAccess
                                 AssignValue(dataline, LinkColumnOpportunity_Name, opp.Name, columns);
                                 if (m_OMID_Opportunity != null)
                                 {
-                                    AssignValue(dataline, LinkColumnOpportunity_OMID, m_OMID_Opportunity.GetValue(opp).ToString(), columns);
+                                    AssignValue(dataline, LinkColumnOpportunity_OMID, () => { return m_OMID_Opportunity.GetValue(opp).ToString(); }, columns);
                                 }
                             }
                             else deleteRow = true;
@@ -372,7 +372,7 @@ namespace DaltaLio.DL.ACT.DataAccess
                                 AssignValue(dataline, LinkColumnContact_Name, contact.FullName, columns);
                                 if (m_OMID_Contact != null)
                                 {
-                                    AssignValue(dataline, LinkColumnContact_OMID, m_OMID_Contact.GetValue(contact).ToString(), columns);
+                                    AssignValue(dataline, LinkColumnContact_OMID, () => { return m_OMID_Contact.GetValue(contact).ToString(); }, columns);
                                 }
                             }
                             else deleteRow = true;
@@ -387,7 +387,7 @@ namespace DaltaLio.DL.ACT.DataAccess
                                 AssignValue(dataline, LinkColumnCompany_Name, company.Name, columns);
                                 if (m_OMID_Company != null)
                                 {
-                                    AssignValue(dataline, LinkColumnCompany_OMID, m_OMID_Company.GetValue(company).ToString(), columns);
+                                    AssignValue(dataline, LinkColumnCompany_OMID, () => { return m_OMID_Company.GetValue(company).ToString(); }, columns);
                                 }
                             }
                             else deleteRow = true;
@@ -402,7 +402,7 @@ namespace DaltaLio.DL.ACT.DataAccess
                                 AssignValue(dataline, LinkColumnOpportunity_Name, opp.Name, columns);
                                 if (m_OMID_Opportunity != null)
                                 {
-                                    AssignValue(dataline, LinkColumnOpportunity_OMID, m_OMID_Opportunity.GetValue(opp).ToString(), columns);
+                                    AssignValue(dataline, LinkColumnOpportunity_OMID, () => { return m_OMID_Opportunity.GetValue(opp).ToString(); }, columns);
                                 }
                             }
                             else deleteRow = true;
@@ -647,7 +647,7 @@ namespace DaltaLio.DL.ACT.DataAccess
                             AssignValue(dataline, LinkColumnContact_Name, contact.FullName, columns);
                             if (m_OMID_Contact != null)
                             {
-                                AssignValue(dataline, LinkColumnContact_OMID, m_OMID_Contact.GetValue(contact).ToString(), columns);
+                                AssignValue(dataline, LinkColumnContact_OMID, () => { return m_OMID_Contact.GetValue(contact).ToString(); }, columns);
                             }
                         }
 
@@ -660,7 +660,7 @@ namespace DaltaLio.DL.ACT.DataAccess
                                 AssignValue(dataline, LinkColumnCompany_Name, company.Name, columns);
                                 if (m_OMID_Company != null)
                                 {
-                                    AssignValue(dataline, LinkColumnCompany_OMID, m_OMID_Company.GetValue(company).ToString(), columns);
+                                    AssignValue(dataline, LinkColumnCompany_OMID, () => { return m_OMID_Company.GetValue(company).ToString(); }, columns);
                                 }
                             }
                             else deleteRow = true;
@@ -675,7 +675,7 @@ namespace DaltaLio.DL.ACT.DataAccess
                                 AssignValue(dataline, LinkColumnOpportunity_Name, opp.Name, columns);
                                 if (m_OMID_Opportunity != null)
                                 {
-                                    AssignValue(dataline, LinkColumnOpportunity_OMID, m_OMID_Opportunity.GetValue(opp).ToString(), columns);
+                                    AssignValue(dataline, LinkColumnOpportunity_OMID, () => { return m_OMID_Opportunity.GetValue(opp).ToString(); }, columns);
                                 }
                             }
                             else deleteRow = true;
