@@ -650,11 +650,10 @@ namespace DaltaLio.DL.ACT.DataAccess
 			if (objContact == null) 
 				return;
 			
-			// Every contact is reported as public; the limited-access call result is not used.
+			// Only contacts without limited access are reported as public.
 			string strAC = "$PUBLIC$";
-			// Currently no private contacts in ACT!
-			objContact.IsLimitedAccess();
-			AssignValue(dr, "__ACCESS_LEVEL__", strAC, columns);
+			if (!objContact.IsLimitedAccess())
+				AssignValue(dr, "__ACCESS_LEVEL__", strAC, columns);
 		}
 		private void ReadOpportunities(DataTable dt, List<string> columns)
 		{
