@@ -127,6 +127,16 @@ namespace DaltaLio.Tests.Engine
         }
 
         [Fact]
+        public void RequiredFieldNotMapped_IsReported()
+        {
+            TableMapping tm = Map("Id;Name\n1;Ann\n", false);
+            tm.CreateFieldMappingRule("Id", "Id", Transformation.NoTransformation, MergeSource.SourceColumn);
+
+            Assert.False(tm.ValidateRequiredFields(out var unmapped));
+            Assert.Equal(new[] { "Name" }, unmapped.ToArray());
+        }
+
+        [Fact]
         public void TextLongerThanFieldSize_IsTruncated()
         {
             TableMapping tm = Map("Id;Name\n1;Alexandrina\n");

@@ -108,6 +108,20 @@ namespace DaltaLio.Tests.Engine
         }
 
         [Fact]
+        public void Mappings_ReloadedOntoNewConnections_TargetTakesTheSourceTables()
+        {
+            string csv = Path.Combine(m_Folder, "in.csv");
+            File.WriteAllText(csv, "Name;City\nAnna;Oslo\n");
+            ProfileDocument profile = SaveProfile(m_Name, Csv<CSVDataAccessProvider>(csv), Xml<XMLWriterDataAccessProvider>(Path.Combine(m_Folder, "out.xml")));
+
+            MappingsDocument mappings = new MappingsDocument();
+            LoadResult loaded = mappings.Reload(profile.Mappings.XML, Xml<XMLWriterDataAccessProvider>(Path.Combine(m_Folder, "out2.xml")), Csv<CSVDataAccessProvider>(csv));
+
+            Assert.Equal(LoadErrorTypes.Success, loaded.ReturnType);
+            Assert.Equal("City", mappings.Definition.TableMappingCollection.Values.Single()["City"].SourceFieldName);
+        }
+
+        [Fact]
         public void Profile_StampedByAHigherLicenceMode_IsRefused()
         {
             string csv = Path.Combine(m_Folder, "in.csv");
