@@ -92,6 +92,24 @@ namespace DaltaLio.Tests.EVRIVIK
         }
 
         [Fact]
+        public void Controller_RerunAfterFailureReportsNewResult()
+        {
+            StepsProcess process = new StepsProcess { FailAt = "import" };
+            ExecutionUnit plan = new ExecutionUnit("merge");
+            using (Controller controller = new Controller())
+            {
+                controller.AddExecutionUnit(process, plan, new[] { "load", "import" });
+                controller.FillExecutionPlan();
+                controller.Execute(false);
+                Assert.Equal(RunResultType.Error, controller.ExecutionResult.Type);
+
+                process.FailAt = null;
+                controller.Execute(false);
+                Assert.Equal(RunResultType.Success, controller.ExecutionResult.Type);
+            }
+        }
+
+        [Fact]
         public void Unit_StatusAndPercentageRollUpFromSteps()
         {
             ExecutionUnit unit = new ExecutionUnit();
