@@ -51,9 +51,11 @@ namespace EVRIVIK.IO
              */
             if (AppDomain.CurrentDomain.SetupInformation != null)
             {
-                // PrivateBinPath may hold several folders separated by semicolons; the whole
-                // string is used as one folder, so a single-entry value works as intended.
+                // PrivateBinPath may hold several folders separated by semicolons, relative to
+                // the application folder; the first one is used.
                 currentDir = AppDomain.CurrentDomain.SetupInformation.PrivateBinPath;
+                if (currentDir.IsNotEmpty())
+                    currentDir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, currentDir.Split(';')[0]);
             }
             if (currentDir.IsNullOrEmpty())
             {
