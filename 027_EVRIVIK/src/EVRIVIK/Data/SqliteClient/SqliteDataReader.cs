@@ -73,7 +73,7 @@ namespace Evrivik.Data.SqliteClient
         {
             if (_open == false)
             {
-                if (Sqlite.sqlite3_prepare(_connection.DatabasePtr, _command.CommandText, _command.CommandText.Length, out _statement, out _tail) != SqliteResult.OK)
+                if (Sqlite.sqlite3_prepare(_connection.DatabasePtr, _command.CommandText, -1, out _statement, out _tail) != SqliteResult.OK)
                     return false;
                 _open = true;
 
