@@ -208,10 +208,11 @@ namespace EVRIVIK.Security.Crypt
   
                     try
                         {
-                        // The same fixed password is used for export and import. The PFX bytes
+                        // A fresh password is used for export and import. The PFX bytes
                         // exist only in memory during this call.
-                        byte[] data = cloned.ToBytes("A1B2C3D4E5");
-                        IntPtr ptr  = UploadPFXData(data,"A1B2C3D4E5");
+                        string pwd  = Guid.NewGuid().ToString("N");
+                        byte[] data = cloned.ToBytes(pwd);
+                        IntPtr ptr  = UploadPFXData(data,pwd);
                             if(ptr == IntPtr.Zero)
                                 throw new EVRIVIK.Security.Crypt.EncryptionImplementation.ImplementationException("Cannot import PFX certificate.");
                         
@@ -686,7 +687,7 @@ namespace EVRIVIK.Security.Crypt
                         // store, which is closed in the finally block.
                         using(Certificate c = new Certificate(x))
                             {
-                            return c.Clone();
+                            return new Certificate(new X509Certificate2(c.Object));
                             }
                         }
                     }
@@ -856,8 +857,9 @@ namespace EVRIVIK.Security.Crypt
                 {
                 if(m_Cert.HasPrivateKey)
                     {
-                    byte[] data = ToBytes("A1B2C3D4E5");
-                    c.Load(data,"A1B2C3D4E5");
+                    string pwd  = Guid.NewGuid().ToString("N");
+                    byte[] data = ToBytes(pwd);
+                    c.Load(data,pwd);
                     }
                 else
                     {
