@@ -55,6 +55,21 @@ namespace DaltaLio.Tests.EVRIVIK
         }
 
         [Fact]
+        public void Negative_number_is_true_as_bool()
+        {
+            // Yes/no values are often written as -1 for yes, e.g. in exports from MS Access.
+            Assert.True((-1).AssistedObjectValue().BoolValue);
+        }
+
+        [Fact]
+        public void Text_with_only_a_time_is_a_time_without_a_date()
+        {
+            StringValue time = "14:30".AssistedStringValue();
+            Assert.True(time.IsTime);
+            Assert.False(time.HasDate);
+        }
+
+        [Fact]
         public void Database_nulls_and_empty_markers_are_null_objects()
         {
             Assert.True(DBNull.Value.AssistedObjectValue().IsNull);
