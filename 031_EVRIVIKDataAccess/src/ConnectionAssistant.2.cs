@@ -431,6 +431,7 @@ namespace EVRIVIK.DataAccess
                 {
                     if (conn != null)
                         conn.Dispose();
+                    provider.ReleaseConnection();
                 }
             }
 

@@ -159,7 +159,7 @@ end
                 sql = string.Format(sql, tableAuto.Schema, tableAuto.Table);
 
                 using (SqlConnection conh = conn.CreateConnection(true)) {
-                    SqlConnectionAssistant.ExecuteBatch(sql, conh);
+                    try { SqlConnectionAssistant.ExecuteBatch(sql, conh); } finally { conn.ReleaseConnection(); }
                 }
             }
 
@@ -170,7 +170,7 @@ end
                 sql = string.Format(sql, proc.Schema, proc.Table, tableAuto.Schema, tableAuto.Table);
 
                 using (SqlConnection conh = conn.CreateConnection(true)) {
-                    SqlConnectionAssistant.ExecuteBatch(sql, conh);
+                    try { SqlConnectionAssistant.ExecuteBatch(sql, conh); } finally { conn.ReleaseConnection(); }
                 }
             }
 

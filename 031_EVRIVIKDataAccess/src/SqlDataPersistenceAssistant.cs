@@ -106,7 +106,7 @@ namespace EVRIVIK.DataAccess
         public static DSDBSchema LoadDBSchema(SqlConnectionProvider prov)
         {
             using (SQLClient.SqlConnection con = prov.CreateConnection(false))
-            { return _LoadDBSchema(con); }
+            { try { return _LoadDBSchema(con); } finally { prov.ReleaseConnection(); } }
         }
         public static DSDBSchema LoadDBSchema(SqlConnectionAssistant conn)
         {
@@ -476,7 +476,7 @@ namespace EVRIVIK.DataAccess
         public static void RegisterEncryption(SqlConnectionProvider prov, String profileCode)
         {
             using (SQLClient.SqlConnection con = prov.CreateConnection(true))
-            { _RegisterEncryption(con, profileCode); }
+            { try { _RegisterEncryption(con, profileCode); } finally { prov.ReleaseConnection(); } }
         }
         public static void RegisterEncryption(SqlConnectionAssistant conn, String profileCode)
         {
@@ -504,7 +504,7 @@ namespace EVRIVIK.DataAccess
         public static EncryptionImplementation LoadEncryption(SqlConnectionProvider prov)
         {
             using (SQLClient.SqlConnection con = prov.CreateConnection(true))
-            { return _LoadEncryption(con); }
+            { try { return _LoadEncryption(con); } finally { prov.ReleaseConnection(); } }
         }
         public static EncryptionImplementation LoadEncryption(SqlConnectionAssistant conn)
         {
