@@ -109,8 +109,10 @@ namespace EVRIVIK.DataAccess
                     {
                         // Constraints are dropped before the relation and the table. The DataSet
                         // refuses to remove a table that is still referenced by a relation or a
-                        // foreign key constraint.
-                        constr.Table.Constraints.Remove(constr);
+                        // foreign key constraint. A unique constraint that another relation still
+                        // needs, or that an earlier relation already removed, stays.
+                        if (constr.Table.Constraints.IndexOf(constr) >= 0 && constr.Table.Constraints.CanRemove(constr))
+                            constr.Table.Constraints.Remove(constr);
                     }
                     
                     // Remove the relation
@@ -866,13 +868,13 @@ namespace EVRIVIK.DataAccess
                         // Column types follow the member types. Only readable properties become
                         // columns, while every public field does.
                         if (lstColumns == null || lstColumns.Contains(pi.Name))
-                            dt.Columns.Add(pi.Name, pi.PropertyType);
+                            dt.Columns.Add(pi.Name, Nullable.GetUnderlyingType(pi.PropertyType) ?? pi.PropertyType);
                     }
                 }
                 foreach (FieldInfo fi in lstFields)
                 {
                     if (lstColumns == null || lstColumns.Contains(fi.Name))
-                        dt.Columns.Add(fi.Name, fi.FieldType);
+                        dt.Columns.Add(fi.Name, Nullable.GetUnderlyingType(fi.FieldType) ?? fi.FieldType);
                 }
                 if (bUseToString)
                     dt.Columns.Add(ConvertObjectToDataRow_ToStringColumn, typeof(string));
@@ -884,12 +886,12 @@ namespace EVRIVIK.DataAccess
             foreach (PropertyInfo pi in lstProperties)
             {
                 if (dt.Columns.Contains(pi.Name))
-                    dr[pi.Name] = pi.GetValue(objSource, null);
+                    dr[pi.Name] = pi.GetValue(objSource, null) ?? DBNull.Value;
             }
             foreach (FieldInfo fi in lstFields)
             {
                 if (dt.Columns.Contains(fi.Name))
-                    dr[fi.Name] = fi.GetValue(objSource);
+                    dr[fi.Name] = fi.GetValue(objSource) ?? DBNull.Value;
             }
             if (bUseToString)
                 dr[ConvertObjectToDataRow_ToStringColumn] = objSource.ToString();
