@@ -217,7 +217,7 @@ namespace EVRIVIK.DataAccess
 
 		public static void ApplyDefaults(this DataTable dt, Dictionary<string, object> defaultValues)
 		{
-			SqlDataPersistenceAssistant.ApplyTableDefaults(defaultValues, dt);
+			SqlDataPersistenceAssistant.ApplyTableDefaults(defaultValues, dt, true);
 		}
 		public static void ApplyDefaults(this DataRow dr, Dictionary<string, object> defaultValues)
 		{
