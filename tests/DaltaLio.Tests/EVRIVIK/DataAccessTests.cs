@@ -1,4 +1,5 @@
 using System.Data;
+using System.Threading.Tasks;
 using EVRIVIK.DataAccess;
 using Xunit;
 
@@ -25,6 +26,62 @@ namespace DaltaLio.Tests.EVRIVIK
             Assert.Equal("Ann", tgtRow["Name"]);
             Assert.Equal("kept", tgtRow["City"]);
             Assert.Equal("kept", tgtRow["Phone"]);
+        }
+
+        [Fact]
+        public void TransferDataTable_moves_a_parent_of_two_relations()
+        {
+            var ds = new DataSet();
+            var parent = ds.Tables.Add("Company"); parent.Columns.Add("Id", typeof(int));
+            var contacts = ds.Tables.Add("Contact"); contacts.Columns.Add("CompanyId", typeof(int));
+            var notes = ds.Tables.Add("Note"); notes.Columns.Add("CompanyId", typeof(int));
+            ds.Relations.Add("Contacts", parent.Columns["Id"], contacts.Columns["CompanyId"]);
+            ds.Relations.Add("Notes", parent.Columns["Id"], notes.Columns["CompanyId"]);
+
+            var target = DataSetAssistant.TransferDataTable(parent, null);
+
+            Assert.Same(target, parent.DataSet);
+            Assert.False(ds.Tables.Contains("Company"));
+        }
+
+        class Person { public string Name = "Ann"; public int? Age { get; set; } }
+
+        [Fact]
+        public void ConvertObjectToDataRow_takes_nullable_members()
+        {
+            var row = DataSetAssistant.ConvertObjectToDataRow(new Person { Age = 41 });
+            var empty = DataSetAssistant.ConvertObjectToDataRow(new Person(), row.Table.DataSet);
+
+            Assert.Equal(41, row["Age"]);
+            Assert.True(empty.IsNull("Age"));
+        }
+
+        [Fact]
+        public void FullOuter_join_is_written_as_full_outer_join()
+        {
+            var from = new FromBuilder();
+            var on = new FromBuilder.OnClauseBuilder();
+            on.AddJoin("a", "Id", "b", "Id");
+            from.AddTable("B", "b", FromBuilder.JoinType.FullOuter, on);
+
+            Assert.Contains(" FULL OUTER JOIN B AS b ", from.QuerySection);
+        }
+
+        // With a request limit, every pool clear must give back the slot it takes, or the next
+        // connection waits for ever.
+        [Fact]
+        public void ClearPool_gives_back_its_connection_slot()
+        {
+            using (var prov = new SqlConnectionProvider("Data Source=nohost;Initial Catalog=db;Integrated Security=true"))
+            {
+                prov.ConnectionRequestsLimit = 1;
+                prov.ClearPool();
+                var next = Task.Run(() => prov.CreateConnection(false));
+
+                Assert.True(next.Wait(5000));
+                next.Result.Dispose();
+                prov.ReleaseConnection();
+            }
         }
     }
 }
