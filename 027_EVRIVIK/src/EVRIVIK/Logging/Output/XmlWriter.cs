@@ -231,11 +231,11 @@ namespace EVRIVIK.Logging.Output
                 lock (m_Lock)
                 {
                     FileInfo info = new FileInfo(m_FileName);
-                    if (info.Exists)
+                    if (info.Exists && info.Length > 0)
                     {
-                        // The file is assumed to end with the suffix encoded the same way. Its
-                        // encoded byte length is cut off, the new entries are written, then the
-                        // suffix is written again.
+                        // When the file ends with the suffix encoded the same way, it is cut off;
+                        // other content stays. The new entries are written, then the suffix is
+                        // written again.
                         string strLast = XMLSuffix();
                         byte[] bLast = TextIO.DefaultEncoding.GetBytes(strLast);
                         int lastLength = bLast.Length;
@@ -260,8 +260,14 @@ namespace EVRIVIK.Logging.Output
                         }
                         using (fs)
                         {
+                            byte[] bTail = new byte[lastLength];
+                            if (fs.Length >= lastLength)
+                            {
+                                fs.Seek(-lastLength, SeekOrigin.End);
+                                if (fs.Read(bTail, 0, lastLength) == lastLength && TextIO.DefaultEncoding.GetString(bTail) == strLast)
+                                    fs.SetLength(fs.Length - lastLength);
+                            }
                             fs.Seek(0, SeekOrigin.End);
-                            fs.SetLength(fs.Position - lastLength);
                             
                             // InnerXml holds only the entries, without the root tags, so it can be
                             // spliced in before the re-added suffix.
