@@ -12,6 +12,23 @@ namespace Evrivik.Windows.Forms {
 		public GridRow this[int index] {
 			get { return (GridRow)List[index]; }
 			set {
+				GridRow old = (GridRow)List[index];
+				if(old != null) {
+					// Unhook replaced row events.
+					old.HeightChanged -= new EventHandler(row_HeightChanged);
+					old.NameChanged -= new EventHandler(row_NameChanged);
+					old.CellAdded -= new EventHandler(row_CellAdded);
+					old.CellChanged -= new EventHandler(row_CellChanged);
+					old.CellRemoved -= new EventHandler(row_CellRemoved);
+				}
+				if(value != null) {
+					// Hook up child events.
+					value.HeightChanged += new EventHandler(row_HeightChanged);
+					value.NameChanged += new EventHandler(row_NameChanged);
+					value.CellAdded += new EventHandler(row_CellAdded);
+					value.CellChanged += new EventHandler(row_CellChanged);
+					value.CellRemoved += new EventHandler(row_CellRemoved);
+				}
 				List[index] = value;
 				// Notify callers.
 				if(RowChanged != null)
