@@ -217,7 +217,8 @@ namespace Evrivik.Windows.Forms.Grid2
 		{
 			// Measures the header text in the grid's font. Adding 1 rounds up, so a width of 57.6
 			// becomes 58.
-			SizeF s = _parent.CreateGraphics().MeasureString(_text, _parent.Font);
+			SizeF s;
+			using (Graphics g = _parent.CreateGraphics()) s = g.MeasureString(_text, _parent.Font);
 			_requiredSize = new Size((int)s.Width + 1, (int)s.Height + 1);
 			// The header height depends on the text of every column, so the grid recomputes it.
 			_parent.ResetColumnLabelHeight();
