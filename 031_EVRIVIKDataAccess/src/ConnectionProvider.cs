@@ -108,7 +108,7 @@ namespace EVRIVIK.DataAccess
 		// Simple concurrent connection requests limiter
 		//
 		private int m_ConnectionRequestsLimit;
-		private string m_ConnectionRequestsLock = "ConnectionRequests";
+		private object m_ConnectionRequestsLock = new object();
 		private Semaphore m_ConnectionRequestsSemaphore;
 		internal int m_ConnectionSemaphoreTimeout = -1;
 

@@ -29,7 +29,7 @@ namespace DaltaLio.Engine.Merge
         /// Lock guarding the cancel flag, which the run thread and CheckCancelStatus can touch from
         /// different threads.
         /// </summary>
-        private string lockObject = "";
+        private object lockObject = new object();
 
         public Engine()
         {

@@ -10,7 +10,7 @@ namespace EVRIVIK.Progress
         private object m_CallID;
         private object m_Request;
         private object m_Result;
-        private string m_Lock = "Lock";
+        private object m_Lock = new object();
         /// <summary>
         /// Starts unsignalled; signalling it is the only thing that ends IsRunning and releases
         /// WaitComplete.

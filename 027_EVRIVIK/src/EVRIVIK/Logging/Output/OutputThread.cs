@@ -10,11 +10,7 @@ namespace EVRIVIK.Logging.Output
 		private IWriter m_writer = null;
 		private bool		m_bReplacementMode = false;
 
-		/// <summary>
-		/// The lock target is a string literal, which is interned, so the same object may be locked
-		/// by other code using the same literal.
-		/// </summary>
-		private string	m_Lock = "";
+		private object	m_Lock = new object();
 		private Thread	m_loggingThread = null;
 		private ManualResetEvent m_evtNewData = null;
 		private ManualResetEvent m_evtExit = null;
