@@ -129,5 +129,15 @@ namespace DaltaLio.Tests.EVRIVIK
             Assert.Contains("Vital Information:", dump);
             Assert.DoesNotContain("Vital Information:", ExceptionInstrumentation.Dump(ex, ExceptionInstrumentation.TraceDetails.Shallow));
         }
+
+        [Fact]
+        public void ExceptionDetails_AnAddedEntryStaysApartFromTheGivenDetails()
+        {
+            InstrumentedException ex = new InstrumentedException("Row cannot be imported", "Row=3");
+            ex.AddAdditionalDetailsEntry("Column", "Phone");
+
+            Assert.Equal("3", ex.GetValue("Row").ToString());
+            Assert.Equal("Phone", ex.GetValue("Column").ToString());
+        }
     }
 }
