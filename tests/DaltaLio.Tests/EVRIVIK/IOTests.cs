@@ -60,5 +60,20 @@ namespace DaltaLio.Tests.EVRIVIK
             }
             finally { File.Delete(file); }
         }
+
+        // A fixed-length file of header lines (H + 3-digit id) each followed by its detail lines.
+        [Fact]
+        public void Fixed_length_import_links_each_detail_row_to_its_header()
+        {
+            var eng = new global::EVRIVIK.IO.FixedLength.Import.Engine();
+            eng.InitFromText(@"<records>
+  <field name=""RowTypeDescriptor"" from=""1"" to=""1"" len=""1""><name>RowTypeDescriptor</name></field>
+  <record type=""H"" table_name=""Headers"" length=""4""><field name=""HT"" from=""1"" to=""1"" len=""1""/><field name=""Id"" column=""HeaderId"" type=""System.Int32"" from=""2"" to=""4"" len=""3""/></record>
+  <record type=""D"" length=""6"" parent_type=""H"" key_field_name=""Id""><field name=""DT"" from=""1"" to=""1"" len=""1""/><field name=""Val"" from=""2"" to=""6"" len=""5""/></record>
+</records>");
+            DataSet ds = eng.ReadDataSet(new StringReader("H001\nDaaaaa\nH002\nDbbbbb\n"));
+            DataTable d = ds.Tables["D"];
+            Assert.Equal(new object[] { 1, 2 }, d.Rows.Cast<DataRow>().Select(r => r["HeaderId"]));
+        }
     }
 }
