@@ -48,7 +48,7 @@ namespace DaltaLio.DL.DataAccess
                 case Transformation.BlankTargetIfBlankSource:
                     return new BlankWithBlankTransformation();
                 case Transformation.RTF2Text:
-                    return new RFT2TextTransformation();
+                    return new RTF2TextTransformation();
                 case Transformation.HTML2Text:
                     return new HTML2TextTransformation();
                 case Transformation.ToPlainText:
@@ -164,7 +164,7 @@ namespace DaltaLio.DL.DataAccess
             return inValue.ToProper();
         }
     }
-    class RFT2TextTransformation : ITransformation
+    class RTF2TextTransformation : ITransformation
     {
         #region ITransformation Members
 
@@ -226,7 +226,7 @@ namespace DaltaLio.DL.DataAccess
         {
             if (inValue.IsNullOrEmpty()) return inValue;
 
-            RFT2TextTransformation rt2t = new RFT2TextTransformation();
+            RTF2TextTransformation rt2t = new RTF2TextTransformation();
             HTML2TextTransformation h2t = new HTML2TextTransformation();
             string sRet = rt2t.Transform(inValue);
             // An unchanged result is taken as "not RTF", and HTML conversion is tried next.
