@@ -804,7 +804,7 @@ namespace DaltaLio.Engine.Documents
         }
 
         /// <summary>
-        /// Source and target field names are required. An empty Transformation becomes DoNothing,
+        /// Source and target field names are required. An empty Transformation becomes NoTransformation,
         /// and an empty MergeSource becomes SourceColumn. Any other unknown name makes Enum.Parse
         /// throw.
         /// </summary>
