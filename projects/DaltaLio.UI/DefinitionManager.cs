@@ -108,7 +108,7 @@ namespace DaltaLio.UI
                     {
                         // A column with no earlier rule starts unmapped, with no transformation
                         // and the import as its source.
-                        mappedTarget = new MappingInfo(dcolTarget, (string)DefinitionManager.SkipColumn, tm.KeyFields.ContainsKey(dcolTarget.ColumnName), Transformation.NoTransformation, MergeSource.SourceColumn);
+                        mappedTarget = new MappingInfo(dcolTarget, DefinitionManager.SkipColumn, tm.KeyFields.ContainsKey(dcolTarget.ColumnName), Transformation.NoTransformation, MergeSource.SourceColumn);
                     }
                     else
                     {
