@@ -433,8 +433,7 @@ namespace DaltaLio.DL.ACT.DataAccess
             foreach (DataRowView drv in dv)
             {
                 var dr = drv.Row;
-                var d0 = (DataRowAssistant)dr;
-                var nMergeRecordGUID = (Guid)((ValueCollectionAssistant)d0)[constACTEntityIDField];
+                var nMergeRecordGUID = (Guid)((ValueCollectionAssistant)(DataRowAssistant)dr)[constACTEntityIDField];
 
                 List<DataRow> lstDR = null;
                 if (!dictRequestedGUIDs.TryGetValue(nMergeRecordGUID, out lstDR))
