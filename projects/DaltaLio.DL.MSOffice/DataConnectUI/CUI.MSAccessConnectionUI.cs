@@ -140,7 +140,7 @@ namespace DaltaLio.DL.MSOffice.DataConnectUI
 			this.txtFilePath.Size = new System.Drawing.Size(458, 22);
 			this.txtFilePath.TabIndex = 1;
 			this.txtFilePath.ButtonClick += new DevExpress.XtraEditors.Controls.ButtonPressedEventHandler(this.txtFilePath_ButtonClick);
-			this.txtFilePath.EditValueChanged += new System.EventHandler(this.OM_ACT_16_1_1_DEBUG);
+			this.txtFilePath.EditValueChanged += new System.EventHandler(this.txtFilePath_EditValueChanged);
 			this.txtFilePath.DoubleClick += new System.EventHandler(this.txtFilePath_DoubleClick);
 			// 
 			// dlgFile
@@ -230,7 +230,7 @@ namespace DaltaLio.DL.MSOffice.DataConnectUI
 			SelectFile();
         }
 
-		private void OM_ACT_16_1_1_DEBUG(object sender, System.EventArgs e) {
+		private void txtFilePath_EditValueChanged(object sender, System.EventArgs e) {
 
 		}
     }
