@@ -9,7 +9,6 @@ namespace Act.Framework.Events { internal static class Namespace { } }
 namespace Act.Framework.Faxes { internal static class Namespace { } }
 namespace Act.Framework.Generics { internal static class Namespace { } }
 namespace Act.Framework.GlobalData { internal static class Namespace { } }
-namespace Act.Framework.History { internal static class Namespace { } }
 namespace Act.Framework.Investments { internal static class Namespace { } }
 namespace Act.Framework.Shared.Collections { internal static class Namespace { } }
 namespace Act.Framework.Support { internal static class Namespace { } }

@@ -16,7 +16,7 @@ using Act.Framework.Companies;
 using Act.Framework.Contacts;
 using Act.Framework.Groups;
 using Act.Framework.Notes;
-using Act.Framework.History;
+using Act.Framework.Histories;
 using Act.Framework.Activities;
 using Act.Framework.Opportunities;
 using Act.Framework.Users;
