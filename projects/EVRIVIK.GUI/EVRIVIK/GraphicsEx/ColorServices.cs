@@ -259,7 +259,7 @@ namespace EVRIVIK.GraphicsEx
             // Only lightness is scaled, so hue and saturation are kept. A factor above 1
             // brightens, and the result is capped at 360.
             hsl_color.Lum = (int)(brightnessFactor * hsl_color.Lum);
-            if (hsl_color.Lum > 360) hsl_color.Lum = 360;
+            if (hsl_color.Lum > RGB_HSL.HSLMAX) hsl_color.Lum = RGB_HSL.HSLMAX;
             hsl_color.HLS2RGB();
 
             return hsl_color.RGB;
