@@ -82,7 +82,7 @@ namespace EVRIVIK.Statistics
 		{
 			return new BalanceMonitor<TBalance>(dtStart, seconds * 1000, 's');
 		}
-		public static BalanceMonitor<TBalance> Setp(int slotWidthMsec, char timeAlignment)
+		public static BalanceMonitor<TBalance> Setup(int slotWidthMsec, char timeAlignment)
 		{
 			return Setup(DateTime.Now, slotWidthMsec, timeAlignment);
 		}
