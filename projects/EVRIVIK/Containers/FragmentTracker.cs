@@ -139,7 +139,7 @@ namespace EVRIVIK.Containers
         if (m_Fst.StartFragment - s.fragmentNo > 1)
         {
           // The fragment resides outside the available fragment & not adjacent to absolute fst
-          Smacking(s.fragmentNo, null, m_Fst, ref s);
+          InsertBlockBetween(s.fragmentNo, null, m_Fst, ref s);
         }
         else
         {
@@ -153,7 +153,7 @@ namespace EVRIVIK.Containers
         if (s.fragmentNo - m_Last.EndFragment > 1)
         {
           // The fragment resides outside the available fragment & not adjacent to absolute Last
-          Smacking(s.fragmentNo, m_Last, null, ref s);
+          InsertBlockBetween(s.fragmentNo, m_Last, null, ref s);
         }
         else
         {
@@ -199,7 +199,7 @@ namespace EVRIVIK.Containers
         else
         {
           // neither the left nor the right block can accept this rule
-          Smacking(s.fragmentNo, blockBefore, blockAfter, ref s);
+          InsertBlockBetween(s.fragmentNo, blockBefore, blockAfter, ref s);
         }
       }
     }
@@ -211,7 +211,7 @@ namespace EVRIVIK.Containers
     /// <param name="fragment"></param>
     /// <param name="blockBefore"></param>
     /// <param name="blockAfter"></param>
-    private void Smacking(uint fragment, FragmentBlock blockBefore, FragmentBlock blockAfter, ref PostFragmentState s)
+    private void InsertBlockBetween(uint fragment, FragmentBlock blockBefore, FragmentBlock blockAfter, ref PostFragmentState s)
     {
       // This will fit between the blocks
       FragmentBlock blockNew = new FragmentBlock();
