@@ -1553,17 +1553,17 @@ namespace EVRIVIK.Containers
                     var DEF = new Definition();
                     foreach (var sitm in lstdef)
                     {
-                        var lady = sitm.Trim();
+                        var segment = sitm.Trim();
                         CollectionRange rng = null;
-                        var rngopen = lady.IndexOf('[');
-                        var rngclose = lady.IndexOf(']');
-                        if (rngopen != -1 && rngclose == lady.Length - 1)
+                        var rngopen = segment.IndexOf('[');
+                        var rngclose = segment.IndexOf(']');
+                        if (rngopen != -1 && rngclose == segment.Length - 1)
                         {
-                            rng = CollectionRange.Parse(lady.Mid(rngopen + 1, rngclose - 1));
+                            rng = CollectionRange.Parse(segment.Mid(rngopen + 1, rngclose - 1));
                         }
                         if (rng != null)
-                            lady = lady.Mid(0, rngopen - 1);
-                        Leg leg = new Leg() { Property = lady, Range = rng };
+                            segment = segment.Mid(0, rngopen - 1);
+                        Leg leg = new Leg() { Property = segment, Range = rng };
                         DEF.Legs.Add(leg);
                     }
                     return DEF;
@@ -1574,12 +1574,12 @@ namespace EVRIVIK.Containers
                     // This returns null when no legs remain after startIndex. It is only called
                     // when more legs follow.
                     if (startIndex > Legs.Count - 1) return null;
-                    DynamicBinding.Traversal.Definition spawnant = new DynamicBinding.Traversal.Definition();
+                    DynamicBinding.Traversal.Definition spawned = new DynamicBinding.Traversal.Definition();
                     for (int i = startIndex; i < Legs.Count; i++)
                     {
-                        spawnant.Legs.Add(Legs[i]);
+                        spawned.Legs.Add(Legs[i]);
                     }
-                    return spawnant;
+                    return spawned;
                 }
 
                 public List<Leg> Legs { get; set; } = new List<Leg>();
