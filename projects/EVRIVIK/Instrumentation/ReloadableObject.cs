@@ -415,10 +415,10 @@ namespace EVRIVIK.Instrumentation
 				else
 					{
 					TimeSpan tsElapsed=DateTime.Now-m_LastReloadTS;
-					TimeSpan tsAmmunition=ReloadThreashold;
+					TimeSpan tsThreshold=ReloadThreashold;
 					// Strictly greater. With the 100 ms default, a request exactly 100 ms after
 					// the last reload is skipped.
-					bool bReloadNeeded=tsElapsed>tsAmmunition;
+					bool bReloadNeeded=tsElapsed>tsThreshold;
 					return bReloadNeeded;
 					}
 				}

@@ -382,9 +382,9 @@ namespace EVRIVIK.Instrumentation
 				else
 					{
 					TimeSpan tsElapsed=DateTime.Now-m_LastReloadTS;
-					TimeSpan tsAmmunition=ReloadThreashold;
+					TimeSpan tsThreshold=ReloadThreashold;
 					// Strictly greater than the threshold, 100 ms by default.
-					bool bReloadNeeded=tsElapsed>tsAmmunition;
+					bool bReloadNeeded=tsElapsed>tsThreshold;
 					return bReloadNeeded;
 					}
 				}
