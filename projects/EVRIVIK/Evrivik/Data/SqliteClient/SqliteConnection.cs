@@ -1,5 +1,4 @@
 using System;
-using System.Data.SqlClient;
 using System.ComponentModel;
 using System.Data;
 using System.IO;
@@ -21,8 +20,6 @@ namespace Evrivik.Data.SqliteClient
 
         public SqliteConnection()
         {
-            // This SqlConnection is created and then discarded.
-            SqlConnection asda = new SqlConnection();
         }
 
         public SqliteConnection(string connectionString)
