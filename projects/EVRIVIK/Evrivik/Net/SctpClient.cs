@@ -929,7 +929,7 @@ namespace Evrivik.Net
       {
          CpuTimer timer = new CpuTimer();
          timer.Init();
-          for (double i = 0.0; timeout == 0 || i < (double)timeout; i += timer.QueryMs()) {
+          for (double i = 0.0; timeout == 0 || i < timeout; i += timer.QueryMs()) {
             if (_client.GetStream().DataAvailable)
             {
                Evrivik.Net.MessageType type = _client.ReadMessageType();

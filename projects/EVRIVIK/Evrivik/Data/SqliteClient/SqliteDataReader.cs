@@ -226,7 +226,7 @@ namespace Evrivik.Data.SqliteClient
             if (i >= FieldCount)
                 throw new IndexOutOfRangeException();
             // Parses with the invariant culture.
-            return (decimal)decimal.Parse((Sqlite.sqlite3_column_text(_statement, i)), CultureInfo.InvariantCulture);
+            return decimal.Parse((Sqlite.sqlite3_column_text(_statement, i)), CultureInfo.InvariantCulture);
         }
 
         public int GetValues(object[] values)
