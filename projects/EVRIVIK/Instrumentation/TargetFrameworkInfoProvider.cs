@@ -89,9 +89,9 @@ namespace EVRIVIK.Instrumentation {
               if ((bool)(ValueAssistant)((XmlElementAssistant)tag)["useLegacyV2RuntimeActivationPolicy"]){
                 return new TargetFrameworkInfo(){TargetFramework = "UseLegacyV2RuntimeActivationPolicy"};
               }
-              var supportoreRuntimeTag = tag.SelectSingleNode("./supportedRuntime") as XmlElement ;
-              if (supportoreRuntimeTag != null){
-                assm45x = ParseSKU((string)(ValueAssistant)((XmlElementAssistant)supportoreRuntimeTag)["sku"]);
+              var supportedRuntimeTag = tag.SelectSingleNode("./supportedRuntime") as XmlElement ;
+              if (supportedRuntimeTag != null){
+                assm45x = ParseSKU((string)(ValueAssistant)((XmlElementAssistant)supportedRuntimeTag)["sku"]);
               }
             }
           }
