@@ -423,10 +423,10 @@ namespace Evrivik.Windows.Forms
 
 			//Draw Toggle
 			_legend.X = Signals.Count > 1 && _showLegend ? chart.Right - _legend.Width : chart.Left;
-			int fly = 0;
+			int check_x = 0;
 			int lbl_x = 0;
 			int lbl_y = _legend.Top + 4;
-			fly = _legend.Left + 4;
+			check_x = _legend.Left + 4;
 			int lbl_xx = _legend.Left + 4;
 			if(!Theme.Themed)
 				ControlPaint.DrawCheckBox(g, lbl_xx, lbl_y, size - 1, size - 1, ButtonState.Flat | (_showLegend ? ButtonState.Checked : 0));
@@ -447,14 +447,14 @@ namespace Evrivik.Windows.Forms
 			{
 				foreach(ChartSignal s in _signals)
 				{
-					fly = _legend.Left + 4;
+					check_x = _legend.Left + 4;
 					if(!Theme.Themed)
-						ControlPaint.DrawCheckBox(g, fly, lbl_y, size - 1, size - 1, ButtonState.Flat | (s.Active ? ButtonState.Checked : 0));
+						ControlPaint.DrawCheckBox(g, check_x, lbl_y, size - 1, size - 1, ButtonState.Flat | (s.Active ? ButtonState.Checked : 0));
 					else
 						_theme.DrawBackground(ThemeParts.Checkbox, g,
 							s.Active ? ThemeStateCheckbox.CheckedNormal : ThemeStateCheckbox.UncheckedNormal,
-							new Rectangle(fly, lbl_y, size - 1, size - 1));
-					lbl_x = fly + (size + 2);
+							new Rectangle(check_x, lbl_y, size - 1, size - 1));
+					lbl_x = check_x + (size + 2);
 					SolidBrush sb = new SolidBrush(s.Color);
 					g.FillRectangle(sb, lbl_x + 1, lbl_y + 1, size - 3, size - 3);
 					lbl_xxx = lbl_x + (size + 2);
@@ -463,72 +463,72 @@ namespace Evrivik.Windows.Forms
 					sb.Dispose();
 				}
 
-				fly = _legend.Left + 4;
+				check_x = _legend.Left + 4;
 				if(!Theme.Themed)
-					ControlPaint.DrawCheckBox(g, fly, lbl_y, size - 1, size - 1, ButtonState.Flat | (_swap ? ButtonState.Checked : 0));
+					ControlPaint.DrawCheckBox(g, check_x, lbl_y, size - 1, size - 1, ButtonState.Flat | (_swap ? ButtonState.Checked : 0));
 				else
 					_theme.DrawBackground(ThemeParts.Checkbox, g,
 						 _swap ? ThemeStateCheckbox.CheckedNormal : ThemeStateCheckbox.UncheckedNormal,
-						 new Rectangle(fly, lbl_y, size - 1, size - 1));
+						 new Rectangle(check_x, lbl_y, size - 1, size - 1));
 
 
 
-				lbl_xxx = fly + (size + 2) + (size + 2);
+				lbl_xxx = check_x + (size + 2) + (size + 2);
 				g.DrawString("Swap Axis", this.Font, Brushes.Black, lbl_xxx, lbl_y);
 
 				lbl_y += size;
-				fly = _legend.Left + 4;
+				check_x = _legend.Left + 4;
 				if(!Theme.Themed)
-					ControlPaint.DrawCheckBox(g, fly, lbl_y, size - 1, size - 1, ButtonState.Flat | (_lockX ? ButtonState.Checked : 0));
+					ControlPaint.DrawCheckBox(g, check_x, lbl_y, size - 1, size - 1, ButtonState.Flat | (_lockX ? ButtonState.Checked : 0));
 				else
 					_theme.DrawBackground(ThemeParts.Checkbox, g,
 						 _lockX ? ThemeStateCheckbox.CheckedNormal : ThemeStateCheckbox.UncheckedNormal,
-						 new Rectangle(fly, lbl_y, size - 1, size - 1));
-				lbl_xxx = fly + (size + 2) + (size + 2);
+						 new Rectangle(check_x, lbl_y, size - 1, size - 1));
+				lbl_xxx = check_x + (size + 2) + (size + 2);
 				g.DrawString("Lock X Axis", this.Font, Brushes.Black, lbl_xxx, lbl_y);
 
 				lbl_y += size;
-				fly = _legend.Left + 4;
+				check_x = _legend.Left + 4;
 				if(!Theme.Themed)
-					ControlPaint.DrawCheckBox(g, fly, lbl_y, size - 1, size - 1, ButtonState.Flat | (_lockY ? ButtonState.Checked : 0));
+					ControlPaint.DrawCheckBox(g, check_x, lbl_y, size - 1, size - 1, ButtonState.Flat | (_lockY ? ButtonState.Checked : 0));
 				else
 					_theme.DrawBackground(ThemeParts.Checkbox, g,
 						 _lockY ? ThemeStateCheckbox.CheckedNormal : ThemeStateCheckbox.UncheckedNormal,
-						 new Rectangle(fly, lbl_y, size - 1, size - 1));
-				lbl_xxx = fly + (size + 2) + (size + 2);
+						 new Rectangle(check_x, lbl_y, size - 1, size - 1));
+				lbl_xxx = check_x + (size + 2) + (size + 2);
 				g.DrawString("Lock Y Axis", this.Font, Brushes.Black, lbl_xxx, lbl_y);
 
 				lbl_y += size;
-				fly = _legend.Left + 4;
+				check_x = _legend.Left + 4;
 				if(!Theme.Themed)
-					ControlPaint.DrawCheckBox(g, fly, lbl_y, size - 1, size - 1, ButtonState.Flat | (_deselectAll ? ButtonState.Checked : 0));
+					ControlPaint.DrawCheckBox(g, check_x, lbl_y, size - 1, size - 1, ButtonState.Flat | (_deselectAll ? ButtonState.Checked : 0));
 				else
 					_theme.DrawBackground(ThemeParts.Checkbox, g,
 						 _deselectAll ? ThemeStateCheckbox.CheckedNormal : ThemeStateCheckbox.UncheckedNormal,
-						 new Rectangle(fly, lbl_y, size - 1, size - 1));
-				lbl_xxx = fly + (size + 2) + (size + 2);
+						 new Rectangle(check_x, lbl_y, size - 1, size - 1));
+				lbl_xxx = check_x + (size + 2) + (size + 2);
 				g.DrawString("Deselect All", this.Font, Brushes.Black, lbl_xxx, lbl_y);
 
 				lbl_y += size;
-				fly = _legend.Left + 4;
+				check_x = _legend.Left + 4;
 				if(!Theme.Themed)
-					ControlPaint.DrawCheckBox(g, fly, lbl_y, size - 1, size - 1, ButtonState.Flat | (_deselectOdd ? ButtonState.Checked : 0));
+					ControlPaint.DrawCheckBox(g, check_x, lbl_y, size - 1, size - 1, ButtonState.Flat | (_deselectOdd ? ButtonState.Checked : 0));
 				else
 					_theme.DrawBackground(ThemeParts.Checkbox, g,
 						 _deselectOdd ? ThemeStateCheckbox.CheckedNormal : ThemeStateCheckbox.UncheckedNormal,
-						 new Rectangle(fly, lbl_y, size - 1, size - 1));
-				lbl_xxx = fly + (size + 2) + (size + 2);
+						 new Rectangle(check_x, lbl_y, size - 1, size - 1));
+				lbl_xxx = check_x + (size + 2) + (size + 2);
 				g.DrawString("Deselect Odd", this.Font, Brushes.Black, lbl_xxx, lbl_y);
 
 				lbl_y += size;
-				fly = _legend.Left + 4;
+				check_x = _legend.Left + 4;
 				if(!Theme.Themed)
-					ControlPaint.DrawCheckBox(g, fly, lbl_y, size - 1, size - 1, ButtonState.Flat | (_deselectEven ? ButtonState.Checked : 0));
+					ControlPaint.DrawCheckBox(g, check_x, lbl_y, size - 1, size - 1, ButtonState.Flat | (_deselectEven ? ButtonState.Checked : 0));
 				else
 					_theme.DrawBackground(ThemeParts.Checkbox, g,
 						 _deselectEven ? ThemeStateCheckbox.CheckedNormal : ThemeStateCheckbox.UncheckedNormal,
-						 new Rectangle(fly, lbl_y, size - 1, size - 1));
-				lbl_xxx = fly + (size + 2) + (size + 2);
+						 new Rectangle(check_x, lbl_y, size - 1, size - 1));
+				lbl_xxx = check_x + (size + 2) + (size + 2);
 				g.DrawString("Deselect Even", this.Font, Brushes.Black, lbl_xxx, lbl_y);
 
 				lbl_y += size;
