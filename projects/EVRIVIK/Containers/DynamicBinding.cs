@@ -1672,16 +1672,16 @@ namespace EVRIVIK.Containers
 
             public IList<CollectionRange.RangeItem<Object>> TraverseForCollectionEx(Object context)
             {
-                var SHOULD = new List<CollectionRange.RangeItem<Object>>();
-                _TraverseForCollection(context, 0, SHOULD);
-                return SHOULD;
+                var collected = new List<CollectionRange.RangeItem<Object>>();
+                _TraverseForCollection(context, 0, collected);
+                return collected;
             }
 
             private IList<CollectionRange.RangeItem<Object>> _TraverseForCollectionEx(Object context, int contextSequence)
             {
-                var SHOULD = new List<CollectionRange.RangeItem<Object>>();
-                _TraverseForCollection(context, contextSequence, SHOULD);
-                return SHOULD;
+                var collected = new List<CollectionRange.RangeItem<Object>>();
+                _TraverseForCollection(context, contextSequence, collected);
+                return collected;
             }
 
             private void _TraverseForCollection(Object context, int contextSequence, List<CollectionRange.RangeItem<Object>> lstToCollect)
