@@ -169,31 +169,31 @@ namespace EVRIVIK.IO.CSV
 
         #region Reader Methods Old
 
-        public DataSet ReadFile_0(string strFileName)
+        public DataSet ReadFileLegacy(string strFileName)
         {
-            return ProcessFile_0(strFileName);
+            return ProcessFileLegacy(strFileName);
         }
-        public void ReadFile_0(string strFileName, System.Data.DataTable dt)
+        public void ReadFileLegacy(string strFileName, System.Data.DataTable dt)
         {
-            ReadFile_0(strFileName, dt, false);
+            ReadFileLegacy(strFileName, dt, false);
         }
 
-        public void ReadFile_0(string strFileName, System.Data.DataTable dt, bool bAppendColumns)
+        public void ReadFileLegacy(string strFileName, System.Data.DataTable dt, bool bAppendColumns)
         {
             _dtPopulate = dt;
             _appendColumns = bAppendColumns;
-            ProcessFile_0(strFileName);
+            ProcessFileLegacy(strFileName);
         }
 
-        public DataSet ReadFileSchema_0(string strFileName)
+        public DataSet ReadFileSchemaLegacy(string strFileName)
         {
-            return ProcessFile_0(strFileName, true);
+            return ProcessFileLegacy(strFileName, true);
         }
         #endregion
 
         #region Private Methods
 
-        private DataSet ProcessFile_0(string fileName, bool bReadSchemaOnly = false)
+        private DataSet ProcessFileLegacy(string fileName, bool bReadSchemaOnly = false)
         {
             _bFirstRowProcessed = false;
             _bSchemaMode = bReadSchemaOnly;
@@ -212,9 +212,9 @@ namespace EVRIVIK.IO.CSV
                 m_dt = _dtPopulate;
             }                        
             
-            Parser_0.ReadNewRow del = new Parser_0.ReadNewRow(this.ReadLine);
+            LegacyParser.ReadNewRow del = new LegacyParser.ReadNewRow(this.ReadLine);
             // This older path ignores m_Encoding and always reads with the system ANSI code page.
-            Parser_0 parser = new Parser_0(fileName, m_Delimiter, 1000000);
+            LegacyParser parser = new LegacyParser(fileName, m_Delimiter, 1000000);
             
             // add our event handler
             parser.OnReadNewRow += del;

@@ -10,10 +10,10 @@ namespace EVRIVIK.IO.CSV
     /// Pulls rows from the nested CsvReader and hands each one to OnReadNewRow. The reader is built
     /// in the constructor, so the file is opened as soon as the object exists.
     /// </summary>
-    public class Parser_0
+    public class LegacyParser
     {
         public delegate bool ReadNewRow(List<string> values);
-        public event Parser_0.ReadNewRow OnReadNewRow;        
+        public event LegacyParser.ReadNewRow OnReadNewRow;        
 
         private int _buffer_size = 10000;
         private char _delimiter = ',';
@@ -26,7 +26,7 @@ namespace EVRIVIK.IO.CSV
         /// </summary>
         List<string> values = new List<string>();
 
-        public Parser_0(string FileName, char delimiter, int read_buffer_size)
+        public LegacyParser(string FileName, char delimiter, int read_buffer_size)
         {
             _delimiter = delimiter;
             _buffer_size = read_buffer_size;
@@ -43,7 +43,7 @@ namespace EVRIVIK.IO.CSV
         /// <summary>
         /// This form keeps the defaults: a comma delimiter and a 10000-character buffer.
         /// </summary>
-        public Parser_0(string FileName)
+        public LegacyParser(string FileName)
         {
             m_FileName = FileName;
             var sr = new StreamReader(m_FileName, Encoding.Default, false, _buffer_size);
