@@ -222,7 +222,7 @@ namespace EVRIVIK.DataAccess
 
         public static bool IsMarkedAsEncrypted(this DataColumn col)
         {
-            return ((Type)col.MarkedAsEncryptedType() != null);
+            return (col.MarkedAsEncryptedType() != null);
         }
 
         /// <summary>

@@ -351,7 +351,7 @@ namespace EVRIVIK.IO.CSV
                     _mapInputOrdinalToColumnName.Clear();
                     for (int iCtrColumn = 0; iCtrColumn < lstValues.Count; iCtrColumn++)
                     {
-                        string strColName = (string)lstValues[iCtrColumn];
+                        string strColName = lstValues[iCtrColumn];
                         CollectColumn(strColName, iCtrColumn);
                     }
                     bAddRows = false;
