@@ -21,7 +21,7 @@ namespace EVRIVIK.Progress
 
         private bool m_bCanBeCanceled = true;
         private bool m_bCancelRequested = false;
-        private string m_lockObject = Guid.NewGuid().ToString();
+        private object m_lockObject = new object();
 
         /// <summary>
         /// Returns or sets if send operation could be canceled right now. Set it to FALSE
@@ -31,8 +31,6 @@ namespace EVRIVIK.Progress
         {
             get
             {
-                // Lock target is a string field created per instance, so instances do not share
-                // one lock.
                 lock (m_lockObject) return m_bCanBeCanceled;
             }
             set
@@ -236,7 +234,7 @@ namespace EVRIVIK.Progress
         private Thread m_ExecutionThread;
         private bool m_Executing;
         protected ThreadPriority m_ThreadPriority = ThreadPriority.Normal;
-        private string m_lockObject = Guid.NewGuid().ToString();
+        private object m_lockObject = new object();
 
         private TaskUpdate m_delTaskUpdate;
         private Notify m_delCancellableStatusChanged;
