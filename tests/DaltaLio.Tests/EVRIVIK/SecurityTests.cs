@@ -1,3 +1,5 @@
+using System;
+using System.Security.Cryptography;
 using EVRIVIK.Security.Crypt;
 using Xunit;
 
@@ -23,6 +25,17 @@ namespace DaltaLio.Tests.EVRIVIK
         public void Decrypting_text_that_is_not_ciphertext_returns_it_unchanged()
         {
             Assert.Equal("plain value", Symmetric.Decrypt("plain value"));
+        }
+
+        // A token key that the certificate's key cannot encrypt (here a DSA key) is refused, not written in the clear.
+        [Fact]
+        public void EncryptKey_refuses_a_key_it_cannot_encrypt()
+        {
+            using (Asymmetric.Implementation impl = new Asymmetric.Implementation())
+            {
+                impl.Attach(new DSACryptoServiceProvider());
+                Assert.ThrowsAny<Exception>(() => Symmetric.EncryptKey(new byte[] { 1, 2, 3, 4 }, impl));
+            }
         }
     }
 }

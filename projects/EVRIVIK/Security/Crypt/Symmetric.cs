@@ -142,7 +142,8 @@ namespace EVRIVIK.Security.Crypt
                 }
                 catch
                 {
-                    // the original algorithms were using 248 size key for symmetric purposes which doesn't fit CBC<->OAEP
+                    // a key the RSA provider cannot encrypt is not written to the token in the clear
+                    throw;
                 }
             }
             return Base64.BufferToString(secret);
