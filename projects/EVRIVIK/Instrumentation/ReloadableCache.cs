@@ -78,8 +78,8 @@ namespace EVRIVIK.Instrumentation
 			{
 			get
 				{
-				// Blocks until the first reload succeeds. After that it may still return null if
-				// _LoadCache returned null.
+				// Blocks until the first reload ends and throws if it failed. After that it may still
+				// return null if _LoadCache returned null.
 				WaitUntilFirstReload();
 				return _Data;
 				}

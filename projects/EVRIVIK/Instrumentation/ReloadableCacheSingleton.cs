@@ -74,8 +74,8 @@ namespace EVRIVIK.Instrumentation
 			{
 			get
 				{
-				// Waits for the first successful reload. The value can still be null if _LoadCache
-				// returned null.
+				// Waits for the first reload and throws if it failed. The value can still be null if
+				// _LoadCache returned null.
 				WaitUntilFirstReload();
 				return _Data;
 				}

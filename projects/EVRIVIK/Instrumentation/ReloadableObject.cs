@@ -275,15 +275,16 @@ namespace EVRIVIK.Instrumentation
 		#region Status
 		public void WaitUntilFirstReload()
 			{
-			// Blocks indefinitely if the first reload fails and is swallowed, because the event is
-			// then never set.
+			// A failed first reload also sets the event, so waiters are told instead of blocked.
 			m_evtFirstReloadComplete.WaitOne();
+			if(!_initialized)
+				throw new ApplicationException("Reloadable object failed to do initial load.  Cannot continue.");
 			}
 		public bool FirstReloadComplete
 			{
 			get
 				{
-				return m_evtFirstReloadComplete.WaitOne(0);
+				return m_evtFirstReloadComplete.WaitOne(0) && _initialized;
 				}
 			}
 		#endregion
@@ -303,7 +304,6 @@ namespace EVRIVIK.Instrumentation
 				OnReloadThreadBegin(state);
 				ExecuteReload(state);
 				OnReloadThreadComplete(state);
-				// Set only on success. A failed first reload leaves waiters blocked.
 				m_evtFirstReloadComplete.Set();
 				}
 			catch(Exception ex)
@@ -311,6 +311,9 @@ namespace EVRIVIK.Instrumentation
 				ExceptionInstrumentation.Trace(Logging.LoggingLevel.FatalError,ex,
 					string.Format("Unhandled failure during reloading for '{0}'",GetType().FullName),
 					ExceptionInstrumentation.TraceDetails.Full);
+				// Releases waiters of a failed first reload, so WaitUntilFirstReload throws; the event is
+				// null once disposed.
+				m_evtFirstReloadComplete?.Set();
 				if(!OnExceptionDuringReloadThread(ex))
 					throw;
 				}

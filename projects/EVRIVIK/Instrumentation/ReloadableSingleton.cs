@@ -253,13 +253,16 @@ namespace EVRIVIK.Instrumentation
 		#region Status
 		public void WaitUntilFirstReload()
 			{
+			// A failed first reload also sets the event, so waiters are told instead of blocked.
 			m_evtFirstReloadComplete.WaitOne();
+			if(!_initialized)
+				throw new ApplicationException("Reloadable object failed to do initial load.  Cannot continue.");
 			}
 		public bool FirstReloadComplete
 			{
 			get
 				{
-				return m_evtFirstReloadComplete.WaitOne(0);
+				return m_evtFirstReloadComplete.WaitOne(0) && _initialized;
 				}
 			}
 		#endregion
@@ -275,7 +278,6 @@ namespace EVRIVIK.Instrumentation
 				OnReloadThreadBegin(state);
 				ExecuteReload(state);
 				OnReloadThreadComplete(state);
-				// Set only on success. Waiters stay blocked after a failed first reload.
 				m_evtFirstReloadComplete.Set();
 				}
 			catch(Exception ex)
@@ -283,6 +285,9 @@ namespace EVRIVIK.Instrumentation
 				ExceptionInstrumentation.Trace(Logging.LoggingLevel.FatalError,ex,
 					string.Format("Unhandled failure during reloading for '{0}'",GetType().FullName),
 					ExceptionInstrumentation.TraceDetails.Full);
+				// Releases waiters of a failed first reload, so WaitUntilFirstReload throws; the event is
+				// null once disposed.
+				m_evtFirstReloadComplete?.Set();
 				if(!OnExceptionDuringReloadThread(ex))
 					throw;
 				}

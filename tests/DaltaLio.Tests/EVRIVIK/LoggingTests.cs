@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Threading.Tasks;
 using System.Xml;
 using EVRIVIK.Instrumentation;
 using EVRIVIK.Logging;
@@ -138,6 +139,24 @@ namespace DaltaLio.Tests.EVRIVIK
 
             Assert.Equal("3", ex.GetValue("Row").ToString());
             Assert.Equal("Phone", ex.GetValue("Column").ToString());
+        }
+
+        // Reloading: a failing source reaches the consumer.
+        private class SourceDownReload : ReloadableObject
+        {
+            protected override void _Reload(object state) { throw new IOException("Source unavailable"); }
+        }
+
+        [Fact]
+        public void Reloadable_FailedFirstTimedReloadIsReportedToWaiters()
+        {
+            using (SourceDownReload reloadable = new SourceDownReload())
+            {
+                Task wait = Task.Run(() => reloadable.WaitUntilFirstReload());
+                AggregateException ex = Assert.Throws<AggregateException>(() => wait.Wait(TimeSpan.FromSeconds(10)));
+                Assert.IsType<ApplicationException>(ex.InnerException);
+                Assert.False(reloadable.FirstReloadComplete);
+            }
         }
     }
 }
