@@ -3,6 +3,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Runtime.ExceptionServices;
 using System.Threading;
 using EVRIVIK.Common;
 using EVRIVIK.Instrumentation;
@@ -59,8 +60,12 @@ namespace EVRIVIK.Instrumentation {
 				}
 				// WaitAny returns the lowest signalled index, so queued items win over completion;
 				// completion only ends the loop once the queue is empty.
-				if (WaitHandle.WaitAny(new WaitHandle[] { m_Parent.m_evtQueueActivity, m_Parent.m_evtComplete }) == 1)
+				// A failed source rethrows its error here, once the queue is empty.
+				if (WaitHandle.WaitAny(new WaitHandle[] { m_Parent.m_evtQueueActivity, m_Parent.m_evtComplete }) == 1) {
+					if (m_Parent.m_Error != null)
+						ExceptionDispatchInfo.Capture(m_Parent.m_Error).Throw();
 					return false;
+				}
 				lock (m_Parent.m_Lock) {
 					// Assumes the woken item is still present; with two enumerators on one parent
 					// the other may have taken it.
@@ -99,6 +104,8 @@ namespace EVRIVIK.Instrumentation {
 		/// Never reset: once the source completes or fails, waits end immediately.
 		/// </summary>
 		ManualResetEvent m_evtComplete = new ManualResetEvent(false);
+
+		Exception m_Error;
 
 		#endregion
 
@@ -160,7 +167,8 @@ namespace EVRIVIK.Instrumentation {
 		}
 
 		public void OnError(Exception e) {
-			// The error is discarded; enumeration just ends as if the source had completed.
+			// Kept for MoveNext, which throws it after the queued values.
+			m_Error = e;
 			m_evtComplete.Set();
 		}
 

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Threading.Tasks;
 using System.Xml;
@@ -141,7 +142,7 @@ namespace DaltaLio.Tests.EVRIVIK
             Assert.Equal("Phone", ex.GetValue("Column").ToString());
         }
 
-        // Reloading: a failing source reaches the consumer.
+        // Reloading and observed sequences: a failing source reaches the consumer.
         private class SourceDownReload : ReloadableObject
         {
             protected override void _Reload(object state) { throw new IOException("Source unavailable"); }
@@ -157,6 +158,28 @@ namespace DaltaLio.Tests.EVRIVIK
                 Assert.IsType<ApplicationException>(ex.InnerException);
                 Assert.False(reloadable.FirstReloadComplete);
             }
+        }
+
+        private class FailingSource : IObservable<int>
+        {
+            public IDisposable Subscribe(IObserver<int> observer)
+            {
+                observer.OnNext(1);
+                observer.OnNext(2);
+                observer.OnError(new IOException("Connection lost"));
+                return null;
+            }
+        }
+
+        [Fact]
+        public void ObservableEnumerable_SourceErrorIsThrownAfterTheQueuedValues()
+        {
+            List<int> values = new List<int>();
+            ObservableEnumerable<int> sequence = new ObservableEnumerable<int>();
+            sequence.BeginObserving(new FailingSource());
+
+            Assert.Throws<IOException>(() => { foreach (int value in sequence) values.Add(value); });
+            Assert.Equal(new[] { 1, 2 }, values);
         }
     }
 }
