@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Threading.Tasks;
 using System.Xml;
 using EVRIVIK.Instrumentation;
 using EVRIVIK.Logging;
@@ -138,6 +140,46 @@ namespace DaltaLio.Tests.EVRIVIK
 
             Assert.Equal("3", ex.GetValue("Row").ToString());
             Assert.Equal("Phone", ex.GetValue("Column").ToString());
+        }
+
+        // Reloading and observed sequences: a failing source reaches the consumer.
+        private class SourceDownReload : ReloadableObject
+        {
+            protected override void _Reload(object state) { throw new IOException("Source unavailable"); }
+        }
+
+        [Fact]
+        public void Reloadable_FailedFirstTimedReloadIsReportedToWaiters()
+        {
+            using (SourceDownReload reloadable = new SourceDownReload())
+            {
+                Task wait = Task.Run(() => reloadable.WaitUntilFirstReload());
+                AggregateException ex = Assert.Throws<AggregateException>(() => wait.Wait(TimeSpan.FromSeconds(10)));
+                Assert.IsType<ApplicationException>(ex.InnerException);
+                Assert.False(reloadable.FirstReloadComplete);
+            }
+        }
+
+        private class FailingSource : IObservable<int>
+        {
+            public IDisposable Subscribe(IObserver<int> observer)
+            {
+                observer.OnNext(1);
+                observer.OnNext(2);
+                observer.OnError(new IOException("Connection lost"));
+                return null;
+            }
+        }
+
+        [Fact]
+        public void ObservableEnumerable_SourceErrorIsThrownAfterTheQueuedValues()
+        {
+            List<int> values = new List<int>();
+            ObservableEnumerable<int> sequence = new ObservableEnumerable<int>();
+            sequence.BeginObserving(new FailingSource());
+
+            Assert.Throws<IOException>(() => { foreach (int value in sequence) values.Add(value); });
+            Assert.Equal(new[] { 1, 2 }, values);
         }
     }
 }
