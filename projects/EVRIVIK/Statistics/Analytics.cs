@@ -483,10 +483,8 @@ namespace EVRIVIK.Statistics
 
                 foreach (var xy in xyList)
                 {
-                    // In this overload the source points are added to distX as they are, so the
-                    // first distribution's points are the ones accumulated into. Their Y values
-                    // change, and they are added without their own weight applied. Only later
-                    // duplicates at the same X are scaled by their weight.
+                    // Each X gets a new point holding its weighted Y, so the source points stay
+                    // unchanged and later points at the same X add their weighted Y to it.
                     var y = xy.Y * weight;
 
                     // Points are merged only when their X values are exactly equal. Distributions
@@ -496,8 +494,9 @@ namespace EVRIVIK.Statistics
                         distDict[xy.X].Y += y;
                     else
                     {
-                        distX.Add(xy);
-                        distDict.Add(xy.X, xy);
+                        var point = new XY<double, double>() { X = xy.X, Y = y };
+                        distX.Add(point);
+                        distDict.Add(xy.X, point);
                     }
                 }
             }
@@ -627,8 +626,9 @@ namespace EVRIVIK.Statistics
                         distDict[xy.X].Y += y;
                     else
                     {
-                        distX.Add(xy);
-                        distDict.Add(xy.X, xy);
+                        var point = new XY<decimal, decimal>() { X = xy.X, Y = y };
+                        distX.Add(point);
+                        distDict.Add(xy.X, point);
                     }
                 }
             }

@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using EVRIVIK.Common;
+using EVRIVIK.Statistics;
 using EVRIVIK.Reflection;
 using Xunit;
 using static EVRIVIK.Reflection.EnumElement;
@@ -123,6 +125,22 @@ namespace DaltaLio.Tests.EVRIVIK
             var names = ConstructList(typeof(Shade)).ConvertAll(e => e.Name);
 
             Assert.Equal(new[] { "Red", "Green", "Blue", "DarkGrey" }, names);
+        }
+
+        // Statistics: weights apply to every point, and the outputs combined stay as they were.
+        [Fact]
+        public void Combine_weights_every_point_and_leaves_the_outputs_unchanged()
+        {
+            var a = new Analytics.PredictiveAnalytics<int, double>.Output() { Distribution = new List<Analytics.XY<double, double>>() { new Analytics.XY<double, double>() { X = 1, Y = 1 } } };
+            var b = new Analytics.PredictiveAnalytics<int, double>.Output() { Distribution = new List<Analytics.XY<double, double>>() { new Analytics.XY<double, double>() { X = 2, Y = 1 } } };
+            Assert.Equal(1.75, Analytics.Combine(new List<Analytics.PredictiveAnalytics<int, double>.Output>() { a, b }, new List<double>() { 1, 3 }).WeightedAverage);
+            Assert.Equal(3, Analytics.Combine(new List<Analytics.PredictiveAnalytics<int, double>.Output>() { a, a }, new List<double>() { 2, 1 }).Distribution[0].Y);
+            Assert.Equal(1, a.Distribution[0].Y);
+
+            var c = new Analytics.PredictiveAnalytics<int, decimal>.Output() { Distribution = new List<Analytics.XY<decimal, decimal>>() { new Analytics.XY<decimal, decimal>() { X = 1, Y = 1 } } };
+            var d = new Analytics.PredictiveAnalytics<int, decimal>.Output() { Distribution = new List<Analytics.XY<decimal, decimal>>() { new Analytics.XY<decimal, decimal>() { X = 2, Y = 1 } } };
+            Assert.Equal(1.75m, Analytics.Combine(new List<Analytics.PredictiveAnalytics<int, decimal>.Output>() { c, d }, new List<double>() { 1, 3 }).WeightedAverage);
+            Assert.Equal(1m, c.Distribution[0].Y);
         }
     }
 }
