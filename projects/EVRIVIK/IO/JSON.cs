@@ -258,9 +258,10 @@ namespace EVRIVIK.IO {
                 protected override JsonProperty CreateProperty(MemberInfo member, MemberSerialization memberSerialization) {
                     var originalValue = base.CreateProperty(member, memberSerialization);
 
-                    // Replaces any ShouldSerialize set by the base resolver.
+                    // Keeps a ShouldSerialize set by the base resolver (a ShouldSerializeXxx method).
+                    var baseShouldSerialize = originalValue.ShouldSerialize;
                     originalValue.ShouldSerialize = instance =>
-                        this.ShouldSerializeImplementation(originalValue, instance);
+                        (baseShouldSerialize == null || baseShouldSerialize(instance)) && this.ShouldSerializeImplementation(originalValue, instance);
 
                     // Rules run in dictionary order, and each one sees the property after the
                     // earlier rules ran.

@@ -75,5 +75,20 @@ namespace DaltaLio.Tests.EVRIVIK
             DataTable d = ds.Tables["D"];
             Assert.Equal(new object[] { 1, 2 }, d.Rows.Cast<DataRow>().Select(r => r["HeaderId"]));
         }
+
+        public class Reply
+        {
+            public string Code { get; set; } = "c";
+            public string Note { get; set; } = "n";
+            public bool ShouldSerializeNote() { return false; }
+        }
+
+        [Fact]
+        public void Json_keeps_a_member_out_when_its_ShouldSerialize_method_says_so()
+        {
+            string json = JSON.Serialize(new Reply());
+            Assert.Contains("Code", json);
+            Assert.DoesNotContain("Note", json);
+        }
     }
 }
