@@ -136,7 +136,7 @@ namespace EVRIVIK.IO
       if (bUseGuid)
       {
         suffix = string.Format(".{0}", Guid.NewGuid().ToString("N"));
-        result = InjectSuffix(path, suffix, '_', returnPath);
+        result = InjectSuffix(result, suffix, '_', returnPath);
       }
       return result;
     }

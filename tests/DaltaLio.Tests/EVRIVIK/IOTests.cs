@@ -76,6 +76,12 @@ namespace DaltaLio.Tests.EVRIVIK
             Assert.Equal(new object[] { 1, 2 }, d.Rows.Cast<DataRow>().Select(r => r["HeaderId"]));
         }
 
+        [Fact]
+        public void Timestamp_with_a_guid_keeps_the_timestamp()
+        {
+            Assert.StartsWith("b_stamp_.", PathEx.AppendTimestamp("b.txt", true, "'stamp'"));
+        }
+
         public class Reply
         {
             public string Code { get; set; } = "c";
