@@ -625,7 +625,7 @@ namespace EVRIVIK.Containers
         public Link LinkNode(Node node, Node toNode, object linkData) {
             return LinkNode(node, toNode, linkData, 0);
         }
-        public Link LinkNodee(Node node, Node toNode, float linkWeight) {
+        public Link LinkNode(Node node, Node toNode, float linkWeight) {
             return LinkNode(node, toNode, null, linkWeight);
         }
         /// <summary>

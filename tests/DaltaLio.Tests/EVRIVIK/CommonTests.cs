@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using EVRIVIK.Common;
+using EVRIVIK.Containers;
 using EVRIVIK.Statistics;
 using EVRIVIK.Reflection;
 using Xunit;
@@ -125,6 +126,13 @@ namespace DaltaLio.Tests.EVRIVIK
             var names = ConstructList(typeof(Shade)).ConvertAll(e => e.Name);
 
             Assert.Equal(new[] { "Red", "Green", "Blue", "DarkGrey" }, names);
+        }
+
+        [Fact]
+        public void Linking_with_a_weight_sets_the_link_weight()
+        {
+            var g = new Graph();
+            Assert.Equal(2.5f, g.LinkNode(g.CreateNewNode("a"), g.CreateNewNode("b"), 2.5f).Weight);
         }
 
         // Statistics: weights apply to every point, and the outputs combined stay as they were.
