@@ -62,10 +62,10 @@ namespace EVRIVIK.Statistics
             // Fewer than 2 points cannot define a line, so both outputs stay 0.
             if (sequence.IsNullOrEmpty() || sequence.Length == 1) return;
 
-            int sX = 0;
+            double sX = 0;
             double sY = 0;
             double sXY = 0;
-            int sSqrX = 0;
+            double sSqrX = 0;
 
             for (int i = 0; i < sequence.Length; i++)
             {
@@ -76,8 +76,7 @@ namespace EVRIVIK.Statistics
             }
 
             // Alpha is the least-squares slope against x = 0..n-1, and beta is the intercept, the
-            // same as Trendline. With integer sums, sSqrX overflows int once n is above about
-            // 1800, and n*sSqrX overflows sooner.
+            // same as Trendline.
             alpha = (sequence.Length * sXY - sX * sY) / (sequence.Length * sSqrX - sX * sX);
             beta = (sY - alpha * sX) / sequence.Length;
         }
@@ -88,10 +87,10 @@ namespace EVRIVIK.Statistics
 
             if (sequence.IsNullOrEmpty() || sequence.Length == 1) return;
 
-            int sX = 0;
+            decimal sX = 0;
             decimal sY = 0;
             decimal sXY = 0;
-            int sSqrX = 0;
+            decimal sSqrX = 0;
 
             for (int i = 0; i < sequence.Length; i++)
             {

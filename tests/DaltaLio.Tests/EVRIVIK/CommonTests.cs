@@ -150,5 +150,16 @@ namespace DaltaLio.Tests.EVRIVIK
             Assert.Equal(1.75m, Analytics.Combine(new List<Analytics.PredictiveAnalytics<int, decimal>.Output>() { c, d }, new List<double>() { 1, 3 }).WeightedAverage);
             Assert.Equal(1m, c.Distribution[0].Y);
         }
+
+        [Fact]
+        public void Trendline_of_500_points_finds_the_line()
+        {
+            var values = new double[500];
+            for (int i = 0; i < values.Length; i++) values[i] = 2 * i + 1;
+            double alpha, beta;
+            Analytics.Trendline_SE(values, out alpha, out beta);
+            Assert.Equal(2, alpha, 6);
+            Assert.Equal(1, beta, 6);
+        }
     }
 }
