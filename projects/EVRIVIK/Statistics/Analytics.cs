@@ -62,10 +62,10 @@ namespace EVRIVIK.Statistics
             // Fewer than 2 points cannot define a line, so both outputs stay 0.
             if (sequence.IsNullOrEmpty() || sequence.Length == 1) return;
 
-            int sX = 0;
+            double sX = 0;
             double sY = 0;
             double sXY = 0;
-            int sSqrX = 0;
+            double sSqrX = 0;
 
             for (int i = 0; i < sequence.Length; i++)
             {
@@ -76,8 +76,7 @@ namespace EVRIVIK.Statistics
             }
 
             // Alpha is the least-squares slope against x = 0..n-1, and beta is the intercept, the
-            // same as Trendline. With integer sums, sSqrX overflows int once n is above about
-            // 1800, and n*sSqrX overflows sooner.
+            // same as Trendline.
             alpha = (sequence.Length * sXY - sX * sY) / (sequence.Length * sSqrX - sX * sX);
             beta = (sY - alpha * sX) / sequence.Length;
         }
@@ -88,10 +87,10 @@ namespace EVRIVIK.Statistics
 
             if (sequence.IsNullOrEmpty() || sequence.Length == 1) return;
 
-            int sX = 0;
+            decimal sX = 0;
             decimal sY = 0;
             decimal sXY = 0;
-            int sSqrX = 0;
+            decimal sSqrX = 0;
 
             for (int i = 0; i < sequence.Length; i++)
             {
@@ -483,10 +482,8 @@ namespace EVRIVIK.Statistics
 
                 foreach (var xy in xyList)
                 {
-                    // In this overload the source points are added to distX as they are, so the
-                    // first distribution's points are the ones accumulated into. Their Y values
-                    // change, and they are added without their own weight applied. Only later
-                    // duplicates at the same X are scaled by their weight.
+                    // Each X gets a new point holding its weighted Y, so the source points stay
+                    // unchanged and later points at the same X add their weighted Y to it.
                     var y = xy.Y * weight;
 
                     // Points are merged only when their X values are exactly equal. Distributions
@@ -496,8 +493,9 @@ namespace EVRIVIK.Statistics
                         distDict[xy.X].Y += y;
                     else
                     {
-                        distX.Add(xy);
-                        distDict.Add(xy.X, xy);
+                        var point = new XY<double, double>() { X = xy.X, Y = y };
+                        distX.Add(point);
+                        distDict.Add(xy.X, point);
                     }
                 }
             }
@@ -627,8 +625,9 @@ namespace EVRIVIK.Statistics
                         distDict[xy.X].Y += y;
                     else
                     {
-                        distX.Add(xy);
-                        distDict.Add(xy.X, xy);
+                        var point = new XY<decimal, decimal>() { X = xy.X, Y = y };
+                        distX.Add(point);
+                        distDict.Add(xy.X, point);
                     }
                 }
             }
