@@ -1,6 +1,8 @@
 using System.Data;
+using System.IO;
 using System.Threading.Tasks;
 using EVRIVIK.DataAccess;
+using Evrivik.Data.SqliteClient;
 using Xunit;
 
 namespace DaltaLio.Tests.EVRIVIK
@@ -82,6 +84,27 @@ namespace DaltaLio.Tests.EVRIVIK
                 next.Result.Dispose();
                 prov.ReleaseConnection();
             }
+        }
+
+        // Text, names and declared types that the reader returns belong to the statement; the
+        // runtime must not free them.
+        [Fact]
+        public void SqliteDataReader_reads_text_columns_by_name_and_index()
+        {
+            string file = Path.GetTempFileName();
+            var con = new SqliteConnection(file);
+            con.Open();
+            new SqliteCommand("create table t (name text)", con).ExecuteNonQuery();
+            new SqliteCommand("insert into t values ('Ann')", con).ExecuteNonQuery();
+            IDataReader reader = new SqliteCommand("select name from t", con).ExecuteReader();
+
+            Assert.True(reader.Read());
+            Assert.Equal("name", reader.GetName(0));
+            Assert.Equal("Ann", reader.GetString(0));
+            Assert.Equal("Ann", reader["name"]);
+            reader.Close();
+            con.Close();
+            File.Delete(file);
         }
     }
 }

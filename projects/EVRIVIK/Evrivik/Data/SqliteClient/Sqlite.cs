@@ -62,7 +62,7 @@ namespace Evrivik.Data.SqliteClient
         /// May return null when the column is an expression rather than a table column.
         /// </summary>
         [DllImport("sqlite3.dll", EntryPoint = "sqlite3_column_decltype")]
-        public static extern string sqlite3_column_decltype(IntPtr statement, int column);
+        public static extern IntPtr sqlite3_column_decltype(IntPtr statement, int column);
 
         [DllImport("sqlite3.dll", EntryPoint = "sqlite3_column_double")]
         public static extern double sqlite3_column_double(IntPtr statement, int column);
@@ -75,16 +75,16 @@ namespace Evrivik.Data.SqliteClient
 
         /// <summary>
         /// Marshalling a returned string makes the runtime free the native pointer. That memory is
-        /// owned by the statement.
+        /// owned by the statement, so this and the other text imports return the pointer itself.
         /// </summary>
         [DllImport("sqlite3.dll", EntryPoint = "sqlite3_column_text")]
-        public static extern string sqlite3_column_text(IntPtr statement, int column);
+        public static extern IntPtr sqlite3_column_text(IntPtr statement, int column);
 
         [DllImport("sqlite3.dll", EntryPoint = "sqlite3_column_type")]
         public static extern SqliteType sqlite3_column_type(IntPtr statement, int column);
 
         [DllImport("sqlite3.dll", EntryPoint = "sqlite3_column_name")]
-        public static extern string sqlite3_column_name(IntPtr statement, int column);
+        public static extern IntPtr sqlite3_column_name(IntPtr statement, int column);
 
         /// <summary>
         /// The error string is written back through ref when the call fails.
