@@ -87,10 +87,11 @@ namespace Evrivik.Data.SqliteClient
         public static extern IntPtr sqlite3_column_name(IntPtr statement, int column);
 
         /// <summary>
-        /// The error string is written back through ref when the call fails.
+        /// The error message is written back through ref when the call fails; the library allocated
+        /// it (sqlite3_free releases it), so it is returned as a pointer.
         /// </summary>
         [DllImport("sqlite3.dll", EntryPoint = "sqlite3_exec")]
-        public static extern SqliteResult sqlite3_exec(IntPtr db, string command, IntPtr callback, IntPtr arg, ref string error);
+        public static extern SqliteResult sqlite3_exec(IntPtr db, string command, IntPtr callback, IntPtr arg, ref IntPtr error);
 
         [DllImport("sqlite3.dll", EntryPoint = "sqlite3_finalize")]
         public static extern SqliteResult sqlite3_finalize(IntPtr statement);
