@@ -1,7 +1,9 @@
+using System;
 using System.Collections.Generic;
 using System.Data;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text;
 using EVRIVIK.IO;
 using CSV = EVRIVIK.IO.CSV;
@@ -74,6 +76,24 @@ namespace DaltaLio.Tests.EVRIVIK
             DataSet ds = eng.ReadDataSet(new StringReader("H001\nDaaaaa\nH002\nDbbbbb\n"));
             DataTable d = ds.Tables["D"];
             Assert.Equal(new object[] { 1, 2 }, d.Rows.Cast<DataRow>().Select(r => r["HeaderId"]));
+        }
+
+        // An interface record (16-byte header, 20-byte pipe records) with two endpoints.
+        [Fact]
+        public void Usb_interface_info_parses_an_interface_with_two_pipes()
+        {
+            byte[] data = new byte[56];
+            BitConverter.GetBytes((ushort)56).CopyTo(data, 0);
+            BitConverter.GetBytes(2u).CopyTo(data, 12);
+            BitConverter.GetBytes((ushort)64).CopyTo(data, 16); data[18] = 0x81;
+            BitConverter.GetBytes((ushort)64).CopyTo(data, 36); data[38] = 0x02;
+            var info = (Evrivik.IO.Usb.InterfaceInfo)typeof(Evrivik.IO.Usb.InterfaceInfo)
+                .GetConstructor(BindingFlags.NonPublic | BindingFlags.Instance, null, new[] { typeof(byte[]) }, null)
+                .Invoke(new object[] { data });
+
+            Assert.Equal(2u, info.PipeCount);
+            Assert.Equal(0x81, info[0].EndpointAddress);
+            Assert.Equal(0x02, info[1].EndpointAddress);
         }
     }
 }

@@ -125,17 +125,17 @@ namespace Evrivik.IO.Usb
             _interfaceHandle = (IntPtr) BitConverter.ToInt32(data, 8);
             _pipeCount = (uint) BitConverter.ToUInt32(data, 12);
 
-            // If the count at offset 12 is not 14, offset 16 is tried instead. Any count other
-            // than 14 is rejected.
-            if (_pipeCount != 14)
+            // If the pipe records for the count at offset 12 do not fit in the data, offset 16 is
+            // tried instead. A count whose records still do not fit is rejected.
+            if ((data.Length - 16) / 20 < _pipeCount)
                 _pipeCount = (uint) BitConverter.ToUInt32(data, 16);
 
-            if (_pipeCount != 14)
+            if ((data.Length - 16) / 20 < _pipeCount)
                 throw new Exception("PipeCount from interface data is invalid");
 
             _pipes = new PipeInfo[_pipeCount];
             // Pipe records start at offset 16 and are 20 bytes each. Example: 14 pipes need 16 +
-            // 14 × 20 = 296 bytes, and a shorter buffer throws from BitConverter.
+            // 14 × 20 = 296 bytes.
             int offset = 16;
             for (int i = 0 ; i < _pipeCount ; i++)
             {
