@@ -15,8 +15,7 @@ namespace EVRIVIK.Logging.Output
         public ThreadSafeStreamLog(Stream stream, bool bTakeOwnership)
             : base(new StreamWriter(stream), bTakeOwnership)
         {
-            // With ownership, the reported type is the single-threaded one.
-            m_Type = bTakeOwnership ? LogType.SingleThreadedStreamLogWithOwnership : LogType.ThreadSafeStreamLog;
+            m_Type = bTakeOwnership ? LogType.ThreadSafeStreamLogWithOwnership : LogType.ThreadSafeStreamLog;
         }
     }
 }
