@@ -65,8 +65,8 @@ namespace EVRIVIK.Instrumentation
         }
 
         /// <summary>
-        /// Order matters: the orchestration thread starts before the queue list and the finish
-        /// event are set up, so it may briefly observe them unset.
+        /// Order matters: the queue list and the finish event are set up before the balance and
+        /// orchestration threads start, so they never observe them unset.
         /// </summary>
         private void Init()
         {
@@ -74,8 +74,6 @@ namespace EVRIVIK.Instrumentation
             {
                 m_ParallelExecutionSemaphore = new InstrumentedSemaphore(m_Options.NumberOfParallelExecutions);
             }
-
-            m_OrchestrationThread = Singleton<ThreadInstrumentation>.Instance.StartLinkedThread(OrchestrationThread);
 
             // At least one priority level is kept so that non-blocking pushes always have a target
             // queue.
@@ -97,11 +95,6 @@ namespace EVRIVIK.Instrumentation
                 m_NonBlockingQueues.Add(eq);
             }
 
-            if (m_Options.EnablePerformanceCounters)
-            {
-                InitPerformanceCounters();
-            }
-
             // A supplied finish event replaces the owned one, which is closed here. Ownership
             // passes to the caller, so Dispose will not close it.
             if (m_Options.EvtFinish != null)
@@ -110,6 +103,13 @@ namespace EVRIVIK.Instrumentation
                 m_evtFinish = m_Options.EvtFinish;
                 m_OwnEvtFinish = false;
             }
+
+            if (m_Options.EnablePerformanceCounters)
+            {
+                InitPerformanceCounters();
+            }
+
+            m_OrchestrationThread = Singleton<ThreadInstrumentation>.Instance.StartLinkedThread(OrchestrationThread);
         }
 
         public void SetHandlers(Action<TExecutionEntry> executionHandler = null, Action<TExecutionEntry> disposalHandler = null)

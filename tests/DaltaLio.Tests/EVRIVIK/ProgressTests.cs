@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Threading;
+using System.Threading.Tasks;
+using EVRIVIK.Instrumentation;
 using EVRIVIK.Progress;
 using Xunit;
 
@@ -130,6 +132,33 @@ namespace DaltaLio.Tests.EVRIVIK
             Assert.Equal(ProgressStatus.Failed, unit.Status);
 
             Assert.Throws<ArgumentException>(() => light.Status = ProgressStatus.PartiallyComplete);
+        }
+
+        [Fact]
+        public void QueuedCalls_RunWorkPushedRightAfterConstruction()
+        {
+            int ran = 0;
+            for (int i = 0; i < 20; i++)
+            {
+                using (var calls = new PayloadBasedQueuedCalls<int, string>())
+                {
+                    calls.PushExecutionRequest(calls.PrepareExecutionRequest("row", (id, p) => Interlocked.Increment(ref ran)));
+                }
+            }
+            Assert.Equal(20, ran);
+        }
+
+        [Fact]
+        public void QueuedCalls_StopOnTheSuppliedFinishEvent()
+        {
+            for (int i = 0; i < 20; i++)
+            {
+                using (ManualResetEvent finish = new ManualResetEvent(false))
+                {
+                    var calls = new PayloadBasedQueuedCalls<int, string>(new PayloadBasedQueuedCalls<int, string>.Options() { EvtFinish = finish });
+                    Assert.True(Task.Run(() => calls.Dispose()).Wait(5000));
+                }
+            }
         }
     }
 }
