@@ -12,8 +12,8 @@ namespace EVRIVIK.Instrumentation
     {
         #region Status
         /// <summary>
-        /// Set by the container; running and every status or progress notification dereference it,
-        /// so a detached call fails.
+        /// Set by the container; a call detached before it runs fails, and the notifications of a
+        /// call removed while running are no longer passed to the container.
         /// </summary>
         internal AsyncCallsContainer m_Parent = null;
 
@@ -221,12 +221,12 @@ namespace EVRIVIK.Instrumentation
             // execute the inherited method 
             this._StatusChanged();
             this.OnStatusChanged?.Invoke(this);
-            m_Parent.NotifyStatusChanged(this);
+            m_Parent?.NotifyStatusChanged(this);
         }
         void UnhandledException(Exception ex)
         {
             this.OnUnhandledException?.Invoke(this, ex);
-            m_Parent.NotifyUnhandledException(this, ex); // the only one subscribed to this event
+            m_Parent?.NotifyUnhandledException(this, ex); // the only one subscribed to this event
         }
         protected void MarkAsComplete()
         {
@@ -284,7 +284,7 @@ namespace EVRIVIK.Instrumentation
         {
             this.OnProgressUpdated?.Invoke(this);
 
-            m_Parent.NotifyProgressUpdate(this);
+            m_Parent?.NotifyProgressUpdate(this);
         }
         /// <summary>
         /// Returns the percentage value of the progress in the range of 0 to 1

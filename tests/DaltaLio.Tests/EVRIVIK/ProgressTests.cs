@@ -160,5 +160,23 @@ namespace DaltaLio.Tests.EVRIVIK
                 }
             }
         }
+
+        [Fact]
+        public void AsyncCalls_RemovingARunningCallLetsItFinishQuietly()
+        {
+            Exception error = null;
+            using (AsyncCallsContainer calls = new AsyncCallsContainer())
+            using (ManualResetEvent started = new ManualResetEvent(false))
+            using (ManualResetEvent release = new ManualResetEvent(false))
+            {
+                AsyncCall call = calls.BeginCall("load", () => { started.Set(); release.WaitOne(); }, c => c.OnUnhandledException = (c2, ex) => error = ex);
+                Assert.True(started.WaitOne(5000));
+                calls.RemoveCall(call.Id);
+                release.Set();
+                Assert.True(call.WaitUntilFinished(5000));
+                Assert.Null(error);
+                Assert.Equal(AsyncCallStatus.Complete, call.Status);
+            }
+        }
     }
 }
