@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Threading;
+using System.Threading.Tasks;
+using EVRIVIK.Instrumentation;
 using EVRIVIK.Progress;
 using Xunit;
 
@@ -130,6 +132,51 @@ namespace DaltaLio.Tests.EVRIVIK
             Assert.Equal(ProgressStatus.Failed, unit.Status);
 
             Assert.Throws<ArgumentException>(() => light.Status = ProgressStatus.PartiallyComplete);
+        }
+
+        [Fact]
+        public void QueuedCalls_RunWorkPushedRightAfterConstruction()
+        {
+            int ran = 0;
+            for (int i = 0; i < 20; i++)
+            {
+                using (var calls = new PayloadBasedQueuedCalls<int, string>())
+                {
+                    calls.PushExecutionRequest(calls.PrepareExecutionRequest("row", (id, p) => Interlocked.Increment(ref ran)));
+                }
+            }
+            Assert.Equal(20, ran);
+        }
+
+        [Fact]
+        public void QueuedCalls_StopOnTheSuppliedFinishEvent()
+        {
+            for (int i = 0; i < 20; i++)
+            {
+                using (ManualResetEvent finish = new ManualResetEvent(false))
+                {
+                    var calls = new PayloadBasedQueuedCalls<int, string>(new PayloadBasedQueuedCalls<int, string>.Options() { EvtFinish = finish });
+                    Assert.True(Task.Run(() => calls.Dispose()).Wait(5000));
+                }
+            }
+        }
+
+        [Fact]
+        public void AsyncCalls_RemovingARunningCallLetsItFinishQuietly()
+        {
+            Exception error = null;
+            using (AsyncCallsContainer calls = new AsyncCallsContainer())
+            using (ManualResetEvent started = new ManualResetEvent(false))
+            using (ManualResetEvent release = new ManualResetEvent(false))
+            {
+                AsyncCall call = calls.BeginCall("load", () => { started.Set(); release.WaitOne(); }, c => c.OnUnhandledException = (c2, ex) => error = ex);
+                Assert.True(started.WaitOne(5000));
+                calls.RemoveCall(call.Id);
+                release.Set();
+                Assert.True(call.WaitUntilFinished(5000));
+                Assert.Null(error);
+                Assert.Equal(AsyncCallStatus.Complete, call.Status);
+            }
         }
     }
 }
