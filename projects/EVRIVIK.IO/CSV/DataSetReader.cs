@@ -73,6 +73,7 @@ namespace EVRIVIK.IO.CSV
 
         public DataSet ReadFile(string strFileName)
         {
+            _dtPopulate = null;
             return ProcessFile(strFileName, null);
         }
         public void ReadFile(string strFileName, System.Data.DataTable dt)
@@ -82,8 +83,8 @@ namespace EVRIVIK.IO.CSV
 
         public void ReadFile(string strFileName, System.Data.DataTable dt, bool bAppendColumns)
         {
-            // These settings stay on the instance, so a later ReadFile call without a table still
-            // sees this table and flag.
+            // These settings stay on the instance; a later call without a table clears the table,
+            // so it reads into a new DataSet.
             _dtPopulate = dt;
             _appendColumns = bAppendColumns;
             ProcessFile(strFileName, null);
@@ -91,10 +92,12 @@ namespace EVRIVIK.IO.CSV
 
         public DataSet ReadFileSchema(string strFileName)
         {
+            _dtPopulate = null;
             return ProcessFile(strFileName, null, true);
         }
         public DataSet ReadFile(Stream inStream)
         {
+            _dtPopulate = null;
             return ProcessFile("", inStream);
         }
         public void ReadFile(Stream inStream, System.Data.DataTable dt)
@@ -110,6 +113,7 @@ namespace EVRIVIK.IO.CSV
 
         public DataSet ReadFileSchema(Stream inStream)
         {
+            _dtPopulate = null;
             return ProcessFile("", inStream, true);
         }
 
@@ -171,6 +175,7 @@ namespace EVRIVIK.IO.CSV
 
         public DataSet ReadFileLegacy(string strFileName)
         {
+            _dtPopulate = null;
             return ProcessFileLegacy(strFileName);
         }
         public void ReadFileLegacy(string strFileName, System.Data.DataTable dt)
@@ -187,6 +192,7 @@ namespace EVRIVIK.IO.CSV
 
         public DataSet ReadFileSchemaLegacy(string strFileName)
         {
+            _dtPopulate = null;
             return ProcessFileLegacy(strFileName, true);
         }
         #endregion

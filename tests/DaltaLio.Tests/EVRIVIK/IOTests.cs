@@ -61,6 +61,21 @@ namespace DaltaLio.Tests.EVRIVIK
             finally { File.Delete(file); }
         }
 
+        // A reader that filled a supplied table reads the next file without a table into a new DataSet.
+        [Fact]
+        public void Csv_reader_that_filled_a_table_reads_the_next_file_into_a_new_DataSet()
+        {
+            var reader = new CSV.DataSetReader(Encoding.UTF8, ';', true);
+            var dt = new DataTable("Given");
+            reader.ReadFile(new MemoryStream(Encoding.UTF8.GetBytes("Name;City\nAnna;Oslo\n")), dt, true);
+
+            DataSet ds = reader.ReadFile(new MemoryStream(Encoding.UTF8.GetBytes("Name;City\nBen;Rome\n")));
+
+            Assert.NotNull(ds);
+            Assert.Equal("Ben", ds.Tables[0].Rows.Cast<DataRow>().Single()["Name"]);
+            Assert.Equal("Anna", dt.Rows.Cast<DataRow>().Single()["Name"]);
+        }
+
         // A fixed-length file of header lines (H + 3-digit id) each followed by its detail lines.
         [Fact]
         public void Fixed_length_import_links_each_detail_row_to_its_header()
