@@ -411,13 +411,14 @@ namespace EVRIVIK.Net.TCPIP {
                             OnDisconnected(m_session);
 
                         // Unsubscribing before Close stops the session's own disconnect path from
-                        // calling back into OnSessionDisconnected and re-arming accept.
+                        // calling back into OnSessionDisconnected; accept is re-armed here instead.
                         m_session.OnDisconnected -= m_delDisconnected;
                         m_session.OnDataReceived -= m_delDataReceived;
                         m_session.OnReportLogEntry -= m_delReport;
 
                         m_session.Close();
                         m_session = null;
+                        ListenIfListener();
                     }
                 }
             } catch (Exception e) {

@@ -86,5 +86,24 @@ namespace DaltaLio.Tests.EVRIVIK
                 Assert.True(server.Wait(5000));
             }
         }
+
+        // A listener whose client is disconnected here goes on to accept the next client.
+        [Fact]
+        public void SocketClient_listener_accepts_a_new_client_after_Disconnect()
+        {
+            var listener = new global::EVRIVIK.Net.TCPIP.SocketClient();
+            var connected = new System.Threading.SemaphoreSlim(0);
+            listener.OnConnected += s => connected.Release();
+            Assert.True(listener.Listen("127.0.0.1", 0, 1));
+            try
+            {
+                using (new TcpClient("127.0.0.1", listener.LocalPointRaw.Port))
+                    Assert.True(connected.Wait(5000));
+                listener.Disconnect();
+                using (new TcpClient("127.0.0.1", listener.LocalPointRaw.Port))
+                    Assert.True(connected.Wait(5000));
+            }
+            finally { listener.Close(); }
+        }
     }
 }
