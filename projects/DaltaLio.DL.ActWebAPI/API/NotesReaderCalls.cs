@@ -4,6 +4,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net;
 
 namespace DaltaLio.DL.ActWebAPI.API
 {
@@ -43,9 +44,9 @@ namespace DaltaLio.DL.ActWebAPI.API
             result.AddRange(notes);
           }
         }
-        catch
+        catch (WebException ex) when ((ex.Response as HttpWebResponse)?.StatusCode == HttpStatusCode.NotFound)
         {
-          // Some contacts may not have notes and the api returns error, so just continue
+          // Some contacts may not have notes and the api returns Not Found, so just continue
         }
       }
       return result;

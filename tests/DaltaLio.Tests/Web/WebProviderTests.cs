@@ -169,6 +169,36 @@ namespace DaltaLio.Tests.Web
                 Assert.Equal(Values(contacts, "LastName"), Values(Read(reader, "Contacts"), "LastName"));
         }
 
+        // Notes are read per contact: a contact without notes (Not Found) is passed over, any other
+        // failed request ends the read.
+        [Fact]
+        public void ActWebAPI_NotesRead_SkipsNotFound_FailsOnAServerError()
+        {
+            var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            probe.Start();
+            string url = "http://127.0.0.1:" + ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            using (var listener = new System.Net.HttpListener())
+            {
+                listener.Prefixes.Add(url + "/");
+                listener.Start();
+                System.Threading.Tasks.Task.Run(() =>
+                {
+                    while (listener.IsListening)
+                    {
+                        var ctx = listener.GetContext();
+                        string path = ctx.Request.Url.AbsolutePath;
+                        ctx.Response.StatusCode = path.EndsWith("/a/Notes") ? 404 : path.EndsWith("/b/Notes") ? 500 : 200;
+                        byte[] body = System.Text.Encoding.UTF8.GetBytes(path.EndsWith("authorize") ? "tok" : "[{\"Id\":\"a\"},{\"Id\":\"b\"}]");
+                        ctx.Response.OutputStream.Write(body, 0, body.Length);
+                        ctx.Response.Close();
+                    }
+                });
+                using (var conn = new DaltaLio.DL.ActWebAPI.API.Connection(url, "anna", "secret", "Sales"))
+                    Assert.Throws<System.Net.WebException>(() => DaltaLio.DL.ActWebAPI.API.NotesReaderCalls.Resolve().Select(conn));
+            }
+        }
+
         // The wizard shows each provider's connection UI with the saved connection, and takes it back.
         [Fact]
         public void ConnectUIs_GiveBackTheConnectionTheyShow_AndReportAMissingField()
