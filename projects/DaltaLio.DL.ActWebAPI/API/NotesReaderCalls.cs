@@ -33,7 +33,7 @@ namespace DaltaLio.DL.ActWebAPI.API
       // Costs one request per contact on top of reading all contacts.
       var contacts = ContactCalls.Resolve().Select(conn);
       List<Note> result = new List<Note>();
-      foreach (Contact con in contacts)
+      foreach (Contact con in contacts ?? new List<Contact>())
       {
         this._contactId = con.Id;
         try

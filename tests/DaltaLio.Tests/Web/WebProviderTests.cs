@@ -199,6 +199,14 @@ namespace DaltaLio.Tests.Web
             }
         }
 
+        // A database without contacts has no notes to read.
+        [Fact]
+        public void ActWebAPI_NotesRead_WithoutContacts_ReadsNoRows()
+        {
+            using (DAConnection reader = OpenAW(new AWDataReader()))
+                Assert.Empty(Read(reader, "Contact Notes").Rows);
+        }
+
         // The wizard shows each provider's connection UI with the saved connection, and takes it back.
         [Fact]
         public void ConnectUIs_GiveBackTheConnectionTheyShow_AndReportAMissingField()
