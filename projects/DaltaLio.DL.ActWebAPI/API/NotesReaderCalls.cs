@@ -44,9 +44,11 @@ namespace DaltaLio.DL.ActWebAPI.API
             result.AddRange(notes);
           }
         }
-        catch (WebException ex) when ((ex.Response as HttpWebResponse)?.StatusCode == HttpStatusCode.NotFound)
+        catch (WebException ex) when (ex.Response is HttpWebResponse r && (int)r.StatusCode / 100 == 4
+          && r.StatusCode != HttpStatusCode.Unauthorized && r.StatusCode != HttpStatusCode.Forbidden)
         {
-          // Some contacts may not have notes and the api returns Not Found, so just continue
+          // Some contacts may not have notes and the api returns a client error, so just continue;
+          // no answer, a refused login or a server error ends the read
         }
       }
       return result;

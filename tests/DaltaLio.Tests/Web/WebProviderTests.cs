@@ -169,8 +169,8 @@ namespace DaltaLio.Tests.Web
                 Assert.Equal(Values(contacts, "LastName"), Values(Read(reader, "Contacts"), "LastName"));
         }
 
-        // Notes are read per contact: a contact without notes (Not Found) is passed over, any other
-        // failed request ends the read.
+        // Notes are read per contact: a contact without notes (a client error such as Not Found) is
+        // passed over, a server error ends the read.
         [Fact]
         public void ActWebAPI_NotesRead_SkipsNotFound_FailsOnAServerError()
         {
