@@ -607,7 +607,7 @@ namespace Evrivik.IO
 
 			if (_australianChipper == true)
 			{
-				if (this.ReadBank(0x09, 3, 0xFEFF, 1)[0] != 0x65)
+				if (this.ReadBank(0x09, 0, 0xFEFF, 1)[0] != 0x65)
 				{
 					throw (new Exception("This is not a Contoso Chip"));
 				}
@@ -626,7 +626,7 @@ namespace Evrivik.IO
 
 			if (_australianChipper == true)
 			{
-				this.BurnBank(0x09, 3, 0xFEFF, new byte[] {0x65});
+				this.BurnBank(0x09, 0, 0xFEFF, new byte[] {0x65});
 			}
 
 			if (binaryType == 1)

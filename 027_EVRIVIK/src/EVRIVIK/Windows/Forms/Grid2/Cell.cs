@@ -105,6 +105,8 @@ namespace Evrivik.Windows.Forms.Grid2
 				OnEditBegin(EventArgs.Empty);
 				CancelEventArgs e = new CancelEventArgs(false);
 				OnEditEnding(e);
+				// A veto keeps the old value, and EditEnd does not fire.
+				if (e.Cancel) { _editValue = null; return; }
 				_value = value;
 				OnEditEnd(e);
 				_editValue = null;
