@@ -1,6 +1,7 @@
 using System;
 using System.Security.Cryptography;
 using EVRIVIK.Security.Crypt;
+using EVRIVIK.Security.Windows;
 using Xunit;
 
 namespace DaltaLio.Tests.EVRIVIK
@@ -36,6 +37,14 @@ namespace DaltaLio.Tests.EVRIVIK
                 impl.Attach(new DSACryptoServiceProvider());
                 Assert.ThrowsAny<Exception>(() => Symmetric.EncryptKey(new byte[] { 1, 2, 3, 4 }, impl));
             }
+        }
+
+        // A stored credential (the Credential setting of a web identity) keeps a user name with a space.
+        [Fact]
+        public void Merged_credential_with_a_space_in_the_user_name_splits_back()
+        {
+            UserAccount.Identity id = UserAccount.Identity.Split(UserAccount.Identity.Merge(new UserAccount.Identity("CORP", "Ann Lee", "pass word")));
+            Assert.Equal(new[] { "Ann Lee", "CORP", "pass word" }, new[] { id.User, id.Domain, id.Password });
         }
     }
 }

@@ -230,8 +230,9 @@ namespace EVRIVIK.Security.Windows
 
       public static string Merge(Identity id)
       {
-        string strUser = (id.User.Length > 0) ? id.User : "__$$BLANK$$__";
-        string strDomain = (id.Domain.Length > 0) ? id.Domain : "__$$BLANK$$__";
+        // Spaces part the fields, so a space within the user or domain travels as "__$$SPACE$$__".
+        string strUser = (id.User.Length > 0) ? id.User.Replace(" ", "__$$SPACE$$__") : "__$$BLANK$$__";
+        string strDomain = (id.Domain.Length > 0) ? id.Domain.Replace(" ", "__$$SPACE$$__") : "__$$BLANK$$__";
 
         string strToken;
 
@@ -265,7 +266,7 @@ namespace EVRIVIK.Security.Windows
           }
           else
           {
-            id.User = parts[0];
+            id.User = parts[0].Replace("__$$SPACE$$__", " ");
           }
 
           if (parts[1] == "__$$BLANK$$__")
@@ -274,7 +275,7 @@ namespace EVRIVIK.Security.Windows
           }
           else
           {
-            id.Domain = parts[1];
+            id.Domain = parts[1].Replace("__$$SPACE$$__", " ");
           }
 
           if (parts.Length > 2)
