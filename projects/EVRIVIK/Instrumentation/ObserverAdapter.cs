@@ -198,10 +198,8 @@ namespace EVRIVIK.Instrumentation {
         // complete.
         m_IsComplete = true;
       }
-      // Throws into the source's notification path when no handler is configured.
-      if (m_OnCompleted == null)
-        throw new NotImplementedException();
-      m_OnCompleted();
+      if (m_OnCompleted != null)
+        m_OnCompleted();
     }
 
 

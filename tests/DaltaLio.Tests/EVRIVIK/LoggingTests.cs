@@ -181,5 +181,27 @@ namespace DaltaLio.Tests.EVRIVIK
             Assert.Throws<IOException>(() => { foreach (int value in sequence) values.Add(value); });
             Assert.Equal(new[] { 1, 2 }, values);
         }
+
+        private class CompletingSource : IObservable<int>
+        {
+            public IDisposable Subscribe(IObserver<int> observer)
+            {
+                observer.OnNext(1);
+                observer.OnCompleted();
+                return null;
+            }
+        }
+
+        [Fact]
+        public void ObserverAdapter_WithOnlyAValueHandlerIsMarkedCompleteWhenTheSourceEnds()
+        {
+            List<object> values = new List<object>();
+            using (ObserverAdapter adapter = new ObserverAdapter(values.Add))
+            {
+                adapter.BeginObserving(new CompletingSource());
+                Assert.True(adapter.IsComplete);
+                Assert.Equal(new object[] { 1 }, values);
+            }
+        }
     }
 }
