@@ -100,8 +100,7 @@ namespace EVRIVIK.Containers
     {
       using (LockContainer())
       {
-        // Matches on the key alone; item.Value is not compared.
-        return m_dictionary.ContainsKey(item.Key);
+        return ((ICollection<KeyValuePair<TKey, TValue>>)m_dictionary).Contains(item);
       }
     }
 
@@ -157,14 +156,12 @@ namespace EVRIVIK.Containers
     {
       using (LockContainer())
       {
-        if (m_dictionary.ContainsKey(item.Key))
+        if (((ICollection<KeyValuePair<TKey, TValue>>)m_dictionary).Contains(item))
         {
           DestroyItem(m_dictionary[item.Key]);
         }
 
-        m_dictionary.Remove(item.Key);
-
-        return true;
+        return ((ICollection<KeyValuePair<TKey, TValue>>)m_dictionary).Remove(item);
       }
     }
 

@@ -135,6 +135,16 @@ namespace DaltaLio.Tests.EVRIVIK
             Assert.Equal(2.5f, g.LinkNode(g.CreateNewNode("a"), g.CreateNewNode("b"), 2.5f).Weight);
         }
 
+        [Fact]
+        public void Thread_safe_dictionary_removes_only_what_it_holds()
+        {
+            var d = new ThreadSafeDictionary<string, int>() { { "a", 1 } };
+            Assert.False(d.Contains(new KeyValuePair<string, int>("a", 2)));
+            Assert.False(d.Remove(new KeyValuePair<string, int>("a", 2)));
+            Assert.Equal(1, d["a"]);
+            Assert.True(d.Remove(new KeyValuePair<string, int>("a", 1)));
+        }
+
         // Statistics: weights apply to every point, and the outputs combined stay as they were.
         [Fact]
         public void Combine_weights_every_point_and_leaves_the_outputs_unchanged()
