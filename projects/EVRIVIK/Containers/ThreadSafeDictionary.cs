@@ -138,7 +138,7 @@ namespace EVRIVIK.Containers
 
     public bool Remove(TKey key)
     {
-      // Disposes the stored value if present. Returns true even when the key was absent.
+      // Disposes the stored value if present. Returns false when the key was absent.
       using (LockContainer())
       {
         if (m_dictionary.ContainsKey(key))
@@ -146,9 +146,7 @@ namespace EVRIVIK.Containers
           DestroyItem(m_dictionary[key]);
         }
 
-        m_dictionary.Remove(key);
-
-        return true;
+        return m_dictionary.Remove(key);
       }
     }
 

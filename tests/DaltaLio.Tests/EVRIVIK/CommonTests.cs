@@ -143,6 +143,7 @@ namespace DaltaLio.Tests.EVRIVIK
             Assert.False(d.Remove(new KeyValuePair<string, int>("a", 2)));
             Assert.Equal(1, d["a"]);
             Assert.True(d.Remove(new KeyValuePair<string, int>("a", 1)));
+            Assert.False(d.Remove("a"));
         }
 
         // Statistics: weights apply to every point, and the outputs combined stay as they were.
