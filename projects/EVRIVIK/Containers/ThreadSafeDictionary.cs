@@ -100,8 +100,7 @@ namespace EVRIVIK.Containers
     {
       using (LockContainer())
       {
-        // Matches on the key alone; item.Value is not compared.
-        return m_dictionary.ContainsKey(item.Key);
+        return ((ICollection<KeyValuePair<TKey, TValue>>)m_dictionary).Contains(item);
       }
     }
 
@@ -139,7 +138,7 @@ namespace EVRIVIK.Containers
 
     public bool Remove(TKey key)
     {
-      // Disposes the stored value if present. Returns true even when the key was absent.
+      // Disposes the stored value if present. Returns false when the key was absent.
       using (LockContainer())
       {
         if (m_dictionary.ContainsKey(key))
@@ -147,9 +146,7 @@ namespace EVRIVIK.Containers
           DestroyItem(m_dictionary[key]);
         }
 
-        m_dictionary.Remove(key);
-
-        return true;
+        return m_dictionary.Remove(key);
       }
     }
 
@@ -157,14 +154,12 @@ namespace EVRIVIK.Containers
     {
       using (LockContainer())
       {
-        if (m_dictionary.ContainsKey(item.Key))
+        if (((ICollection<KeyValuePair<TKey, TValue>>)m_dictionary).Contains(item))
         {
           DestroyItem(m_dictionary[item.Key]);
         }
 
-        m_dictionary.Remove(item.Key);
-
-        return true;
+        return ((ICollection<KeyValuePair<TKey, TValue>>)m_dictionary).Remove(item);
       }
     }
 
