@@ -72,7 +72,7 @@ namespace EVRIVIK.Statistics
                 sX += i;
                 sY += sequence[i];
                 sXY += i * sequence[i];
-                sSqrX += i * i;
+                sSqrX += (double)i * i;
             }
 
             // Alpha is the least-squares slope against x = 0..n-1, and beta is the intercept, the
@@ -97,7 +97,7 @@ namespace EVRIVIK.Statistics
                 sX += i;
                 sY += sequence[i];
                 sXY += i * sequence[i];
-                sSqrX += i * i;
+                sSqrX += (decimal)i * i;
             }
 
             alpha = (sequence.Length * sXY - sX * sY) / (sequence.Length * sSqrX - sX * sX);
@@ -121,7 +121,7 @@ namespace EVRIVIK.Statistics
                 sX += i;
                 sY += sequence[i];
                 sXY += i * sequence[i];
-                sSqrX += i * i;
+                sSqrX += (double)i * i;
             }
 
             // x is the index 0..n-1. The denominator n*sum(x²) - (sum x)² is positive for n >= 2,
@@ -147,7 +147,7 @@ namespace EVRIVIK.Statistics
                 sX += i;
                 sY += sequence[i];
                 sXY += i * sequence[i];
-                sSqrX += i * i;
+                sSqrX += (decimal)i * i;
             }
 
             intercept = (sY * sSqrX - sX * sXY) / (sequence.Length * sSqrX - sX * sX);

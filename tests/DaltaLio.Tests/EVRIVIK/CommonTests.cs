@@ -161,5 +161,23 @@ namespace DaltaLio.Tests.EVRIVIK
             Assert.Equal(2, alpha, 6);
             Assert.Equal(1, beta, 6);
         }
+
+        [Fact]
+        public void Trendlines_of_50000_points_find_the_line()
+        {
+            var values = new double[50000];
+            var amounts = new decimal[values.Length];
+            for (int i = 0; i < values.Length; i++) amounts[i] = (decimal)(values[i] = 2 * i + 1);
+            double a, b;
+            decimal c, d;
+            Analytics.Trendline_SE(values, out a, out b);
+            Assert.Equal(2, a, 6);
+            Analytics.Trendline(values, out a, out b);
+            Assert.Equal(2, a, 6);
+            Analytics.Trendline_SE(amounts, out c, out d);
+            Assert.Equal(2m, Math.Round(c, 6));
+            Analytics.Trendline(amounts, out c, out d);
+            Assert.Equal(2m, Math.Round(c, 6));
+        }
     }
 }
