@@ -645,6 +645,9 @@ namespace EVRIVIK.Statistics
 
         public static List<XY<double, double>> NormalDistribution(double mean, double sigma, double step, int noSigmas = 2, double weight = 1d)
         {
+            // A sigma of zero, as from a perfect fit, puts the whole weight on the mean: one point
+            // whose height times the step is the weight, as with the area under the curve.
+            if (sigma == 0) return new List<XY<double, double>>() { new XY<double, double>() { X = mean, Y = weight / step } };
             double minX = mean - noSigmas * sigma;
             double maxX = mean + noSigmas * sigma;
             // some constants
@@ -655,8 +658,7 @@ namespace EVRIVIK.Statistics
 
             // Samples run from mean - noSigmas*sigma in increments of step for as long as they do
             // not pass the upper bound. Rounding in double may drop the last point. A step of zero
-            // or less never ends, and a sigma of zero gives a single point at the mean with an
-            // infinite or NaN height.
+            // or less never ends.
             for (double i = minX; i <= maxX; i = i + step)
             {
                 double y = koeff * Math.Exp(-1 * (i - mean) * (i - mean) / (koeff2));
@@ -668,6 +670,7 @@ namespace EVRIVIK.Statistics
         }
         public static List<XY<decimal, decimal>> NormalDistribution(decimal mean, double sigma, decimal step, int noSigmas = 2, double weight = 1d)
         {
+            if (sigma == 0) return new List<XY<decimal, decimal>>() { new XY<decimal, decimal>() { X = mean, Y = (decimal)weight / step } };
             decimal minX = mean - (decimal)(noSigmas * sigma);
             decimal maxX = mean + (decimal)(noSigmas * sigma);
             // some constants

@@ -179,5 +179,19 @@ namespace DaltaLio.Tests.EVRIVIK
             Analytics.Trendline(amounts, out c, out d);
             Assert.Equal(2m, Math.Round(c, 6));
         }
+
+        [Fact]
+        public void A_perfect_fit_predicts_its_line_and_a_zero_sigma_holds_all_at_the_mean()
+        {
+            var xy = new List<Analytics.XY<int, double>>();
+            var xyM = new List<Analytics.XY<int, decimal>>();
+            for (int i = 0; i < 4; i++)
+            {
+                xy.Add(new Analytics.XY<int, double>() { X = i, Y = 2 * i + 1 });
+                xyM.Add(new Analytics.XY<int, decimal>() { X = i, Y = 2 * i + 1 });
+            }
+            Assert.Equal(11, Analytics.PredictFutureValue(xy, 5, 0.1).WeightedAverage);
+            Assert.Equal(11m, Analytics.PredictFutureValue(xyM, 5, 0.1m).WeightedAverage);
+        }
     }
 }
