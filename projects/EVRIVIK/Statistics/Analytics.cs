@@ -788,7 +788,8 @@ namespace EVRIVIK.Statistics
 
             double prob = -1;
             // The position is standardized to a z-score, so only the standard density is
-            // integrated. A sigma of zero gives an infinite or NaN z-score.
+            // integrated. A sigma of zero puts all the mass on the mean.
+            if (sigma == 0) return position < mean ? 0 : 1;
             double x = (position - mean) / sigma;
             // The step size is refined over 1e-4, 1e-5 and 1e-6. The loop stops once two
             // successive estimates differ by less than the density at -considerSigmas. The first

@@ -192,6 +192,7 @@ namespace DaltaLio.Tests.EVRIVIK
             }
             Assert.Equal(11, Analytics.PredictFutureValue(xy, 5, 0.1).WeightedAverage);
             Assert.Equal(11m, Analytics.PredictFutureValue(xyM, 5, 0.1m).WeightedAverage);
+            Assert.Equal(1, Analytics.NormalProbabilityLeft(5d, 0d, 6d));
         }
     }
 }
