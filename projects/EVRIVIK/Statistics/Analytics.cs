@@ -1064,8 +1064,9 @@ namespace EVRIVIK.Statistics
             var result = new OutliersInfo<T>();
 			result._Ops = new R();
 
-            // An empty list gives Q3Index = -1, and the indexing below then throws. A null list
+            // An empty list has no quartiles, so it gives null, as the callers expect. A null list
             // throws at Count.
+            if (sequence.Count == 0) return null;
             if (sequence.Count < 4)
             {
                 result.Q1Index = 0;
@@ -1074,10 +1075,10 @@ namespace EVRIVIK.Statistics
             else
             {
                 // The quartile indexes are positions in the sorted copy. For 10 values Q1Index = 2
-                // and Q3Index = 6, because Q3 is taken as three times Q1's index and not from the
-                // count. With fewer than 4 values the quartiles are the minimum and the maximum.
+                // and Q3Index = 7, a quarter and three quarters of the count. With fewer than 4
+                // values the quartiles are the minimum and the maximum.
                 result.Q1Index = sequence.Count / 4;
-                result.Q3Index = result.Q1Index * 3;
+                result.Q3Index = sequence.Count * 3 / 4;
             }
 
             // Sorting works on a copy, so the caller's list keeps its order. The indexes from
@@ -1140,8 +1141,7 @@ namespace EVRIVIK.Statistics
             for (int i = 0; i < sequence.Count; i++)
             {
                 T item = sequence[i];
-                // ComputeOutliers never returns null here, so the null guard only matters if that
-                // changes. With a null info every index would be reported as a non-outlier.
+                // ComputeOutliers returns null only for an empty list, which has no index to report.
                 bool isOutlier = info != null && (item.CompareTo(strong ? info.HighStrongOutlier : info.HighWeakOutlier) > 0 ||
                                                  item.CompareTo(strong ? info.LowStrongOutlier : info.LowWeakOutlier) < 0);
                 if (!isOutlier)

@@ -194,5 +194,13 @@ namespace DaltaLio.Tests.EVRIVIK
             Assert.Equal(11m, Analytics.PredictFutureValue(xyM, 5, 0.1m).WeightedAverage);
             Assert.Equal(1, Analytics.NormalProbabilityLeft(5d, 0d, 6d));
         }
+
+        [Fact]
+        public void Quartiles_come_from_the_count_and_an_empty_list_has_no_outliers()
+        {
+            Assert.Equal(6, Analytics.ComputeOutliers(new List<double>() { 1, 2, 3, 4, 5, 6, 7 }).Q3);
+            Assert.Empty(Analytics.TrimOutliers(new List<double>(), false));
+            Assert.Empty(Analytics.ListOfOutliers(new List<decimal>(), true));
+        }
     }
 }
