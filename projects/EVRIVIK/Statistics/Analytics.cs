@@ -914,15 +914,14 @@ namespace EVRIVIK.Statistics
 			seq.Sort(new XYComparerByY<double, double>(true));
 			for (int i = 0; i < seq.Count; i++)
 			{
-				// After sorting by value, X becomes the rank. That gives every point weight Y, so
-				// the weighted median over ranks is returned, not the middle element. This holds
-				// only while all Y values are non-negative.
+				// After sorting by value, X becomes the rank. Every rank gets weight 1 below, so the
+				// weighted median over ranks is the middle element, the lower one of two.
 				seq[i].X = i;
 			}
 			double medianX, medianY;
-			Median(seq, out medianX, out medianY);
+			Median(seq.ConvertAll(xy => new XY<double, double>() { X = xy.X, Y = 1 }), out medianX, out medianY);
 			index = (int) medianX;
-			median = medianY;
+			median = seq.Count > 0 ? seq[index].Y : 0;
 		}
 		public static void Median(List<XY<double, double>> sequence, out double medianX, out double medianY)
 		{
@@ -941,16 +940,15 @@ namespace EVRIVIK.Statistics
 			foreach (var xy in tempSequence)
 			{
 				sum += xy.Y;	// current sum of Y
+				medianX = xy.X;
+				medianY = xy.Y;
 				// This is a weighted median: the Y values act as weights along X. It returns the
-				// last point whose running sum stays at or below half the total. For Y = 1,1,1,1
-				// the total is 4 and the third point's sum 3 passes 2, so the second point is
-				// returned. If the first point alone exceeds half, the result stays at 0,0.
-				if (sum > sumOfAllY / 2d)
+				// first point whose running sum reaches half the total. For Y = 1,1,1,1 the total
+				// is 4 and the second point's sum 2 reaches 2, so the second point is returned.
+				if (sum >= sumOfAllY / 2d)
 				{
 					break;
 				}
-				medianX = xy.X;
-				medianY = xy.Y;
 			}
 		}
 
@@ -974,9 +972,9 @@ namespace EVRIVIK.Statistics
 				seq[i].X = i;
 			}
 			decimal medianX, medianY;
-			Median(seq, out medianX, out medianY);
+			Median(seq.ConvertAll(xy => new XY<decimal, decimal>() { X = xy.X, Y = 1 }), out medianX, out medianY);
 			index = (int)medianX;
-			median = medianY;
+			median = seq.Count > 0 ? seq[index].Y : 0;
 		}
 		public static void Median(List<XY<decimal, decimal>> sequence, out decimal medianX, out decimal medianY)
 		{
@@ -995,12 +993,12 @@ namespace EVRIVIK.Statistics
 			foreach (var xy in tempSequence)
 			{
 				sum += xy.Y;	// current sum of Y
-				if (sum > sumOfAllY / 2)
+				medianX = xy.X;
+				medianY = xy.Y;
+				if (sum >= sumOfAllY / 2)
 				{
 					break;
 				}
-				medianX = xy.X;
-				medianY = xy.Y;
 			}
 		}
 

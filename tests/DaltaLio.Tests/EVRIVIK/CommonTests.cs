@@ -202,5 +202,13 @@ namespace DaltaLio.Tests.EVRIVIK
             Assert.Empty(Analytics.TrimOutliers(new List<double>(), false));
             Assert.Empty(Analytics.ListOfOutliers(new List<decimal>(), true));
         }
+
+        [Fact]
+        public void Median_is_the_middle_value()
+        {
+            Assert.Equal(5, Analytics.Median(new List<double>() { 5 }));
+            Assert.Equal(0, Analytics.Median(new List<double>() { 3, -1, 2, -5, 0 }));
+            Assert.Equal(3m, Analytics.Median(new List<decimal>() { 100, 1, 2, 4, 3 }));
+        }
     }
 }
