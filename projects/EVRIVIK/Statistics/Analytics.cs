@@ -72,7 +72,7 @@ namespace EVRIVIK.Statistics
                 sX += i;
                 sY += sequence[i];
                 sXY += i * sequence[i];
-                sSqrX += i * i;
+                sSqrX += (double)i * i;
             }
 
             // Alpha is the least-squares slope against x = 0..n-1, and beta is the intercept, the
@@ -97,7 +97,7 @@ namespace EVRIVIK.Statistics
                 sX += i;
                 sY += sequence[i];
                 sXY += i * sequence[i];
-                sSqrX += i * i;
+                sSqrX += (decimal)i * i;
             }
 
             alpha = (sequence.Length * sXY - sX * sY) / (sequence.Length * sSqrX - sX * sX);
@@ -121,7 +121,7 @@ namespace EVRIVIK.Statistics
                 sX += i;
                 sY += sequence[i];
                 sXY += i * sequence[i];
-                sSqrX += i * i;
+                sSqrX += (double)i * i;
             }
 
             // x is the index 0..n-1. The denominator n*sum(x²) - (sum x)² is positive for n >= 2,
@@ -147,7 +147,7 @@ namespace EVRIVIK.Statistics
                 sX += i;
                 sY += sequence[i];
                 sXY += i * sequence[i];
-                sSqrX += i * i;
+                sSqrX += (decimal)i * i;
             }
 
             intercept = (sY * sSqrX - sX * sXY) / (sequence.Length * sSqrX - sX * sX);
@@ -645,6 +645,9 @@ namespace EVRIVIK.Statistics
 
         public static List<XY<double, double>> NormalDistribution(double mean, double sigma, double step, int noSigmas = 2, double weight = 1d)
         {
+            // A sigma of zero, as from a perfect fit, puts the whole weight on the mean: one point
+            // whose height times the step is the weight, as with the area under the curve.
+            if (sigma == 0) return new List<XY<double, double>>() { new XY<double, double>() { X = mean, Y = weight / step } };
             double minX = mean - noSigmas * sigma;
             double maxX = mean + noSigmas * sigma;
             // some constants
@@ -655,8 +658,7 @@ namespace EVRIVIK.Statistics
 
             // Samples run from mean - noSigmas*sigma in increments of step for as long as they do
             // not pass the upper bound. Rounding in double may drop the last point. A step of zero
-            // or less never ends, and a sigma of zero gives a single point at the mean with an
-            // infinite or NaN height.
+            // or less never ends.
             for (double i = minX; i <= maxX; i = i + step)
             {
                 double y = koeff * Math.Exp(-1 * (i - mean) * (i - mean) / (koeff2));
@@ -668,6 +670,7 @@ namespace EVRIVIK.Statistics
         }
         public static List<XY<decimal, decimal>> NormalDistribution(decimal mean, double sigma, decimal step, int noSigmas = 2, double weight = 1d)
         {
+            if (sigma == 0) return new List<XY<decimal, decimal>>() { new XY<decimal, decimal>() { X = mean, Y = (decimal)weight / step } };
             decimal minX = mean - (decimal)(noSigmas * sigma);
             decimal maxX = mean + (decimal)(noSigmas * sigma);
             // some constants
@@ -785,7 +788,8 @@ namespace EVRIVIK.Statistics
 
             double prob = -1;
             // The position is standardized to a z-score, so only the standard density is
-            // integrated. A sigma of zero gives an infinite or NaN z-score.
+            // integrated. A sigma of zero puts all the mass on the mean.
+            if (sigma == 0) return position < mean ? 0 : 1;
             double x = (position - mean) / sigma;
             // The step size is refined over 1e-4, 1e-5 and 1e-6. The loop stops once two
             // successive estimates differ by less than the density at -considerSigmas. The first
@@ -910,15 +914,14 @@ namespace EVRIVIK.Statistics
 			seq.Sort(new XYComparerByY<double, double>(true));
 			for (int i = 0; i < seq.Count; i++)
 			{
-				// After sorting by value, X becomes the rank. That gives every point weight Y, so
-				// the weighted median over ranks is returned, not the middle element. This holds
-				// only while all Y values are non-negative.
+				// After sorting by value, X becomes the rank. Every rank gets weight 1 below, so the
+				// weighted median over ranks is the middle element, the lower one of two.
 				seq[i].X = i;
 			}
 			double medianX, medianY;
-			Median(seq, out medianX, out medianY);
+			Median(seq.ConvertAll(xy => new XY<double, double>() { X = xy.X, Y = 1 }), out medianX, out medianY);
 			index = (int) medianX;
-			median = medianY;
+			median = seq.Count > 0 ? seq[index].Y : 0;
 		}
 		public static void Median(List<XY<double, double>> sequence, out double medianX, out double medianY)
 		{
@@ -937,16 +940,15 @@ namespace EVRIVIK.Statistics
 			foreach (var xy in tempSequence)
 			{
 				sum += xy.Y;	// current sum of Y
+				medianX = xy.X;
+				medianY = xy.Y;
 				// This is a weighted median: the Y values act as weights along X. It returns the
-				// last point whose running sum stays at or below half the total. For Y = 1,1,1,1
-				// the total is 4 and the third point's sum 3 passes 2, so the second point is
-				// returned. If the first point alone exceeds half, the result stays at 0,0.
-				if (sum > sumOfAllY / 2d)
+				// first point whose running sum reaches half the total. For Y = 1,1,1,1 the total
+				// is 4 and the second point's sum 2 reaches 2, so the second point is returned.
+				if (sum >= sumOfAllY / 2d)
 				{
 					break;
 				}
-				medianX = xy.X;
-				medianY = xy.Y;
 			}
 		}
 
@@ -970,9 +972,9 @@ namespace EVRIVIK.Statistics
 				seq[i].X = i;
 			}
 			decimal medianX, medianY;
-			Median(seq, out medianX, out medianY);
+			Median(seq.ConvertAll(xy => new XY<decimal, decimal>() { X = xy.X, Y = 1 }), out medianX, out medianY);
 			index = (int)medianX;
-			median = medianY;
+			median = seq.Count > 0 ? seq[index].Y : 0;
 		}
 		public static void Median(List<XY<decimal, decimal>> sequence, out decimal medianX, out decimal medianY)
 		{
@@ -991,12 +993,12 @@ namespace EVRIVIK.Statistics
 			foreach (var xy in tempSequence)
 			{
 				sum += xy.Y;	// current sum of Y
-				if (sum > sumOfAllY / 2)
+				medianX = xy.X;
+				medianY = xy.Y;
+				if (sum >= sumOfAllY / 2)
 				{
 					break;
 				}
-				medianX = xy.X;
-				medianY = xy.Y;
 			}
 		}
 
@@ -1060,8 +1062,9 @@ namespace EVRIVIK.Statistics
             var result = new OutliersInfo<T>();
 			result._Ops = new R();
 
-            // An empty list gives Q3Index = -1, and the indexing below then throws. A null list
+            // An empty list has no quartiles, so it gives null, as the callers expect. A null list
             // throws at Count.
+            if (sequence.Count == 0) return null;
             if (sequence.Count < 4)
             {
                 result.Q1Index = 0;
@@ -1070,10 +1073,10 @@ namespace EVRIVIK.Statistics
             else
             {
                 // The quartile indexes are positions in the sorted copy. For 10 values Q1Index = 2
-                // and Q3Index = 6, because Q3 is taken as three times Q1's index and not from the
-                // count. With fewer than 4 values the quartiles are the minimum and the maximum.
+                // and Q3Index = 7, a quarter and three quarters of the count. With fewer than 4
+                // values the quartiles are the minimum and the maximum.
                 result.Q1Index = sequence.Count / 4;
-                result.Q3Index = result.Q1Index * 3;
+                result.Q3Index = sequence.Count * 3 / 4;
             }
 
             // Sorting works on a copy, so the caller's list keeps its order. The indexes from
@@ -1136,8 +1139,7 @@ namespace EVRIVIK.Statistics
             for (int i = 0; i < sequence.Count; i++)
             {
                 T item = sequence[i];
-                // ComputeOutliers never returns null here, so the null guard only matters if that
-                // changes. With a null info every index would be reported as a non-outlier.
+                // ComputeOutliers returns null only for an empty list, which has no index to report.
                 bool isOutlier = info != null && (item.CompareTo(strong ? info.HighStrongOutlier : info.HighWeakOutlier) > 0 ||
                                                  item.CompareTo(strong ? info.LowStrongOutlier : info.LowWeakOutlier) < 0);
                 if (!isOutlier)

@@ -172,5 +172,54 @@ namespace DaltaLio.Tests.EVRIVIK
             Assert.Equal(2, alpha, 6);
             Assert.Equal(1, beta, 6);
         }
+
+        [Fact]
+        public void Trendlines_of_50000_points_find_the_line()
+        {
+            var values = new double[50000];
+            var amounts = new decimal[values.Length];
+            for (int i = 0; i < values.Length; i++) amounts[i] = (decimal)(values[i] = 2 * i + 1);
+            double a, b;
+            decimal c, d;
+            Analytics.Trendline_SE(values, out a, out b);
+            Assert.Equal(2, a, 6);
+            Analytics.Trendline(values, out a, out b);
+            Assert.Equal(2, a, 6);
+            Analytics.Trendline_SE(amounts, out c, out d);
+            Assert.Equal(2m, Math.Round(c, 6));
+            Analytics.Trendline(amounts, out c, out d);
+            Assert.Equal(2m, Math.Round(c, 6));
+        }
+
+        [Fact]
+        public void A_perfect_fit_predicts_its_line_and_a_zero_sigma_holds_all_at_the_mean()
+        {
+            var xy = new List<Analytics.XY<int, double>>();
+            var xyM = new List<Analytics.XY<int, decimal>>();
+            for (int i = 0; i < 4; i++)
+            {
+                xy.Add(new Analytics.XY<int, double>() { X = i, Y = 2 * i + 1 });
+                xyM.Add(new Analytics.XY<int, decimal>() { X = i, Y = 2 * i + 1 });
+            }
+            Assert.Equal(11, Analytics.PredictFutureValue(xy, 5, 0.1).WeightedAverage);
+            Assert.Equal(11m, Analytics.PredictFutureValue(xyM, 5, 0.1m).WeightedAverage);
+            Assert.Equal(1, Analytics.NormalProbabilityLeft(5d, 0d, 6d));
+        }
+
+        [Fact]
+        public void Quartiles_come_from_the_count_and_an_empty_list_has_no_outliers()
+        {
+            Assert.Equal(6, Analytics.ComputeOutliers(new List<double>() { 1, 2, 3, 4, 5, 6, 7 }).Q3);
+            Assert.Empty(Analytics.TrimOutliers(new List<double>(), false));
+            Assert.Empty(Analytics.ListOfOutliers(new List<decimal>(), true));
+        }
+
+        [Fact]
+        public void Median_is_the_middle_value()
+        {
+            Assert.Equal(5, Analytics.Median(new List<double>() { 5 }));
+            Assert.Equal(0, Analytics.Median(new List<double>() { 3, -1, 2, -5, 0 }));
+            Assert.Equal(3m, Analytics.Median(new List<decimal>() { 100, 1, 2, 4, 3 }));
+        }
     }
 }
