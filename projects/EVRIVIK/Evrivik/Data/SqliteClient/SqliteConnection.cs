@@ -72,6 +72,17 @@ namespace Evrivik.Data.SqliteClient
             this.Dispose();
         }
 
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing && _database != IntPtr.Zero)
+            {
+                Sqlite.sqlite3_close(_database);
+                _database = IntPtr.Zero;
+                _state = ConnectionState.Closed;
+            }
+            base.Dispose(disposing);
+        }
+
         public ConnectionState State
         {
             get
