@@ -134,14 +134,14 @@ namespace Evrivik.Data.SqliteClient
                     GetBytes(i, 0, ret, 0, bytes);
                     return ret;
                 case "float":
-                    return GetFloat(i);
+                    return GetDouble(i);
                 case "integer":
                     // Integer columns are read as 64-bit values here.
                     return GetInt64(i);
                 case "text":
                     return GetString(i);
                 case "real":
-                    return GetFloat(i);
+                    return GetDouble(i);
             }
             throw new SqliteException("Unknown Type: " + declType);
         }
@@ -212,7 +212,7 @@ namespace Evrivik.Data.SqliteClient
                 case SqliteType.Integer:
                     return typeof(long);
                 case SqliteType.Float:
-                    return typeof(float);
+                    return typeof(double);
                 case SqliteType.Text:
                     return typeof(string);
                 case SqliteType.Blob:
