@@ -106,5 +106,30 @@ namespace DaltaLio.Tests.EVRIVIK
             con.Close();
             File.Delete(file);
         }
+
+        // Disposing a connection closes its database, which ends its lock; a real column reads
+        // back as a double; a failed query throws instead of reading as no rows.
+        [Fact]
+        public void SqliteConnection_dispose_closes_the_database_and_reals_read_as_double()
+        {
+            string file = Path.GetTempFileName();
+            using (var con = new SqliteConnection(file))
+            {
+                con.Open();
+                new SqliteCommand("create table t (v real)", con).ExecuteNonQuery();
+                new SqliteCommand("begin exclusive", con).ExecuteNonQuery();
+                new SqliteCommand("insert into t values (0.1)", con).ExecuteNonQuery();
+                IDataReader reader = new SqliteCommand("select v from t", con).ExecuteReader();
+                Assert.True(reader.Read());
+                Assert.Equal(0.1, reader.GetValue(0));
+                reader.Close();
+                Assert.Throws<SqliteException>(() => new SqliteCommand("select v from none", con).ExecuteReader().Read());
+            }
+            var other = new SqliteConnection(file);
+            other.Open();
+            new SqliteCommand("insert into t values (0.2)", other).ExecuteNonQuery();
+            other.Close();
+            File.Delete(file);
+        }
     }
 }

@@ -66,15 +66,15 @@ namespace Evrivik.Data.SqliteClient
         }
 
         /// <summary>
-        /// The first call prepares the statement; if preparation fails it returns false, and the
-        /// reader stays closed.
+        /// The first call prepares the statement; if preparation fails it throws, and the reader
+        /// stays closed.
         /// </summary>
         public bool Read()
         {
             if (_open == false)
             {
                 if (Sqlite.sqlite3_prepare(_connection.DatabasePtr, _command.CommandText, -1, out _statement, out _tail) != SqliteResult.OK)
-                    return false;
+                    throw new SqliteException("Error in sql statement.");
                 _open = true;
 
                 _connection.SetState(ConnectionState.Executing);
