@@ -44,10 +44,10 @@ namespace EVRIVIK.DataAccess
             // VarChar of length 100.
             var parameters = new SqlMetaData(fieldName, SqlDbType.VarChar, 100, false, true, SortOrder.Ascending, 0);
             var records = new List<SqlDataRecord>();
-            List<string> uniques = list.Unique();
-            // The order comes from List<string>.Sort in .NET, and it has to agree with the
-            // ascending declaration above.
-            uniques.Sort();
+            // Values are de-duplicated and sorted ignoring case and the local culture, as the
+            // server's default case-insensitive collation compares them for that declaration.
+            List<string> uniques = list.Distinct(StringComparer.InvariantCultureIgnoreCase).ToList();
+            uniques.Sort(StringComparer.InvariantCultureIgnoreCase);
             foreach (string str in uniques) 
             {
                 //DEVNOTE: Create a new instance each time to prevent "Invalid operation" exception

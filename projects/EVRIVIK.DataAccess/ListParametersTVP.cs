@@ -10,6 +10,7 @@ namespace EVRIVIK.DataAccess {
     using System;
     using System.Data;
     using System.Data.SqlClient;
+    using System.Linq;
 
     //TVP: Table Variable Parameter
 
@@ -193,10 +194,10 @@ namespace EVRIVIK.DataAccess {
                 return null;
             }
 
-            // Sort here uses the default .NET string comparison, which can differ from the server
-            // column's collation order.
-            List<string> uniqueList = list.Unique();
-            uniqueList.Sort();
+            // As in ListParameters.FromList, case and the local culture are ignored, as the
+            // server's default case-insensitive collation compares the values.
+            List<string> uniqueList = list.Distinct(StringComparer.InvariantCultureIgnoreCase).ToList();
+            uniqueList.Sort(StringComparer.InvariantCultureIgnoreCase);
 
             return uniqueList.ToSqlMetadata(fieldName, isVarChar);
         }

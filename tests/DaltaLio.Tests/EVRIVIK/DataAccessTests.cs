@@ -1,5 +1,7 @@
+using System.Collections.Generic;
 using System.Data;
 using System.IO;
+using System.Linq;
 using System.Threading.Tasks;
 using EVRIVIK.DataAccess;
 using Evrivik.Data.SqliteClient;
@@ -130,6 +132,17 @@ namespace DaltaLio.Tests.EVRIVIK
             new SqliteCommand("insert into t values (0.2)", other).ExecuteNonQuery();
             other.Close();
             File.Delete(file);
+        }
+
+        // The table-valued list is declared unique and ascending; under the server's default
+        // case-insensitive collation "a" and "A" are one value.
+        [Fact]
+        public void String_list_parameter_is_unique_and_sorted_ignoring_case()
+        {
+            var list = new List<string> { "b", "a", "A" };
+
+            Assert.Equal(new[] { "a", "b" }, ListParameters.FromList(list, "Code").Select(r => r.GetString(0)));
+            Assert.Equal(new[] { "a", "b" }, ListParametersTVP.FromList(list, "Code").Select(r => r.GetString(0)));
         }
     }
 }
