@@ -1,5 +1,7 @@
+using System.Collections.Generic;
 using System.Data;
 using System.IO;
+using System.Linq;
 using System.Threading.Tasks;
 using EVRIVIK.DataAccess;
 using Evrivik.Data.SqliteClient;
@@ -105,6 +107,42 @@ namespace DaltaLio.Tests.EVRIVIK
             reader.Close();
             con.Close();
             File.Delete(file);
+        }
+
+        // Disposing a connection closes its database, which ends its lock; a real column reads
+        // back as a double; a failed query throws instead of reading as no rows.
+        [Fact]
+        public void SqliteConnection_dispose_closes_the_database_and_reals_read_as_double()
+        {
+            string file = Path.GetTempFileName();
+            using (var con = new SqliteConnection(file))
+            {
+                con.Open();
+                new SqliteCommand("create table t (v real)", con).ExecuteNonQuery();
+                new SqliteCommand("begin exclusive", con).ExecuteNonQuery();
+                new SqliteCommand("insert into t values (0.1)", con).ExecuteNonQuery();
+                IDataReader reader = new SqliteCommand("select v from t", con).ExecuteReader();
+                Assert.True(reader.Read());
+                Assert.Equal(0.1, reader.GetValue(0));
+                reader.Close();
+                Assert.Throws<SqliteException>(() => new SqliteCommand("select v from none", con).ExecuteReader().Read());
+            }
+            var other = new SqliteConnection(file);
+            other.Open();
+            new SqliteCommand("insert into t values (0.2)", other).ExecuteNonQuery();
+            other.Close();
+            File.Delete(file);
+        }
+
+        // The table-valued list is declared unique and ascending; under the server's default
+        // case-insensitive collation "a" and "A" are one value.
+        [Fact]
+        public void String_list_parameter_is_unique_and_sorted_ignoring_case()
+        {
+            var list = new List<string> { "b", "a", "A" };
+
+            Assert.Equal(new[] { "a", "b" }, ListParameters.FromList(list, "Code").Select(r => r.GetString(0)));
+            Assert.Equal(new[] { "a", "b" }, ListParametersTVP.FromList(list, "Code").Select(r => r.GetString(0)));
         }
     }
 }

@@ -66,15 +66,15 @@ namespace Evrivik.Data.SqliteClient
         }
 
         /// <summary>
-        /// The first call prepares the statement; if preparation fails it returns false, and the
-        /// reader stays closed.
+        /// The first call prepares the statement; if preparation fails it throws, and the reader
+        /// stays closed.
         /// </summary>
         public bool Read()
         {
             if (_open == false)
             {
                 if (Sqlite.sqlite3_prepare(_connection.DatabasePtr, _command.CommandText, -1, out _statement, out _tail) != SqliteResult.OK)
-                    return false;
+                    throw new SqliteException("Error in sql statement.");
                 _open = true;
 
                 _connection.SetState(ConnectionState.Executing);
@@ -134,14 +134,14 @@ namespace Evrivik.Data.SqliteClient
                     GetBytes(i, 0, ret, 0, bytes);
                     return ret;
                 case "float":
-                    return GetFloat(i);
+                    return GetDouble(i);
                 case "integer":
                     // Integer columns are read as 64-bit values here.
                     return GetInt64(i);
                 case "text":
                     return GetString(i);
                 case "real":
-                    return GetFloat(i);
+                    return GetDouble(i);
             }
             throw new SqliteException("Unknown Type: " + declType);
         }
@@ -212,7 +212,7 @@ namespace Evrivik.Data.SqliteClient
                 case SqliteType.Integer:
                     return typeof(long);
                 case SqliteType.Float:
-                    return typeof(float);
+                    return typeof(double);
                 case SqliteType.Text:
                     return typeof(string);
                 case SqliteType.Blob:
