@@ -91,7 +91,8 @@ $$$LEGACY_PORTION$$$
         /// <summary>
         /// Optional trailing "{format}" and "&lt;default&gt;" sections. A balancing-group counter
         /// lets each hold nested pairs of its own delimiter. The conditional at the end fails the
-        /// match if the pairs are unbalanced.
+        /// match if the pairs are unbalanced. The loops are lazy, so a section ends at the first
+        /// closer that ends its element, not at a later element's on the same line.
         /// </summary>
         const string constValueElementPattern = @"
 (?<format>\{
@@ -99,7 +100,7 @@ $$$LEGACY_PORTION$$$
 \{(?<DEPTH>) |
 \}(?<-DEPTH>) |
 .?
-)*
+)*?
 (?(DEPTH)(?!))
 \})?
 
@@ -108,7 +109,7 @@ $$$LEGACY_PORTION$$$
 \<(?<DEPTH>) |
 \>(?<-DEPTH>) |
 .?
-)*
+)*?
 (?(DEPTH)(?!))
 \>)?
 ";

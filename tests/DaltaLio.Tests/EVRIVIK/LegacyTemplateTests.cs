@@ -36,5 +36,20 @@ namespace DaltaLio.Tests.EVRIVIK
 
             Assert.Equal("Order A-1 12.50 none\n1. pen\n2. ink\nend", text);
         }
+
+        // Each token on a line keeps its own format and default, whatever closer follows it.
+        [Fact]
+        public void Two_formatted_or_two_defaulted_columns_on_one_line_render_each()
+        {
+            var dt = new DataTable("T");
+            dt.Columns.Add("A", typeof(decimal));
+            dt.Columns.Add("B");
+            DataRow dr = dt.Rows.Add(1.5m, null);
+
+            Assert.Equal("[{\"a\": 1.50, \"b\": 1.5}]", TemplateProcessor.Render("[{\"a\": [@row.A{0.00}], \"b\": [@row.A{0.0}]}]", dr));
+            Assert.Equal("n/a ->", TemplateProcessor.Render("[@row.B<n/a>] [@row.B<->>]", dr));
+            // The newer engine reads the same sections.
+            Assert.Equal("[{\"a\": 1.50, \"b\": 1.5}]", global::EVRIVIK.IO.TemplateParser.TemplateProcessor.Render("[{\"a\": [@this.A{0.00}], \"b\": [@this.A{0.0}]}]", new { A = 1.5m }));
+        }
     }
 }

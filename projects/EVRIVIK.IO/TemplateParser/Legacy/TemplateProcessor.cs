@@ -387,7 +387,8 @@ $$$LEGACY_PORTION$$$
         /// <summary>
         /// Balancing groups: DEPTH is pushed on every inner "{" or "&lt;" and popped on its closer,
         /// and (?(DEPTH)(?!)) fails unless all are closed. Nested braces in a format, such as
-        /// "{{0}}", therefore stay inside one format group.
+        /// "{{0}}", therefore stay inside one format group. The loops are lazy, so a group ends at
+        /// the first closer that ends its token, not at a later token's on the same line.
         /// </summary>
         private const string constValueElementPattern = @"
 (?<format>\{
@@ -395,7 +396,7 @@ $$$LEGACY_PORTION$$$
 \{(?<DEPTH>) |
 \}(?<-DEPTH>) |
 .?
-)*
+)*?
 (?(DEPTH)(?!))
 \})?
 
@@ -404,7 +405,7 @@ $$$LEGACY_PORTION$$$
 \<(?<DEPTH>) |
 \>(?<-DEPTH>) |
 .?
-)*
+)*?
 (?(DEPTH)(?!))
 \>)?
 ";
