@@ -180,11 +180,12 @@ namespace DaltaLio.Engine.Documents
 
         /// <summary>
         /// Takes the first Mappings element anywhere in the document, at any depth, and copies it
-        /// into a new standalone document.
+        /// into a new standalone document; a profile saved without mappings gives null.
         /// </summary>
         public static XmlDocument Mappings_ExtractFromProfileXML(XmlDocument docProfile)
         {
             var element = docProfile.SelectSingleNode("//Mappings") as XmlElement;
+            if (element == null) return null;
             var doc = new XmlDocument();
             doc.LoadXml(element.OuterXml);
 

@@ -135,5 +135,17 @@ namespace DaltaLio.Tests.Engine
             Assert.Null(loaded.Profile.Mappings);
             Assert.Contains(loaded.ErrorReport, e => e.Contains("higher license"));
         }
+
+        [Fact]
+        public void Profile_SavedWithoutMappings_LoadsWithAWarningAndGivesNoMappings()
+        {
+            ProfileFactory.Instance.SaveProfile(new ProfileDocument(m_Name));
+
+            LoadResult loaded = ProfileFactory.Instance.LoadProfile(m_Name);
+
+            Assert.Equal(LoadErrorTypes.Warning, loaded.ReturnType);
+            Assert.Null(loaded.Profile.Mappings);
+            Assert.Null(ProfileFactory.Instance.LoadMappingsFromProfileDocument(m_Name));
+        }
     }
 }
