@@ -502,9 +502,9 @@ namespace EVRIVIK.Common
                 var zone = Converter.TimeZone(ianaZoneId);
                 if (zone == null) return DateTime.MinValue;
 
-                // InZoneStrictly throws when the wall time is skipped or repeated in that zone,
-                // for example inside a daylight-saving gap.
-                return LocalDateTime.FromDateTime(dtLocal).InZoneStrictly(zone).ToDateTimeUtc();
+                // A wall time repeated at the daylight-saving end reads as standard time (the later
+                // one), as TimeZoneInfo does; one skipped in the spring gap moves forward by the gap.
+                return LocalDateTime.FromDateTime(dtLocal).InZone(zone, Resolvers.CreateMappingResolver(Resolvers.ReturnLater, Resolvers.ReturnForwardShifted)).ToDateTimeUtc();
             }
 
             public override DateTime ToServer(DateTime dtLocal, TimeZoneInfo srcZone)

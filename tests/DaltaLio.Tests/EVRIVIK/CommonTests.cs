@@ -161,5 +161,15 @@ namespace DaltaLio.Tests.EVRIVIK
             Assert.Equal(2, alpha, 6);
             Assert.Equal(1, beta, 6);
         }
+
+        // Berlin's repeated hour reads as standard time, as TimeZoneInfo does; a time in the spring
+        // gap moves forward by the gap.
+        [Fact]
+        public void Wall_times_at_the_daylight_saving_changes_convert_to_utc()
+        {
+            var tz = Singleton<TimeZoneConverter>.Instance;
+            Assert.Equal(new DateTime(2021, 10, 31, 1, 30, 0), tz.ConvertToUtc(new DateTime(2021, 10, 31, 2, 30, 0), "Europe/Berlin"));
+            Assert.Equal(new DateTime(2021, 3, 28, 1, 30, 0), tz.ConvertToUtc(new DateTime(2021, 3, 28, 2, 30, 0), "Europe/Berlin"));
+        }
     }
 }
