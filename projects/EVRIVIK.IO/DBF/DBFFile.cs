@@ -400,7 +400,7 @@ namespace EVRIVIK.IO.DBF
 				get
 				{
 					if (m_DT == DataType.Undefined)
-						m_DT = FieldType.AssistedObjectValue().ToEnum<DataType>();
+						m_DT = ((int)FieldType).AssistedObjectValue().ToEnum<DataType>();
 					return m_DT;
 				}
 				set
@@ -467,9 +467,12 @@ namespace EVRIVIK.IO.DBF
 					this.DataType = dataType;
 
 					// Whole-number types are written with no decimal places. Other numbers keep
-					// the DecimalCount they already had.
+					// the DecimalCount they already had, and get 15 (about the digits a double
+					// holds) in place of none, so their fractions are written.
 					if (value.FullName == "System.Int16" || value.FullName == "System.Int32")
 						this.DecimalCount = 0;
+					else if (dataType == DataType.Number && this.DecimalCount == 0)
+						this.DecimalCount = 15;
 				}
 			}
 

@@ -99,6 +99,22 @@ namespace DaltaLio.Tests.EVRIVIK
             Assert.StartsWith("b_stamp_.", PathEx.AppendTimestamp("b.txt", true, "'stamp'"));
         }
 
+        [Fact]
+        public void Dbf_written_from_a_table_reads_back_the_fractions()
+        {
+            var dt = new DataTable("T");
+            dt.Columns.Add("Price", typeof(double));
+            dt.Rows.Add(12.25);
+            string file = Path.GetTempFileName();
+            try
+            {
+                global::EVRIVIK.IO.DBF.DBFAccess.Write(file, dt);
+                DataRow read = global::EVRIVIK.IO.DBF.DBFAccess.Read(file).Rows[0];
+                Assert.Equal(12.25, read["Price"]);
+            }
+            finally { File.Delete(file); File.Delete(Path.ChangeExtension(file, ".dbt")); }
+        }
+
         public class Reply
         {
             public string Code { get; set; } = "c";
