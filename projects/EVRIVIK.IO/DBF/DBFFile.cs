@@ -988,6 +988,17 @@ namespace EVRIVIK.IO.DBF
 				// once file is open - read the header
 				ReadHeader();
 
+				// The memo file is opened here too, so records from ReadRecord read their memos
+				// as those from Read do; without it memo values stay null.
+				if (m_Owner.Header.HasMemo)
+					try
+					{
+						m_MemoFile = new FileStream(m_MemoFileName, FileMode.Open, System.IO.FileAccess.Read, FileShare.Read);
+					}
+					catch
+					{
+					}
+
 				// after the header, file pointer points at the very first first data record ready for reading
 				m_File.Seek(m_Owner.Header.LengthOfHeader, SeekOrigin.Begin);
 			}

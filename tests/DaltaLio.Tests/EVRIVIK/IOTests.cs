@@ -99,18 +99,21 @@ namespace DaltaLio.Tests.EVRIVIK
             Assert.StartsWith("b_stamp_.", PathEx.AppendTimestamp("b.txt", true, "'stamp'"));
         }
 
+        // A DBF table with a double and a text column of no set length, which goes to the memo file.
         [Fact]
-        public void Dbf_written_from_a_table_reads_back_the_fractions()
+        public void Dbf_written_from_a_table_reads_back_the_fractions_and_the_memo_text()
         {
             var dt = new DataTable("T");
             dt.Columns.Add("Price", typeof(double));
-            dt.Rows.Add(12.25);
+            dt.Columns.Add("Note");
+            dt.Rows.Add(12.25, "hello");
             string file = Path.GetTempFileName();
             try
             {
                 global::EVRIVIK.IO.DBF.DBFAccess.Write(file, dt);
                 DataRow read = global::EVRIVIK.IO.DBF.DBFAccess.Read(file).Rows[0];
                 Assert.Equal(12.25, read["Price"]);
+                Assert.Equal("hello", read["Note"]);
             }
             finally { File.Delete(file); File.Delete(Path.ChangeExtension(file, ".dbt")); }
         }
