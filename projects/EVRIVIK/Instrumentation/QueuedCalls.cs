@@ -435,9 +435,9 @@ namespace EVRIVIK.Instrumentation
 
 
         /// <summary>
-        /// When throttling is set and the monitor is not in progress, the entry is neither executed
-        /// nor disposed here. A blocking caller would then keep waiting, because MarkAsComplete is
-        /// never reached.
+        /// When throttling is set and the monitor is not in progress, the entry is not executed,
+        /// but it is still marked complete, so a blocking caller wakes, and a non-blocking one is
+        /// disposed here.
         /// </summary>
         static void ExecutionFunction(Options options, BaseEntry entryToExecute, bool isBlocking)
         {
@@ -451,6 +451,14 @@ namespace EVRIVIK.Instrumentation
                 if (options.Throttling == null || (monitor != null && (monitor.InProgress)))
                 {
                     entryToExecute.Execute();
+                    if (!isBlocking)
+                    {
+                        entryToExecute.Dispose();
+                    }
+                }
+                else
+                {
+                    entryToExecute.MarkAsComplete();
                     if (!isBlocking)
                     {
                         entryToExecute.Dispose();

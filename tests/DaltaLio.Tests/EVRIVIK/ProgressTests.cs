@@ -162,6 +162,20 @@ namespace DaltaLio.Tests.EVRIVIK
         }
 
         [Fact]
+        public void QueuedCalls_BlockingCallRefusedByThrottlingReturns()
+        {
+            using (ManualResetEvent cancelled = new ManualResetEvent(true))
+            {
+                CallThrottling throttling = new CallThrottling(1);
+                throttling.ConfigureCancellationEvent(cancelled);
+                using (var calls = new PayloadBasedQueuedCalls<int, string>(new PayloadBasedQueuedCalls<int, string>.Options() { Throttling = throttling }))
+                {
+                    Assert.True(Task.Run(() => calls.PushExecutionRequest(calls.PrepareExecutionRequest("row"), true)).Wait(5000));
+                }
+            }
+        }
+
+        [Fact]
         public void AsyncCalls_RemovingARunningCallLetsItFinishQuietly()
         {
             Exception error = null;
