@@ -1191,8 +1191,10 @@ namespace EVRIVIK.Instrumentation
             }
 
             /// <summary>
-            /// A displaced entry is completed and disposed here, so a caller blocked on it wakes up
-            /// and its stats are collected as a skipped request, since it was never served.
+            /// A displaced entry is completed here, so a caller blocked on it wakes up, and its
+            /// stats are collected as a skipped request, since it was never served. A blocking
+            /// entry is disposed by its caller after the wait, so its event is still there if that
+            /// caller has not started waiting yet; any other entry is disposed here.
             /// </summary>
             private void DiscardOldEntry(TExecutionEntryRequestorId idRequestor)
             {
@@ -1201,7 +1203,10 @@ namespace EVRIVIK.Instrumentation
                 {
                     e.m_tsRemoved = DateTime.Now;
                     e.MarkAsComplete();
-                    e.Dispose();
+                    if (e.m_Parent.m_BlockingQueue != this)
+                    {
+                        e.Dispose();
+                    }
                 }
             }
 
