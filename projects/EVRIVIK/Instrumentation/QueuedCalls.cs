@@ -223,9 +223,10 @@ namespace EVRIVIK.Instrumentation
         /// </summary>
         public void PushExecutionRequest(TExecutionEntry entry, bool blocking, int priorityLevel = 1)
         {
-            // This is checked under the disposal lock only at entry, so a request that arrives
-            // while shutdown is in progress can still be queued and is picked up by the final
-            // drain.
+            // This is checked under the disposal lock at entry and again under the queues lock
+            // before queuing. The final drain takes the queues lock only after the flag is set,
+            // so a request that arrives while shutdown is in progress is either refused there or
+            // picked up by the final drain.
             lock (m_DisposalLock)
             {
                 if (m_OrchestrationThreadTerminated)
@@ -247,6 +248,11 @@ namespace EVRIVIK.Instrumentation
 
             lock (m_QueuesLock)
             {
+                if (m_OrchestrationThreadTerminated)
+                {
+                    throw new ObjectDisposedException("The container has been disposed.  No new execution requests are allowed");
+                }
+
                 // Level 0 always means blocking, even when the caller passed blocking as false.
                 if (priorityLevel == 0)
                 {
