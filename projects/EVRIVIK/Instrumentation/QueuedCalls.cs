@@ -223,9 +223,10 @@ namespace EVRIVIK.Instrumentation
         /// </summary>
         public void PushExecutionRequest(TExecutionEntry entry, bool blocking, int priorityLevel = 1)
         {
-            // This is checked under the disposal lock only at entry, so a request that arrives
-            // while shutdown is in progress can still be queued and is picked up by the final
-            // drain.
+            // This is checked under the disposal lock at entry and again under the queues lock
+            // before queuing. The final drain takes the queues lock only after the flag is set,
+            // so a request that arrives while shutdown is in progress is either refused there or
+            // picked up by the final drain.
             lock (m_DisposalLock)
             {
                 if (m_OrchestrationThreadTerminated)
@@ -247,6 +248,11 @@ namespace EVRIVIK.Instrumentation
 
             lock (m_QueuesLock)
             {
+                if (m_OrchestrationThreadTerminated)
+                {
+                    throw new ObjectDisposedException("The container has been disposed.  No new execution requests are allowed");
+                }
+
                 // Level 0 always means blocking, even when the caller passed blocking as false.
                 if (priorityLevel == 0)
                 {
@@ -435,9 +441,9 @@ namespace EVRIVIK.Instrumentation
 
 
         /// <summary>
-        /// When throttling is set and the monitor is not in progress, the entry is neither executed
-        /// nor disposed here. A blocking caller would then keep waiting, because MarkAsComplete is
-        /// never reached.
+        /// When throttling is set and the monitor is not in progress, the entry is not executed,
+        /// but it is still marked complete, so a blocking caller wakes, and a non-blocking one is
+        /// disposed here.
         /// </summary>
         static void ExecutionFunction(Options options, BaseEntry entryToExecute, bool isBlocking)
         {
@@ -451,6 +457,14 @@ namespace EVRIVIK.Instrumentation
                 if (options.Throttling == null || (monitor != null && (monitor.InProgress)))
                 {
                     entryToExecute.Execute();
+                    if (!isBlocking)
+                    {
+                        entryToExecute.Dispose();
+                    }
+                }
+                else
+                {
+                    entryToExecute.MarkAsComplete();
                     if (!isBlocking)
                     {
                         entryToExecute.Dispose();
@@ -1183,8 +1197,10 @@ namespace EVRIVIK.Instrumentation
             }
 
             /// <summary>
-            /// A displaced entry is completed and disposed here, so a caller blocked on it wakes up
-            /// and its stats are collected as a skipped request, since it was never served.
+            /// A displaced entry is completed here, so a caller blocked on it wakes up, and its
+            /// stats are collected as a skipped request, since it was never served. A blocking
+            /// entry is disposed by its caller after the wait, so its event is still there if that
+            /// caller has not started waiting yet; any other entry is disposed here.
             /// </summary>
             private void DiscardOldEntry(TExecutionEntryRequestorId idRequestor)
             {
@@ -1193,7 +1209,10 @@ namespace EVRIVIK.Instrumentation
                 {
                     e.m_tsRemoved = DateTime.Now;
                     e.MarkAsComplete();
-                    e.Dispose();
+                    if (e.m_Parent.m_BlockingQueue != this)
+                    {
+                        e.Dispose();
+                    }
                 }
             }
 
