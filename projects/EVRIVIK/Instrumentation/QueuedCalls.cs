@@ -457,18 +457,14 @@ namespace EVRIVIK.Instrumentation
                 if (options.Throttling == null || (monitor != null && (monitor.InProgress)))
                 {
                     entryToExecute.Execute();
-                    if (!isBlocking)
-                    {
-                        entryToExecute.Dispose();
-                    }
                 }
                 else
                 {
                     entryToExecute.MarkAsComplete();
-                    if (!isBlocking)
-                    {
-                        entryToExecute.Dispose();
-                    }
+                }
+                if (!isBlocking)
+                {
+                    entryToExecute.Dispose();
                 }
             }
             finally

@@ -123,7 +123,7 @@ namespace Evrivik.Data.SqliteClient
                 return DBNull.Value;
             
             // When no type information available
-            string declType = Marshal.PtrToStringAnsi(Sqlite.sqlite3_column_decltype(_statement, i)) ?? "text";
+            string declType = GetDataTypeName(i) ?? "text";
             // The mapping is driven by the declared type, not the stored value, and any other
             // declared type throws.
             switch (declType.ToLower())
@@ -154,7 +154,7 @@ namespace Evrivik.Data.SqliteClient
 
                 for (int ff = 0; ff < nFields; ff++)
                 {
-                    string f = Marshal.PtrToStringAnsi(Sqlite.sqlite3_column_name(_statement, ff)).ToLower();
+                    string f = GetName(ff).ToLower();
 
                     if (name.ToLower() == f)
                         return GetValue(ff);
@@ -226,7 +226,7 @@ namespace Evrivik.Data.SqliteClient
             if (i >= FieldCount)
                 throw new IndexOutOfRangeException();
             // Parses with the invariant culture.
-            return decimal.Parse((Marshal.PtrToStringAnsi(Sqlite.sqlite3_column_text(_statement, i))), CultureInfo.InvariantCulture);
+            return decimal.Parse(GetString(i), CultureInfo.InvariantCulture);
         }
 
         public int GetValues(object[] values)
@@ -294,7 +294,7 @@ namespace Evrivik.Data.SqliteClient
             /* First priority: find a case-sensitive match */
             for (int ff = 0; ff < nFields; ff++)
             {
-                string f = Marshal.PtrToStringAnsi(Sqlite.sqlite3_column_name(_statement, ff));
+                string f = GetName(ff);
 
                 if (f == name)
                     return ff;
@@ -305,7 +305,7 @@ namespace Evrivik.Data.SqliteClient
 
             for (int ff = 0; ff < nFields; ff++)
             {
-                string f = Marshal.PtrToStringAnsi(Sqlite.sqlite3_column_name(_statement, ff)).ToLower();
+                string f = GetName(ff).ToLower();
 
                 if (f == name)
                     return ff;
@@ -332,7 +332,7 @@ namespace Evrivik.Data.SqliteClient
         {
             if (i >= FieldCount)
                 throw new IndexOutOfRangeException();
-            string text = Marshal.PtrToStringAnsi(Sqlite.sqlite3_column_text(_statement, i));
+            string text = GetString(i);
 
             // The same clamping as GetBytes, counted in characters.
             long nEnd = fieldOffset + (long)length;
