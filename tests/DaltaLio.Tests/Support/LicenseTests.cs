@@ -1,8 +1,8 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using DaltaLio.Support;
 using DaltaLio.Support.LS;
-using EVRIVIK.Instrumentation;
 using Xunit;
 
 namespace DaltaLio.Tests.Support
@@ -17,26 +17,34 @@ namespace DaltaLio.Tests.Support
         }
 
         /// <summary>
-        /// The start as the program makes it: the host serves the licence service for the product,
-        /// and OpenLicense asks it. On the refusing stand-ins (and under Mono, whose pipe channel
-        /// fails) no licence holds, and issues says why.
+        /// The start as the program makes it: the host program (DaltaLio.Support.LS.exe, as the README
+        /// starts it) serves the licence service for the product, and OpenLicense asks it. On the
+        /// refusing stand-ins (and under Mono, whose pipe channel fails) no licence holds, and issues
+        /// says why. The host runs in its own process: in the runner's AppDomain Mono's pipe listener
+        /// keeps threads waiting for a connection after Stop, and unloading the domain over them can
+        /// abort the runtime.
         /// </summary>
         [Fact]
         public void OpenLicense_ServiceOnStandIns_RefusesWithReason()
         {
-            LicenseServiceHost.Product = "ACT";
-            LicenseServiceHost host = ServiceHostController<LicenseServiceHost>.Instance;
-            Assert.True(host.Start());
-            try
+            string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DaltaLio.Support.LS.exe");
+            bool mono = Type.GetType("Mono.Runtime") != null;
+            var start = new ProcessStartInfo(mono ? "mono" : exe, mono ? "\"" + exe + "\" ACT" : "ACT") { UseShellExecute = false, RedirectStandardOutput = true };
+            using (Process host = Process.Start(start))
             {
-                string issues;
-                Assert.False(License.OpenLicense("ACT", "", 0, out issues));
-                Assert.NotEmpty(issues);
-                Assert.Equal(LicenseMode.Unlicensed, License.Current.Mode);
-            }
-            finally
-            {
-                host.Stop();
+                try
+                {
+                    Assert.StartsWith("Licence service for ACT", host.StandardOutput.ReadLine());
+                    string issues;
+                    Assert.False(License.OpenLicense("ACT", "", 0, out issues));
+                    Assert.NotEmpty(issues);
+                    Assert.Equal(LicenseMode.Unlicensed, License.Current.Mode);
+                }
+                finally
+                {
+                    host.Kill();
+                    host.WaitForExit();
+                }
             }
         }
 
